@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// Integer sunrise and sunset calculation. Angles are in units of 1/60 degree (21600 per turn,

@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
-using SysWebServer;
+using FenvoVik;
 
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// All members are static and shared by both DALI output lines. A Dali instance must be

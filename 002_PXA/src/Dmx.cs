@@ -1,7 +1,7 @@
 using System;
-using SysWebServer;
+using FenvoVik;
 
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// Static DMX transfer to the helper. Construct one instance before the first send, since the

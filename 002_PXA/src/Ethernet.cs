@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Net;
 using Microsoft.Win32;
 
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// Loads network settings from the registry into public byte arrays. Any missing or

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.Runtime.InteropServices;
 
-namespace PXA
+namespace Plant
 {
 	/// <summary>
 	/// Owns the shared I2C bus for three devices: the companion microcontroller, the KNX device and

@@ -1,4 +1,4 @@
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// The pins are configured by the constructor, yet the public methods are static and only touch

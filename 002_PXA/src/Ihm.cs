@@ -6,7 +6,7 @@ using System.Threading;
 
 
 
-namespace PXA
+namespace Plant
 {
      /// <summary>
      /// Front-panel menu engine. Every menu is a static handler stored in ihmpgm_handler, with its
@@ -903,7 +903,7 @@ namespace PXA
             {
                 case 0:
                     // Passing through file time gives a new DateTime built from PX.datesys.
-                    ihmpgm_longtemp = PX.datesys.ToFileTime();
+                    ihmpgm_longtemp = Station.datesys.ToFileTime();
                     ihmpgm_datetemp = DateTime.FromFileTime(ihmpgm_longtemp);
                     ihmpgm_level = 1;
                    
@@ -951,7 +951,7 @@ namespace PXA
                             RTC.SetTime(ihmpgm_datetemp);
                             //update PX.datesys
                             ihmpgm_longtemp = ihmpgm_datetemp.ToFileTime();
-                            PX.datesys = DateTime.FromFileTime(ihmpgm_longtemp);
+                            Station.datesys = DateTime.FromFileTime(ihmpgm_longtemp);
 
                             if (ihmpgm_datehandler != null) ihmpgm_datehandler();
                         }
@@ -1012,7 +1012,7 @@ namespace PXA
                             RTC.SetTime(ihmpgm_datetemp);
                             //update PX.datesys
                             ihmpgm_longtemp = ihmpgm_datetemp.ToFileTime();
-                            PX.datesys = DateTime.FromFileTime(ihmpgm_longtemp);
+                            Station.datesys = DateTime.FromFileTime(ihmpgm_longtemp);
                         }
                         catch (Exception e) { Console.WriteLine(e.ToString()); }
 

@@ -1,8 +1,8 @@
 using System;
 
-namespace PXA
+namespace Plant
 {
-    public class PX
+    public class Station
     {
         
         #region variable

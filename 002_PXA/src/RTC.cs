@@ -1,6 +1,6 @@
 using System;
 
-namespace PXA
+namespace Plant
 {
 	/// <summary>
 	/// The RTC thread reads the clock every 100 ms. The same thread advances a counter in 100 ms

@@ -1,4 +1,4 @@
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// Holds no state or behaviour; the constructor does nothing.

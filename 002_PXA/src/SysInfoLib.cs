@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// P/Invoke wrappers over the native SysInfoLib.dll. Init should precede the other calls.

@@ -1,4 +1,4 @@
-namespace PXA
+namespace Plant
 {
     public class Tcpmodbusframe
     {

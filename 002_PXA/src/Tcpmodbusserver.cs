@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-namespace PXA
+namespace Plant
 {
 	/// <summary>
 	/// Static single-instance Modbus TCP server. A listener thread accepts clients, and receive

@@ -1,6 +1,6 @@
 using System;
 
-namespace PXA
+namespace Plant
 {
     /// <summary>
     /// Millisecond stopwatch based on Environment.TickCount. The started flag is informational

@@ -1,4 +1,4 @@
-namespace PXA
+namespace Plant
 {
 	/// <summary>
 	/// Holds the version and type reported by the microcontroller. A background thread polls

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 
-namespace PXA
+namespace Plant
 {
 	public class UpdateLib
 	{

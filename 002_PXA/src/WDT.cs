@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace PXA
+namespace Plant
 {
 
 	public class WDT

@@ -1822,7 +1822,7 @@ namespace SelroVik
 * \param projvalid 13 bit array as projvalues bits, size = (CPPROJ_NB >> 3);
 * \param projnb the bit value of the element array to be retrieved
 */
-        public static byte CP_romisprojvalid(ref byte[] projvalid, byte projnb)
+        public static byte CP_romisprojvalid(ref byte[] projvalid, int projnb)
         {
             // The byte index is projnb / 8 and the bit index is projnb % 8. For example, projnb 13
             // tests byte 1 with mask 0x20. The result is the masked byte, not 0 or 1.

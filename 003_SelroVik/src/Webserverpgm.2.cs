@@ -321,7 +321,7 @@ namespace SelroVik
                 Monitor.moni_calminhandle(ref Program.Config.eeprom.ihmrun);
                 Program.Config.eeprom.writetofile();
 
-                timer.Change(Timeout.Infinite, Timeout.Infinite);
+                timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 Modulo_enable = 1;
                 return true;
             }
@@ -351,7 +351,7 @@ namespace SelroVik
                 Monitor.moni_calminhandle(ref Program.Config.eeprom.ihmrun);
                 Program.Config.eeprom.writetofile();
 
-                timer.Change(Timeout.Infinite, Timeout.Infinite);
+                timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 Modulo_enable = 1;
                 return true;
             }
@@ -675,7 +675,7 @@ namespace SelroVik
             if (!e.BaliseId.Equals(webserveritem.IdString))
 				return false;
 			e.BaliseText = "";
-            timer.Change(Timeout.Infinite, Timeout.Infinite);
+            timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 			Modulo_enable = 1;
 			return true; 
 		}
@@ -685,7 +685,7 @@ namespace SelroVik
 		{
 			if (!param1.Equals(webserveritem.IdString))
 				return false;
-			timer.Change(Timeout.Infinite, Timeout.Infinite);
+			timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 			Modulo_enable = 1;
 			return true;
 		}

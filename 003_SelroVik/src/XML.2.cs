@@ -2,7 +2,7 @@ using FenvoVik;
 using System;
 using System.Xml.Linq;
 using System.Linq;
-using PXA;
+using Plant;
 namespace SelroVik
 {
     public partial class XML

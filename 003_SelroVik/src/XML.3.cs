@@ -1,4 +1,4 @@
-using PXA;
+using Plant;
 
 namespace SelroVik
 {

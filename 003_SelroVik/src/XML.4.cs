@@ -1,9 +1,9 @@
-using PXA;
+using Plant;
 using System;
 using System.Linq;
 using System.Text;
 using System.Net.NetworkInformation;
-using CalnetiaWS;
+using FenvoVik;
 using System.Xml.Linq;
 using System.Net.Mail;
 using System.Runtime.InteropServices;

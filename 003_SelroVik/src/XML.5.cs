@@ -2,8 +2,8 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Text;
 
-using FenvoVikPlugIn.FenvoVikLibrary;
-using PXAPlugIn.PXALibrary;
+using FenvoVik;
+using Plant;
 
 namespace SelroVik
 {

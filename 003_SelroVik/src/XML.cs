@@ -152,7 +152,7 @@ namespace SelroVik
                 if (done) return false;
                 if (Ihm.is_ihmpgm_ethernet_locked() != locked)
                 {
-                    Ihm.ihmpgm_ethernet_lock = locked;
+                    Ihm.set_ihmpgm_ethernet_lock(locked);
                     res = true;
                 }
                 if (IPModestr!=null)
