@@ -52,6 +52,7 @@ namespace Plant
 		public const UInt16 I2C_UCCMD_DMXCHANNELSGROUPS = 0x502;
 		public const UInt16 I2C_UCCMD_DMXGROUPSVALUES = 0x503;
 		public const UInt16 I2C_UCCMD_DMXFRAME216VALUES = 0x504;
+		public enum UCCMD { GETVERSION = I2C_UCCMD_SYSTEM_VERSION }
  
 
 		static byte[] m_I2C_UCbuffersend = null;
@@ -238,6 +239,11 @@ namespace Plant
 				//wait for IO 
 				System.Threading.Thread.Sleep(1);
 			}
+		}
+
+		public static void I2Cinit()
+		{
+			new I2C();
 		}
 
 		public void Dispose()

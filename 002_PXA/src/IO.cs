@@ -236,6 +236,17 @@ namespace Plant
             return (!GetPinLevel(ACK5_PXA_PIN_NUMBER));
         }
 
+        /// <summary>
+        /// Prepares the wait for a fresh RTC reading: the next read of the RTC thread sets isrenewed again.
+        /// </summary>
+        public static void RTC_init()
+        {
+            lock (RTC.RTC_initlocker)
+            {
+                RTC.isrenewed = false;
+            }
+        }
+
         #endregion
 
 

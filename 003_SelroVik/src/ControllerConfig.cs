@@ -166,6 +166,30 @@ namespace SelroVik
         public const ushort CPDYN_RANDOMIZE = 0x8000;
         public const ushort CPDYN_DALISCENE = 0x9000;
 
+        public const ushort CP_MAXPROJNB = CPPROJ_NB;
+        public const ushort CP_SCN_PRGTYPE_MASK = 0xF000;
+        public const ushort CP_SCNCMD_STOPORRETURN = CPDYN_END;
+        public const ushort CP_SCNCMD_WAITTIME = CPDYN_PROGTIME;
+        public const ushort CP_SCNCMD_ACTAMB = CPDYN_SETA;
+        public const ushort CP_SCNCMD_WAITRND = CPDYN_NEXTTIME;
+        public const ushort CP_SCNCMD_GOTOSTEP = CPDYN_GOTO;
+        public const ushort CP_SCNCMD_NXGOTOSTEP = CPDYN_LOOP;
+        public const ushort CP_SCNCMD_GOTOSEQ = CPDYN_GTS;
+        public const ushort CP_SCNCMD_GOSUBSEQ = CPDYN_CTS;
+        public const ushort CP_SCNCMD_RNDGOTOAMBLIST = CPDYN_RANDOMIZE;
+        public const ushort CP_SCNCMD_DALI_SCENE = CPDYN_DALISCENE;
+        public const ushort CP_SCNCMD_TIMEMASK = 0x0FFF;
+        public const ushort CP_SCN_ACTAMB_MASK = 0x0FFF;
+        public const ushort CP_SCNCMD_ACTAMB_LIST = 0x0100;				// au-dessus d'un code amb (1 octet): une liste
+        public const ushort CP_SCNCMD_ACTAMB_SWITCH = CP_SCNCMD_ACTAMB_LIST;
+        public const byte CP_SCNRETURN_MAXRETURN = 3;					// taille de la pile de retour
+        public const byte CP_SCNAMBLIST_MAXAMBLIST = 16;				// nb amb d'une liste
+        public const byte CP_HALTERMIDDLE = 64;
+        public const byte CP_HALTERPLUSMIDDLE = 164;
+
+        public enum RUNTYPE { OFF = CPRUN_UNAFF, ANNUAL = CPRUN_CALYEAR, MONTH = CPRUN_CALMONTH, WEEK = CPRUN_CALWEEK, DAY = CPRUN_CALDAY, AMB = CPRUN_AMB, AMBLIST = CPRUN_AMBLIST, SCNDYN = CPRUN_SCNDYN, COND = CPRUN_COND, CONDLIST = CPRUN_CONDLIST, AMBCW = CPRUN_AMBCW }
+        public enum RUNMAX { MONTH = CPCAL_MONTH_NB, WEEK = CPCAL_WEEK_NB, DAY = CPCAL_DAY_NB, AMBPGM = CPAMB_NB, AMBLIST = CPAMB_LIST_NB, AMBCW = CPAMBCW_NB, SCNDYN = CPSCNDYN_NB, COND = CPCOND_NB, CONDLIST = CPCOND_LIST_NB }
+
         /// <summary>
         /// A value of 0 selects linear projection. Any value other than 0 is treated as a
         /// user-defined translation table, which is why CPPROJ_TYPEFORMATLAST carries a warning.

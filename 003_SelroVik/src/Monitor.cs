@@ -22,6 +22,21 @@ namespace SelroVik
         public static Random rnd = new Random();
         public static Monitor.MONIdata data = new Monitor.MONIdata();
 
+        public class MONIRUNTYPE_SEN
+        {
+            public const byte OFF = ControllerConfig.CPRUN_UNAFF;
+            public const byte CALYEAR = ControllerConfig.CPRUN_CALYEAR;
+            public const byte CALMONTH = ControllerConfig.CPRUN_CALMONTH;
+            public const byte CALWEEK = ControllerConfig.CPRUN_CALWEEK;
+            public const byte CALDAY = ControllerConfig.CPRUN_CALDAY;
+            public const byte AMB_ACTIVE = ControllerConfig.CPRUN_AMB;
+            public const byte AMBLIST_FOLLOW = ControllerConfig.CPRUN_AMBLIST;
+            public const byte SCNDYN_ACTIVE = ControllerConfig.CPRUN_SCNDYN;
+            public const byte cond_ACTIVE = ControllerConfig.CPRUN_COND;
+            public const byte condlist_FOLLOW = ControllerConfig.CPRUN_CONDLIST;
+            public const byte AMBCW_ACTIVE = ControllerConfig.CPRUN_AMBCW;
+        }
+
         
         /// <summary>
         /// Polls up to 8 configured DALI sensors in one frame on bus 1 and stores their levels.

@@ -542,7 +542,7 @@ namespace SelroVik
             Tcpmodbusserver.init();
 
 
-            IhmDisplay ihmDisplaytemp = new IhmDisplay();
+            Ihm ihmDisplaytemp = new Ihm();
             Ihm.ihmpgm_handler = new Ihm.ihmpgm_delegate(MenuPages.ihmpgm_level0);
             Ihm.ihmpgm_returnhandler = new Ihm.ihmpgm_delegate(MenuPages.ihmpgm_level0);
             Ihm.ihmpgm_level = 0;
@@ -1010,6 +1010,7 @@ namespace SelroVik
                 {
 
                     Config.eeprom.date_chgthiveteeactualize(ref Config);
+                    Webserverpgm.Webserver_CaptRVB_LogMinute();
                 }
                 if ((minute_timer) || (midnight_timer))
                 {

@@ -24,6 +24,44 @@ namespace SelroVik
 
         private static OnPostRequestEventArgs m_OnPostRequestEventArgs;
         private static OnBaliseFoundEventArgs m_OnBaliseFoundEventArgs;
+
+        private static List<WebserverItem> htxItems = new List<WebserverItem>();
+        private static Timer timer = new Timer(WebserverTimercallback, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+        public static int Modulo_enable = 1;
+        private static byte Userlevel = 0;
+        private static byte Userleveltemp = 0;
+
+        private static ushort[] Dali1_groupsadr = new ushort[64];
+        private static ushort[] Dali2_groupsadr = new ushort[64];
+        private static byte[] Dali1_setgroupsadr = new byte[64];
+        private static byte[] Dali2_setgroupsadr = new byte[64];
+        private static ushort[] Dali1_NOKvalueadr = new ushort[64];
+        private static ushort[] Dali2_NOKvalueadr = new ushort[64];
+        private static byte[] Dali1_setNOKvalueadr = new byte[64];
+        private static byte[] Dali2_setNOKvalueadr = new byte[64];
+        private static ushort[] Dali1_PhysMinvalueadr = new ushort[64];
+        private static ushort[] Dali2_PhysMinvalueadr = new ushort[64];
+        private static string[] Dali1_Idcapteursstr = new string[64];
+        private static byte Dali_changeadr_iniialadr = 0xFF;
+        private static byte Dali_changeadr_newadr = 0xFF;
+        private static byte Dali_changeadr_action = 0;
+        private static ushort[] dalidatasend = new ushort[DALIDATASEND_MAXNB];
+        private static ushort[] dalidatarec = new ushort[DALIDATASEND_MAXNB];
+
+        private static XML xmlajaxanswer = new XML();
+        private static XML xmldata = new XML();
+        private static string pathAjaxFile = "\\FlashDisk\\www\\Ajax.xml";
+        private static string pathFlashXmlFile = "\\FlashDisk\\www\\Modulo.xml";
+
+        private static WebserverTruncdata truncdata = new WebserverTruncdata();
+        private static int truncid, truncix, truncblocsnb, truncoffset;
+        private static int ambselect = -1;
+        private static byte[] ambprojvalue = new byte[32];
+
+        private static object Webserver_OnBaliseFound_locker = new object();
+        private static object Webserver_CDPP_OnPostRequest_locker = new object();
+        private static volatile int CDPP_OnBaliseFound_datatohandle = 0;
+        private static volatile int CDPP_OnPostRequest_datatohandle = 0;
 		
 		
         private static void loadfromSystemCPclass() {
