@@ -182,6 +182,7 @@ namespace Plant
         public static void recparameters()
         {
             // Multi-string values are written as two strings: the address and a single space.
+            // Each value gets its own copy of valchg: Mono's registry keeps the array it is given.
             string[] valchg = new string[2];
             int locerreturn = 0;
             valchg[1] = " ";
@@ -194,22 +195,22 @@ namespace Plant
                 locerreturn = 10;
 
                 valchg[0] = Ethernet.IPadrdefaultBytes[0].ToString("000") + "." + Ethernet.IPadrdefaultBytes[1].ToString("000") + "." + Ethernet.IPadrdefaultBytes[2].ToString("000") + "." + Ethernet.IPadrdefaultBytes[3].ToString("000");
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "IPAddress", valchg, RegistryValueKind.MultiString);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "IPAddress", (string[])valchg.Clone(), RegistryValueKind.MultiString);
 
                 locerreturn = 11;
 
                 valchg[0] = Ethernet.IPmaskBytes[0].ToString("000") + "." + Ethernet.IPmaskBytes[1].ToString("000") + "." + Ethernet.IPmaskBytes[2].ToString("000") + "." + Ethernet.IPmaskBytes[3].ToString("000");
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "SubnetMask", valchg, RegistryValueKind.MultiString);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "SubnetMask", (string[])valchg.Clone(), RegistryValueKind.MultiString);
 
                 locerreturn = 12;
 
                 valchg[0] = Ethernet.IPgatewayBytes[0].ToString("000") + "." + Ethernet.IPgatewayBytes[1].ToString("000") + "." + Ethernet.IPgatewayBytes[2].ToString("000") + "." + Ethernet.IPgatewayBytes[3].ToString("000");
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "DefaultGateway", valchg, RegistryValueKind.MultiString);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "DefaultGateway", (string[])valchg.Clone(), RegistryValueKind.MultiString);
 
                 locerreturn = 13;
 
                 valchg[0] = Ethernet.IPDNSBytes[0].ToString("000") + "." + Ethernet.IPDNSBytes[1].ToString("000") + "." + Ethernet.IPDNSBytes[2].ToString("000") + "." + Ethernet.IPDNSBytes[3].ToString("000");
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "DNS", valchg, RegistryValueKind.MultiString);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "DNS", (string[])valchg.Clone(), RegistryValueKind.MultiString);
 
                 locerreturn = 14;
 

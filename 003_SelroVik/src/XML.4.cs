@@ -40,16 +40,14 @@ namespace SelroVik
                 tmpadrs = xml.Descendants("ADR").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
                 if (tmpadrs != null && tmpadrs.Attribute("GROUP") != null)
                 {
-                    // GROUP is parsed as a byte and handed to setsinglegr with the address index.
-                    // Addresses with no entry or no GROUP attribute keep whatever value cp already
-                    // holds.
-                    cp.data.CPdalibal.setsinglegr((byte)i, byte.Parse(tmpadrs.Attribute("GROUP").Value));
+                    // GROUP is numbered from 1 (17 for several groups) and handed to setsinglegr
+                    // as 0..15 with the address index. Addresses with no entry or no GROUP
+                    // attribute keep whatever value cp already holds.
+                    cp.data.CPdalibal.setsinglegr((byte)i, (byte)(byte.Parse(tmpadrs.Attribute("GROUP").Value) - 1));
                 }
             }
             xml = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("GROUPS");
-            // Bus 1 groups are numbered 1 to 16 in the document and stored at index NB-1. Bus 2
-            // groups, further down, are numbered from 0 and stored at the same index, so NB="16"
-            // is never read for bus 2 and NB="0" is never read here.
+            // Groups of both buses are numbered 1 to 16 in the document and stored at index NB-1.
             for (int i = 1; i <= 16; i++)
             {
                 tmp = xml.Descendants("GROUP").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
@@ -66,10 +64,10 @@ namespace SelroVik
                 }
             }
             xml = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("TYPES");
-            // Types are numbered 0 to 15 and stored at the same index.
+            // Types are numbered 1 to 16 and stored at index NB-1.
             for (int i = 0; i < 16; i++)
             {
-                tmp = xml.Descendants("TYPE").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("TYPE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     if (tmp.Attribute("NAME") != null)
@@ -98,11 +96,11 @@ namespace SelroVik
             cp.data.CPinfodata.dmxchannel.nb = 1;
             cp.data.CPinfodata.dalicapt8.nb = 1;
             xml = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("DALICAPTS");
-            // Bus sensors are numbered 0 to 7. TYPE is read as UInt16, while ADR and PARAM_0 to
-            // PARAM_3 are read as bytes.
+            // Bus sensors are numbered 1 to 8, stored at NB-1. TYPE is read as UInt16, while ADR
+            // and PARAM_0 to PARAM_3 are read as bytes.
             for (int i = 0; i < 8; i++)
             {
-                tmp = xml.Descendants("DALICAPT").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("DALICAPT").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     if (tmp.Attribute("NAME") != null)
@@ -125,7 +123,7 @@ namespace SelroVik
             }
             // The OUT2 branch is optional, but its ADRS element is the only one tested. When ADRS
             // exists, GROUPS and TYPES under OUT2 must also exist, or the code throws.
-            xml = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("ADRS");
+            xml = XDoc.Element("MODULO").Element("DALI").Element("OUT2")?.Element("ADRS");
             if (xml != null)
             {
                 // The second bus's counts are set only when OUT2 is present.
@@ -134,27 +132,18 @@ namespace SelroVik
                 for (int i = 0; i <= 63; i++)
                 {
                     XElement tmpadrs;
-                    // For every bus 2 address, the code first clears its group value and then
-                    // marks its level in all 16 bus 2 scenes as 0xff. This reset happens before
-                    // the scene section below runs, so scene values read from the document
-                    // overwrite it. Addresses the document leaves out stay at 0xff.
+                    // For every bus 2 address, the code first clears its group value.
                     cp.data.CPdalibal2.grval[i] = 0;
-                    for (int a = 0; a < 16; a++)
-                    {
-                        // Only the bus 2 scene table is reset here. Bus 1 scene values keep
-                        // whatever cp held before.
-                        cp.data_se.daliscene2[a].value[i] = 0xff;
-                    }
                     tmpadrs = xml.Descendants("ADR").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
                     if (tmpadrs != null && tmpadrs.Attribute("GROUP") != null)
                     {
-                        cp.data.CPdalibal2.setsinglegr((byte)i, byte.Parse(tmpadrs.Attribute("GROUP").Value));
+                        cp.data.CPdalibal2.setsinglegr((byte)i, (byte)(byte.Parse(tmpadrs.Attribute("GROUP").Value) - 1));
                     }
                 }
                 xml = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("GROUPS");
                 for (int i = 0; i < 16; i++)
                 {
-                    tmp = xml.Descendants("GROUP").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                    tmp = xml.Descendants("GROUP").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                     if (tmp != null)
                     {
                         if (tmp.Attribute("NAME") != null)
@@ -170,7 +159,7 @@ namespace SelroVik
                 xml = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("TYPES");
                 for (int i = 0; i < 16; i++)
                 {
-                    tmp = xml.Descendants("TYPE").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                    tmp = xml.Descendants("TYPE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                     if (tmp != null)
                     {
                         if (tmp.Attribute("NAME") != null)
@@ -193,31 +182,29 @@ namespace SelroVik
                 }
             }
             //DALISCENES
-            xml = XDoc.Element("MODULO").Element("DALI").Element("SCENES");
+            xml = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("SCENES");
             // The SCENES section may be absent. If it is, no scene values or scene counts are
             // written.
             if (xml != null)
             {
                 for (int i = 0; i < 16; i++)
                 {
-                    // Scenes are numbered 0 to 15. A scene is applied only if it has a NAME
-                    // attribute; without one, its OUT1 and OUT2 levels are skipped entirely.
-                    tmp = xml.Descendants("SCENE").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                    // Scenes are numbered 1 to 16 in OUT1/SCENES and OUT2/SCENES. A scene is
+                    // applied only if its OUT1 entry has a NAME attribute; without one, its OUT1
+                    // and OUT2 levels are skipped entirely.
+                    tmp = xml.Descendants("SCENE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                     if (tmp != null)
                     {
                         if (tmp.Attribute("NAME") != null)
                         {
-                            // The scene name is written into dali_grtype2, the same array the bus
-                            // 2 type names fill, so scene names overwrite type names at the same
-                            // index.
-                            cp.data_sen.dali_grtype2[i].getNameFromstr(tmp.Attribute("NAME").Value);
+                            cp.data_sen.daliscene[i].getNameFromstr(tmp.Attribute("NAME").Value);
                             // Both scene counts become the highest named scene index plus one,
                             // because indices are walked upward. For example, named scenes 0 and 5
-                            // give a count of 6.
+                            // give a count of 6 (NB 1 and 6).
                             cp.data.CPinfodata.daliscene.nb = (UInt16)(i + 1);
                             cp.data.CPinfodata.daliscene2.nb = (UInt16)(i + 1);
                             XElement val;
-                            val = tmp.Element("OUT1");
+                            val = tmp;
                             if (val != null)
                             {
                                 // OUT1 and OUT2 hold attributes _0 to _63, one level per address.
@@ -230,7 +217,7 @@ namespace SelroVik
                                         cp.data_se.daliscene[i].value[j] = byte.Parse(val.Attribute(strbuilder.ToString()).Value);
                                 }
                             }
-                            val = tmp.Element("OUT2");
+                            val = XDoc.Element("MODULO").Element("DALI").Element("OUT2")?.Element("SCENES")?.Descendants("SCENE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                             if (val != null)
                             {
                                 for (int j = 0; j < 64; j++)
@@ -248,12 +235,12 @@ namespace SelroVik
             }
             // PROJECT TYPES
             xml = XDoc.Element("MODULO").Element("PROJS");
-            // The projector count is fixed at 1. PROJ entries with NB 0 to 31 are read whatever
+            // The projector count is fixed at 1. PROJ entries with NB 1 to 32 are read whatever
             // that count holds.
             cp.data.CPinfodata.projset.nb = 1;
             for (int i = 0; i < 32; i++)
             {
-                tmp = xml.Descendants("PROJ").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("PROJ").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     if (tmp.Attribute("NAME") != null)
@@ -268,7 +255,7 @@ namespace SelroVik
             cp.data.CPinfodata.projtype.nb = 0;
             for (int i = 0; i < 32; i++)
             {
-                tmp = xml.Descendants("PROJTYPE").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("PROJTYPE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     if (tmp.Attribute("NAME") != null)
@@ -293,11 +280,11 @@ namespace SelroVik
                     num = (UInt16)(UInt16.Parse(col.Attribute("NB").Value));
                     if (num >= cp.data.CPprojcolor.Length || num >= cp.data_sen.projcolor.Length)
                         continue;
-                    // The colour count tracks the highest NB with bit 7 masked off, so a colour
-                    // with NB 130 counts as 2. The count is never reset before this loop, so it
-                    // starts from whatever cp already held.
+                    // The colour count tracks the highest NB with bit 7 masked off, plus one, so a
+                    // colour with NB 130 counts as 3. The count is never reset before this loop, so
+                    // it starts from whatever cp already held.
                     if (cp.data.CPinfodata.projcolor16.nb <= (UInt16)(num & 127))
-                        cp.data.CPinfodata.projcolor16.nb = (UInt16)(num & 127);
+                        cp.data.CPinfodata.projcolor16.nb = (UInt16)((num & 127) + 1);
                     if (col.Attribute("NAME") != null)
                         cp.data_sen.projcolor[num].getNameFromstr(col.Attribute("NAME").Value);
                     if (col.Attribute("_0") != null)
@@ -316,11 +303,11 @@ namespace SelroVik
                 cp.data.CPinfodata.projcolor16.nb = (UInt16)((cp.data.CPinfodata.projcolor16.nb & 0xFFF0) + 16);
             //CAPTS
             xml = XDoc.Element("MODULO").Element("CAPTS");
-            // The sensor count is fixed at 1. CAPT entries 0 to 31 fill ID and MASK.
+            // The sensor count is fixed at 1. CAPT entries 1 to 32 fill ID and MASK.
             cp.data.CPinfodata.capt32.nb = 1;
             for (int i = 0; i < 32; i++)
             {
-                tmp = xml.Descendants("CAPT").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("CAPT").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     if (tmp.Attribute("NAME") != null)
@@ -334,12 +321,12 @@ namespace SelroVik
             //AMBS
             xml = XDoc.Element("MODULO").Element("AMBS");
             cp.data.CPinfodata.amb.nb = 0;
-            // Ambiances are numbered 0 to 254. The count is set to the highest present index plus
-            // one, even when indices are missing below it.
+            // Ambiances are numbered 1 to 255 and stored at NB-1, like every item below. The count
+            // is set to the highest present NB, even when numbers are missing below it.
             for (int i = 0; i < 255; i++)
             {
 
-                tmp = xml.Descendants("AMB").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("AMB").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.amb.nb = (UInt16)(i + 1);
@@ -361,24 +348,24 @@ namespace SelroVik
                         cp.data.CPamb[i].asvsensitivity = byte.Parse(tmp.Attribute("ASVSENSI").Value);
                     UInt32 projs;
                     projs = 0;
-                    // A bit is set in projs for each PROJ child found, numbered 0 to 31, whether
-                    // or not its value parses. The bit values come from CP_mask32bitsOn.
+                    // A bit is set in projs for each PROJ child found, numbered 1 to 32, whether
+                    // or not its VALUE parses. The bit values come from CP_mask32bitsOn.
                     for (int j = 0; j < 32; j++)
                     {
-                        XElement proj = tmp.Descendants("PROJ").FirstOrDefault(a => a.Attribute("NB").Value == j.ToString());
+                        XElement proj = tmp.Descendants("PROJ").FirstOrDefault(a => a.Attribute("NB").Value == (j + 1).ToString());
                         if (proj != null)
                         {
                             projs |= ControllerConfig.CP_mask32bitsOn[j];
-                            // An empty PROJ body still marks that projector as valid but leaves
+                            // A PROJ without VALUE still marks that projector as valid but leaves
                             // its level untouched.
-                            if (proj.Value != "")
+                            if (proj.Attribute("VALUE") != null)
                             {
                                 // A PROJ value that is not a byte is swallowed here, so it never
                                 // aborts the load. The projector keeps its valid bit and its old
                                 // level.
                                 try
                                 {
-                                    cp.data.CPamb[i].proj[j] = byte.Parse(proj.Value);
+                                    cp.data.CPamb[i].proj[j] = byte.Parse(proj.Attribute("VALUE").Value);
                                 }
                                 catch (Exception e)
                                 {
@@ -396,12 +383,12 @@ namespace SelroVik
             //AMBLSTS
             xml = XDoc.Element("MODULO").Element("AMBLISTS");
             cp.data.CPinfodata.amblist4.nb = 0;
-            // Ambiance lists are numbered 0 to 127. Their entries are AMB_1 to AMB_16 in the
+            // Ambiance lists are numbered 1 to 128. Their entries are AMB_1 to AMB_16 in the
             // document and are stored at amb[0..15], one below their name.
             for (int i = 0; i < 128; i++)
             {
 
-                tmp = xml.Descendants("AMBLIST").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("AMBLIST").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.amblist4.nb = (UInt16)(i + 1);
@@ -429,7 +416,7 @@ namespace SelroVik
             for (int i = 0; i < 256; i++)
             {
 
-                tmp = xml.Descendants("AMBCW").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("AMBCW").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.ambcw.nb = (UInt16)(i + 1);
@@ -469,7 +456,7 @@ namespace SelroVik
             for (int i = 0; i < 255; i++)
             {
 
-                tmp = xml.Descendants("DYN").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("DYN").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.scndyn.nb = (UInt16)(i + 1);
@@ -504,7 +491,7 @@ namespace SelroVik
             for (int i = 0; i < 255; i++)
             {
 
-                tmp = xml.Descendants("COND").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("COND").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.cond.nb = (UInt16)(i + 1);
@@ -521,10 +508,10 @@ namespace SelroVik
                         XElement cbase;
                         // Descendants never returns null, so this test never breaks. The loop
                         // stops at the first missing CBASE number instead, which means the CBASE
-                        // elements must be numbered from 0 with no gaps. At most 6 are read.
+                        // elements must be numbered from 1 with no gaps. At most 6 are read.
                         if (tmp.Descendants("CBASE") == null)
                             break;
-                        cbase = tmp.Descendants("CBASE").FirstOrDefault(a => a.Attribute("NB").Value == j.ToString());
+                        cbase = tmp.Descendants("CBASE").FirstOrDefault(a => a.Attribute("NB").Value == (j + 1).ToString());
                         if (cbase == null)
                             break;
                         if (cbase.Attribute("OP1") != null)
@@ -660,7 +647,7 @@ namespace SelroVik
             for (int i = 0; i < 128; i++)
             {
 
-                tmp = xml.Descendants("CONDLIST").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("CONDLIST").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.condlist4.nb = (UInt16)(i + 1);
@@ -682,11 +669,11 @@ namespace SelroVik
             //CALS
             xml = XDoc.Element("MODULO").Element("CALS").Element("DAYS");
             cp.data.CPinfodata.calday.nb = 0;
-            // Day calendars are numbered 0 to 127 and hold up to 60 STEP children numbered 0 to
-            // 59. Each step has a time given as HOUR and MIN and a run given as RUNTYPE and RUNNB.
+            // Day calendars are numbered 1 to 128 and hold up to 60 STEP children numbered 1 to
+            // 60. Each step has a time given as HOUR and MIN and a run given as RUNTYPE and RUNNB.
             for (int i = 0; i < 128; i++)
             {
-                tmp = xml.Descendants("DAY").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("DAY").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.calday.nb = (UInt16)(i + 1);
@@ -697,7 +684,7 @@ namespace SelroVik
                     for (int j = 0; j < 60; j++)
                     {
                         XElement step;
-                        step = tmp.Descendants("STEP").FirstOrDefault(a => a.Attribute("NB").Value == j.ToString());
+                        step = tmp.Descendants("STEP").FirstOrDefault(a => a.Attribute("NB").Value == (j + 1).ToString());
                         if (step != null)
                         {
                             if (step.Attribute("HOUR") != null)
@@ -717,7 +704,7 @@ namespace SelroVik
             // Week calendars hold attributes _1 to _7, stored at day[0..6].
             for (int i = 0; i < 64; i++)
             {
-                tmp = xml.Descendants("WEEK").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("WEEK").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.calweek.nb = (UInt16)(i + 1);
@@ -741,7 +728,7 @@ namespace SelroVik
             // above 28 are not read.
             for (int i = 0; i < 64; i++)
             {
-                tmp = xml.Descendants("MONTH").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                tmp = xml.Descendants("MONTH").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
                 {
                     cp.data.CPinfodata.calmonth.nb = (UInt16)(i + 1);
@@ -761,8 +748,33 @@ namespace SelroVik
                 }
             }
 
-            // The YEARS element is looked up but never read afterwards.
             xml = XDoc.Element("MODULO").Element("CALS").Element("YEARS");
+            cp.data.CPinfodata.calyear.nb = 0;
+            // Year calendars are numbered from 0, year 0 being the base. YEARMONTH 1 to 12 hold
+            // attributes D1 to D32, stored at monthday[NB-1, 0..31]. A day left out is 128 in year
+            // 0 and the year 0 value in the others.
+            for (int i = 0; i < 28; i++)
+            {
+                tmp = xml.Descendants("YEAR").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
+                if (tmp != null)
+                {
+                    cp.data.CPinfodata.calyear.nb = (UInt16)(i + 1);
+                    for (int m = 0; m < 12; m++)
+                    {
+                        XElement month = tmp.Descendants("YEARMONTH").FirstOrDefault(a => a.Attribute("NB").Value == (m + 1).ToString());
+                        for (int j = 0; j < 32; j++)
+                        {
+                            strbuilderinit();
+                            strbuilder.Append("D");
+                            strbuilder.Append((j + 1).ToString());
+                            if (month != null && month.Attribute(strbuilder.ToString()) != null)
+                                cp.data_se.calyear[i].monthday[m, j] = byte.Parse(month.Attribute(strbuilder.ToString()).Value);
+                            else
+                                cp.data_se.calyear[i].monthday[m, j] = (i == 0) ? (byte)128 : cp.data_se.calyear[0].monthday[m, j];
+                        }
+                    }
+                }
+            }
 
             XElement xmluserrun = XDoc.Element("MODULO").Element("USERRUN");
             tmp = xmluserrun.Element("RUN").Element("AMBS");

@@ -266,6 +266,7 @@ namespace SelroVik
                     strcmpnew = Encoding.UTF8.GetString(bcpy, 0, 8);
                     if (strcmpOrg!= strcmpnew)
                     {
+                        for (int i = 0; i < 9; i++) Ethernet.IPHostnameBytes[i] = bcpy[i];
                         res = true;
                     }
                 }
