@@ -1,0 +1,51 @@
+using System;
+using System.Text;
+using System.Threading;
+using Plant;
+using Xunit;
+
+namespace Tests
+{
+    // The board layer's exchanges with the microcontroller and the RTC, the board stand-in loaded.
+    public class BoardTests
+    {
+        static BoardTests() { new IO(); new I2C(); new UC(); new Dali(); }
+
+        static void WaitFor(Func<bool> done) { for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(10); }
+
+        [Fact]
+        public void VersionExchange()
+        {
+            UC.versionenabled = false;
+            Assert.True(I2C.UCsendcmd(I2C.I2C_UCCMD_SYSTEM_VERSION, new byte[1], 0));
+            WaitFor(() => UC.versionenabled);
+            Assert.True(UC.versionenabled);
+            Assert.Equal("V1.0.0", Encoding.ASCII.GetString(UC.version, 0, 6));
+            Assert.Equal(UC.UCTYPE_ENABLED | UC.UCTYPE_DALI1 | UC.UCTYPE_DMX, UC.type);
+        }
+
+        [Fact]
+        public void RtcWriteThenRead()
+        {
+            byte[] r = new byte[7];
+            RTC.SetTime(new DateTime(2031, 5, 17, 10, 20, 30));
+            Assert.Equal(7, I2C.RTCrec(1, r, 7));
+            RTC.SetTime(DateTime.Now);
+            Assert.Equal(new byte[] { 0x20, 0x10, 6, 0x17, 0x05, 0x31 }, new[] { r[1], r[2], r[3], r[4], r[5], r[6] });
+            Assert.True(r[0] == 0x30 || r[0] == 0x31);
+        }
+
+        [Fact]
+        public void DaliQueryWithAnswer()
+        {
+            ushort[] rec = new ushort[6];
+            Dali.daliout1_reinitflagpxa();
+            // broadcast: DTR 0x42 stored as failure level and queried, then 254 again
+            ushort[] words = { 0xA342, 0xFF2C, 0xFFA4, 0xA3FE, 0xFF2C, 0xFFA4 };
+            Assert.Equal(6, Dali.daliout1sendframe_withanswer(words, 6));
+            WaitFor(() => Dali.daliout1recframe(ref rec) != 0);
+            Assert.Equal(new ushort[] { 0, 0, 0xFF42, 0, 0, 0xFFFE }, rec);
+            Assert.Equal(0, Dali.m_isdaliout1sendbusy);
+        }
+    }
+}
