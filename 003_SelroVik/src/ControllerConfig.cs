@@ -1033,6 +1033,8 @@ namespace SelroVik
             int offsetdesc;
 
             // builds the structure from the data bytes
+            data.CPinfodata.daligrtp2.nb = 1;		// cpmode a toujours DALI2: la ligne 2 est toujours ecrite
+            data.CPinfodata.dalibal2.nb = 1;
             data.CPfileconf.cpinfoblocnb = 7;		// /!!!!!\ 17 plus tard
             data.CPfileconf.cpinfoitemnb = 28;		// 24 avec G5 et G4   sc dyn au lieu de prog musique     et 25/26 plus tard
             if (data.CPinfodata.ambcw.nb != 0)
@@ -1056,18 +1058,18 @@ namespace SelroVik
             // remainder here.
             data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.projcolor16.nb >> 4) * data.CPinfodata.projtype.nb);
             data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.amb.nb);		// 48bytes
-            // Four 16-byte lists fill one block, so 8 ambiance lists give 2 blocks. The condition
-            // lists and ambcw records further down use the same shift.
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.amblist4.nb >> 2);		// 16 bytes
+            // Four 16-byte lists fill one block, rounded up, so 5 ambiance lists give 2 blocks. The
+            // condition lists and ambcw records further down are rounded the same way.
+            data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.amblist4.nb + 3) >> 2);		// 16 bytes
             // Each scenario is 128 bytes, which is two blocks.
             data.CPfileconf.cpstructblocnb += (ushort)(2 * data.CPinfodata.scndyn.nb);		// 64 bytes
             data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.cond.nb);					// 48bytes
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.condlist4.nb >> 2);		// 16 bytes
+            data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.condlist4.nb + 3) >> 2);		// 16 bytes
             data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.screenline.nb);			// capt texts
             if (data.CPinfodata.daligrtp2.nb == 1) { data.CPfileconf.cpstructblocnb += 5; }		// gr dali gr 2 types en 5 blocs
             if (data.CPinfodata.dalibal2.nb == 1) { data.CPfileconf.cpstructblocnb += 2; }		// 2 blocs pour le balun 2
 
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.ambcw.nb >> 2);					// 64 bytes
+            data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.ambcw.nb + 3) >> 2);					// 64 bytes
 
 
             // The se length is kept in bytes, not blocks. The reader and writer round it up to 64
@@ -1438,7 +1440,12 @@ namespace SelroVik
                     i += 64;
                 }
             }
-            // 3.0		// /!!!!!\ ambcw avant capt
+            for (j = 0; j < data.CPinfodata.screenline.nb; j++)
+            {
+                data.CPscreenline[j].to64bytesarray(cpflash, i);
+                i += 64;
+            }
+            // 3.0		// /!!!!!\ ambcw apres les lignes ecran (cf ambcw.offset et lecture)
             if (data.CPfileconf.cpinfoblocnb >= 8)
             {
                 for (j = 0; j < data.CPinfodata.ambcw.nb; j++)
@@ -1446,11 +1453,6 @@ namespace SelroVik
                     data.CPambcw[j].to16bytesarray(cpflash, i);
                     i += 16;
                 }
-            }
-            for (j = 0; j < data.CPinfodata.screenline.nb; j++)
-            {
-                data.CPscreenline[j].to64bytesarray(cpflash, i);
-                i += 64;
             }
 
             // The whole of cpse is cleared first so that names and comments from a previous,

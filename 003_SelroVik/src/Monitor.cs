@@ -1688,7 +1688,7 @@ namespace SelroVik
                         MONIdata.timeforce[i] = 0;
                     }
 
-                    for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
+                    for (i = 0; i < ControllerConfig.CPCOND_NB; i++)
                     {
                         for (j = 0; j < 6; j++)
                         {

@@ -841,6 +841,7 @@ namespace SelroVik
                                     Monitor.moni_runcmdambcw_1(ref Config.eeprom.monirun[t3], ref runtemp, t3, false);
                                     break;
                                 case 28: //AMB DYN
+                                    Monitor.MONIdata.rundata[t3] = Config.eeprom.monirun[t3];
                                     Monitor.moni_ambdynnew(t3, Config.eeprom.monirun[t3]);
                                     break;
                                 default:
