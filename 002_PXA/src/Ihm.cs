@@ -757,9 +757,7 @@ namespace Plant
 
                 // Host name edit
                 case 27:  //main host name selection
-                    // Note that only 4 bytes are refreshed here, while 8 bytes were copied at step
-                    // 0.
-                    System.Buffer.BlockCopy(Ethernet.IPHostnameBytes, 0, IPHostnameBytes, 0, 4);
+                    System.Buffer.BlockCopy(Ethernet.IPHostnameBytes, 0, IPHostnameBytes, 0, 8);
                     Ihm.ihm_strtolcdafflinebytes(0, 0, "Hostname");
                     // Byte 8 is kept 0 so the name always ends within 8 characters.
                     IPHostnameBytes[8] = 0;
@@ -1357,9 +1355,9 @@ namespace Plant
                         Thread.Sleep(2);
                         break;
                     }
-                    // Past address 64 the state stays at step 4 and does nothing further until
-                    // escape.
-                    if (daliinstall_balnb > 64)
+                    // From address 64 on the state stays at step 4 and does nothing further
+                    // until escape.
+                    if (daliinstall_balnb >= 64)
                     {
                         ihmpgm_level = 4;
                         break;
@@ -1589,8 +1587,8 @@ namespace Plant
    
         /// <summary>
         /// Splits the 24-bit search address into three frames, high, middle and low byte, each
-        /// added to the low byte of its command word. For example 0x123456 gives 0xB112, 0xB234 and
-        /// 0xB356. Returns 1 when the fourth reply word has a high byte, 0 when there is no answer,
+        /// added to the low byte of its command word. For example 0x123456 gives 0xB112, 0xB334 and
+        /// 0xB556. Returns 1 when the fourth reply word has a high byte, 0 when there is no answer,
         /// and 2 when the send failed.
         /// </summary>
         public static int ihmpgm_dalisearchadr(UInt32 adresse)
@@ -1600,9 +1598,9 @@ namespace Plant
 
             dalidatasend[0] = 0xB100;
             dalidatasend[0] += adrbytes[2]; 
-            dalidatasend[1] = 0xB200;
+            dalidatasend[1] = 0xB300;
             dalidatasend[1] += adrbytes[1]; 
-            dalidatasend[2] = 0xB300;
+            dalidatasend[2] = 0xB500;
             dalidatasend[2] += adrbytes[0]; 
             dalidatasend[3] = 0xA900;
             byte dans = ihmpgm_dalisendwithanswerdelegate(dalidatasend, 4);

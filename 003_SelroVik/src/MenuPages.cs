@@ -2395,7 +2395,7 @@ namespace SelroVik
 						ihmpgm_dmxtest_channelix += 1;
 						
 						
-						if (ihmpgm_dmxtest_channelix >= 216)
+						if (ihmpgm_dmxtest_channelix > 216)
 		       			{
 			        		ihmpgm_dmxtest_channelix = 0;
 					    }
