@@ -421,7 +421,7 @@ public static class Tcpmodbusserverpgm
                 {
                     break;
                 }
-                if (Tcpmodbusserver.recframe.UnitId == 1)
+                if (Tcpmodbusserver.recframe.UnitId == 2)
                 {
                     DaliSend_delegate = Dali.daliout2sendframe_noanswer;
                 }
@@ -460,7 +460,7 @@ public static class Tcpmodbusserverpgm
                 {
                     break;
                 }
-                if (Tcpmodbusserver.recframe.UnitId == 1)
+                if (Tcpmodbusserver.recframe.UnitId == 2)
                 {
                     DaliSend_delegate = Dali.daliout2sendframe_withanswer;
                     DaliSend_delegate1 = Dali.daliout2sendframe_noanswer;
@@ -554,7 +554,7 @@ public static class Tcpmodbusserverpgm
                 {
                     break;
                 }
-                if (Tcpmodbusserver.recframe.UnitId == 1)
+                if (Tcpmodbusserver.recframe.UnitId == 2)
                 {
                     DaliSend_delegate = Dali.daliout2sendframe_withanswer;
                     DaliSend_delegate1 = Dali.daliout2sendframe_noanswer;
@@ -726,7 +726,7 @@ public static class Tcpmodbusserverpgm
                         data = System.Text.Encoding.ASCII.GetBytes("V01.1"); j = Encoding.ASCII.GetByteCount("V01.1");
                         Tcpmodbusserver.sendframe.data[7 + k] = (byte)j; Buffer.BlockCopy(data, 0, Tcpmodbusserver.sendframe.data, 8 + k, j);
                         k = k + j + 2;
-                        Tcpmodbusserver.sendframe.length = (ushort)(9 + k);
+                        Tcpmodbusserver.sendframe.length = (ushort)(8 + k);
                     }
                     else
                     {
@@ -979,7 +979,7 @@ public static class Tcpmodbusserverpgm
                         || (Tcpmodbusserver.recframe.data[0] == 2 && (Tcpmodbusserver.recframe.data[1] + Tcpmodbusserver.recframe.data[3] <= 7))
                         || (Tcpmodbusserver.recframe.data[0] == 3 && (Tcpmodbusserver.recframe.data[1] + Tcpmodbusserver.recframe.data[3] <= 1))
                         || (Tcpmodbusserver.recframe.data[0] == 4 && Tcpmodbusserver.recframe.data[1] == 0 && Tcpmodbusserver.recframe.data[3] <= 2)
-                        || (Tcpmodbusserver.recframe.data[0] == 5 && (Tcpmodbusserver.recframe.data[1] + Tcpmodbusserver.recframe.data[3] <= 216)))
+                        || (Tcpmodbusserver.recframe.data[0] == 5 && (Tcpmodbusserver.recframe.data[1] + Tcpmodbusserver.recframe.data[3] <= 217)))
                     {
                         Tcpmodbusserver.sendframe.FunctionCode = Tcpmodbusserver.recframe.FunctionCode;
                         switch (Tcpmodbusserver.recframe.data[0])
@@ -1045,7 +1045,7 @@ public static class Tcpmodbusserverpgm
                                     {
                                         for (i = 0; i < Tcpmodbusserver.recframe.data[3] - 1; i++)
                                         {
-                                            data[i] = Tcpmodbusserver.recframe.data[6 + (2 * i)];
+                                            data[i] = Tcpmodbusserver.recframe.data[8 + (2 * i)];
                                         }
                                         Dmx.dmxsend_defaultvalues((byte)0, data, (byte)(Tcpmodbusserver.recframe.data[3] - 1));
                                     }
@@ -1085,7 +1085,7 @@ public static class Tcpmodbusserverpgm
                             // en effacement du compte s sur le 1er reg // 
                             // et d'écriture de l'heure sur le 2d reg   //
                             //////////////////////////////////////////
-                            if (Tcpmodbusserver.sendframe.data[0] == 0x02)
+                            if (Tcpmodbusserver.recframe.data[0] == 0x02)
                             {
                                 Station.datesys = Station.datesys.AddSeconds(-Station.datesys.Second);
                                 RTC.SetTime(Station.datesys);
@@ -1649,7 +1649,7 @@ public static class Tcpmodbusserverpgm
                         {
                             data_0x400 = (ushort)(daliinack[0] & 511);
                         }
-                        break;
+                        return 0;
                 }
                 return 1;
             default:
