@@ -24,9 +24,9 @@ namespace SelroVik
             if (Program.Config.data_se.userrun.valcalyear[0] != 0)
             {
                 if (Program.Config.eeprom.ihmrun.type == (int)ControllerConfig.RUNTYPE.ANNUAL)
-                    webserveritem.strbuilder.AppendLine("<option selected>Calendrier annuel</option>");
+                    webserveritem.strbuilder.AppendLine("<option selected>Y001 (Calendrier annuel)</option>");
                 else
-                    webserveritem.strbuilder.AppendLine("<option>Calendrier annuel</option>");
+                    webserveritem.strbuilder.AppendLine("<option>Y001 (Calendrier annuel)</option>");
             }
             int boucle;
             int boucle1;

@@ -252,7 +252,7 @@ namespace SelroVik
                     case "G":
                         try
                         {
-                            adr = (byte)(0x80 + (0x1F & byte.Parse(param1.Substring("DALIx_Adr?G".Length, 2))));
+                            adr = (byte)(0x80 + 2 * (0x0F & byte.Parse(param1.Substring("DALIx_Adr?G".Length, 2))));
                         }
                         catch
                         {
@@ -262,7 +262,7 @@ namespace SelroVik
                     case "@":
                         try
                         {
-                            adr = (byte)(0x3f & byte.Parse(param1.Substring("DALIx_Adr?@".Length, 2)));
+                            adr = (byte)(2 * (0x3f & byte.Parse(param1.Substring("DALIx_Adr?@".Length, 2))));
                         }
                         catch
                         {
@@ -799,9 +799,9 @@ namespace SelroVik
 
             byte dalicp = 0;
 
-            if (param1.StartsWith("DALI1_GROUP_ADR"))
+            if (param1.StartsWith("DALI1_SETGROUP_ADR"))
                 dalicp = 1;
-            if (param1.StartsWith("DALI2_GROUP_ADR"))
+            if (param1.StartsWith("DALI2_SETGROUP_ADR"))
                 dalicp = 2;
             if (dalicp == 0)
                 return false;

@@ -24,10 +24,20 @@ namespace SelroVik
                     loadfromSystemCPclass();
                     return true;
                 case "IMPORT":
-                    if (!File.Exists(pathFlashXmlFile)) return false;
-                    xmldata.reinitToCPclass(ref Program.Config);
+                    xmldata.XDoc.RemoveNodes();
                     xmldata.openFromFile(pathFlashXmlFile);
-                    loadtoCPandSystemfile();
+                    if (xmldata.XDoc.Element("MODULO") == null) return false;
+                    xmldata.reinitToCPclass(ref Program.Config);
+                    try
+                    {
+                        loadtoCPandSystemfile();
+                    }
+                    catch
+                    {
+                        // fichier incomplet : la boucle principale recharge CP.dat inchangé
+                        ControllerConfig.dataenabled = false;
+                        return false;
+                    }
                     return true;
             }
             return false;

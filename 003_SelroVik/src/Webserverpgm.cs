@@ -239,6 +239,8 @@ namespace SelroVik
                         {
                             values = tokencouple.Split('=');
                             if (values.Length < 2) continue;
+                            values[0] = System.Net.WebUtility.UrlDecode(values[0]);
+                            values[1] = System.Net.WebUtility.UrlDecode(values[1]);
 
 
                             xmlajaxanswer.XDoc.Root.Element("SERVER_ANSWER").SetAttributeValue("CLIENT_REQUEST", values[0]);
