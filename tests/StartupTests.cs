@@ -7,8 +7,9 @@ namespace Tests
 {
     public class StartupTests
     {
-        // Starts the built program on the board stand-in as start.sh does, reads its console (the LCD) until
-        // "RTC ..." has been shown, then presses - on the Info page until it shows the program's version.
+        // Starts the built program on the board stand-in as start.sh does, as a new controller (the shipped
+        // flash image, no eeprom file), reads its console (the LCD) until "RTC ..." has been shown, then
+        // presses - on the Info page until it shows the program's version.
         [Fact]
         public void ProgramStartsToTheInfoPage()
         {
@@ -18,8 +19,9 @@ namespace Tests
             {
                 string dst = "/FlashDisk/" + src.Substring(image.Length + 1);
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
-                if (!File.Exists(dst)) File.Copy(src, dst);
+                File.Copy(src, dst, true);
             }
+            File.Delete("/FlashDisk/CPeeprom.dat");
             var psi = new ProcessStartInfo("mono", "SelroVik.exe") { WorkingDirectory = bin, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["LANG"] = "fr_FR.UTF-8";
