@@ -4,7 +4,8 @@ using SelroVik;
 namespace Tests
 {
     /// <summary>
-    /// Brings the board layer up on the board stand-in as Program.Main does it, once per test process.
+    /// Brings the board layer up on the board stand-in as Program.Main does it, once per test process; each
+    /// call gives the program its flash disk and all its modules again.
     /// </summary>
     public static class Board
     {
@@ -12,6 +13,10 @@ namespace Tests
 
         public static void Up()
         {
+            System.IO.Directory.CreateDirectory("/FlashDisk/www");
+            Program.MODULO_DALI1 = true;
+            Program.MODULO_DALI2 = true;
+            Program.MODULO_DMX = true;
             if (up) return;
             up = true;
             new Station();
@@ -19,9 +24,6 @@ namespace Tests
             I2C.I2Cinit();
             IO.SetI2CPXAMaster(true);
             new Monitor();
-            Program.MODULO_DALI1 = true;
-            Program.MODULO_DALI2 = true;
-            Program.MODULO_DMX = true;
         }
     }
 }
