@@ -9,7 +9,6 @@ namespace SelroVik
 {
     public partial class Webserverpgm
     {
-        private static string pathConfXmlFile = "\\FlashDisk\\ModuloConf.xml";
         private static string pathFlashConfXmlFile = "\\FlashDisk\\www\\ModuloConf.xml";
         private static string pathCaptRVBLogFile = "\\FlashDisk\\www\\CaptRVB.xls";
         private static bool captrvb_logenabled = false;
@@ -55,7 +54,7 @@ namespace SelroVik
                     return true;
                 case "IMPORT":
                     if (!File.Exists(pathFlashConfXmlFile)) return false;
-                    File.Copy(pathFlashConfXmlFile, pathConfXmlFile, true);
+                    File.Copy(pathFlashConfXmlFile, XML.pathConfXmlFile, true);
                     if (!XML.ModuloConfOpen() || !XML.ModuloConfIsenabled()) return false;
                     XML.ModuloConfEthernetparamsApply();
                     XML.ModuloConfSystemPwdsApply();
@@ -80,8 +79,8 @@ namespace SelroVik
         /// </summary>
         private static bool captrvb_read(byte[] values)
         {
-            byte adr = 0, nb;
-            int i, pas = 0;
+            byte adr = 0;
+            int i;
             for (i = 0; i < 8 && adr == 0; i++)
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
             if (adr == 0 || adr > 64) return false;
@@ -90,13 +89,7 @@ namespace SelroVik
             dalidatasend[1] = (ushort)(0xA300 | Ihm.DALICAPT_OFFSETMEM0_PARAMNB);   // DTR = offset
             for (i = 0; i < 5; i++)
                 dalidatasend[2 + i] = (ushort)(((adr + adr + 1) << 8) | 0xC5);      // read memory, DTR+1
-            if (Dali.daliout1sendframe_withanswer(dalidatasend, 7) == 0) return false;
-            do
-            {
-                nb = Dali.daliout1recframe(ref dalidatarec);
-                if (nb != 7) System.Threading.Thread.Sleep(10);
-            } while ((nb != 7) && (++pas < 40));
-            if (nb != 7) return false;
+            Daliweb.readDALI_data(1, dalidatasend, ref dalidatarec, 7);
             for (i = 0; i < 5; i++)
             {
                 if (dalidatarec[2 + i] < 0xFF00) return false;

@@ -16,7 +16,7 @@ namespace SelroVik
         /// strbuilder.
         /// </summary>
         public static XDocument XDocConf = new XDocument();
-        static string pathConfXmlFile = @"\FlashDisk\ModuloConf.xml";
+        internal static string pathConfXmlFile = @"\FlashDisk\ModuloConf.xml";
         /// <summary>
         /// Starts false, so the configuration counts as inactive until set.
         /// </summary>
