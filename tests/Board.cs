@@ -5,7 +5,8 @@ namespace Tests
 {
     /// <summary>
     /// Brings the board layer up on the board stand-in as Program.Main does it, once per test process; each
-    /// call gives the program its flash disk and all its modules again.
+    /// call gives the program its flash disk and all its modules again, and frees both DALI lines of an answer
+    /// another test left unread.
     /// </summary>
     public static class Board
     {
@@ -17,6 +18,8 @@ namespace Tests
             Program.MODULO_DALI1 = true;
             Program.MODULO_DALI2 = true;
             Program.MODULO_DMX = true;
+            Dali.daliout1_reinitflagpxa();
+            Dali.daliout2_reinitflagpxa();
             if (up) return;
             up = true;
             new Station();

@@ -115,7 +115,6 @@ namespace Tests
             bool overflow = false;
             byte sent = 0;
             ushort[] rec = new ushort[1];
-            Dali.daliout1_reinitflagpxa();     // an answer another test left unread
             Program.daliframeprojdatasend(1, 1, ref overflow, ref sent);
             for (int i = 0; i < 200 && Dali.m_isdaliout1sendbusy != 0; i++) System.Threading.Thread.Sleep(10);
             Dali.daliout1sendframe_withanswer(new ushort[] { 0x01A0 }, 1);
