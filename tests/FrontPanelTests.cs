@@ -32,7 +32,6 @@ namespace Tests
             Ihm.ihmpgm_handler = Ihm.ihmpgm_returnhandler = new Ihm.ihmpgm_delegate(MenuPages.ihmpgm_level0);
             Ihm.ihmpgm_level = Ihm.ihmpgm_returnlevel = 0;
             Ihm.ihmpgm_waitforBPreleased = false;
-            Dali.daliout1_reinitflagpxa();
         }
 
         static void Key(byte k)
