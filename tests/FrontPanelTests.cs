@@ -77,6 +77,8 @@ namespace Tests
             Assert.Equal("14:30   ", Lcd(0));
             Press(Minus, 3);
             Assert.Equal("MOD_DAMX V1.33c", Lcd(0) + Lcd(1).Substring(0, 7));
+            Press(Minus);
+            Assert.Equal(" V1.33c ", Lcd(0));
         }
 
         [Fact]

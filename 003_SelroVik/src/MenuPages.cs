@@ -1195,7 +1195,7 @@ namespace SelroVik
             // The last level shows the unit's own version string, 6 characters from column 1.
             if (Plant.Ihm.ihmpgm_level == (byte)Program.Config.data.CPinfodata.screenline.nb)
             {
-                Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, " V1.33c");
+                Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, " V1.33c ");
                 Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
                 Plant.Ihm.ihm_strtolcdafflinebytes(1, 1, Plant.UC.version, 0, 6);
                 Plant.Ihm.ihm_affactualize(0, Plant.Ihm.ihm_lcdled1(), Plant.Ihm.ihm_lcdled2());
