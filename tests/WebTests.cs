@@ -105,6 +105,28 @@ namespace Tests
         }
 
         [Fact]
+        public void CountersOfADmxOnlyBoardAreReadBackAfterARestart()
+        {
+            Program.MODULO_DALI1 = Program.MODULO_DALI2 = false;
+            Program.MODULO_DMX = true;
+            try
+            {
+                Program.counters.RAZ();
+                Program.counters.timecounter = 201;
+                Program.counters.counter[89, Program.Counters.VALUE_OFFSET + 254] = 7;
+                Program.counters.loadtofile();
+                Program.counters.RAZ();
+                Program.counters.initfromfile();
+                Assert.Equal(201UL, Program.counters.timecounter);
+                Assert.Equal(7UL, Program.counters.counter[89, Program.Counters.VALUE_OFFSET + 254]);
+            }
+            finally
+            {
+                Program.MODULO_DALI1 = Program.MODULO_DALI2 = true;
+            }
+        }
+
+        [Fact]
         public void ProjectExportThenImportBringsItBack()
         {
             Program.Config.data_sen.dali_gr[2].getNameFromstr("Hall");

@@ -306,10 +306,9 @@ namespace SelroVik
                                 read_ok = 1;
                             }
                         }
-                        // Reads SIZE lines into columns 0..271 in order. The SCN lines land in
-                        // columns 256.., which loadtofile writes only when a DALI module is
-                        // fitted.
-                        for (i = 0; i <= (SIZE - 1); i++)
+                        // Reads the lines loadtofile writes into columns 0.. in order: the SCN
+                        // lines, columns 256..271, only when a DALI module is fitted.
+                        for (i = 0; i <= (((Program.MODULO_DALI1 | Program.MODULO_DALI2) ? SIZE : SCENE_OFFSET) - 1); i++)
                         {
                             if (read_ok == 0)
                             {
