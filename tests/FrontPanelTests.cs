@@ -288,5 +288,24 @@ namespace Tests
             Key(0);
             Assert.Equal("DMX TEST", Lcd(0));
         }
+
+        [Fact]
+        public void RecReportedDuringAPassIsActedOnOnce()
+        {
+            int acted = 0;
+            bool first = true;
+            Key(0);
+            // a page's pattern: the wait flag on its first line, Rec acted on further down; the
+            // board reports Rec between the two reads of the first pass
+            Ihm.ihmpgm_handler = () =>
+            {
+                if (Ihm.ihm_keybBPRec()) Ihm.ihmpgm_waitforBPreleased = true;
+                if (first) { first = false; Ihm.ihm_keyboardactualize(new byte[] { 1, 0, Rec }, 3); }
+                if (Ihm.ihm_keybBPRec()) acted++;
+            };
+            for (int i = 0; i < 3; i++) Ihm.ihm_keybhandle();
+            Key(0);
+            Assert.Equal(1, acted);
+        }
     }
 }

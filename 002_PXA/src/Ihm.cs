@@ -47,6 +47,12 @@ namespace Plant
         private static bool m_led1 = false;
         private static bool m_led2 = false;
         private static byte m_keyb = 0;
+        /// <summary>
+        /// Copy of m_keyb taken at the start of a pass of ihm_keybhandle: the switch, the button
+        /// tests and the handler all see it. m_keybnew tells that a report came in since the copy.
+        /// </summary>
+        private static byte m_keybpass = 0;
+        private static object m_keyblocker = new object();
         private static bool m_keybnew = false;
         private static int m_keybpressedlg12timer = 0;
         private static int m_keybpressedlg13timer = 0;
@@ -194,25 +200,25 @@ namespace Plant
         {
             if (length == 3)
             {
-                m_keyb = frame[2];
-                m_keybnew = true;
+                lock (m_keyblocker) { m_keyb = frame[2]; m_keybnew = true; }
             }
         }
 
         /// <summary>
-        /// Clears the short-press bits after they have been handled once. Long-press bits stay set
-        /// until the next report replaces them.
+        /// Clears the short-press bits of the pass's copy after they have been handled once.
+        /// Long-press bits stay set until the next report replaces them, and a report that came
+        /// in during the pass is kept for the next one.
         /// </summary>
-        public static void ihm_keyboardreset() { m_keyb &= keyb_resetBPsh; }
+        public static void ihm_keyboardreset() { lock (m_keyblocker) { if (!m_keybnew) m_keyb = (byte)(m_keybpass & keyb_resetBPsh); } }
 
-        public static bool ihm_keybpressed() { return m_keyb != 0; }
+        public static bool ihm_keybpressed() { return m_keybpass != 0; }
 
-        private static bool ihm_keybBP1short() { return (m_keyb & keyb_maskBPsh1) != 0; }
-        private static bool ihm_keybBP2short() { return (m_keyb & keyb_maskBPsh2) != 0; }
-        private static bool ihm_keybBP3short() { return (m_keyb & keyb_maskBPsh3) != 0; }
-        private static bool ihm_keybBP1long() { return (m_keyb & keyb_maskBPlg1) != 0; }
-        private static bool ihm_keybBP2long() { return (m_keyb & keyb_maskBPlg2) != 0; }
-        private static bool ihm_keybBP3long() { return (m_keyb & keyb_maskBPlg3) != 0; }
+        private static bool ihm_keybBP1short() { return (m_keybpass & keyb_maskBPsh1) != 0; }
+        private static bool ihm_keybBP2short() { return (m_keybpass & keyb_maskBPsh2) != 0; }
+        private static bool ihm_keybBP3short() { return (m_keybpass & keyb_maskBPsh3) != 0; }
+        private static bool ihm_keybBP1long() { return (m_keybpass & keyb_maskBPlg1) != 0; }
+        private static bool ihm_keybBP2long() { return (m_keybpass & keyb_maskBPlg2) != 0; }
+        private static bool ihm_keybBP3long() { return (m_keybpass & keyb_maskBPlg3) != 0; }
 
         public static bool ihm_keybBPSelect_Plus() { return ihm_keybBP1short(); }
         public static bool ihm_keybBPMinus() { return ihm_keybBP2short(); }
@@ -253,7 +259,8 @@ namespace Plant
         {
             // Only the long bits take part in the switch, because short presses are masked out.
             // The default branch covers no long press and single long presses.
-            switch (m_keyb & keyb_resetBPsh)
+            lock (m_keyblocker) { m_keybpass = m_keyb; m_keybnew = false; }
+            switch (m_keybpass & keyb_resetBPsh)
             {
                 case 10: //long 1 + long 2
                     ihm_keybcomboclear(ref m_menu13On, ref m_keybpressedlg13released, ref m_keybpressedlg13timerOn);
