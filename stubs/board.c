@@ -291,8 +291,9 @@ static void dmx_frame(unsigned short cmd, const unsigned char *d, int len)
 	if (shown) { printf("%s\n", msg); fflush(stdout); }
 }
 
-/* ---------- RTC: registers r0 hundredths, r1..r7 BCD s, min, h, weekday, day, month, year-2000 */
-static long rtc_offset;
+/* ---------- RTC: registers r0 hundredths, r1..r7 BCD s, min, h, weekday, day, month, year-2000;
+ * a write starts the written second, as the chip restarts its divider */
+static long long rtc_offset; /* microseconds */
 static unsigned char rtc_ptr;
 
 static int bcd(int v) { return ((v / 10) << 4) | (v % 10); }
@@ -310,10 +311,11 @@ static void rtc_regs(unsigned char *r)
 {
 	struct timeval tv;
 	struct tm tm;
-	time_t t = local_now(&tv) + rtc_offset;
+	long long us = local_now(&tv) * 1000000LL + tv.tv_usec + rtc_offset;
+	time_t t = us / 1000000;
 	gmtime_r(&t, &tm);
-	if (tm.tm_year < 100 || tm.tm_year > 199) { rtc_offset = 0; t = local_now(&tv); gmtime_r(&t, &tm); }
-	r[0] = bcd(tv.tv_usec / 10000); r[1] = bcd(tm.tm_sec); r[2] = bcd(tm.tm_min); r[3] = bcd(tm.tm_hour);
+	if (tm.tm_year < 100 || tm.tm_year > 199) { rtc_offset = 0; us = local_now(&tv) * 1000000LL + tv.tv_usec; t = us / 1000000; gmtime_r(&t, &tm); }
+	r[0] = bcd(us % 1000000 / 10000); r[1] = bcd(tm.tm_sec); r[2] = bcd(tm.tm_min); r[3] = bcd(tm.tm_hour);
 	r[4] = tm.tm_wday; r[5] = bcd(tm.tm_mday); r[6] = bcd(tm.tm_mon + 1); r[7] = bcd(tm.tm_year - 100);
 }
 
@@ -331,7 +333,7 @@ static void rtc_write(const unsigned char *d, int n)
 	tm.tm_mday = unbcd(r[5] & 0x3F); tm.tm_mon = unbcd(r[6] & 0x1F) - 1; tm.tm_year = 100 + unbcd(r[7]) % 100;
 	if (tm.tm_mday < 1 || tm.tm_mday > 31) tm.tm_mday = 1;
 	if (tm.tm_mon < 0 || tm.tm_mon > 11) tm.tm_mon = 0;
-	rtc_offset = (long)(timegm(&tm) - local_now(&tv));
+	rtc_offset = timegm(&tm) * 1000000LL - (local_now(&tv) * 1000000LL + tv.tv_usec);
 }
 
 /* ---------- buttons from the console ---------- */

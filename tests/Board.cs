@@ -5,8 +5,8 @@ namespace Tests
 {
     /// <summary>
     /// Brings the board layer up on the board stand-in as Program.Main does it, once per test process; each
-    /// call gives the program its flash disk and all its modules again, and frees both DALI lines of an answer
-    /// another test left unread.
+    /// call gives the program its flash disk and all its modules again, no DALI sensor, and frees both DALI
+    /// lines of an answer another test left unread.
     /// </summary>
     public static class Board
     {
@@ -18,6 +18,7 @@ namespace Tests
             Program.MODULO_DALI1 = true;
             Program.MODULO_DALI2 = true;
             Program.MODULO_DMX = true;
+            System.Environment.SetEnvironmentVariable("BOARD_DALI_SENSOR", null);
             Dali.daliout1_reinitflagpxa();
             Dali.daliout2_reinitflagpxa();
             if (up) return;
