@@ -226,8 +226,8 @@ namespace Tests
         // BOARD_DALI_SENSOR=1:3: the stand-in's gear 3 of line 1 is a sensor (parameters 0)
         static void SensorUp()
         {
-            Environment.SetEnvironmentVariable("BOARD_DALI_SENSOR", "1:3");
             Board.Up();
+            Environment.SetEnvironmentVariable("BOARD_DALI_SENSOR", "1:3");
             Program.Config.data.CPdalicaptarray.cpdalicapt[0].adr = 4;
         }
 
@@ -259,10 +259,44 @@ namespace Tests
             Assert.Equal("", File.ReadAllText(log));
         }
 
+        // the stand-in's gear 1 is in group 2
         [Fact]
-        public void DaliSetGroupPostIsHandled()
+        public void DaliGroupChosenWithOkReachesTheGear()
         {
-            Assert.Contains(">OK<", Post("DALI1_SETGROUP_ADR05=Gr03%C2%A0%28Hall%29"));
+            Board.Up();
+            try
+            {
+                // the option as a browser sends it
+                Assert.Contains(">OK<", Post("DALI1_SETGROUP_ADR01=Gr07%C2%A0%28Hall%29"));
+                Post("DALI1_GROUP_ADR01=");
+                Assert.StartsWith("<span style=\"color:#000000;\">Gr07", Marker("DALI1_GROUP_ADR01"));
+                Post("DALI1_SETGROUP_ADR01=Gr--");
+                Post("DALI1_GROUP_ADR01=");
+                Assert.Contains("Non affect", Marker("DALI1_GROUP_ADR01"));
+            }
+            finally { Post("DALI1_SETGROUP_ADR01=Gr02"); }
+        }
+
+        [Fact]
+        public void DaliFailureLevelTypedInReachesTheGear()
+        {
+            Board.Up();
+            try
+            {
+                // the field is posted with the Lire button of its form
+                Assert.Contains(">OK<", Post("DALI2_SETNOKVALUE_ADR01=100&DALI2_NOKVALUE_ADR01="));
+                Assert.Contains(">100<", Marker("DALI2_NOKVALUE_ADR01"));
+            }
+            finally { Post("DALI2_SETNOKVALUE_ADR01=254"); }
+        }
+
+        [Fact]
+        public void DaliGroupOrFailureLevelThatDoesNotParseSendsNothing()
+        {
+            Board.Up();
+            Post("DALI1_SETGROUP_ADR02=Grxx&DALI1_SETNOKVALUE_ADR02=abc&DALI1_GROUP_ADR02=&DALI1_NOKVALUE_ADR02=");
+            Assert.StartsWith("<span style=\"color:#000000;\">Gr03", Marker("DALI1_GROUP_ADR02"));
+            Assert.Contains(">254<", Marker("DALI1_NOKVALUE_ADR02"));
         }
     }
 }

@@ -847,6 +847,32 @@ namespace SelroVik
                         return true;
                     }
                 }
+                // As the keypad's DALI groups page: the gear (2n+1) leaves the 16 groups
+                // (0x70..0x7F, each twice, in two frames), then joins group g with 0x60 + g - 1,
+                // twice; "--" only removes.
+                Plant.Dali.dalisendframe_delegate dalisendframe = Plant.Dali.daliout1sendframe_noanswer;
+                byte group = Dali1_setgroupsadr[adr];
+                if (dalicp == 2)
+                {
+                    dalisendframe = Plant.Dali.daliout2sendframe_noanswer;
+                    group = Dali2_setgroupsadr[adr];
+                }
+                byte[] temp_byte = new byte[2];
+                temp_byte[1] = (byte)((adr * 2) + 1);
+                for (byte gr = 0; gr < 16; gr++)
+                {
+                    temp_byte[0] = (byte)(0x70 + gr);
+                    dalidatasend[2 * (gr % 8)] = BitConverter.ToUInt16(temp_byte, 0);
+                    dalidatasend[2 * (gr % 8) + 1] = dalidatasend[2 * (gr % 8)];
+                    if (gr % 8 == 7) { dalisendframe(dalidatasend, 16); System.Threading.Thread.Sleep(500); }
+                }
+                if ((group != 0) && (group <= 16))
+                {
+                    temp_byte[0] = (byte)(0x60 + group - 1);
+                    dalidatasend[0] = BitConverter.ToUInt16(temp_byte, 0);
+                    dalidatasend[1] = dalidatasend[0];
+                    dalisendframe(dalidatasend, 2);
+                }
             }
             return true;
         }

@@ -60,14 +60,14 @@ namespace SelroVik
             webserveritem.strbuilder.Append("\" style=\"display:block;\" size=\"3\" maxlength=\"3\" pattern=\"[0-9]{3}\" title=\"000 (OFF) à 254(max); vide = pas de valeur\" value=\"");
             if (daliord==2)
             {
-                if (Dali2_setNOKvalueadr[adr] != 0)
+                if (Dali2_setNOKvalueadr[adr] != 0xFF)
                 {
                     webserveritem.strbuilder.Append(Dali2_setNOKvalueadr[adr].ToString("000"));
                 }
             }
             else
             {
-                if (Dali1_setNOKvalueadr[adr] != 0)
+                if (Dali1_setNOKvalueadr[adr] != 0xFF)
                 {
                     webserveritem.strbuilder.Append(Dali1_setNOKvalueadr[adr].ToString("000"));
                 }
@@ -76,6 +76,47 @@ namespace SelroVik
             webserveritem.strbuilder.Append("\">");
 
             e.BaliseText = webserveritem.strbuilder.ToString();
+            return true;
+        }
+
+        public static bool Webserver_Dali_SetNOKvalue_OnPostRequest(WebserverItem webserveritem, string param1, string param2)
+        {
+            ushort adr;
+            byte value;
+            byte[] u8 = new byte[2];
+            byte daliord = 0;
+            if (param1.StartsWith("DALI1_SETNOKVALUE_ADR")) { daliord = 1; }
+            if (param1.StartsWith("DALI2_SETNOKVALUE_ADR")) { daliord = 2; }
+            if (daliord == 0) { return false; }
+
+            try
+            {
+                adr = ushort.Parse(param1.Substring(webserveritem.IdString.Length, 2));
+                value = byte.Parse(param2);
+            }
+            catch
+            {
+                return true;
+            }
+            if (adr < 64)
+            {
+                timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
+                // As the keypad's failure level page: DTR = value, then 44 and 45, each twice,
+                // to the gear (2n+1).
+                u8[1] = 0xA3;
+                u8[0] = value;
+                dalidatasend[0] = BitConverter.ToUInt16(u8, 0);
+                u8[1] = (byte)((adr + adr) + 1);
+                u8[0] = 44;
+                dalidatasend[1] = BitConverter.ToUInt16(u8, 0);
+                dalidatasend[2] = dalidatasend[1];
+                u8[0] = 45;
+                dalidatasend[3] = BitConverter.ToUInt16(u8, 0);
+                dalidatasend[4] = dalidatasend[3];
+                if (daliord == 1) { Plant.Dali.daliout1sendframe_noanswer(dalidatasend, 5); }
+                else { Plant.Dali.daliout2sendframe_noanswer(dalidatasend, 5); }
+                Thread.Sleep(50);
+            }
             return true;
         }
 

@@ -130,8 +130,8 @@ namespace SelroVik
 
             htxItems.Add(new WebserverItem("DALI1_NOKVALUE_ADR", Webserver_Dali_NOKvalue_OnBaliseFound, null, Webserver_Dali_NOKvalue_OnPostRequest));
             htxItems.Add(new WebserverItem("DALI2_NOKVALUE_ADR", Webserver_Dali_NOKvalue_OnBaliseFound, null, Webserver_Dali_NOKvalue_OnPostRequest));
-            htxItems.Add(new WebserverItem("DALI1_SETNOKVALUE_ADR", Webserver_Dali_SetNOKvalue_OnBaliseFound, null, null));
-            htxItems.Add(new WebserverItem("DALI2_SETNOKVALUE_ADR", Webserver_Dali_SetNOKvalue_OnBaliseFound, null, null));
+            htxItems.Add(new WebserverItem("DALI1_SETNOKVALUE_ADR", Webserver_Dali_SetNOKvalue_OnBaliseFound, null, Webserver_Dali_SetNOKvalue_OnPostRequest));
+            htxItems.Add(new WebserverItem("DALI2_SETNOKVALUE_ADR", Webserver_Dali_SetNOKvalue_OnBaliseFound, null, Webserver_Dali_SetNOKvalue_OnPostRequest));
 
 			htxItems.Add(new WebserverItem("DALI1_PHYSMINVALUE_ADR", Webserver_Dali_PhysMinvalue_OnBaliseFound, null, Webserver_Dali_PhysMinvalue_OnPostRequest));
 			htxItems.Add(new WebserverItem("DALI2_PHYSMINVALUE_ADR", Webserver_Dali_PhysMinvalue_OnBaliseFound, null, Webserver_Dali_PhysMinvalue_OnPostRequest));
