@@ -299,22 +299,23 @@ static unsigned char rtc_ptr;
 static int bcd(int v) { return ((v / 10) << 4) | (v % 10); }
 static int unbcd(int v) { return ((v >> 4) & 0x0F) * 10 + (v & 0x0F); }
 
-static time_t local_now(struct timeval *tv)
+/* this machine's local time, in microseconds */
+static long long local_now(void)
 {
+	struct timeval tv;
 	struct tm tm;
-	gettimeofday(tv, NULL);
-	localtime_r(&tv->tv_sec, &tm);
-	return timegm(&tm);
+	gettimeofday(&tv, NULL);
+	localtime_r(&tv.tv_sec, &tm);
+	return timegm(&tm) * 1000000LL + tv.tv_usec;
 }
 
 static void rtc_regs(unsigned char *r)
 {
-	struct timeval tv;
 	struct tm tm;
-	long long us = local_now(&tv) * 1000000LL + tv.tv_usec + rtc_offset;
+	long long us = local_now() + rtc_offset;
 	time_t t = us / 1000000;
 	gmtime_r(&t, &tm);
-	if (tm.tm_year < 100 || tm.tm_year > 199) { rtc_offset = 0; us = local_now(&tv) * 1000000LL + tv.tv_usec; t = us / 1000000; gmtime_r(&t, &tm); }
+	if (tm.tm_year < 100 || tm.tm_year > 199) { rtc_offset = 0; us = local_now(); t = us / 1000000; gmtime_r(&t, &tm); }
 	r[0] = bcd(us % 1000000 / 10000); r[1] = bcd(tm.tm_sec); r[2] = bcd(tm.tm_min); r[3] = bcd(tm.tm_hour);
 	r[4] = tm.tm_wday; r[5] = bcd(tm.tm_mday); r[6] = bcd(tm.tm_mon + 1); r[7] = bcd(tm.tm_year - 100);
 }
@@ -322,7 +323,6 @@ static void rtc_regs(unsigned char *r)
 static void rtc_write(const unsigned char *d, int n)
 {
 	unsigned char r[8];
-	struct timeval tv;
 	struct tm tm = { 0 };
 	if (n < 1) return;
 	rtc_ptr = d[0] & 7;
@@ -333,7 +333,7 @@ static void rtc_write(const unsigned char *d, int n)
 	tm.tm_mday = unbcd(r[5] & 0x3F); tm.tm_mon = unbcd(r[6] & 0x1F) - 1; tm.tm_year = 100 + unbcd(r[7]) % 100;
 	if (tm.tm_mday < 1 || tm.tm_mday > 31) tm.tm_mday = 1;
 	if (tm.tm_mon < 0 || tm.tm_mon > 11) tm.tm_mon = 0;
-	rtc_offset = timegm(&tm) * 1000000LL - (local_now(&tv) * 1000000LL + tv.tv_usec);
+	rtc_offset = timegm(&tm) * 1000000LL - local_now();
 }
 
 /* ---------- buttons from the console ---------- */
