@@ -317,7 +317,6 @@ namespace Plant
             }
             // Runs after the handler, so short presses are seen by exactly one handler call.
             ihm_keyboardreset();
-            m_keybnew = false;
         }
 
         public static ihmpgm_delegate getihmpgmhandler() { return ihmpgm_handler; }
