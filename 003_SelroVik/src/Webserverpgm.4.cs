@@ -101,16 +101,16 @@ namespace SelroVik
             if (adr < 64)
             {
                 timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
-                // As the keypad's failure level page: DTR = value, then 44 and 45, each twice,
-                // to the gear (2n+1).
+                // As the keypad's failure level page: DTR = value, then store DTR as failure
+                // level and as power-on level, each twice, to the gear (2n+1).
                 u8[1] = 0xA3;
                 u8[0] = value;
                 dalidatasend[0] = BitConverter.ToUInt16(u8, 0);
                 u8[1] = (byte)((adr + adr) + 1);
-                u8[0] = 44;
+                u8[0] = Plant.Dali.DALI_STORE_DTRASFAILURELEVEL;
                 dalidatasend[1] = BitConverter.ToUInt16(u8, 0);
                 dalidatasend[2] = dalidatasend[1];
-                u8[0] = 45;
+                u8[0] = Plant.Dali.DALI_STORE_DTRASPOWERONLEVEL;
                 dalidatasend[3] = BitConverter.ToUInt16(u8, 0);
                 dalidatasend[4] = dalidatasend[3];
                 if (daliord == 1) { Plant.Dali.daliout1sendframe_noanswer(dalidatasend, 5); }
