@@ -96,5 +96,22 @@ namespace Tests
         {
             Assert.StartsWith("HTTP/1.1 404 Not Found", Ask("GET /WebServerTests/none.html HTTP/1.1\r\nHost: modulo\r\n\r\n"));
         }
+
+        [Fact]
+        public void CustomUriSplitsHostDirAndFile()
+        {
+            Request request = new Request();
+            request.Headers["url"] = "/v1.2/docs/a.html?x=1";
+            CustomUri uri = new CustomUri(request);
+            Assert.Equal("/v1.2/docs/a.html?x=1", uri.AbsolutePath);
+            Assert.Equal("v1.2/docs", uri.Dir);
+            Assert.Equal("a.html", uri.File);
+            request.Headers["host"] = "modulo:8080";
+            request.Headers["url"] = null;
+            uri = new CustomUri(request);
+            Assert.Equal("modulo", uri.Host);
+            Assert.Equal("8080", uri.Port);
+            Assert.Equal("/", uri.AbsolutePath);
+        }
     }
 }

@@ -31,7 +31,10 @@ namespace FenvoVik
             if (val >= 0)
                 uriString = uriString.Substring(val + 7, uriString.Length - (val + 7));
 
-            if ((val = uriString.IndexOf("/")) > 0)
+            // Without a Host header the URL starts with "/" (empty host); a host with no path gets "/".
+            if (uriString.IndexOf("/") < 0)
+                uriString += "/";
+            if ((val = uriString.IndexOf("/")) >= 0)
             {
                 host = uriString.Substring(0, val);
                 absolutePath = uriString.Substring(val);
@@ -51,21 +54,23 @@ namespace FenvoVik
             uriString = GrabHost(uriString);
             if (uriString.Length > 0)
             {
-                if (uriString.IndexOf(".") < 1 && !uriString.EndsWith("/"))
+                // Only a dot in the last segment of the path marks a file: "/v1.2/docs/a.html" gives "a.html".
+                int dot = uriString.IndexOf(".", uriString.Split('?')[0].LastIndexOf("/") + 1);
+                if (dot < 1 && !uriString.EndsWith("/"))
                 {
                     uriString += "/";
                 }
-                else if (uriString.IndexOf(".") > 0)
+                else if (dot > 0)
                 {
                     // Query text after the file is dropped: "/docs/a.html?x=1" becomes
                     // "/docs/a.html".
-                    if (uriString.IndexOf("/", uriString.IndexOf(".")) > 0)
+                    if (uriString.IndexOf("/", dot) > 0)
                     {
-                        uriString = uriString.Substring(0, uriString.IndexOf("/", uriString.IndexOf(".")));
+                        uriString = uriString.Substring(0, uriString.IndexOf("/", dot));
                     }
-                    else if (uriString.IndexOf("?", uriString.IndexOf(".")) > 0)
+                    else if (uriString.IndexOf("?", dot) > 0)
                     {
-                        uriString = uriString.Substring(0, uriString.IndexOf("?", uriString.IndexOf(".")));
+                        uriString = uriString.Substring(0, uriString.IndexOf("?", dot));
                     }
                     // "/docs/a.html" gives file "a.html" and leaves "/docs/".
                     int nTemp2 = uriString.LastIndexOf("/") + 1;
