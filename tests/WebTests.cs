@@ -223,6 +223,21 @@ namespace Tests
             Assert.Equal(new ushort[] { 0xFF00, 0xFF64 }, Dali1(0x03A0, 0x05A0));
         }
 
+        [Fact]
+        public void SensorIdentityOnLine2ThatCannotBeSentFreesLine2NotLine1()
+        {
+            Board.Up();
+            ushort[] query = { 0x05A0 };
+            ushort[] answer = new ushort[1];
+            Assert.Equal(1, Dali.daliout1sendframe_withanswer(query, 1));
+            Assert.Equal(1, Dali.daliout2sendframe_withanswer(query, 1));   // line 2 busy: its answer is left unread
+            Thread.Sleep(300);
+            byte[] id = new byte[6];
+            Assert.Equal(0, Daliweb.dalicaptidentify(2, 3, ref id));
+            Assert.Equal(1, Dali.daliout1recframe(ref answer));   // line 1 keeps its answer
+            Assert.Equal(1, Dali.daliout2sendframe_withanswer(query, 1));
+        }
+
         // BOARD_DALI_SENSOR=1:3: the stand-in's gear 3 of line 1 is a sensor (parameters 0)
         static void SensorUp()
         {

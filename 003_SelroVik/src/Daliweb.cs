@@ -343,8 +343,8 @@ namespace SelroVik
             byte num4 = delegate2(dalidatasend, 12);
             if (num4 == 0)
             {
-                // The reinit always targets channel 1, whatever dalioutnb is.
-                Dali.daliout1_reinitflagpxa();
+                // The reinit targets the channel of dalioutnb.
+                if (dalioutnb == 2) Dali.daliout2_reinitflagpxa(); else Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(10);
                 return 0;
             }
@@ -385,7 +385,7 @@ namespace SelroVik
             num4 = delegate2(dalidatasend, 7);
             if (num4 == 0)
             {
-                Dali.daliout1_reinitflagpxa();
+                if (dalioutnb == 2) Dali.daliout2_reinitflagpxa(); else Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(10);
                 return 0;
             }
