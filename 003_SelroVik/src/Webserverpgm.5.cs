@@ -57,6 +57,7 @@ namespace SelroVik
                 }
                 free = false;
                 idref = iddata;
+                packetsnb = (int)nb;
                 // Zeroed identifiers keep stale slots from counting as arrived for the next
                 // transfer.
                 for (int i = 0; i < BUFFERNB; i++)
