@@ -422,12 +422,9 @@ namespace SelroVik
                     webserveritem.strbuilder.Append("<TD width=\"100px\">");
                     webserveritem.strbuilder.Append(WebserverNamestr(Program.Config.data_sen.proj[boucle]));
                     webserveritem.strbuilder.AppendLine("</TD>");
-                    webserveritem.strbuilder.Append("<TD widh=\"300px\">");
-                    if (Program.Config.data.CPprojset.projtype[boucle] == 0)
+                    webserveritem.strbuilder.Append("<TD width=\"300px\">");
+                    if ((Program.Config.data.CPprojset.projtype[boucle] == 0) && (Program.Config.data.CPprojset.projtypechannelsnb[0] == 1))
                     {
-                        if (Program.Config.data.CPprojset.projtypechannelsnb[0] != 1)
-                            continue;
-
                         webserveritem.strbuilder.Append("<form method=\"Post\" action=\"Amb.html\">");
                         webserveritem.strbuilder.Append("<input type=\"range\" min=\"0\" max=\"100\" step=\"1\" width=\"200px\"  name=\"");
                         webserveritem.strbuilder.Append(webserveritem.IdString);

@@ -380,9 +380,9 @@ namespace SelroVik
             if (param1.Equals("MODULO_TRUNCDATA"))
             {
                 byte[] eu8 = System.Text.Encoding.ASCII.GetBytes(param2);
-                if (eu8.Length != param2.Length)
+                if (System.Text.Encoding.ASCII.GetString(eu8) != param2)
                 {
-                    p = "";
+                    return false;
                 }
                 truncdata.fill(truncid, truncix, truncblocsnb, truncoffset, eu8, eu8.Length);
                 p = truncdata.check();

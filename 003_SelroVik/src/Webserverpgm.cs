@@ -60,6 +60,7 @@ namespace SelroVik
 
         private static object Webserver_OnBaliseFound_locker = new object();
         private static object Webserver_CDPP_OnPostRequest_locker = new object();
+        private static object Webserver_CDPP_OnPostRequest_callers_locker = new object();
         private static volatile int CDPP_OnBaliseFound_datatohandle = 0;
         private static volatile int CDPP_OnPostRequest_datatohandle = 0;
 		
@@ -156,6 +157,8 @@ namespace SelroVik
 		
         public static void CDPP_OnPostRequest(object sender, OnPostRequestEventArgs e) {
 
+            // une requête à la fois : la suivante attend que la précédente soit traitée
+            lock (Webserver_CDPP_OnPostRequest_callers_locker) {
             while (CDPP_OnPostRequest_datatohandle != 0) Thread.Sleep(4); 
             lock (Webserver_CDPP_OnPostRequest_locker) {
             
@@ -168,6 +171,7 @@ namespace SelroVik
                 CDPP_OnPostRequest_datatohandle = 1;
                 }
             while (CDPP_OnPostRequest_datatohandle != 0) Thread.Sleep(4);
+            }
         }
 
         public static void CDPP_OnBaliseFound(Object sender, OnBaliseFoundEventArgs e) {
@@ -463,7 +467,7 @@ namespace SelroVik
                         try {
                             int idproj = int.Parse(e.BaliseId.Substring(23, 2));
                             int node = int.Parse(e.BaliseId.Substring("MODULO_DISPLAY_PROJVAL_xx_".Length, 1));
-                            if (idproj <= 0 || idproj >= 32 || node <= 0 || node > Program.Config.data.CPprojset.projtypechannelsnb[Program.Config.data.CPprojset.projtype[idproj-1]])
+                            if (idproj <= 0 || idproj > 32 || node <= 0 || node > Program.Config.data.CPprojset.projtypechannelsnb[Program.Config.data.CPprojset.projtype[idproj-1]])
                             {
                                 e.BaliseText = "---";
                                 return true;
@@ -483,7 +487,7 @@ namespace SelroVik
                         try
                         {
                             int id = int.Parse(e.BaliseId.Substring(24, 2));
-                            if (id <= 0 || id >= DALIDATASEND_MAXNB)
+                            if (id <= 0 || id > ControllerConfig.CPCAPT_NB)
                             {
                                 e.BaliseText = "---";
                                 return true;
