@@ -371,7 +371,7 @@ namespace SelroVik
                     ((IDisposable)myFileStream).Dispose();
             }
 
-            return 0;
+            return ret;
         }
 
         /// <summary>
@@ -384,9 +384,9 @@ namespace SelroVik
             int err;
             int i;
 
-            // OpenOrCreate does not truncate, so a shorter new configuration leaves the old tail
-            // bytes after the written data.
-            FileStream myFileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+            // Create truncates, so a shorter new configuration leaves no old tail bytes after the
+            // written data.
+            FileStream myFileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
 
             try
             {
@@ -443,6 +443,7 @@ namespace SelroVik
                 catch (Exception e)
                 {
                     Console.WriteLine("Ecriture Fichier / " + e.ToString());
+                    throw;
                 }
                 myFileStream.Flush();
             }
@@ -4233,25 +4234,28 @@ namespace SelroVik
             }
 
             /// <summary>
-            /// Any first character other than '+' sets the sign to negative. On a parse failure the
-            /// sign stays changed while deg and min keep their earlier values.
+            /// Any first character other than '+' sets the sign to negative. On a parse failure
+            /// sign, deg and min keep their earlier values.
             /// </summary>
             public void fromstring(string str)
             {
                 string[] arr = new string[2];
+                byte newsign, newdeg;
                 if (str.Substring(0, 1) == "+")
                 {
-                    sign = 0;
+                    newsign = 0;
                 }
                 else
                 {
-                    sign = 1;
+                    newsign = 1;
                 }
                 try
                 {
                     arr = str.Substring(1).Split(':');
-                    deg = byte.Parse(arr[0]);
+                    newdeg = byte.Parse(arr[0]);
                     min = byte.Parse(arr[1]);
+                    deg = newdeg;
+                    sign = newsign;
                 }
                 catch (Exception) { }
             }
