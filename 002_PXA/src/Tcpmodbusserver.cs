@@ -28,10 +28,12 @@ namespace Plant
 
 			/// <summary>
 			/// Closes the socket and ignores any errors, then frees the slot and decrements the
-			/// live connection count, never letting it go below zero.
+			/// live connection count, never letting it go below zero. A slot already free is left
+			/// as it is, so a late callback on it does not count the connection twice.
 			/// </summary>
 			public void free()
 			{
+				if (this.workingsocket==null) return;
 				try {
 					this.workingsocket.Shutdown(SocketShutdown.Both);
 					this.workingsocket.Close();
@@ -98,8 +100,8 @@ namespace Plant
 		
 		public static void StartListening()
 		{
-			// Rebuilds the listener socket after any exception, and after every 4000 polls of 25
-			// ms (about 100 s).
+			// Rebuilds the listener socket one second after any exception, and after every 4000
+			// polls of 25 ms (about 100 s).
 			while (true)
 			{
 					int n=0;
@@ -107,7 +109,9 @@ namespace Plant
 				// Dns.GetHostName returns the name of the 
 				// host running the application.
 				
-				IPEndPoint myAdresse = new IPEndPoint(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0],502);
+				// The socket is IPv4, so the first IPv4 address of the host is taken.
+				IPAddress[] adresses = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+				IPEndPoint myAdresse = new IPEndPoint(Array.Find(adresses, a => a.AddressFamily == AddressFamily.InterNetwork) ?? adresses[0],502);
         		
         		Socket listenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
        			     
@@ -149,7 +153,7 @@ namespace Plant
 					}
 					listenerSocket.Close();
 				}
-				catch (Exception e){e=e;}
+				catch (Exception e){e=e;listenerSocket.Close();Thread.Sleep(1000);}
 			}
 		}
 
@@ -160,8 +164,16 @@ namespace Plant
 			int n;
 			// Get the listening socket and the socket that handles the client request.
 			Socket listener = (Socket) ar.AsyncState;
-			// Completes the accept. Once the listener has been closed, EndAccept throws here.
-			Socket handler = listener.EndAccept(ar);
+			// Completes the accept. Once the listener has been closed, EndAccept throws here; the
+			// connection count taken when the accept was armed is then given back.
+			Socket handler;
+			try {handler = listener.EndAccept(ar);}
+			catch (Exception e)
+			{
+				e=e;
+				if (id_connexion!=0) id_connexion--;
+				return;
+			}
 			
 			for (n=0;n<idmax_connexion;n++)
 			{
@@ -300,12 +312,12 @@ namespace Plant
 		
 		/// <summary>
 		/// Encodes sendframe big-endian into senddatabuffer. Returns the total byte count, which is
-		/// length+6 (the header before the unit id). Returns -1 if length is outside 2..283.
+		/// length+6 (the header before the unit id). Returns -1 if length is outside 2..282.
 		/// </summary>
 		public static int sendframetobytearray()
 		{
 			if (sendframe.length<2) return -1;
-			if (sendframe.length>283) return -1;
+			if (sendframe.length>282) return -1;
 			if(BufferSize<4096)
 			{
 				Buffer.BlockCopy(BitConverter.GetBytes(sendframe.transactionId), 0, byte2Array, 0, 2);
