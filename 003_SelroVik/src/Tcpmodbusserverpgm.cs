@@ -1000,7 +1000,9 @@ public static class Tcpmodbusserverpgm
                                 {
                                     Dali.daliout1_reinitflagpxa(); Thread.Sleep(5);
                                     data_0x400 = 0; data_0x401 = 0;
-                                    return 2;
+                                    Tcpmodbusserver.sendframe.FunctionCode = (byte)(Tcpmodbusserver.recframe.FunctionCode + 0x80);
+                                    Tcpmodbusserver.sendframe.data[0] = 4; Tcpmodbusserver.sendframe.length = 3;
+                                    break;
                                 }
                                 k = 0;
                                 do
@@ -1016,7 +1018,9 @@ public static class Tcpmodbusserverpgm
                                 {
                                     Dali.daliout1_reinitflagpxa(); Thread.Sleep(5);
                                     data_0x400 = 0; data_0x401 = 0;
-                                    return 2;
+                                    Tcpmodbusserver.sendframe.FunctionCode = (byte)(Tcpmodbusserver.recframe.FunctionCode + 0x80);
+                                    Tcpmodbusserver.sendframe.data[0] = 4; Tcpmodbusserver.sendframe.length = 3;
+                                    break;
                                 }
                                 if (daliinack[0] >= 0xff00)
                                 {
@@ -1496,10 +1500,10 @@ public static class Tcpmodbusserverpgm
                             return 2;
                         }
                     /////////////////////////////////////////////////////////////
-                    // chgt valeur simple  jour = 1 a 31                      //
+                    // chgt valeur simple  jour = 1 a fin du mois courant     //
                     /////////////////////////////////////////////////////////////
                     case 2:
-                        if ((data2 & 0xff) != 0 && (data2 & 0xff) <= 31)
+                        if ((data2 & 0xff) != 0 && (data2 & 0xff) <= DateTime.DaysInMonth(Station.datesys.Year, Station.datesys.Month))
                         {
                             dt = Station.datesys.AddDays((data2 & 0xff) - Station.datesys.Day);
                             Station.datesys = dt;
@@ -1647,7 +1651,7 @@ public static class Tcpmodbusserverpgm
                         }
                         else
                         {
-                            data_0x400 = (ushort)(daliinack[0] & 511);
+                            data_0x400 = 0;
                         }
                         return 0;
                 }
