@@ -103,6 +103,25 @@ namespace Tests
         }
 
         [Fact]
+        public void WriteDayPastMonthEnd()
+        {
+            // day 31 while the month is April: refused, the date stays
+            Station.datesys = new DateTime(2024, 4, 15, 10, 20, 39);
+            Assert.Equal(new byte[] { 1, 0x86, 4 }, Ask(1, 0x06, 0x02, 0x02, 0x00, 31));
+            Assert.Equal(new DateTime(2024, 4, 15, 10, 20, 39), Station.datesys);
+        }
+
+        [Fact]
+        public void ReplyPastTheFrameIsNotSent()
+        {
+            Station.datesys = new DateTime(2024, 3, 15, 10, 20, 39);
+            Assert.Equal(new byte[] { 1, 3, 2, 0, 24 }, Ask(1, 0x03, 0x02, 0x00, 0x00, 0x01));
+            Tcpmodbusserver.sendframe.length = 283;
+            Assert.Null(Record.Exception(() => Tcpmodbusserver.send()));
+            Assert.Equal(new byte[] { 1, 3, 2, 0, 24 }, Ask(1, 0x03, 0x02, 0x00, 0x00, 0x01));
+        }
+
+        [Fact]
         public void StartAmbiance()
         {
             Program.Config.data.CPinfodata.amb.nb = 2;
