@@ -1176,6 +1176,13 @@ namespace SelroVik
                                         }
                                     }
                                     moni_incpas(i);
+                                    for (j = (byte)(i + 1); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    {
+                                        if (MONITORshare.majcmd_handled[j] == (i + 1))
+                                        {
+                                            MONIdata.scndata[j].Step = MONIdata.scndata[i].Step;
+                                        }
+                                    }
                                     cont++;
                                     break;
                                 // An unknown command stops the tick without moving the step. The
