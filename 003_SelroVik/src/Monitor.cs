@@ -607,8 +607,7 @@ namespace SelroVik
                     {
                         MONIdata.conddata.timefiltre[condnb, i] = (byte)(Program.Config.data.CPcond[condnb].cbase[i].tfiltrage + 1);
                     }
-
-                    if (MONIdata.conddata.timefiltre[condnb, i] > 0)
+                    else if (MONIdata.conddata.timefiltre[condnb, i] > 0)
                     {
                         (MONIdata.conddata.timefiltre[condnb, i])--;
                     }
