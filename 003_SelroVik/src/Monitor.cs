@@ -2815,7 +2815,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 1)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 5)
                                 {
                                     return;
                                 }
@@ -2854,7 +2854,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 4)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 6)
                                 {
                                     return;
                                 }
@@ -2896,7 +2896,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 3)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 7)
                                 {
                                     return;
                                 }
@@ -2932,7 +2932,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 2)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 8)
                                 {
                                     return;
                                 }
