@@ -607,8 +607,7 @@ namespace SelroVik
                     {
                         MONIdata.conddata.timefiltre[condnb, i] = (byte)(Program.Config.data.CPcond[condnb].cbase[i].tfiltrage + 1);
                     }
-
-                    if (MONIdata.conddata.timefiltre[condnb, i] > 0)
+                    else if (MONIdata.conddata.timefiltre[condnb, i] > 0)
                     {
                         (MONIdata.conddata.timefiltre[condnb, i])--;
                     }
@@ -1176,6 +1175,13 @@ namespace SelroVik
                                         }
                                     }
                                     moni_incpas(i);
+                                    for (j = (byte)(i + 1); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    {
+                                        if (MONITORshare.majcmd_handled[j] == (i + 1))
+                                        {
+                                            MONIdata.scndata[j].Step = MONIdata.scndata[i].Step;
+                                        }
+                                    }
                                     cont++;
                                     break;
                                 // An unknown command stops the tick without moving the step. The
@@ -2809,7 +2815,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 1)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 5)
                                 {
                                     return;
                                 }
@@ -2848,7 +2854,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 4)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 6)
                                 {
                                     return;
                                 }
@@ -2890,7 +2896,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 3)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 7)
                                 {
                                     return;
                                 }
@@ -2926,7 +2932,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 2)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 8)
                                 {
                                     return;
                                 }
