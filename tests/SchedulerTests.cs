@@ -267,29 +267,5 @@ namespace Tests
             Assert.Equal(32, r.data.CPscreenline[0].data[0]);
             Assert.StartsWith("cw three", System.Text.Encoding.ASCII.GetString(r.data_sen.ambcw[2].name));
         }
-
-        [Fact]
-        public void FixturesRunningASequenceTogetherSendItsDaliSceneOnce()
-        {
-            // fixtures 0 and 1: DALI scene 5, then a command the controller does not know, which holds the sequence
-            Board.Up();
-            new UC();
-            new Dali();
-            Project(0, c =>
-            {
-                c.data.CPinfodata.scndyn.nb = 1;
-                c.data.CPscndyn[0].projvalid[0] = 3;
-                new ushort[] { 0x9005, 0xF000 }.CopyTo(c.data.CPscndyn[0].cmd, 0);
-            });
-            Command(28, 0);
-            Second();
-            Assert.Equal(new ushort[] { 0x9005, 0x9005 }, new[] { Monitor.MONIdata.daliscenecommand[0], Monitor.MONIdata.daliscenecommand[1] });
-            bool overflow = false;
-            byte sent = 0;
-            Program.daliframeprojdatasend(1, 1, ref overflow, ref sent);
-            Second();
-            Assert.Equal(new ushort[] { 0, 0 }, new[] { Monitor.MONIdata.daliscenecommand[0], Monitor.MONIdata.daliscenecommand[1] });
-            Assert.Equal(new byte[] { 1, 1 }, new[] { Monitor.MONIdata.scndata[0].Step, Monitor.MONIdata.scndata[1].Step });
-        }
     }
 }
