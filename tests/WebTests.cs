@@ -66,10 +66,16 @@ namespace Tests
         {
             Program.MODULO_DALI1 = true;
             Program.Config.eeprom.uce.password[2] = BitConverter.ToUInt32(Encoding.ASCII.GetBytes("1234"), 0);
+            WebServer.CDPP.Client = "client-a";
             Assert.Contains("<SERVER_ANSWER CLIENT_REQUEST=\"SET_USER_LEVEL_PWD\" PARAM=\"1234\">OK</SERVER_ANSWER>", Post("SELECT_USER_LEVEL=2&SET_USER_LEVEL_PWD=1234"));
             Assert.Contains("value=\"2\"", Marker("USER_LEVEL"));
             Assert.Contains("href=\"TestDali1.html\"", Marker("SET_HTML_MENUS"));
+            // another client keeps its own level
+            WebServer.CDPP.Client = "client-b";
+            Assert.DoesNotContain("href=\"TestDali1.html\"", Marker("SET_HTML_MENUS"));
+            WebServer.CDPP.Client = "client-a";
             Post("SELECT_USER_LEVEL=0&SET_USER_LEVEL_PWD=");
+            WebServer.CDPP.Client = null;
         }
 
         [Fact]

@@ -53,6 +53,10 @@ namespace FenvoVik
         public delegate void OnPostRequestEventHandler(object sender, OnPostRequestEventArgs e);
         public event OnBaliseFoundEventHandler OnBaliseFound;
         public event OnPostRequestEventHandler OnPostRequest;
+        /// <summary>
+        /// Address of the client whose request is being answered (requests are answered one at a time).
+        /// </summary>
+        public string Client;
 
         /// <summary>
         /// Replaces each marker &lt;!--#ID--&gt; of the page by the BaliseText the OnBaliseFound handlers give it.
@@ -184,6 +188,7 @@ namespace FenvoVik
             {
                 try
                 {
+                    CDPP.Client = ((IPEndPoint)e.Client.RemoteEndPoint).Address.ToString();
                     string method = (string)e.Request.Headers["method"];
                     string url = (string)e.Request.Headers["url"];
                     string path = url == null ? "" : WebUtility.UrlDecode(url.Split('?')[0]);

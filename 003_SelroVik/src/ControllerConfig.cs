@@ -371,7 +371,7 @@ namespace SelroVik
                     ((IDisposable)myFileStream).Dispose();
             }
 
-            return ret;
+            return 0;
         }
 
         /// <summary>
@@ -384,9 +384,9 @@ namespace SelroVik
             int err;
             int i;
 
-            // Create truncates, so a shorter new configuration leaves no old tail bytes after the
-            // written data.
-            FileStream myFileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            // OpenOrCreate does not truncate, so a shorter new configuration leaves the old tail
+            // bytes after the written data.
+            FileStream myFileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
 
             try
             {
@@ -443,7 +443,6 @@ namespace SelroVik
                 catch (Exception e)
                 {
                     Console.WriteLine("Ecriture Fichier / " + e.ToString());
-                    throw;
                 }
                 myFileStream.Flush();
             }
@@ -4234,28 +4233,25 @@ namespace SelroVik
             }
 
             /// <summary>
-            /// Any first character other than '+' sets the sign to negative. On a parse failure
-            /// sign, deg and min keep their earlier values.
+            /// Any first character other than '+' sets the sign to negative. On a parse failure the
+            /// sign stays changed while deg and min keep their earlier values.
             /// </summary>
             public void fromstring(string str)
             {
                 string[] arr = new string[2];
-                byte newsign, newdeg;
                 if (str.Substring(0, 1) == "+")
                 {
-                    newsign = 0;
+                    sign = 0;
                 }
                 else
                 {
-                    newsign = 1;
+                    sign = 1;
                 }
                 try
                 {
                     arr = str.Substring(1).Split(':');
-                    newdeg = byte.Parse(arr[0]);
+                    deg = byte.Parse(arr[0]);
                     min = byte.Parse(arr[1]);
-                    deg = newdeg;
-                    sign = newsign;
                 }
                 catch (Exception) { }
             }

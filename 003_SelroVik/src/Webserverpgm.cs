@@ -28,7 +28,13 @@ namespace SelroVik
         private static List<WebserverItem> htxItems = new List<WebserverItem>();
         private static Timer timer = new Timer(WebserverTimercallback, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         public static int Modulo_enable = 1;
-        private static byte Userlevel = 0;
+        // Niveau d'accès propre à chaque client (adresse de la requête en cours), 0 au départ
+        private static Dictionary<string, byte> Userlevels = new Dictionary<string, byte>();
+        private static byte Userlevel
+        {
+            get { byte level; Userlevels.TryGetValue(WebServer.CDPP.Client ?? "", out level); return level; }
+            set { Userlevels[WebServer.CDPP.Client ?? ""] = value; }
+        }
         private static byte Userleveltemp = 0;
 
         private static ushort[] Dali1_groupsadr = new ushort[64];

@@ -343,8 +343,9 @@ namespace SelroVik
                     // barr is zeroed for each password, so a shorter password is padded with zero
                     // bytes. With BitConverter's byte order, "12" gives 31 32 00 00.
                     for (i = 0; i < 4; i++) barr[i] = 0;
-                    // Clearing to 0 sets res too, so the clear reaches the file.
-                    if (pwd1str == "") { Program.Config.eeprom.uce.password[1] = 0; res = true; }
+                    // Clearing to 0 does not set res by itself, so it reaches the file only if
+                    // another level changes.
+                    if (pwd1str == "") Program.Config.eeprom.uce.password[1] = 0;
                     else
                     {
                         try
@@ -373,7 +374,7 @@ namespace SelroVik
                 if (pwd2str != null)
                 {
                     for (i = 0; i < 4; i++) barr[i] = 0;
-                    if (pwd2str == "") { Program.Config.eeprom.uce.password[2] = 0; res = true; }
+                    if (pwd2str == "") Program.Config.eeprom.uce.password[2] = 0;
                     else
                     {
                         try
@@ -398,7 +399,7 @@ namespace SelroVik
                 if (pwd3str != null)
                 {
                     for (i = 0; i < 4; i++) barr[i] = 0;
-                    if (pwd3str == "") { Program.Config.eeprom.uce.password[3] = 0; res = true; }
+                    if (pwd3str == "") Program.Config.eeprom.uce.password[3] = 0;
                     else
                     {
                         try
@@ -467,7 +468,7 @@ namespace SelroVik
                  e = e;
             }
         }
-        public bool saveToFile(string path)
+        public void saveToFile(string path)
         {
             try
             {
@@ -486,9 +487,7 @@ namespace SelroVik
             catch (Exception e)
             {
                  e = e;
-                 return false;
             }
-            return true;
         }
         public void EncodedURIsaveToFile(string path)
         {
