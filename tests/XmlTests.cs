@@ -115,6 +115,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ProjectFileCutShortIsRefused()
+        {
+            ControllerConfig cp = Project();
+            Image(cp);
+            string path = Path.GetTempFileName();
+            try
+            {
+                Assert.Equal(0, cp.fileFromcparrays(path));
+                Assert.Equal(0, cp.fileTocparrays(path));
+                using (FileStream f = new FileStream(path, FileMode.Open)) f.SetLength(f.Length - 64);
+                Assert.NotEqual(0, cp.fileTocparrays(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void ModuloConfAppliesEthernetAndPasswords()
         {
             const string tcp = @"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", ident = @"HKEY_LOCAL_MACHINE\Ident";

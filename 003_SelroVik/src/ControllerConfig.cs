@@ -371,7 +371,7 @@ namespace SelroVik
                     ((IDisposable)myFileStream).Dispose();
             }
 
-            return 0;
+            return ret;
         }
 
         /// <summary>
@@ -384,9 +384,9 @@ namespace SelroVik
             int err;
             int i;
 
-            // OpenOrCreate does not truncate, so a shorter new configuration leaves the old tail
-            // bytes after the written data.
-            FileStream myFileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+            // Create truncates, so a shorter new configuration leaves no old tail bytes after the
+            // written data.
+            FileStream myFileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
 
             try
             {
@@ -443,6 +443,7 @@ namespace SelroVik
                 catch (Exception e)
                 {
                     Console.WriteLine("Ecriture Fichier / " + e.ToString());
+                    throw;
                 }
                 myFileStream.Flush();
             }

@@ -696,7 +696,7 @@ namespace SelroVik
                         // The downloaded image is stored as header, then cpflash, then cpse, then
                         // cpuce. The block counts inside cpflash's first 64 bytes set the lengths
                         // that follow.
-                        using (fileconf = new FileStream(ControllerConfig.pathFlashConfFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+                        using (fileconf = new FileStream(ControllerConfig.pathFlashConfFile, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
                             fileconf.Write(ControllerConfig.Wincpfileheader.wincpversion, 0, 12);
                             fileconf.Write(ControllerConfig.Wincpfileheader.pilotetype, 0, 21);
@@ -743,9 +743,7 @@ namespace SelroVik
                         ControllerConfig.datadownloadednewfile = true;
                     }
 
-                    Config.fileTocparrays(ControllerConfig.pathFlashConfFile);
-
-                    if (Config.cpdataarraysToclass() == 0)
+                    if ((Config.fileTocparrays(ControllerConfig.pathFlashConfFile) == 0) && (Config.cpdataarraysToclass() == 0))
                     {
                         read_ok = 0;
                         if (ControllerConfig.datadownloadednewfile == true)
