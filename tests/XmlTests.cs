@@ -134,6 +134,31 @@ namespace Tests
         }
 
         [Fact]
+        public void ModuloConfClearsAPasswordAlone()
+        {
+            string[] files = { "/FlashDisk/ModuloConf.xml", "/FlashDisk/CPeeprom.dat" };
+            Directory.CreateDirectory("/FlashDisk");
+            foreach (string f in files) if (File.Exists(f)) File.Copy(f, f + ".xmltests", true);
+            try
+            {
+                Program.Config.eeprom.uce.password[1] = 1234;
+                Program.Config.eeprom.writetofile();
+                File.WriteAllText(files[0], "<MODULOCONF><SYSTEMPASSWORDS LEVEL1=\"\"/></MODULOCONF>");
+                Assert.True(XML.ModuloConfOpen() && XML.ModuloConfIsenabled());
+                XML.ModuloConfSystemPwdsApply();
+                ControllerConfig.CPDATA_EEPROM eeprom = new ControllerConfig.CPDATA_EEPROM();
+                Assert.Equal(0, eeprom.readfromfile());
+                Assert.Equal(0u, eeprom.uce.password[1]);
+            }
+            finally
+            {
+                foreach (string f in files)
+                    if (File.Exists(f + ".xmltests")) { File.Copy(f + ".xmltests", f, true); File.Delete(f + ".xmltests"); } else File.Delete(f);
+                XML.ModuloConfOpen();
+            }
+        }
+
+        [Fact]
         public void ModuloConfAppliesEthernetAndPasswords()
         {
             const string tcp = @"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", ident = @"HKEY_LOCAL_MACHINE\Ident";

@@ -343,9 +343,8 @@ namespace SelroVik
                     // barr is zeroed for each password, so a shorter password is padded with zero
                     // bytes. With BitConverter's byte order, "12" gives 31 32 00 00.
                     for (i = 0; i < 4; i++) barr[i] = 0;
-                    // Clearing to 0 does not set res by itself, so it reaches the file only if
-                    // another level changes.
-                    if (pwd1str == "") Program.Config.eeprom.uce.password[1] = 0;
+                    // Clearing to 0 sets res too, so the clear reaches the file.
+                    if (pwd1str == "") { Program.Config.eeprom.uce.password[1] = 0; res = true; }
                     else
                     {
                         try
@@ -374,7 +373,7 @@ namespace SelroVik
                 if (pwd2str != null)
                 {
                     for (i = 0; i < 4; i++) barr[i] = 0;
-                    if (pwd2str == "") Program.Config.eeprom.uce.password[2] = 0;
+                    if (pwd2str == "") { Program.Config.eeprom.uce.password[2] = 0; res = true; }
                     else
                     {
                         try
@@ -399,7 +398,7 @@ namespace SelroVik
                 if (pwd3str != null)
                 {
                     for (i = 0; i < 4; i++) barr[i] = 0;
-                    if (pwd3str == "") Program.Config.eeprom.uce.password[3] = 0;
+                    if (pwd3str == "") { Program.Config.eeprom.uce.password[3] = 0; res = true; }
                     else
                     {
                         try
