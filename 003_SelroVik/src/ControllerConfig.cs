@@ -4234,25 +4234,28 @@ namespace SelroVik
             }
 
             /// <summary>
-            /// Any first character other than '+' sets the sign to negative. On a parse failure the
-            /// sign stays changed while deg and min keep their earlier values.
+            /// Any first character other than '+' sets the sign to negative. On a parse failure
+            /// sign, deg and min keep their earlier values.
             /// </summary>
             public void fromstring(string str)
             {
                 string[] arr = new string[2];
+                byte newsign, newdeg;
                 if (str.Substring(0, 1) == "+")
                 {
-                    sign = 0;
+                    newsign = 0;
                 }
                 else
                 {
-                    sign = 1;
+                    newsign = 1;
                 }
                 try
                 {
                     arr = str.Substring(1).Split(':');
-                    deg = byte.Parse(arr[0]);
+                    newdeg = byte.Parse(arr[0]);
                     min = byte.Parse(arr[1]);
+                    deg = newdeg;
+                    sign = newsign;
                 }
                 catch (Exception) { }
             }

@@ -467,7 +467,7 @@ namespace SelroVik
                  e = e;
             }
         }
-        public void saveToFile(string path)
+        public bool saveToFile(string path)
         {
             try
             {
@@ -486,7 +486,9 @@ namespace SelroVik
             catch (Exception e)
             {
                  e = e;
+                 return false;
             }
+            return true;
         }
         public void EncodedURIsaveToFile(string path)
         {
