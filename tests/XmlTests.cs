@@ -115,6 +115,50 @@ namespace Tests
         }
 
         [Fact]
+        public void ProjectFileCutShortIsRefused()
+        {
+            ControllerConfig cp = Project();
+            Image(cp);
+            string path = Path.GetTempFileName();
+            try
+            {
+                Assert.Equal(0, cp.fileFromcparrays(path));
+                Assert.Equal(0, cp.fileTocparrays(path));
+                using (FileStream f = new FileStream(path, FileMode.Open)) f.SetLength(f.Length - 64);
+                Assert.NotEqual(0, cp.fileTocparrays(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ModuloConfClearsAPasswordAlone()
+        {
+            string[] files = { "/FlashDisk/ModuloConf.xml", "/FlashDisk/CPeeprom.dat" };
+            Directory.CreateDirectory("/FlashDisk");
+            foreach (string f in files) if (File.Exists(f)) File.Copy(f, f + ".xmltests", true);
+            try
+            {
+                Program.Config.eeprom.uce.password[1] = 1234;
+                Program.Config.eeprom.writetofile();
+                File.WriteAllText(files[0], "<MODULOCONF><SYSTEMPASSWORDS LEVEL1=\"\"/></MODULOCONF>");
+                Assert.True(XML.ModuloConfOpen() && XML.ModuloConfIsenabled());
+                XML.ModuloConfSystemPwdsApply();
+                ControllerConfig.CPDATA_EEPROM eeprom = new ControllerConfig.CPDATA_EEPROM();
+                Assert.Equal(0, eeprom.readfromfile());
+                Assert.Equal(0u, eeprom.uce.password[1]);
+            }
+            finally
+            {
+                foreach (string f in files)
+                    if (File.Exists(f + ".xmltests")) { File.Copy(f + ".xmltests", f, true); File.Delete(f + ".xmltests"); } else File.Delete(f);
+                XML.ModuloConfOpen();
+            }
+        }
+
+        [Fact]
         public void ModuloConfAppliesEthernetAndPasswords()
         {
             const string tcp = @"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", ident = @"HKEY_LOCAL_MACHINE\Ident";
