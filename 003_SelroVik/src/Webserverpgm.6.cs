@@ -20,8 +20,7 @@ namespace SelroVik
             switch (param1.Substring(webserveritem.IdString.Length))
             {
                 case "EXPORT":
-                    loadfromSystemCPclass();
-                    return true;
+                    return loadfromSystemCPclass();
                 case "IMPORT":
                     xmldata.XDoc.RemoveNodes();
                     xmldata.openFromFile(pathFlashXmlFile);
@@ -33,7 +32,7 @@ namespace SelroVik
                     }
                     catch
                     {
-                        // fichier incomplet : la boucle principale recharge CP.dat inchangé
+                        // écriture échouée : la boucle principale relit CP.dat et refuse un fichier incomplet
                         ControllerConfig.dataenabled = false;
                         return false;
                     }

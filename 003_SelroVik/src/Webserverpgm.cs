@@ -71,11 +71,11 @@ namespace SelroVik
         private static volatile int CDPP_OnPostRequest_datatohandle = 0;
 		
 		
-        private static void loadfromSystemCPclass() {
+        private static bool loadfromSystemCPclass() {
             xmldata.editFromCPclass(ref Program.Config);
 
             if (File.Exists(pathFlashXmlFile) != false) File.Delete(pathFlashXmlFile);
-            xmldata.saveToFile(pathFlashXmlFile);
+            return xmldata.saveToFile(pathFlashXmlFile);
         }
         
         private static void loadtoCPandSystemfile() {
