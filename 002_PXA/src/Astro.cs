@@ -577,6 +577,8 @@ namespace Plant
 	        correction_angle = 5400;
 	        calc_tang(f, ref d_tan_latitude);
 	        calc_sinus(rw, ref rb, ref d_sin_body_0);
+	        // South of the equator the day-length correction takes the opposite sign.
+	        if (latitude < 0) rb = (byte)(rb ^ 1);
 
 	        r=(UInt32)d_tan_latitude*(UInt32)d_sin_body_0;
 	        astro_slr16(ref r);
@@ -654,9 +656,9 @@ namespace Plant
 	        }
 	        else a=1;
 
-	        // Takes the table value for indices below 64. Otherwise it adds nothing.
+	        // Takes the table value for indices below 64. Rounding can give 64, which takes the last one.
 	        if (a <64) a=cosh0divsqrt_64[a];
-	        else a=0;
+	        else a=cosh0divsqrt_64[63];
 
 
 	        correction_angle=(UInt16)(correction_angle+a);
