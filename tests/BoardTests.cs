@@ -47,5 +47,27 @@ namespace Tests
             Assert.Equal(new ushort[] { 0, 0, 0xFF42, 0, 0, 0xFFFE }, rec);
             Assert.Equal(0, Dali.m_isdaliout1sendbusy);
         }
+
+        // The link check of line 1 waits for its own report: the link state the test reported stays as it was.
+        [Fact]
+        public void DaliCheckKeepsTheTestReport()
+        {
+            Dali.daliout1_reinitflagpxa();
+            Assert.Equal(0, Dali.daliout1_test(50));
+            Dali.daliout1_check(5);
+            Assert.Equal(0, Dali.daliout1_linkdefault);
+        }
+
+        // Sydney (33°52' S, 151°12' E; east is negative) at UTC+10 on the December solstice: the long day of
+        // the southern summer, sunrise about 04:42 and sunset about 19:06.
+        [Fact]
+        public void SouthernSummerSolstice()
+        {
+            DateTime date = new DateTime(2031, 12, 21);
+            ASTROSUNTIME sun = new ASTROSUNTIME();
+            astro.astrocalc(-(33 * 60 + 52), -(151 * 60 + 12), 10, ref date, ref sun);
+            Assert.InRange(60 * sun.risehour + sun.risemin, 4 * 60 + 32, 4 * 60 + 52);
+            Assert.InRange(60 * sun.downhour + sun.downmin, 18 * 60 + 56, 19 * 60 + 16);
+        }
     }
 }

@@ -192,13 +192,13 @@ namespace Plant
 
             if (m_isdaliout1sendbusy != 0) return 1;
 
-            daliout1_linkdefault = 255;
+            daliout1_linkcheck = 255;
             if (!I2C.UCsendcmd(516, m_daliout1_senddata_i2cbuffer, 0)) return 2;
-            while (daliout1_linkdefault > 2 && j++ <= timeout_10ms)
+            while (daliout1_linkcheck > 2 && j++ <= timeout_10ms)
             {
                 Thread.Sleep(10);
             }
-            if (daliout1_linkdefault <= 2) return 0;
+            if (daliout1_linkcheck <= 2) return 0;
 
             return 3;
         }
