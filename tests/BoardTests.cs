@@ -58,6 +58,38 @@ namespace Tests
             Assert.Equal(0, Dali.daliout1_linkdefault);
         }
 
+        // Two callers queue a frame at the same time: each one the bus layer reports sent is answered.
+        [Fact]
+        public void ConcurrentSendsAreEachAnswered()
+        {
+            for (int i = 0; i < 400; i++)
+            {
+                bool version = false;
+                UC.versionenabled = false;
+                Dali.daliout1_reinitflagpxa();
+                Barrier b = new Barrier(2);
+                Thread t = new Thread(() => { b.SignalAndWait(); version = I2C.UCsendcmd(I2C.I2C_UCCMD_SYSTEM_VERSION, new byte[1], 0); });
+                t.Start();
+                b.SignalAndWait();
+                byte test = Dali.daliout1_test(50);
+                t.Join();
+                if (version) WaitFor(() => UC.versionenabled);
+                Assert.NotEqual(3, test);
+                Assert.Equal(version, UC.versionenabled);
+            }
+        }
+
+        // The bus thread serves the KNX buffers as it does the RTC ones; no KNX device answers on this board.
+        [Fact]
+        public void KnxCallsReturn()
+        {
+            int got = 0;
+            Thread t = new Thread(() => { I2C.KNXsend(new byte[] { 1, 2 }, 2); got = I2C.KNXrec(new byte[4], 4); }) { IsBackground = true };
+            t.Start();
+            Assert.True(t.Join(2000));
+            Assert.Equal(-1, got);
+        }
+
         // Sydney (33°52' S, 151°12' E; east is negative) at UTC+10 on the December solstice: the long day of
         // the southern summer, sunrise about 04:42 and sunset about 19:06.
         [Fact]

@@ -80,6 +80,7 @@ namespace Plant
 		static byte m_I2C_RTCbufferreceivedlength = 0;
 		static byte m_I2C_RTCbufferrecOffsetdata = 0;
 		static int m_I2C_RTCrecerror = 0;
+		static bool m_I2C_RTCsendstatus = true;
 
 		private const byte I2C_NOADR = (byte)0xFF;
 
@@ -95,7 +96,7 @@ namespace Plant
 		/// <summary>
 		/// Bus loop, run every 2 ms. The microcontroller exchange goes first. RTC traffic runs only
 		/// when mccbusy is still true, which means no microcontroller read or write happened in
-		/// this pass. KNX buffers are never serviced here, so KNXsend and KNXrec wait forever.
+		/// this pass, and KNX traffic the same way when no RTC transfer happened either.
 		/// </summary>
 		private void I2C_task1()
 		{
@@ -154,18 +155,17 @@ namespace Plant
 						pxa_masterrequest = true;
 						while (!IO.GetMccI2CCtrl()) { }      //wait mcc answer ( mcc now have released token) 
 						// The microcontroller may raise its read request while the token is being
-						// handed over. In that case the write is skipped, but the send length is
-						// still cleared, so the frame is dropped silently. UCsendcmd returns true
-						// anyway.
+						// handed over. In that case the write is skipped and the frame stays queued:
+						// its request is read first, then the frame is sent on a later pass.
 						if (!IO.GetMccI2CAskToBeRead()) //not MCC ask yet ...
 						{
 							IO.SetPXAI2CCtrl(false);
 							pxa_masterrequest = false;
 							while (IO.GetMccI2CCtrl() == true) { }      //wait mcc relase i2c 
 							I2CWrite(I2C_UC_ADR, m_I2C_UCbuffersend, m_I2C_UCbuffersendlength);
+							m_I2C_UCbuffersendlength = 0; // i2c synchronous = > the buffer are now free
 						}
 
-						m_I2C_UCbuffersendlength = 0; // i2c synchronous = > the buffer are now free
 						mccbusy = false;
 					}
 
@@ -181,7 +181,7 @@ namespace Plant
 					{
 						if (m_I2C_RTCbuffersendlength != 0)
 						{
-							I2CWrite(I2C_RTC_ADR, m_I2C_RTCbuffersend, m_I2C_RTCbuffersendlength);
+							m_I2C_RTCsendstatus = I2CWrite(I2C_RTC_ADR, m_I2C_RTCbuffersend, m_I2C_RTCbuffersendlength);
 							m_I2C_RTCbuffersendlength = 0;
 							mccbusy = false;
 
@@ -205,6 +205,35 @@ namespace Plant
 							// Clearing the wanted length makes this a one-shot request, so the
 							// next pass does not read again.
 							m_I2C_RTCbufferrecwaitedlength = 0;
+						}
+					}
+				}
+
+				if (mccbusy)
+				{
+					lock (m_I2C_KNXTasklocker)
+					{
+						if (m_I2C_KNXbuffersendlength != 0)
+						{
+							I2CWrite(I2C_KNX_ADR, m_I2C_KNXbuffersend, m_I2C_KNXbuffersendlength);
+							m_I2C_KNXbuffersendlength = 0;
+							mccbusy = false;
+						}
+
+						if ((mccbusy) && (m_I2C_KNXbufferrecwaitedlength != 0))
+						{
+							error = I2CReadwithAdress(I2C_KNX_ADR, m_I2C_KNXbufferrecOffsetdata, m_I2C_KNXbufferrec, m_I2C_KNXbufferrecwaitedlength);
+							if (error == true)
+							{
+								m_I2C_KNXbufferreceivedlength = m_I2C_KNXbufferrecwaitedlength;
+								m_I2C_KNXrecerror = 0;
+							}
+							else
+							{
+								m_I2C_KNXbufferreceivedlength = 0;
+								m_I2C_KNXrecerror = -1;
+							}
+							m_I2C_KNXbufferrecwaitedlength = 0;
 						}
 					}
 				}
@@ -261,14 +290,7 @@ namespace Plant
 		public static bool UCsendcmd(UInt16 cmd, byte[] data, byte datalength)
 		{
 			// The limit keeps datalength + 3 within the 255-byte buffer and within a byte.
-			if (datalength >= 254)
-			{
-				return false;
-			}
-
-			// This busy check is made before taking the locks. When a frame is already queued, the
-			// call returns false instead of waiting.
-			if (m_I2C_UCbuffersendlength != 0)
+			if (datalength >= 253)
 			{
 				return false;
 			}
@@ -277,6 +299,13 @@ namespace Plant
 			{
 				lock (m_I2C_UCTasklocker)
 				{
+					// This busy check is made under the locks. When a frame is already queued, the
+					// call returns false instead of waiting.
+					if (m_I2C_UCbuffersendlength != 0)
+					{
+						return false;
+					}
+
 					byte[] tabcmd = BitConverter.GetBytes(cmd);
 					m_I2C_UCbuffersend[0] = (byte)(2 + datalength);
 					m_I2C_UCbuffersend[1] = tabcmd[0];
@@ -469,10 +498,11 @@ namespace Plant
 
 		/// <summary>
 		/// Only the bus thread sends this buffer. The call returns once the bus thread clears the
-		/// length, and it returns true whether or not the write succeeded.
+		/// length, and it returns whether the write succeeded.
 		/// </summary>
 		public static bool RTCsend(byte[] myData, byte length)
 		{
+			bool sent;
 
 
 			lock (m_I2C_RTClocker)
@@ -491,8 +521,9 @@ namespace Plant
 				{
 					System.Threading.Thread.Sleep(0);
 				}
+				sent = m_I2C_RTCsendstatus;
 			}
-			return true;
+			return sent;
 		}
 
 
