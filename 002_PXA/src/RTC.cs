@@ -78,8 +78,7 @@ namespace Plant
 			}
 
 			// BCD decode: for example 0x59 gives 5*10 + 9 = 59. Out-of-range fields are reset
-			// below. Day is not checked against the month, so 31 February would make DateTime
-			// throw.
+			// below, the day also against the length of its month (31 February gives day 1).
 			int sec = (((m_data[0] & 0x70) >> 4) * 10) + (m_data[0] & 0x0F);
 			int minute = (((m_data[1] & 0x70) >> 4) * 10) + (m_data[1] & 0x0F);
 			int hour = (((m_data[2] & 0x30) >> 4) * 10) + (m_data[2] & 0x0F);
@@ -108,6 +107,11 @@ namespace Plant
 			if ((month < 1) || (month > 12))
 			{
 				month = 1;
+			}
+
+			if (day > DateTime.DaysInMonth(year, month))
+			{
+				day = 1;
 			}
 
 
