@@ -79,6 +79,28 @@ namespace Tests
             }
         }
 
+        // A query and a frame without answer sent at the same time on line 1 (the web pages and the main loop):
+        // the query is answered for itself (a level, never the 0xFFFF of the other frame's ballast query).
+        [Fact]
+        public void ConcurrentDaliFramesStayApart()
+        {
+            ushort[] rec = new ushort[1];
+            for (int i = 0; i < 200; i++)
+            {
+                byte sent = 0;
+                Dali.daliout1_reinitflagpxa();
+                Barrier b = new Barrier(2);
+                Thread t = new Thread(() => { b.SignalAndWait(); sent = Dali.daliout1sendframe_withanswer(new ushort[] { 0x01A0 }, 1); });
+                t.Start();
+                b.SignalAndWait();
+                Dali.daliout1sendframe_noanswer(new ushort[] { 0x0391 }, 1);
+                t.Join();
+                rec[0] = 0;
+                if (sent != 0) WaitFor(() => Dali.daliout1recframe(ref rec) != 0);
+                Assert.NotEqual(0xFFFF, rec[0]);
+            }
+        }
+
         // The bus thread serves the KNX buffers as it does the RTC ones; no KNX device answers on this board.
         [Fact]
         public void KnxCallsReturn()

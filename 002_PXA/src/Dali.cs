@@ -153,11 +153,14 @@ namespace Plant
         {
             // Returns 1 when the helper accepted the setting, and 0 when busy or when the send
             // failed.
-            if (m_isdaliout1sendbusy != 0) return 0;
-            m_daliout1_senddata_i2cbuffer[0] = OnOff;
+            lock (m_daliout1_locker)
+            {
+                if (m_isdaliout1sendbusy != 0) return 0;
+                m_daliout1_senddata_i2cbuffer[0] = OnOff;
 
-            if (I2C.UCsendcmd(512, m_daliout1_senddata_i2cbuffer, sizeof(byte)))
-                return 1;
+                if (I2C.UCsendcmd(512, m_daliout1_senddata_i2cbuffer, sizeof(byte)))
+                    return 1;
+            }
 
             return 0;
         }
@@ -209,14 +212,17 @@ namespace Plant
             // within a byte.
             if (nbcmd >= DALI_CMDBUFFERSIZE) return 0;
             if (nbcmd == 0) return 0;
-            if (m_isdaliout1sendbusy != 0) return 0;
+            lock (m_daliout1_locker)
+            {
+                if (m_isdaliout1sendbusy != 0) return 0;
 
-            m_daliout1_senddata_i2cbuffer[0] = nbcmd;
-            // Copies nbcmd 16-bit commands as 2*nbcmd bytes after the count byte. For example, 3
-            // commands send 7 bytes.
-            Buffer.BlockCopy(cmd, 0, m_daliout1_senddata_i2cbuffer, 1, nbcmd * 2);
-            if (I2C.UCsendcmd(513, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
-                return nbcmd;
+                m_daliout1_senddata_i2cbuffer[0] = nbcmd;
+                // Copies nbcmd 16-bit commands as 2*nbcmd bytes after the count byte. For example, 3
+                // commands send 7 bytes.
+                Buffer.BlockCopy(cmd, 0, m_daliout1_senddata_i2cbuffer, 1, nbcmd * 2);
+                if (I2C.UCsendcmd(513, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                    return nbcmd;
+            }
 
             return 0;
         }
@@ -232,16 +238,19 @@ namespace Plant
         {
             if (nbcmd >= DALI_CMDBUFFERSIZE) return 0;
             if (nbcmd == 0) return 0;
-            if (m_isdaliout1sendbusy != 0) return 0;
-
-            m_daliout1_senddata_i2cbuffer[0] = nbcmd;
-            Buffer.BlockCopy(cmd, 0, m_daliout1_senddata_i2cbuffer, 1, nbcmd * 2);
-            if (I2C.UCsendcmd(514, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+            lock (m_daliout1_locker)
             {
-                // Marks the line busy until the answer is read or the flags are reset. Without
-                // that reset, every later send on this line returns 0.
-                m_isdaliout1sendbusy = nbcmd;
-                return nbcmd;
+                if (m_isdaliout1sendbusy != 0) return 0;
+
+                m_daliout1_senddata_i2cbuffer[0] = nbcmd;
+                Buffer.BlockCopy(cmd, 0, m_daliout1_senddata_i2cbuffer, 1, nbcmd * 2);
+                if (I2C.UCsendcmd(514, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                {
+                    // Marks the line busy until the answer is read or the flags are reset. Without
+                    // that reset, every later send on this line returns 0.
+                    m_isdaliout1sendbusy = nbcmd;
+                    return nbcmd;
+                }
             }
 
             return 0;
@@ -301,11 +310,14 @@ namespace Plant
         //Send values from PXA to dali
         public static byte daliout2sendconf(byte OnOff)
         {
-            if (m_isdaliout2sendbusy != 0) return 0;
-            m_daliout2_senddata_i2cbuffer[0] = OnOff;
+            lock (m_daliout2_locker)
+            {
+                if (m_isdaliout2sendbusy != 0) return 0;
+                m_daliout2_senddata_i2cbuffer[0] = OnOff;
 
-            if (I2C.UCsendcmd(768, m_daliout2_senddata_i2cbuffer, sizeof(byte)))
-                return 1;
+                if (I2C.UCsendcmd(768, m_daliout2_senddata_i2cbuffer, sizeof(byte)))
+                    return 1;
+            }
 
             return 0;
         }
@@ -348,12 +360,15 @@ namespace Plant
         {
             if (nbcmd >= DALI_CMDBUFFERSIZE) return 0;
             if (nbcmd == 0) return 0;
-            if (m_isdaliout2sendbusy != 0) return 0;
+            lock (m_daliout2_locker)
+            {
+                if (m_isdaliout2sendbusy != 0) return 0;
 
-            m_daliout2_senddata_i2cbuffer[0] = nbcmd;
-            Buffer.BlockCopy(cmd, 0, m_daliout2_senddata_i2cbuffer, 1, nbcmd * 2);
-            if (I2C.UCsendcmd(769, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
-                return nbcmd;
+                m_daliout2_senddata_i2cbuffer[0] = nbcmd;
+                Buffer.BlockCopy(cmd, 0, m_daliout2_senddata_i2cbuffer, 1, nbcmd * 2);
+                if (I2C.UCsendcmd(769, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                    return nbcmd;
+            }
 
             return 0;
         }
@@ -370,14 +385,17 @@ namespace Plant
             // busy until the answer is read or the flags are reset.
             if (nbcmd >= DALI_CMDBUFFERSIZE) return 0;
             if (nbcmd == 0) return 0;
-            if (m_isdaliout2sendbusy != 0) return 0;
-
-            m_daliout2_senddata_i2cbuffer[0] = nbcmd;
-            Buffer.BlockCopy(cmd, 0, m_daliout2_senddata_i2cbuffer, 1, nbcmd * 2);
-            if (I2C.UCsendcmd(770, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+            lock (m_daliout2_locker)
             {
-                m_isdaliout2sendbusy = nbcmd;
-                return nbcmd;
+                if (m_isdaliout2sendbusy != 0) return 0;
+
+                m_daliout2_senddata_i2cbuffer[0] = nbcmd;
+                Buffer.BlockCopy(cmd, 0, m_daliout2_senddata_i2cbuffer, 1, nbcmd * 2);
+                if (I2C.UCsendcmd(770, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                {
+                    m_isdaliout2sendbusy = nbcmd;
+                    return nbcmd;
+                }
             }
 
             return 0;

@@ -48,13 +48,16 @@ namespace Plant
             // Layout is index, count, then datanb bytes, so datanb may be at most 242 for 244
             // bytes in total.
             if (datanb + 2 > DMX_CMDBUFFERSIZE) return 0;
-            if (m_isdmxsendbusy != 0) return 0;
+            lock (m_dmx_locker)
+            {
+                if (m_isdmxsendbusy != 0) return 0;
 
-            m_dmx_senddata_i2cbuffer[0] = index;
-            m_dmx_senddata_i2cbuffer[1] = datanb;
-            Buffer.BlockCopy(data, 0, m_dmx_senddata_i2cbuffer, 2, datanb);
-            if (I2C.UCsendcmd(1281, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
-                return datanb;
+                m_dmx_senddata_i2cbuffer[0] = index;
+                m_dmx_senddata_i2cbuffer[1] = datanb;
+                Buffer.BlockCopy(data, 0, m_dmx_senddata_i2cbuffer, 2, datanb);
+                if (I2C.UCsendcmd(1281, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
+                    return datanb;
+            }
 
             return 0;
         }
@@ -62,13 +65,16 @@ namespace Plant
         public static byte dmxsend_confgroups(byte index, byte[] data, byte datanb)
         {
             if (datanb + 2 > DMX_CMDBUFFERSIZE) return 0;
-            if (m_isdmxsendbusy != 0) return 0;
+            lock (m_dmx_locker)
+            {
+                if (m_isdmxsendbusy != 0) return 0;
 
-            m_dmx_senddata_i2cbuffer[0] = index;
-            m_dmx_senddata_i2cbuffer[1] = datanb;
-            Buffer.BlockCopy(data, 0, m_dmx_senddata_i2cbuffer, 2, datanb);
-            if (I2C.UCsendcmd(1282, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
-                return datanb;
+                m_dmx_senddata_i2cbuffer[0] = index;
+                m_dmx_senddata_i2cbuffer[1] = datanb;
+                Buffer.BlockCopy(data, 0, m_dmx_senddata_i2cbuffer, 2, datanb);
+                if (I2C.UCsendcmd(1282, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
+                    return datanb;
+            }
 
             return 0;
 
@@ -76,28 +82,34 @@ namespace Plant
 
         public static byte dmxsend_groupsvalues(byte[] dataprog, byte[] groupsvalue)
         {
-            if (m_isdmxsendbusy != 0) return 0;
+            lock (m_dmx_locker)
+            {
+                if (m_isdmxsendbusy != 0) return 0;
 
-            // Sends 12 bytes from dataprog followed by 90 group values, 102 bytes in total. Both
-            // arrays must be at least that long or BlockCopy throws.
-            Buffer.BlockCopy(dataprog, 0, m_dmx_senddata_i2cbuffer, 0, 12);
-            Buffer.BlockCopy(groupsvalue, 0, m_dmx_senddata_i2cbuffer, 12, DMX_GROUPSNB);
-            if (I2C.UCsendcmd(1283, m_dmx_senddata_i2cbuffer, (byte)( 12 + DMX_GROUPSNB)))
-                    return 1;
+                // Sends 12 bytes from dataprog followed by 90 group values, 102 bytes in total. Both
+                // arrays must be at least that long or BlockCopy throws.
+                Buffer.BlockCopy(dataprog, 0, m_dmx_senddata_i2cbuffer, 0, 12);
+                Buffer.BlockCopy(groupsvalue, 0, m_dmx_senddata_i2cbuffer, 12, DMX_GROUPSNB);
+                if (I2C.UCsendcmd(1283, m_dmx_senddata_i2cbuffer, (byte)( 12 + DMX_GROUPSNB)))
+                        return 1;
+            }
             return 0;
         }
 
         public static byte dmxsend_channelsvalues(byte startcode, byte[] dataprog, byte[] channelsvalue)
         {
-            if (m_isdmxsendbusy != 0) return 0;
+            lock (m_dmx_locker)
+            {
+                if (m_isdmxsendbusy != 0) return 0;
 
-            // Layout is start code, 27 bytes from dataprog, then 216 channel values: 244 bytes,
-            // which still fits the byte length.
-            m_dmx_senddata_i2cbuffer[0] = startcode;
-            Buffer.BlockCopy(dataprog, 0, m_dmx_senddata_i2cbuffer, 1, 27);
-            Buffer.BlockCopy(channelsvalue, 0, m_dmx_senddata_i2cbuffer, 28, DMX_CHANNELSNB);
-            if (I2C.UCsendcmd(1284, m_dmx_senddata_i2cbuffer, (byte)(28 + DMX_CHANNELSNB)))
-                return 1;
+                // Layout is start code, 27 bytes from dataprog, then 216 channel values: 244 bytes,
+                // which still fits the byte length.
+                m_dmx_senddata_i2cbuffer[0] = startcode;
+                Buffer.BlockCopy(dataprog, 0, m_dmx_senddata_i2cbuffer, 1, 27);
+                Buffer.BlockCopy(channelsvalue, 0, m_dmx_senddata_i2cbuffer, 28, DMX_CHANNELSNB);
+                if (I2C.UCsendcmd(1284, m_dmx_senddata_i2cbuffer, (byte)(28 + DMX_CHANNELSNB)))
+                    return 1;
+            }
             return 0;
         }
 
