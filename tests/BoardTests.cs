@@ -47,5 +47,81 @@ namespace Tests
             Assert.Equal(new ushort[] { 0, 0, 0xFF42, 0, 0, 0xFFFE }, rec);
             Assert.Equal(0, Dali.m_isdaliout1sendbusy);
         }
+
+        // The link check of line 1 waits for its own report: the link state the test reported stays as it was.
+        [Fact]
+        public void DaliCheckKeepsTheTestReport()
+        {
+            Dali.daliout1_reinitflagpxa();
+            Assert.Equal(0, Dali.daliout1_test(50));
+            Dali.daliout1_check(5);
+            Assert.Equal(0, Dali.daliout1_linkdefault);
+        }
+
+        // Two callers queue a frame at the same time: each one the bus layer reports sent is answered.
+        [Fact]
+        public void ConcurrentSendsAreEachAnswered()
+        {
+            for (int i = 0; i < 400; i++)
+            {
+                bool version = false;
+                UC.versionenabled = false;
+                Dali.daliout1_reinitflagpxa();
+                Barrier b = new Barrier(2);
+                Thread t = new Thread(() => { b.SignalAndWait(); version = I2C.UCsendcmd(I2C.I2C_UCCMD_SYSTEM_VERSION, new byte[1], 0); });
+                t.Start();
+                b.SignalAndWait();
+                byte test = Dali.daliout1_test(50);
+                t.Join();
+                if (version) WaitFor(() => UC.versionenabled);
+                Assert.NotEqual(3, test);
+                Assert.Equal(version, UC.versionenabled);
+            }
+        }
+
+        // A query and a frame without answer sent at the same time on line 1 (the web pages and the main loop):
+        // the query is answered for itself (a level, never the 0xFFFF of the other frame's ballast query).
+        [Fact]
+        public void ConcurrentDaliFramesStayApart()
+        {
+            ushort[] rec = new ushort[1];
+            for (int i = 0; i < 200; i++)
+            {
+                byte sent = 0;
+                Dali.daliout1_reinitflagpxa();
+                Barrier b = new Barrier(2);
+                Thread t = new Thread(() => { b.SignalAndWait(); sent = Dali.daliout1sendframe_withanswer(new ushort[] { 0x01A0 }, 1); });
+                t.Start();
+                b.SignalAndWait();
+                Dali.daliout1sendframe_noanswer(new ushort[] { 0x0391 }, 1);
+                t.Join();
+                rec[0] = 0;
+                if (sent != 0) WaitFor(() => Dali.daliout1recframe(ref rec) != 0);
+                Assert.NotEqual(0xFFFF, rec[0]);
+            }
+        }
+
+        // The bus thread serves the KNX buffers as it does the RTC ones; no KNX device answers on this board.
+        [Fact]
+        public void KnxCallsReturn()
+        {
+            int got = 0;
+            Thread t = new Thread(() => { I2C.KNXsend(new byte[] { 1, 2 }, 2); got = I2C.KNXrec(new byte[4], 4); }) { IsBackground = true };
+            t.Start();
+            Assert.True(t.Join(2000));
+            Assert.Equal(-1, got);
+        }
+
+        // Sydney (33°52' S, 151°12' E; east is negative) at UTC+10 on the December solstice: the long day of
+        // the southern summer, sunrise about 04:42 and sunset about 19:06.
+        [Fact]
+        public void SouthernSummerSolstice()
+        {
+            DateTime date = new DateTime(2031, 12, 21);
+            ASTROSUNTIME sun = new ASTROSUNTIME();
+            astro.astrocalc(-(33 * 60 + 52), -(151 * 60 + 12), 10, ref date, ref sun);
+            Assert.InRange(60 * sun.risehour + sun.risemin, 4 * 60 + 32, 4 * 60 + 52);
+            Assert.InRange(60 * sun.downhour + sun.downmin, 18 * 60 + 56, 19 * 60 + 16);
+        }
     }
 }
