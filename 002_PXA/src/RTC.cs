@@ -137,10 +137,13 @@ namespace Plant
 		/// <summary>
 		/// Builds the register write: byte 0 is the register address, then a 0 byte and the BCD
 		/// fields. Each value becomes (v/10)&lt;&lt;4 | v%10, so 45 becomes 0x45. The year is
-		/// stored minus 2000, so years before 2000 or after 2099 do not fit.
+		/// stored minus 2000, so years before 2000 or after 2099 do not fit. The clock reads are held
+		/// off until the chip is written, so a read under way cannot bring the old time back.
 		/// </summary>
 		public static void SetTime(System.DateTime date)
 		{
+			lock (RTC_initlocker)
+			{
 			lock (m_RTC_locker)
 			{
 				m_RTCdate = date;
@@ -177,6 +180,7 @@ namespace Plant
 			temp = ((temp / 10) << 4) + (temp % 10);
 			data[8] = (byte)(temp);
 			I2C.RTCsend(data, 9);
+			}
 		}
 
 		/// <summary>
