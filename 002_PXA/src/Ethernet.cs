@@ -134,9 +134,9 @@ namespace Plant
             
             k = 5;
 
-            // Missing value gives 0xFF. Anything above 1 is forced to 1 and written back, so
+            // Missing value or key gives 0xFF. Anything above 1 is forced to 1 and written back, so
             // IPmode ends as 0 or 1.
-            IPmode = (int)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "EnableDHCP", 0xFF);
+            IPmode = (int)(Registry.GetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "EnableDHCP", 0xFF) ?? 0xFF);
             
             if (IPmode > 1) 
             { 
@@ -169,7 +169,7 @@ namespace Plant
 
             // Any nonzero or missing AutoCfg forces a write; recparameters then stores 0, so the
             // next start only rewrites if a value is missing again.
-            if ((int)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "AutoCfg", 0xFF) != 0)
+            if ((int)(Registry.GetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "AutoCfg", 0xFF) ?? 0xFF) != 0)
             {
                 writein = true;
             }
