@@ -335,10 +335,10 @@ namespace Plant
             switch (ihmpgm_level)
             {
                 case 0:
-                    // Step 0 runs without showing anything. It takes the first resolved address of
-                    // this host for display and snapshots the stored settings as editing copies.
+                    // Step 0 runs without showing anything. It takes the first resolved IPv4 address
+                    // of this host for display and snapshots the stored settings as editing copies.
                     IPHostEntry host=Dns.GetHostEntry(Dns.GetHostName());
-                    System.Buffer.BlockCopy(host.AddressList[0].GetAddressBytes(),0,IPcurrentadrbytes,0,host.AddressList[0].GetAddressBytes().Length);
+                    foreach (IPAddress adr in host.AddressList) if (adr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) { System.Buffer.BlockCopy(adr.GetAddressBytes(),0,IPcurrentadrbytes,0,4); break; }
                    //get current parameters
                     System.Buffer.BlockCopy(Ethernet.IPadrdefaultBytes, 0, IPadrdefaultBytes, 0, 4);
                     System.Buffer.BlockCopy(Ethernet.IPmaskBytes, 0, IPmaskBytes, 0, 4);
