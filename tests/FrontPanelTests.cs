@@ -275,6 +275,34 @@ namespace Tests
         }
 
         [Fact]
+        public void DaliBroadcastFailureLevelAndGroupKeepTheirOwnValues()
+        {
+            try
+            {
+                Open("DA1 NOKs");
+                Key(0);
+                Press(Minus);
+                Press(Rec);
+                Press(Plus);
+                string level = Lcd(1);
+                Press(Esc);
+                Key(0);
+                Assert.Equal("@XX:    " + level, Lcd(0) + Lcd(1));
+                Assert.Equal(0xFF00 | int.Parse(level.Substring(5)), Dali1(0x01A0)[0]);
+                Press(Esc);
+                Open("DA1 Grps");
+                Key(0);
+                Press(Minus);
+                Press(Rec);
+                Assert.Equal("@XX:    GR = -- ", Lcd(0) + Lcd(1));
+                Press(Plus);
+                Press(Rec);
+                Assert.Equal(new ushort[] { 0xFF01, 0xFF00 }, Dali1(0x03C0, 0x03C1));
+            }
+            finally { Dali1(0xFF70, 0x0160, 0x0361, 0x0562, 0x0763, 0xFE00); }
+        }
+
+        [Fact]
         public void DmxTestReachesTheLastChannel()
         {
             Open("DMX TEST");

@@ -2210,14 +2210,14 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                         else
                         {
                             ihm_strtolcdafflinebytes(0, 0, "@XX:    ");
-                            ihm_strtolcdafflinebytes(1, 0, "NOK =" + dali_broadcastvalue.ToString("000"));
+                            ihm_strtolcdafflinebytes(1, 0, "NOK =" + dali_valuebroadcast.ToString("000"));
                             //update to rampdtr to value adress
                             dalidatasend[0] = 0xA300;
                             dalidatasend[1] = 0xFF2E;
                             dalidatasend[2] = 0xFF2E;
                           
                             byte2Array[1] = 254 ;
-                            byte2Array[0] = dali_broadcastvalue;
+                            byte2Array[0] = dali_valuebroadcast;
                             dalidatasend[3] = System.BitConverter.ToUInt16(byte2Array, 0);
                             byte dans = ihmpgm_dalisendnoanswerdelegate(dalidatasend, 4);
                             Thread.Sleep(100);
@@ -2514,7 +2514,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
 
                             else
                             {
-                                if (dali_startadr_setgr >= 64) { dali_value = dali_valuebroadcast; dali_startadr_setgr = 64; ihm_strtolcdafflinebytes(0, 0, "@XX:    "); }
+                                if (dali_startadr_setgr >= 64) { dali_value = dali_broadcastvalue; dali_startadr_setgr = 64; ihm_strtolcdafflinebytes(0, 0, "@XX:    "); }
                                 else
                                 { ihm_strtolcdafflinebytes(0, 0, "@" + dali_startadr_setgr.ToString("00") + ":    "); }
 
@@ -2527,7 +2527,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                                 if (Ihm.ihm_keybBPSelect_Plus()) { dali_value++; if (dali_value > 16) dali_value = 0; }
                                 if (Ihm.ihm_keybBPLongMinus()) { if (dali_value > 0) dali_value--; else dali_value = 16; Thread.Sleep(200); }
                                 if (Ihm.ihm_keybBPMinus()) { if (dali_value > 0) dali_value--; else dali_value = 16; }
-                                if (dali_startadr_setgr >= 64) dali_valuebroadcast = dali_value;
+                                if (dali_startadr_setgr >= 64) dali_broadcastvalue = dali_value;
                                 if (Ihm.ihm_keybBPRec())
                                 {
                                     byte dans;
