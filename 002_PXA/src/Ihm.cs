@@ -1276,7 +1276,7 @@ namespace Plant
                     break;
                 case 1:
                     ihm_strtolcdafflinebytes(0, 0, "AUTO    ");
-                        ihm_strtolcdafflinebytes(0, 0, "RAZ OK ?");
+                        ihm_strtolcdafflinebytes(1, 0, "RAZ OK ?");
                     Ihm.ihm_affactualize(0, Ihm.ihm_lcdled1(), Ihm.ihm_lcdled2());
                     if (Ihm.ihm_keybEscape())
                     {
@@ -1507,7 +1507,7 @@ namespace Plant
                      //break all timeout
                       ihmpgm_handler = dali_returnhandler;//return to mother menu
                         ihmpgm_level = dali_returnlevel;
-                        break;
+                        return;
                     }
                     //update screen
                             ihm_strtolcdafflinebytes(1, 0, "NB@= " + dali_balnbdetect.ToString("D2") + " ");
@@ -1813,7 +1813,7 @@ public static void ihmpgm_dalitest()
                                     // byte, with 'X' at column 0 or 2 when the tested bits are
                                     // clear.
                                     if ((byte2Array[0]& 1) == 0) bufferlglcd[0] = (byte)'X'; //max
-                                    if ((byte2Array[0]& 3) == 0) bufferlglcd[2] = (byte)'X';//min
+                                    if ((byte2Array[0]& 2) == 0) bufferlglcd[2] = (byte)'X';//min
                                 }
                             }
                             else
