@@ -335,10 +335,10 @@ namespace Plant
             switch (ihmpgm_level)
             {
                 case 0:
-                    // Step 0 runs without showing anything. It takes the first resolved address of
-                    // this host for display and snapshots the stored settings as editing copies.
+                    // Step 0 runs without showing anything. It takes the first resolved IPv4 address
+                    // of this host for display and snapshots the stored settings as editing copies.
                     IPHostEntry host=Dns.GetHostEntry(Dns.GetHostName());
-                    System.Buffer.BlockCopy(host.AddressList[0].GetAddressBytes(),0,IPcurrentadrbytes,0,host.AddressList[0].GetAddressBytes().Length);
+                    foreach (IPAddress adr in host.AddressList) if (adr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) { System.Buffer.BlockCopy(adr.GetAddressBytes(),0,IPcurrentadrbytes,0,4); break; }
                    //get current parameters
                     System.Buffer.BlockCopy(Ethernet.IPadrdefaultBytes, 0, IPadrdefaultBytes, 0, 4);
                     System.Buffer.BlockCopy(Ethernet.IPmaskBytes, 0, IPmaskBytes, 0, 4);
@@ -1276,7 +1276,7 @@ namespace Plant
                     break;
                 case 1:
                     ihm_strtolcdafflinebytes(0, 0, "AUTO    ");
-                        ihm_strtolcdafflinebytes(0, 0, "RAZ OK ?");
+                        ihm_strtolcdafflinebytes(1, 0, "RAZ OK ?");
                     Ihm.ihm_affactualize(0, Ihm.ihm_lcdled1(), Ihm.ihm_lcdled2());
                     if (Ihm.ihm_keybEscape())
                     {
@@ -1507,7 +1507,7 @@ namespace Plant
                      //break all timeout
                       ihmpgm_handler = dali_returnhandler;//return to mother menu
                         ihmpgm_level = dali_returnlevel;
-                        break;
+                        return;
                     }
                     //update screen
                             ihm_strtolcdafflinebytes(1, 0, "NB@= " + dali_balnbdetect.ToString("D2") + " ");
@@ -1813,7 +1813,7 @@ public static void ihmpgm_dalitest()
                                     // byte, with 'X' at column 0 or 2 when the tested bits are
                                     // clear.
                                     if ((byte2Array[0]& 1) == 0) bufferlglcd[0] = (byte)'X'; //max
-                                    if ((byte2Array[0]& 3) == 0) bufferlglcd[2] = (byte)'X';//min
+                                    if ((byte2Array[0]& 2) == 0) bufferlglcd[2] = (byte)'X';//min
                                 }
                             }
                             else
@@ -2210,14 +2210,14 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                         else
                         {
                             ihm_strtolcdafflinebytes(0, 0, "@XX:    ");
-                            ihm_strtolcdafflinebytes(1, 0, "NOK =" + dali_broadcastvalue.ToString("000"));
+                            ihm_strtolcdafflinebytes(1, 0, "NOK =" + dali_valuebroadcast.ToString("000"));
                             //update to rampdtr to value adress
                             dalidatasend[0] = 0xA300;
                             dalidatasend[1] = 0xFF2E;
                             dalidatasend[2] = 0xFF2E;
                           
                             byte2Array[1] = 254 ;
-                            byte2Array[0] = dali_broadcastvalue;
+                            byte2Array[0] = dali_valuebroadcast;
                             dalidatasend[3] = System.BitConverter.ToUInt16(byte2Array, 0);
                             byte dans = ihmpgm_dalisendnoanswerdelegate(dalidatasend, 4);
                             Thread.Sleep(100);
@@ -2514,7 +2514,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
 
                             else
                             {
-                                if (dali_startadr_setgr >= 64) { dali_value = dali_valuebroadcast; dali_startadr_setgr = 64; ihm_strtolcdafflinebytes(0, 0, "@XX:    "); }
+                                if (dali_startadr_setgr >= 64) { dali_value = dali_broadcastvalue; dali_startadr_setgr = 64; ihm_strtolcdafflinebytes(0, 0, "@XX:    "); }
                                 else
                                 { ihm_strtolcdafflinebytes(0, 0, "@" + dali_startadr_setgr.ToString("00") + ":    "); }
 
@@ -2527,7 +2527,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                                 if (Ihm.ihm_keybBPSelect_Plus()) { dali_value++; if (dali_value > 16) dali_value = 0; }
                                 if (Ihm.ihm_keybBPLongMinus()) { if (dali_value > 0) dali_value--; else dali_value = 16; Thread.Sleep(200); }
                                 if (Ihm.ihm_keybBPMinus()) { if (dali_value > 0) dali_value--; else dali_value = 16; }
-                                if (dali_startadr_setgr >= 64) dali_valuebroadcast = dali_value;
+                                if (dali_startadr_setgr >= 64) dali_broadcastvalue = dali_value;
                                 if (Ihm.ihm_keybBPRec())
                                 {
                                     byte dans;
