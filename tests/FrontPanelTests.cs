@@ -293,6 +293,7 @@ namespace Tests
                 Open("DA1 Grps");
                 Key(0);
                 Press(Minus);
+                Assert.Equal("@XX:    Gr = ?X ", Lcd(0) + Lcd(1)); // the gear are in several groups
                 Press(Rec);
                 Assert.Equal("@XX:    GR = -- ", Lcd(0) + Lcd(1));
                 Press(Plus);

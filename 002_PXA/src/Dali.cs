@@ -454,9 +454,9 @@ namespace Plant
             ushort[] dalirec = new ushort[2];
             byte[] b = new byte[2];
             
-            // Both tests compare with the upper bound, so only codes 0xFD to 0xFF are rejected
-            // here.
-            if (daliadrcode >= 0xA0 && daliadrcode >= 0xFD) return 8*DALI_CMDBUFFERSIZE;
+            // The special command codes 0xA0 to 0xFD are rejected here; short, group and broadcast
+            // addresses are asked.
+            if (daliadrcode >= 0xA0 && daliadrcode <= 0xFD) return 8*DALI_CMDBUFFERSIZE;
 
             // b[0] holds the query code and b[1] the address code with its lowest bit forced to 1.
             // Both queries go in one 2-command frame.
