@@ -119,12 +119,12 @@ namespace Tests
             {
                 Program.counters.RAZ();
                 Program.counters.timecounter = 201;
-                Program.counters.counter[89, Program.Counters.VALUE_OFFSET + 254] = 7;
+                Program.counters.counter[105, Program.Counters.VALUE_OFFSET + 254] = 7;   // DMX group 90, counted in row 16 + 89
                 Program.counters.loadtofile();
                 Program.counters.RAZ();
                 Program.counters.initfromfile();
                 Assert.Equal(201UL, Program.counters.timecounter);
-                Assert.Equal(7UL, Program.counters.counter[89, Program.Counters.VALUE_OFFSET + 254]);
+                Assert.Equal(7UL, Program.counters.counter[105, Program.Counters.VALUE_OFFSET + 254]);
             }
             finally
             {

@@ -116,6 +116,8 @@ namespace SelroVik
                 int gri;
                 int i;
                 int j = 0;
+                // Without DALI1, the columns start at row 16, where the DMX groups are counted.
+                int rowbase = Program.MODULO_DALI1 ? 0 : 16;
                 int k = 0;
 
 
@@ -184,7 +186,7 @@ namespace SelroVik
                     for (gri = 0; gri < j; gri++)
                     {
                         this.strbuilder.Append(fielddelimiter);
-                        this.strbuilder.Append(this.counter[gri, 0].ToString());
+                        this.strbuilder.Append(this.counter[rowbase + gri, 0].ToString());
                     }
                     this.strbuilder.Append(Environment.NewLine);
 
@@ -194,7 +196,7 @@ namespace SelroVik
                     for (gri = 0; gri < j; gri++)
                     {
                         this.strbuilder.Append(fielddelimiter);
-                        this.strbuilder.Append(this.counter[gri, 1].ToString());
+                        this.strbuilder.Append(this.counter[rowbase + gri, 1].ToString());
                     }
                     this.strbuilder.Append(Environment.NewLine);
 
@@ -207,7 +209,7 @@ namespace SelroVik
                         for (gri = 0; gri < j; gri++)
                         {
                             this.strbuilder.Append(fielddelimiter);
-                            this.strbuilder.Append(this.counter[gri, 1 + k].ToString());
+                            this.strbuilder.Append(this.counter[rowbase + gri, 1 + k].ToString());
                         }
                         this.strbuilder.Append(Environment.NewLine);
                     }
@@ -220,7 +222,7 @@ namespace SelroVik
                             for (gri = 0; gri < j; gri++)
                             {
                                 this.strbuilder.Append(fielddelimiter);
-                                this.strbuilder.Append(this.counter[gri, 256 + k - 1].ToString());
+                                this.strbuilder.Append(this.counter[rowbase + gri, 256 + k - 1].ToString());
                             }
                             this.strbuilder.Append(Environment.NewLine);
                         }
@@ -251,6 +253,7 @@ namespace SelroVik
                 int i;
                 int j;
                 int k = 0;
+                int rowbase = Program.MODULO_DALI1 ? 0 : 16;    // as in loadtofile
 
                 // k is the number of group columns expected per row, using the same module order
                 // as loadtofile.
@@ -325,7 +328,7 @@ namespace SelroVik
                                     // Short lines leave the remaining groups untouched.
                                     for (j = 1; (j <= k) && (j < fields.Length); j++)
                                     {
-                                        Program.counters.counter[j - 1, i] = UInt64.Parse(fields[j]);
+                                        Program.counters.counter[rowbase + j - 1, i] = UInt64.Parse(fields[j]);
                                     }
                                 }
                             }
