@@ -28,7 +28,7 @@ namespace Tests
                 cp.data_sen.daliscene[n].getNameFromstr("S" + k); cp.data_se.daliscene[n].value[k] = (byte)(10 + k); cp.data_se.daliscene2[n].value[63 - k] = (byte)(20 + k);
                 cp.data_sen.proj[n].getNameFromstr("P" + k); cp.data.CPprojset.projtype[n] = (byte)k;
                 cp.data_sen.projtype[k].getNameFromstr("PT" + k); cp.data.CPprojset.projtypechannelsnb[k] = (byte)(k + 1);
-                cp.data_sen.projcolor[128 * k + 16 * k + 1].getNameFromstr("C" + k); cp.data.CPprojcolor[128 * k + 16 * k + 1].value[3] = (byte)(30 + k);
+                cp.data_sen.projcolor[32 * k + 16 * k + 1].getNameFromstr("C" + k); cp.data.CPprojcolor[32 * k + 16 * k + 1].value[3] = (byte)(30 + k);
                 cp.data_sen.capt[n].getNameFromstr("K" + k); cp.data.CPcaptarray.cpcapt[n].id = (byte)(k + 2);
                 cp.data_sen.amb[n].getNameFromstr("A" + k); cp.data.CPamb[n].prog = (ushort)(300 + k);
                 cp.data.CPamb[n].projvalid[0] = 9; cp.data.CPamb[n].proj[0] = (byte)(100 + k); cp.data.CPamb[n].proj[3] = (byte)(200 + k);
@@ -38,7 +38,7 @@ namespace Tests
                 cp.data_sen.cond[n].getNameFromstr("Q" + k); cp.data.CPcond[n].tforcage = (byte)(3 + k); cp.data.CPcond[n].projvalid[0] = 2;
                 for (int b = 0; b < 2; b++)
                 {
-                    ControllerConfig.CPCONDBASE cb = cp.data.CPcond[n].cbase[b];
+                    ControllerConfig.CPCONDBASE cb = cp.data.CPcond[n].cbase[2 * b];   // slot 1 left unused
                     cb.capt1 = (byte)((b == 0 ? 0x40 : 0x80) + 5 + k); cb.opnum = (byte)(b == 0 ? 0x23 : 0x30); cb.consigne1 = (byte)(10 + b);
                     cb.capt2 = (byte)(b == 0 ? 0x82 : 0); cb.consigne2 = (byte)(b == 0 ? 20 : 0); cb.modif = 1; cb.tfiltrage = (byte)(4 + b); cb.run.type = 20; cb.run.nb = (byte)(k + 1);
                 }

@@ -302,20 +302,21 @@ namespace SelroVik
             {
                 for (i = 0; i < cp.data.CPinfodata.projcolor16.nb; i++)
                 {
-                    // Colours are stored in blocks of 128 for each projector type. This NB is the
-                    // flat index, counted from 0 and not shifted by one. For example, type 2,
-                    // colour 5 gives NB 261. This layout assumes projcolor16.nb is no more than
-                    // 128.
-                    if (cp.data_sen.projcolor[128 * projtypenb + i].isvalidname())
+                    // Colours are written in blocks of 128 for each projector type. This NB is
+                    // counted from 0 and not shifted by one. For example, type 2, colour 5 gives
+                    // NB 261. The tables hold the colours of each type right after the previous
+                    // type's (proj_getindexcolor), and projcolor16.nb is no more than 128.
+                    int src = projtypenb * cp.data.CPinfodata.projcolor16.nb + i;
+                    if (cp.data_sen.projcolor[src].isvalidname())
                     {
                         // Each colour keeps four channel values, _0 to _3.
                         el.Add(new XElement("PROJCOLOR", new XAttribute("NB", 128 * projtypenb + i)));
                         eln = el.Descendants("PROJCOLOR").FirstOrDefault(q => (int)q.Attribute("NB") == 128 * projtypenb + i);
-                        eln.Add(new XAttribute("NAME", cp.data_sen.projcolor[128 * projtypenb + i].getNamestr()));
-                        eln.Add(new XAttribute("_0", cp.data.CPprojcolor[128 * projtypenb + i].value[0]));
-                        eln.Add(new XAttribute("_1", cp.data.CPprojcolor[128 * projtypenb + i].value[1]));
-                        eln.Add(new XAttribute("_2", cp.data.CPprojcolor[128 * projtypenb + i].value[2]));
-                        eln.Add(new XAttribute("_3", cp.data.CPprojcolor[128 * projtypenb + i].value[3]));
+                        eln.Add(new XAttribute("NAME", cp.data_sen.projcolor[src].getNamestr()));
+                        eln.Add(new XAttribute("_0", cp.data.CPprojcolor[src].value[0]));
+                        eln.Add(new XAttribute("_1", cp.data.CPprojcolor[src].value[1]));
+                        eln.Add(new XAttribute("_2", cp.data.CPprojcolor[src].value[2]));
+                        eln.Add(new XAttribute("_3", cp.data.CPprojcolor[src].value[3]));
                     }
                 }
             }

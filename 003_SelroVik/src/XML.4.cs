@@ -301,6 +301,22 @@ namespace SelroVik
             // it is. For example, 5 becomes 16, 16 stays 16, and 17 becomes 32.
             if ((cp.data.CPinfodata.projcolor16.nb & 0xFFF0) != cp.data.CPinfodata.projcolor16.nb)
                 cp.data.CPinfodata.projcolor16.nb = (UInt16)((cp.data.CPinfodata.projcolor16.nb & 0xFFF0) + 16);
+            // NB gives each projector type 128 places, while the tables hold the colours of each
+            // type right after the previous type's (proj_getindexcolor): the colours of the types
+            // after the first move down to their place, in increasing order so none is overwritten.
+            for (int n = 128; n < cp.data.CPprojcolor.Length; n++)
+            {
+                int dst = (n >> 7) * cp.data.CPinfodata.projcolor16.nb + (n & 127);
+                if (dst == n)
+                    continue;
+                if ((n & 127) < cp.data.CPinfodata.projcolor16.nb)
+                {
+                    cp.data.CPprojcolor[dst] = cp.data.CPprojcolor[n];
+                    cp.data_sen.projcolor[dst] = cp.data_sen.projcolor[n];
+                }
+                cp.data.CPprojcolor[n] = new ControllerConfig.CPPROJCOLOR();
+                cp.data_sen.projcolor[n] = new ControllerConfig.CPNAME();
+            }
             //CAPTS
             xml = XDoc.Element("MODULO").Element("CAPTS");
             // The sensor count is fixed at 1. CAPT entries 1 to 32 fill ID and MASK.
@@ -506,14 +522,14 @@ namespace SelroVik
                     for (int j = 0; j < 6; j++)
                     {
                         XElement cbase;
-                        // Descendants never returns null, so this test never breaks. The loop
-                        // stops at the first missing CBASE number instead, which means the CBASE
-                        // elements must be numbered from 1 with no gaps. At most 6 are read.
+                        // Descendants never returns null, so this test never breaks. A missing
+                        // CBASE number is an unused slot, which the writer leaves out, and the
+                        // slots after it are still read. At most 6 are read.
                         if (tmp.Descendants("CBASE") == null)
                             break;
                         cbase = tmp.Descendants("CBASE").FirstOrDefault(a => a.Attribute("NB").Value == (j + 1).ToString());
                         if (cbase == null)
-                            break;
+                            continue;
                         if (cbase.Attribute("OP1") != null)
                         {
                             // OP1 sets the top two bits of capt1: NEW gives 0x40 and ET gives
