@@ -2480,10 +2480,10 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                                 dali_startadr_setgr = (byte)(dali_startadr_setgr + 2);
                             if (ihmpgm_incrementBPlong > 20)
                                 dali_startadr_setgr = (byte)(dali_startadr_setgr + 5);
-                            if (dali_startadr_setgr >= 64) dali_startadr_setgr = 0;
+                            if (dali_startadr_setgr > 64) dali_startadr_setgr = 0;
                             Thread.Sleep(200);renew = true;
                         }
-                        else if (Ihm.ihm_keybBPSelect_Plus()) { dali_startadr_setgr++; if (dali_startadr_setgr >= 64) dali_startadr_setgr = 0; renew = true; }
+                        else if (Ihm.ihm_keybBPSelect_Plus()) { dali_startadr_setgr++; if (dali_startadr_setgr > 64) dali_startadr_setgr = 0; renew = true; }
                         else if (Ihm.ihm_keybBPLongMinus())
                         {
                             if (ihmpgm_incrementBPlong <= 10) dali_startadr_setgr--;
