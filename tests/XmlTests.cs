@@ -134,6 +134,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ProjectWithoutColourWatchScenesLeavesNoneOfTheOldOnes()
+        {
+            ControllerConfig cp = Project();
+            cp.data.CPinfodata.ambcw.nb = 0;
+            Image(cp);                              // written with 7 info blocks
+            cp.data.CPinfodata.ambcw.nb = 4;        // the project that ran before
+            Assert.Equal(0, cp.cpdataarraysToclass());
+            Assert.Equal(0, cp.data.CPinfodata.ambcw.nb);
+        }
+
+        [Fact]
         public void ModuloConfClearsAPasswordAlone()
         {
             string[] files = { "/FlashDisk/ModuloConf.xml", "/FlashDisk/CPeeprom.dat" };

@@ -487,6 +487,11 @@ namespace SelroVik
                 data.CPinfodata.daliscenepos.nb = 0;
                 data.CPinfodata.daliscene.nb = 0;
             }
+            // Files with fewer than 8 info blocks do not carry the ambcw item either.
+            if (data.CPfileconf.cpinfoblocnb < 8)
+            {
+                data.CPinfodata.ambcw.nb = 0;
+            }
 
             // nombres d'elements limites a la taille des tableaux
             if ((data.CPinfodata.projtype.nb > CPPROJ_TYPE_NB) ||
