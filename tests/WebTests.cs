@@ -162,7 +162,7 @@ namespace Tests
         {
             // escaped as the script of Index.html does it
             string text = "<p title=\"a:b\">x=1 & y#2 &lt;ok&gt;</p>\r\n" + new string('z', 700);
-            string t = ("MODULO_LOADHTMLFILENAME=WebTests.html&MODULO_LOADHTMLFILE=" + text.Replace("&", "&amp;"))
+            string t = ("MODULO_LOADHTMLFILENAME=WebTests.html&MODULO_LOADHTMLFILE=" + text.Replace("&", "&amp;").Replace("\"", "\\\""))
                 .Replace(":", "::").Replace("#", "##").Replace("=", "!:!").Replace("&", "!#!");
             int nb = (t.Length + 499) / 500;
             for (int ix = 0; ix < nb; ix++)

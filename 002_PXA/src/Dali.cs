@@ -75,6 +75,8 @@ namespace Plant
         private static byte m_isdaliout1received = 0;
         public static byte daliout1_recdataoverflow = 0;
         private static ushort[] m_daliout1_recdata = null;
+        //Free objct Used to block the receive thread while the answers are read
+        private static object m_daliout1rec_locker = new object();
         /// <summary>
         /// Nonzero while a withanswer frame waits for its reply; it holds the number of commands
         /// sent. Every send, test and check on this line is refused until daliout1recframe or
@@ -90,6 +92,8 @@ namespace Plant
         private static byte m_isdaliout2received = 0;
         public static byte daliout2_recdataoverflow = 0;
         private static ushort[] m_daliout2_recdata = null;
+        //Free objct Used to block the receive thread while the answers are read
+        private static object m_daliout2rec_locker = new object();
         public static byte m_isdaliout2sendbusy = 0;
         private static byte[] m_daliout2_senddata_i2cbuffer = null;
         public static byte daliout2_linkdefault = 0;
@@ -267,11 +271,14 @@ namespace Plant
             // length must equal 3 + 2n. For example, 2 answers give 7 bytes.
             if (frame[2] > m_daliout1_recdata.Length) return;
             //Overerflow, probably HF forget to treat the data...
-            if (m_isdaliout1received != 0) daliout1_recdataoverflow++;
+            lock (m_daliout1rec_locker)
+            {
+                if (m_isdaliout1received != 0) daliout1_recdataoverflow++;
 
 
-            for (byte i = 0; i < frame[2]; ++i) m_daliout1_recdata[i] = BitConverter.ToUInt16(frame, 3 + i + i);
-            m_isdaliout1received = frame[2];
+                for (byte i = 0; i < frame[2]; ++i) m_daliout1_recdata[i] = BitConverter.ToUInt16(frame, 3 + i + i);
+                m_isdaliout1received = frame[2];
+            }
         }
         /// <summary>
         /// Copies at most data.Length answers and returns how many were copied. Reading also clears
@@ -279,7 +286,7 @@ namespace Plant
         /// </summary>
         public static byte daliout1recframe(ref ushort[] data)
         {
-    
+            lock (m_daliout1rec_locker)
             if (m_isdaliout1received != 0)
             {
                 byte k = 0;
@@ -410,11 +417,14 @@ namespace Plant
             if (length != 3 + frame[2] + frame[2]) return;
             if (frame[2] > m_daliout2_recdata.Length) return;
             //Overerflow, probably HF forget to treat the data...
-            if (m_isdaliout2received != 0) daliout2_recdataoverflow++;
+            lock (m_daliout2rec_locker)
+            {
+                if (m_isdaliout2received != 0) daliout2_recdataoverflow++;
 
 
-            for (byte i = 0; i < frame[2]; ++i) m_daliout2_recdata[i] = BitConverter.ToUInt16(frame, 3 + i + i);
-            m_isdaliout2received = frame[2];
+                for (byte i = 0; i < frame[2]; ++i) m_daliout2_recdata[i] = BitConverter.ToUInt16(frame, 3 + i + i);
+                m_isdaliout2received = frame[2];
+            }
         }
 
         //Get bytes received.
@@ -422,6 +432,7 @@ namespace Plant
         //        nb byte received or 0 if no byte received.  
         public static byte daliout2recframe(ref ushort[] data)
         {
+            lock (m_daliout2rec_locker)
             if (m_isdaliout2received != 0)
             {
                 byte k = 0;

@@ -205,7 +205,7 @@ namespace SelroVik
             str = Regex.Replace(str2, "&nbsp;", " ");
             str2 = Regex.Replace(str , "&acute;", "'");
             str = Regex.Replace(str2 , "&quot;", "\"");
-            str2 = Regex.Replace(str, "\\" + "\"", "\"");
+            str2 = Regex.Replace(str, "\\\\" + "\"", "\"");
             str = Regex.Replace(str2, "&amp;", "&");            
         
             return str;
