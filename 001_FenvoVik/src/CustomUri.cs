@@ -73,8 +73,7 @@ namespace FenvoVik
                         uriString = uriString.Substring(0, uriString.IndexOf("?", dot));
                     }
                     // "/docs/a.html" gives file "a.html" and leaves "/docs/".
-                    int nTemp2 = uriString.LastIndexOf("/") + 1;
-                    file = uriString.Substring(nTemp2);
+                    file = uriString.Substring(uriString.LastIndexOf("/") + 1);
                     uriString = uriString.Remove(uriString.LastIndexOf("/") + 1, file.Length);
                 }
                 try
