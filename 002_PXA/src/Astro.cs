@@ -332,50 +332,50 @@ namespace Plant
         /// </summary>
         public static void astro_slr8(ref UInt32 data)
         {
-            bool sign;
+            bool roundup;
             byte[] databuf = new byte[4];
 
-            sign = false;
+            roundup = false;
             Buffer.BlockCopy(BitConverter.GetBytes(data), 0, databuf,0, 4);
-            if (databuf[0] > 128) sign = true;
+            if (databuf[0] > 128) roundup = true;
             databuf[0] = databuf[1];
             databuf[1] = databuf[2];
             databuf[2] = databuf[3];
             databuf[3] = 0;
             data = BitConverter.ToUInt32(databuf, 0);
-            if (sign == true) if (data < 16777215) data++;
+            if (roundup == true) if (data < 16777215) data++;
         }
 
         public static void astro_slr16(ref UInt32 data)
         {
-            bool sign;
+            bool roundup;
             byte[] databuf = new byte[4];
 
-            sign = false;
+            roundup = false;
             Buffer.BlockCopy(BitConverter.GetBytes(data), 0, databuf, 0, 4);
-            if (databuf[1] > 128) sign = true;
+            if (databuf[1] > 128) roundup = true;
             databuf[0] = databuf[2];
             databuf[1] = databuf[3];
             databuf[2] = 0;
             databuf[3] = 0;
             data = BitConverter.ToUInt32(databuf, 0);
-            if (sign == true) if (data < 65535) data++;
+            if (roundup == true) if (data < 65535) data++;
         }
 
         public static void astro_slr24(ref UInt32 data)
         {
-            bool sign;
+            bool roundup;
             byte[] databuf = new byte[4];
 
-            sign = false;
+            roundup = false;
             Buffer.BlockCopy(BitConverter.GetBytes(data), 0, databuf, 0, 4);
-            if (databuf[2] > 128) sign = true;
+            if (databuf[2] > 128) roundup = true;
             databuf[0] = databuf[3];
             databuf[1] = 0;
             databuf[2] = 0;
             databuf[3] = 0;
             data = BitConverter.ToUInt32(databuf, 0);
-            if (sign == true) if (data < 255) data++;
+            if (roundup == true) if (data < 255) data++;
         }
 
 
@@ -481,9 +481,9 @@ namespace Plant
 	        UInt16 d_sin_body_0=0;
 	        UInt16 d_tan_latitude=0;
 
-            UInt16 a, c, d, f;
+            UInt16 a, rise_angle, down_angle, c_latitude;
 
-            if (latitude >= 0) f = (UInt16)latitude; else f = (UInt16)(-latitude);
+            if (latitude >= 0) c_latitude = (UInt16)latitude; else c_latitude = (UInt16)(-latitude);
             UInt16 c_longitude;
             bool longitude_orient_do;
             if (longitude >= 0)
@@ -541,7 +541,7 @@ namespace Plant
 	        }
             while (rw >= 21600) rw = (UInt16)(rw - 21600);
 
-	        day_angle = (UInt16)(10800);
+	        day_angle = 10800;
 	        if (longitude_orient_do) day_angle = (UInt16)(day_angle+c_longitude);
 	        else day_angle =  (UInt16)(day_angle-c_longitude);
 	        calc_sinus(first_angle,ref rb,ref rw2);
@@ -575,7 +575,7 @@ namespace Plant
 	        }
 
 	        correction_angle = 5400;
-	        calc_tang(f, ref d_tan_latitude);
+	        calc_tang(c_latitude, ref d_tan_latitude);
 	        calc_sinus(rw, ref rb, ref d_sin_body_0);
 	        // South of the equator the day-length correction takes the opposite sign.
 	        if (latitude < 0) rb = (byte)(rb ^ 1);
@@ -591,11 +591,11 @@ namespace Plant
 	        astro_slr16(ref ri);
 	        rh=rh*ri;
 	        astro_slr8(ref rh);
-	        rh=(UInt32)(rh*144);
+	        rh=rh*144;
 	        astro_slr16(ref rh);
 	        rh=rh*4;
 	        astro_slr8(ref rh);
-	        rh=(UInt32)(1368+rh);
+	        rh=1368+rh;
 	        rh=rh*r;
 	        rh=rh*4;
 	        astro_slr16(ref rh);
@@ -608,7 +608,7 @@ namespace Plant
 
 	        r=ri*ri;
 	        astro_slr16(ref r);
-	        r=(UInt32)(r*d_sin_body_0);
+	        r=r*d_sin_body_0;
 	        astro_slr16(ref r);
 
 	        rh=(UInt32)d_tan_latitude*(UInt32)d_tan_latitude;
@@ -623,7 +623,7 @@ namespace Plant
 	        astro_slr16(ref rh);
 	        rh=r*rh;
 	        astro_slr16(ref rh);
-	        rh=(UInt32)(rh*3932);
+	        rh=rh*3932;
 	        astro_slr16(ref rh);
 
 
@@ -641,7 +641,7 @@ namespace Plant
 	        r=(UInt32)rw2*(UInt32)rw2;
 	        astro_slr16(ref r);
 
-	        calc_sinus(f,ref rb, ref rw2);
+	        calc_sinus(c_latitude,ref rb, ref rw2);
 
 	        rh=(UInt32)rw2*(UInt32)rw2;
 	        astro_slr16(ref rh);
@@ -685,17 +685,17 @@ namespace Plant
 	        }
 
 	        // Sets sunrise to 15 units, i.e. 00:01, if the correction exceeds the day angle.
-	        if (correction_angle <= day_angle) c=(UInt16)(day_angle-correction_angle);
-	        else c=15;
+	        if (correction_angle <= day_angle) rise_angle=(UInt16)(day_angle-correction_angle);
+	        else rise_angle=15;
 
-	        d=(UInt16)(day_angle+correction_angle);
+	        down_angle=(UInt16)(day_angle+correction_angle);
 
 	        // Caps sunset at 23:59.
-	        if (d >= 21585) d=21585;
+	        if (down_angle >= 21585) down_angle=21585;
 
 
 	        suntime.risehour=0;
-	        rw=c;
+	        rw=rise_angle;
 	        // Splits units into hours and minutes. Example: 6780 units gives 7 h and 480/15 = 32
 	        // min.
 	        while (rw >= 900)
@@ -704,7 +704,7 @@ namespace Plant
 		        rw=(UInt16)(rw-900);
 	        }
 	        rw=(UInt16)(900*suntime.risehour);
-	        rw=(UInt16)(c-rw);
+	        rw=(UInt16)(rise_angle-rw);
 	        suntime.risemin=0;
 
 	        while (rw >= 15)
@@ -714,14 +714,14 @@ namespace Plant
 	        }
 
             suntime.downhour = 0;
-	        rw=d;
+	        rw=down_angle;
 	        while (rw >= 900)
 	        {
 		        suntime.downhour=((byte)(suntime.downhour+1));
 		        rw=(UInt16)(rw-900);
 	        }
 	        rw=(UInt16)(900*suntime.downhour);
-	        rw=(UInt16)(d-rw);
+	        rw=(UInt16)(down_angle-rw);
 	        suntime.downmin=0;
 	        while (rw>=15)
 	        {

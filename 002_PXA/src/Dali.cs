@@ -162,7 +162,7 @@ namespace Plant
                 if (m_isdaliout1sendbusy != 0) return 0;
                 m_daliout1_senddata_i2cbuffer[0] = OnOff;
 
-                if (I2C.UCsendcmd(512, m_daliout1_senddata_i2cbuffer, sizeof(byte)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT1CNF, m_daliout1_senddata_i2cbuffer, sizeof(byte)))
                     return 1;
             }
 
@@ -183,7 +183,7 @@ namespace Plant
             // 255 marks the state as not yet reported. The wait ends only when something else
             // stores 2 or less here.
             daliout1_linkdefault = 255;
-            if (!I2C.UCsendcmd(515, m_daliout1_senddata_i2cbuffer, 0)) return 2;
+            if (!I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT1TEST, m_daliout1_senddata_i2cbuffer, 0)) return 2;
             while (daliout1_linkdefault > 2 && j++ <= timeout_10ms)
             {
                 Thread.Sleep(10);
@@ -200,7 +200,7 @@ namespace Plant
             if (m_isdaliout1sendbusy != 0) return 1;
 
             daliout1_linkcheck = 255;
-            if (!I2C.UCsendcmd(516, m_daliout1_senddata_i2cbuffer, 0)) return 2;
+            if (!I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT1CHECK, m_daliout1_senddata_i2cbuffer, 0)) return 2;
             while (daliout1_linkcheck > 2 && j++ <= timeout_10ms)
             {
                 Thread.Sleep(10);
@@ -224,7 +224,7 @@ namespace Plant
                 // Copies nbcmd 16-bit commands as 2*nbcmd bytes after the count byte. For example, 3
                 // commands send 7 bytes.
                 Buffer.BlockCopy(cmd, 0, m_daliout1_senddata_i2cbuffer, 1, nbcmd * 2);
-                if (I2C.UCsendcmd(513, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT1FRAME_NOANSWER, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
                     return nbcmd;
             }
 
@@ -248,7 +248,7 @@ namespace Plant
 
                 m_daliout1_senddata_i2cbuffer[0] = nbcmd;
                 Buffer.BlockCopy(cmd, 0, m_daliout1_senddata_i2cbuffer, 1, nbcmd * 2);
-                if (I2C.UCsendcmd(514, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT1FRAME_ANSWER, m_daliout1_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
                 {
                     // Marks the line busy until the answer is read or the flags are reset. Without
                     // that reset, every later send on this line returns 0.
@@ -322,7 +322,7 @@ namespace Plant
                 if (m_isdaliout2sendbusy != 0) return 0;
                 m_daliout2_senddata_i2cbuffer[0] = OnOff;
 
-                if (I2C.UCsendcmd(768, m_daliout2_senddata_i2cbuffer, sizeof(byte)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT2CNF, m_daliout2_senddata_i2cbuffer, sizeof(byte)))
                     return 1;
             }
 
@@ -336,7 +336,7 @@ namespace Plant
             if (m_isdaliout2sendbusy != 0) return 1;
 
             daliout2_linkdefault = 255;
-            if (!I2C.UCsendcmd(771, m_daliout2_senddata_i2cbuffer, 0)) return 2;
+            if (!I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT2TEST, m_daliout2_senddata_i2cbuffer, 0)) return 2;
             while (daliout2_linkdefault > 2 && j++ <= timeout_10ms)
             {
                 Thread.Sleep(10);
@@ -354,7 +354,7 @@ namespace Plant
 
             // 255 means not reported yet. The wait ends when a value of 2 or less is stored here.
             daliout2_linkcheck = 255;
-            if (!I2C.UCsendcmd(772, m_daliout2_senddata_i2cbuffer, 0)) return 2;
+            if (!I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT2CHECK, m_daliout2_senddata_i2cbuffer, 0)) return 2;
             while (daliout2_linkcheck > 2 && j++ <= timeout_10ms)
             {
                 Thread.Sleep(10);
@@ -373,7 +373,7 @@ namespace Plant
 
                 m_daliout2_senddata_i2cbuffer[0] = nbcmd;
                 Buffer.BlockCopy(cmd, 0, m_daliout2_senddata_i2cbuffer, 1, nbcmd * 2);
-                if (I2C.UCsendcmd(769, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT2FRAME_NOANSWER, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
                     return nbcmd;
             }
 
@@ -398,7 +398,7 @@ namespace Plant
 
                 m_daliout2_senddata_i2cbuffer[0] = nbcmd;
                 Buffer.BlockCopy(cmd, 0, m_daliout2_senddata_i2cbuffer, 1, nbcmd * 2);
-                if (I2C.UCsendcmd(770, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DALIOUT2FRAME_ANSWER, m_daliout2_senddata_i2cbuffer, (byte)(1 + 2 * nbcmd)))
                 {
                     m_isdaliout2sendbusy = nbcmd;
                     return nbcmd;
@@ -455,7 +455,7 @@ namespace Plant
         public static void dalireset()
         {
             //Send C# data to the uC.
-            I2C.UCsendcmd(1024, m_daliout1_senddata_i2cbuffer, 0);
+            I2C.UCsendcmd(I2C.I2C_UCCMD_DALIRESET, m_daliout1_senddata_i2cbuffer, 0);
         }
         //get nb of dali equipment on one output.
         public static ushort dali_recbalgrnb(byte daliadrcode, byte dalichannel)

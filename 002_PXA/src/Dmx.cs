@@ -55,7 +55,7 @@ namespace Plant
                 m_dmx_senddata_i2cbuffer[0] = index;
                 m_dmx_senddata_i2cbuffer[1] = datanb;
                 Buffer.BlockCopy(data, 0, m_dmx_senddata_i2cbuffer, 2, datanb);
-                if (I2C.UCsendcmd(1281, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DMXCHANNELSDEFAULTVALUES, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
                     return datanb;
             }
 
@@ -72,7 +72,7 @@ namespace Plant
                 m_dmx_senddata_i2cbuffer[0] = index;
                 m_dmx_senddata_i2cbuffer[1] = datanb;
                 Buffer.BlockCopy(data, 0, m_dmx_senddata_i2cbuffer, 2, datanb);
-                if (I2C.UCsendcmd(1282, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DMXCHANNELSGROUPS, m_dmx_senddata_i2cbuffer, (byte)(datanb + 2)))
                     return datanb;
             }
 
@@ -90,7 +90,7 @@ namespace Plant
                 // arrays must be at least that long or BlockCopy throws.
                 Buffer.BlockCopy(dataprog, 0, m_dmx_senddata_i2cbuffer, 0, 12);
                 Buffer.BlockCopy(groupsvalue, 0, m_dmx_senddata_i2cbuffer, 12, DMX_GROUPSNB);
-                if (I2C.UCsendcmd(1283, m_dmx_senddata_i2cbuffer, (byte)( 12 + DMX_GROUPSNB)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DMXGROUPSVALUES, m_dmx_senddata_i2cbuffer, (byte)( 12 + DMX_GROUPSNB)))
                         return 1;
             }
             return 0;
@@ -107,7 +107,7 @@ namespace Plant
                 m_dmx_senddata_i2cbuffer[0] = startcode;
                 Buffer.BlockCopy(dataprog, 0, m_dmx_senddata_i2cbuffer, 1, 27);
                 Buffer.BlockCopy(channelsvalue, 0, m_dmx_senddata_i2cbuffer, 28, DMX_CHANNELSNB);
-                if (I2C.UCsendcmd(1284, m_dmx_senddata_i2cbuffer, (byte)(28 + DMX_CHANNELSNB)))
+                if (I2C.UCsendcmd(I2C.I2C_UCCMD_DMXFRAME216VALUES, m_dmx_senddata_i2cbuffer, (byte)(28 + DMX_CHANNELSNB)))
                     return 1;
             }
             return 0;
@@ -126,7 +126,7 @@ namespace Plant
         public static void dmxreset()
         {
             //Send C# data to the uC.
-            I2C.UCsendcmd(1280, m_dmx_senddata_i2cbuffer, 0);
+            I2C.UCsendcmd(I2C.I2C_UCCMD_DMXRESET, m_dmx_senddata_i2cbuffer, 0);
         }
 
         //delegates:

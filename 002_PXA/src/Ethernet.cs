@@ -27,17 +27,17 @@ namespace Plant
             int i;
             IPAddress ip;
             string[] val;
-            string u;
+            string hostname;
             bool writein=false;
-            // k only records which step was running when an exception is logged.
-            int k=0; 
+            // locerreturn only records which step was running when an exception is logged.
+            int locerreturn=0; 
 
 
             
             SysInfoLib.SysInfoLibInit();
 
         
-            k = 1;
+            locerreturn = 1;
             if (!SysInfoLib.GetMACAddress(MacadrBytes))
             {
                 for (i = 0; i < 6; ++i) MacadrBytes[i] = 0;
@@ -50,7 +50,7 @@ namespace Plant
             }
             catch (Exception e)
             {
-                Console.WriteLine(" e = " + k.ToString() + "/" + e.ToString());
+                Console.WriteLine(" e = " + locerreturn.ToString() + "/" + e.ToString());
                 val = null;
             }
 
@@ -65,14 +65,14 @@ namespace Plant
             }
 
             Buffer.BlockCopy(ip.GetAddressBytes(), 0, IPadrdefaultBytes, 0, 4);
-            k = 2;
+            locerreturn = 2;
             try
             {
                 val = ((string[])Registry.GetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "SubnetMask", null));
             }
             catch (Exception e)
             {
-                Console.WriteLine(" e = " + k.ToString() + "/" + e.ToString());
+                Console.WriteLine(" e = " + locerreturn.ToString() + "/" + e.ToString());
                 val = null;
             }
 
@@ -87,14 +87,14 @@ namespace Plant
             }
 
             Buffer.BlockCopy(ip.GetAddressBytes(), 0, IPmaskBytes, 0, 4);
-            k = 3;
+            locerreturn = 3;
             try
             {
                 val = ((string[])Registry.GetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "DefaultGateway", null));
             }
             catch (Exception e)
             {
-                Console.WriteLine(" e = " + k.ToString() + "/" + e.ToString());
+                Console.WriteLine(" e = " + locerreturn.ToString() + "/" + e.ToString());
                 val = null;
             }
 
@@ -109,14 +109,14 @@ namespace Plant
             }
 
             Buffer.BlockCopy(ip.GetAddressBytes(), 0, IPgatewayBytes, 0, 4);
-            k = 4;
+            locerreturn = 4;
             try
             {
                 val = ((string[])Registry.GetValue(@"HKEY_LOCAL_MACHINE\Comm\AX887961\Parms\TcpIp", "DNS", null));
             }
             catch (Exception e)
             {
-                Console.WriteLine(" e = " + k.ToString() + "/" + e.ToString());
+                Console.WriteLine(" e = " + locerreturn.ToString() + "/" + e.ToString());
                 val = null;
             }
 
@@ -132,7 +132,7 @@ namespace Plant
 
             Buffer.BlockCopy(ip.GetAddressBytes(), 0, IPDNSBytes, 0, 4);
             
-            k = 5;
+            locerreturn = 5;
 
             // Missing value or key gives 0xFF. Anything above 1 is forced to 1 and written back, so
             // IPmode ends as 0 or 1.
@@ -145,10 +145,10 @@ namespace Plant
             }
             
 
-            k = 6;
+            locerreturn = 6;
 
-            u = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Ident", "Name", null);
-            if (u == null)
+            hostname = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Ident", "Name", null);
+            if (hostname == null)
             {
                 // The default is cut to its first 8 characters, which is also the limit for names
                 // read from the registry.
@@ -157,15 +157,15 @@ namespace Plant
             }
             else
             {
-                if (u.Length >= 8)
-                    Encoding.ASCII.GetBytes(u, 0, 8, IPHostnameBytes, 0);
+                if (hostname.Length >= 8)
+                    Encoding.ASCII.GetBytes(hostname, 0, 8, IPHostnameBytes, 0);
                 else
-                    Encoding.ASCII.GetBytes(u, 0, u.Length, IPHostnameBytes, 0);
+                    Encoding.ASCII.GetBytes(hostname, 0, hostname.Length, IPHostnameBytes, 0);
                 // Byte 8 terminates the name after at most 8 copied bytes.
                 IPHostnameBytes[8] = 0;
             }
 
-            k = 7;
+            locerreturn = 7;
 
             // Any nonzero or missing AutoCfg forces a write; recparameters then stores 0, so the
             // next start only rewrites if a value is missing again.

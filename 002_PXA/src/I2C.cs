@@ -30,7 +30,7 @@ namespace Plant
 		[DllImport("CalnetiaLib.dll", EntryPoint = "I2CReadUCwithLengthinfirstdata")]
 		private static extern bool I2CReadUCwithLengthinfirstdata(byte slaveAddr, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] bytesBuf, out byte bytesCount);
 
-		private const byte I2C_UC_ADR = (byte)0x22;
+		private const byte I2C_UC_ADR = 0x22;
 		public const UInt16 I2C_UCCMD_SYSTEM_IHMRENEW = 1;
 		public const UInt16 I2C_UCCMD_SYSTEM_VERSION = 2;
 		public const UInt16 I2C_UCCMD_DALIINCNF = 0x100;
@@ -61,7 +61,7 @@ namespace Plant
 		static byte m_I2C_UCbufferreceivedlength;
 		static bool m_I2C_UCrecstatus = true;
 
-		private const byte I2C_KNX_ADR = (byte)0x51;
+		private const byte I2C_KNX_ADR = 0x51;
 
 		static byte[] m_I2C_KNXbuffersend = null;
 		static byte m_I2C_KNXbuffersendlength = 0;
@@ -71,7 +71,7 @@ namespace Plant
 		static byte m_I2C_KNXbufferrecOffsetdata = 0;
 		static int m_I2C_KNXrecerror = 0;
 
-		private const byte I2C_RTC_ADR = (byte)0x68;
+		private const byte I2C_RTC_ADR = 0x68;
 
 		static byte[] m_I2C_RTCbuffersend = null;
 		static byte m_I2C_RTCbuffersendlength = 0;
@@ -82,7 +82,7 @@ namespace Plant
 		static int m_I2C_RTCrecerror = 0;
 		static bool m_I2C_RTCsendstatus = true;
 
-		private const byte I2C_NOADR = (byte)0xFF;
+		private const byte I2C_NOADR = 0xFF;
 
 		private static bool m_IsInitialized = false;
 		private static System.Threading.Thread m_I2C_thread = null;
@@ -95,18 +95,18 @@ namespace Plant
 
 		/// <summary>
 		/// Bus loop, run every 2 ms. The microcontroller exchange goes first. RTC traffic runs only
-		/// when mccbusy is still true, which means no microcontroller read or write happened in
+		/// when busfree is still true, which means no microcontroller read or write happened in
 		/// this pass, and KNX traffic the same way when no RTC transfer happened either.
 		/// </summary>
 		private void I2C_task1()
 		{
-			bool error;
-			bool mccbusy;
+			bool readok;
+			bool busfree;
 			bool pxa_masterrequest = false;
 
 			while (true)
 			{
-				mccbusy = true;
+				busfree = true;
 
 				lock (m_I2C_UCTasklocker)
 				{
@@ -144,12 +144,12 @@ namespace Plant
 							// m_I2C_UCrecstatus so that UCrechandle can report 255.
 							m_I2C_UCrecstatus = I2CReadUCwithLengthinfirstdata(I2C_UC_ADR, m_I2C_UCbufferrec, out m_I2C_UCbufferreceivedlength);
 						}
-						mccbusy = false;
+						busfree = false;
 					}
 
 					// A send happens only when the microcontroller is not asking to be read, so
 					// its pending data takes priority.
-					if ((mccbusy) && (m_I2C_UCbuffersendlength != 0) && (!IO.GetMccI2CAskToBeRead()))//  IO is allowed for PXA and send buffer is not empty
+					if ((busfree) && (m_I2C_UCbuffersendlength != 0) && (!IO.GetMccI2CAskToBeRead()))//  IO is allowed for PXA and send buffer is not empty
 					{
 						IO.SetPXAI2CCtrl(true); //ask for MCC token
 						pxa_masterrequest = true;
@@ -166,7 +166,7 @@ namespace Plant
 							m_I2C_UCbuffersendlength = 0; // i2c synchronous = > the buffer are now free
 						}
 
-						mccbusy = false;
+						busfree = false;
 					}
 
 
@@ -175,7 +175,7 @@ namespace Plant
 				}
 
 
-				if (mccbusy)
+				if (busfree)
 				{
 					lock (m_I2C_RTCTasklocker)
 					{
@@ -183,16 +183,15 @@ namespace Plant
 						{
 							m_I2C_RTCsendstatus = I2CWrite(I2C_RTC_ADR, m_I2C_RTCbuffersend, m_I2C_RTCbuffersendlength);
 							m_I2C_RTCbuffersendlength = 0;
-							mccbusy = false;
+							busfree = false;
 
 						}
 
-						if ((mccbusy) && (m_I2C_RTCbufferrecwaitedlength != 0))
+						if ((busfree) && (m_I2C_RTCbufferrecwaitedlength != 0))
 						{
-							// Here true means success, despite the variable name. On failure,
-							// RTCrec gets -1 through m_I2C_RTCrecerror.
-							error = I2CReadwithAdress(I2C_RTC_ADR, m_I2C_RTCbufferrecOffsetdata, m_I2C_RTCbufferrec, m_I2C_RTCbufferrecwaitedlength);
-							if (error == true)
+							// On failure, RTCrec gets -1 through m_I2C_RTCrecerror.
+							readok = I2CReadwithAdress(I2C_RTC_ADR, m_I2C_RTCbufferrecOffsetdata, m_I2C_RTCbufferrec, m_I2C_RTCbufferrecwaitedlength);
+							if (readok == true)
 							{
 								m_I2C_RTCbufferreceivedlength = m_I2C_RTCbufferrecwaitedlength;
 								m_I2C_RTCrecerror = 0;
@@ -209,7 +208,7 @@ namespace Plant
 					}
 				}
 
-				if (mccbusy)
+				if (busfree)
 				{
 					lock (m_I2C_KNXTasklocker)
 					{
@@ -217,13 +216,13 @@ namespace Plant
 						{
 							I2CWrite(I2C_KNX_ADR, m_I2C_KNXbuffersend, m_I2C_KNXbuffersendlength);
 							m_I2C_KNXbuffersendlength = 0;
-							mccbusy = false;
+							busfree = false;
 						}
 
-						if ((mccbusy) && (m_I2C_KNXbufferrecwaitedlength != 0))
+						if ((busfree) && (m_I2C_KNXbufferrecwaitedlength != 0))
 						{
-							error = I2CReadwithAdress(I2C_KNX_ADR, m_I2C_KNXbufferrecOffsetdata, m_I2C_KNXbufferrec, m_I2C_KNXbufferrecwaitedlength);
-							if (error == true)
+							readok = I2CReadwithAdress(I2C_KNX_ADR, m_I2C_KNXbufferrecOffsetdata, m_I2C_KNXbufferrec, m_I2C_KNXbufferrecwaitedlength);
+							if (readok == true)
 							{
 								m_I2C_KNXbufferreceivedlength = m_I2C_KNXbufferrecwaitedlength;
 								m_I2C_KNXrecerror = 0;

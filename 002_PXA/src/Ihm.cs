@@ -187,7 +187,7 @@ namespace Plant
             frame[18] = blink;
             frame[19] = (byte)(led1 ? 1 : 0);
             frame[20] = (byte)(led2 ? 1 : 0);
-            I2C.UCsendcmd(1, frame, 21);
+            I2C.UCsendcmd(I2C.I2C_UCCMD_SYSTEM_IHMRENEW, frame, 21);
             Array.Copy(m_lcd_afflg0, m_lcd_afflg0prec, m_lcd_afflg0.Length);
             Array.Copy(m_lcd_afflg1, m_lcd_afflg1prec, m_lcd_afflg1.Length);
             m_lcd_blinkprec = blink;

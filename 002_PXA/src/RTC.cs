@@ -115,11 +115,9 @@ namespace Plant
 			}
 
 
-			System.DateTime later = new System.DateTime(year, month, day, hour, minute, sec, DateTimeKind.Unspecified);
-
 			lock (m_RTC_locker)
 			{
-				m_RTCdate = later;
+				m_RTCdate = new System.DateTime(year, month, day, hour, minute, sec, DateTimeKind.Unspecified);
 			}
 			return true;
 		}
@@ -223,8 +221,8 @@ namespace Plant
 				return false;
 
 			}
-			int tempuint = timerstart + timer100mslength - 10000;
-			if (timer < tempuint)
+			int timerend = timerstart + timer100mslength - 10000;
+			if (timer < timerend)
 			{
 				return false;
 			}

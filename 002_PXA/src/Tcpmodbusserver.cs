@@ -41,18 +41,18 @@ namespace Plant
 				catch (Exception e) {e=e;}
 				
 				this.workingsocket=null;
-				if (id_connexion>0) id_connexion--;
+				if (nb_connexion>0) nb_connexion--;
 				
 			}
 		}
 		
-        public static int id_connexion =0;
-        public static int idmax_connexion = 1;
+        public static int nb_connexion =0;
+        public static int nbmax_connexion = 1;
 		/// <summary>
 		/// Holds one slot per allowed connection. The slots are only filled by init(), so they must
 		/// not be touched before init() runs.
 		/// </summary>
-		public static serversocketdata [] data = new serversocketdata[idmax_connexion];
+		public static serversocketdata [] data = new serversocketdata[nbmax_connexion];
 		/// <summary>
 		/// Holds the byte count of the frame waiting in readdatabuffer. Zero means the buffer is
 		/// free. The receive callback blocks until the application resets it to zero.
@@ -89,7 +89,7 @@ namespace Plant
 			{
 				m_IsInitialized=true;
 				
-				for (int j=0;j<idmax_connexion;j++){data[j]=new serversocketdata();}
+				for (int j=0;j<nbmax_connexion;j++){data[j]=new serversocketdata();}
            		
             	m_thread = new Thread(new ThreadStart(StartListening));
             	m_thread.Priority = System.Threading.ThreadPriority.Normal;
@@ -129,15 +129,15 @@ namespace Plant
                 	// per free slot.
                 	while (n<4000)
                 	{
-						if (id_connexion<idmax_connexion)
+						if (nb_connexion<nbmax_connexion)
 						{
                     		// Counts the connection when the accept is armed, not when it
                     		// completes. AcceptCallback gives the count back if no slot is free.
-                    		id_connexion++;
+                    		nb_connexion++;
 							listenerSocket.BeginAccept(new AsyncCallback(AcceptCallback), listenerSocket);
 						}
 						
-						for(int i=0;i<idmax_connexion;i++)
+						for(int i=0;i<nbmax_connexion;i++)
 						{
 							if (data[i].workingsocket!=null)
 							{
@@ -171,23 +171,23 @@ namespace Plant
 			catch (Exception e)
 			{
 				e=e;
-				if (id_connexion!=0) id_connexion--;
+				if (nb_connexion!=0) nb_connexion--;
 				return;
 			}
 			
-			for (n=0;n<idmax_connexion;n++)
+			for (n=0;n<nbmax_connexion;n++)
 			{
 				if (data[n].workingsocket==null) break;
 			}
 			
 			// Handles the case where every slot is busy. The listener is closed and the connection
 			// count released; the poll loop then recreates the listener.
-			if (n>=idmax_connexion) 
+			if (n>=nbmax_connexion) 
 			{
 				try
 				{
 					listener.Close();
-					if (id_connexion!=0) id_connexion--;
+					if (nb_connexion!=0) nb_connexion--;
 				}
 				catch (Exception e){e=e;}
 				return;

@@ -7,13 +7,13 @@ namespace Plant
 	public class UC
 	{
 		//types
-		public const byte UCTYPE_ENABLED = (byte)0x80;
+		public const byte UCTYPE_ENABLED = 0x80;
 		/// <summary>
 		/// Single-bit flags for UC.type, taken from the 7th byte of the version reply.
 		/// </summary>
-		public const byte UCTYPE_DALI1 = (byte)0x01;
-		public const byte UCTYPE_DALI2 = (byte)0x02;
-		public const byte UCTYPE_DMX = (byte)0x04;
+		public const byte UCTYPE_DALI1 = 0x01;
+		public const byte UCTYPE_DALI2 = 0x02;
+		public const byte UCTYPE_DMX = 0x04;
      
 		private static bool m_IsInitialized = false;
 		private static System.Threading.Thread m_UC_thread = null;
