@@ -142,12 +142,12 @@ namespace Plant
         /// Writes at most up to column 8 of the line. The length is clipped, for example offset 5
         /// with 6 bytes copies only 3. An offset above 8 writes nothing.
         /// </summary>
-        public static void ihm_strtolcdafflinebytes(int line, int offset, byte[] array, int offsetarray, int nbbytes)
+        public static void ihm_strtolcdafflinebytes(int line, int offset, byte[] buffer, int offsetbuffer, int nbbytes)
         {
             if (offset > 8) return;
             int length = (offset + nbbytes <= 8) ? nbbytes : 8 - offset;
-            if (line == 0) System.Buffer.BlockCopy(array, offsetarray, m_lcd_afflg0, offset, length);
-            else if (line == 1) System.Buffer.BlockCopy(array, offsetarray, m_lcd_afflg1, offset, length);
+            if (line == 0) System.Buffer.BlockCopy(buffer, offsetbuffer, m_lcd_afflg0, offset, length);
+            else if (line == 1) System.Buffer.BlockCopy(buffer, offsetbuffer, m_lcd_afflg1, offset, length);
         }
 
         public static void ihm_strtolcdafflinebytes(int line, int offset, string str)
@@ -634,7 +634,7 @@ namespace Plant
                 case 18:
                     Ihm.ihm_strtolcdafflinebytes(0, 0, "Gateway=");
                     Ihm.ihm_strtolcdafflinebytes(1, 0, "(1)  " + IPgatewayBytes[0].ToString("000"));
-                    Ihm.ihm_affactualize(16-0, Ihm.ihm_lcdled1(), Ihm.ihm_lcdled2());
+                    Ihm.ihm_affactualize(16, Ihm.ihm_lcdled1(), Ihm.ihm_lcdled2());
                     if (Ihm.ihm_keybEscape()) { ihmpgm_level--; return; }
                     if (ihmpgm_keybgetbyte(ref IPgatewayBytes[0])) return;
                     if (Ihm.ihm_keybBPRec()) { ihmpgm_level++; }
@@ -906,9 +906,8 @@ namespace Plant
             switch (ihmpgm_level)
             {
                 case 0:
-                    // Passing through file time gives a new DateTime built from PX.datesys.
-                    ihmpgm_longtemp = Station.datesys.ToFileTime();
-                    ihmpgm_datetemp = DateTime.FromFileTime(ihmpgm_longtemp);
+                    // Passing through file time gives a new DateTime built from Station.datesys.
+                    ihmpgm_datetemp = DateTime.FromFileTime(Station.datesys.ToFileTime());
                     ihmpgm_level = 1;
                    
                     break;
@@ -949,13 +948,12 @@ namespace Plant
                         //store date wit hour
                         try
                        {
-                            // The RTC is set first and then PX.datesys. If SetTime throws,
-                            // PX.datesys and the date callback are skipped and the error is only
+                            // The RTC is set first and then Station.datesys. If SetTime throws,
+                            // Station.datesys and the date callback are skipped and the error is only
                             // logged.
                             RTC.SetTime(ihmpgm_datetemp);
-                            //update PX.datesys
-                            ihmpgm_longtemp = ihmpgm_datetemp.ToFileTime();
-                            Station.datesys = DateTime.FromFileTime(ihmpgm_longtemp);
+                            //update Station.datesys
+                            Station.datesys = DateTime.FromFileTime(ihmpgm_datetemp.ToFileTime());
 
                             if (ihmpgm_datehandler != null) ihmpgm_datehandler();
                         }
@@ -1014,9 +1012,8 @@ namespace Plant
                         try
                         {
                             RTC.SetTime(ihmpgm_datetemp);
-                            //update PX.datesys
-                            ihmpgm_longtemp = ihmpgm_datetemp.ToFileTime();
-                            Station.datesys = DateTime.FromFileTime(ihmpgm_longtemp);
+                            //update Station.datesys
+                            Station.datesys = DateTime.FromFileTime(ihmpgm_datetemp.ToFileTime());
                         }
                         catch (Exception e) { Console.WriteLine(e.ToString()); }
 
@@ -1044,8 +1041,7 @@ namespace Plant
         //ihmpgm_lockblock
         //
         public static int ihmpgm_locked = 0; //0 unlocked, 1 locked
-        private static int ihmpgm_inttemp = 0;
-        private static Int64 ihmpgm_longtemp=0;
+        private static int ihmpgm_locktemp = 0;
         /// <summary>
         /// Lock setting screen. Step 0 copies the current state, and every press of plus or minus
         /// toggles the copy between 0 and 1.
@@ -1054,7 +1050,7 @@ namespace Plant
         {
             if (ihmpgm_level == 0)
             {
-                ihmpgm_inttemp = ihmpgm_locked;
+                ihmpgm_locktemp = ihmpgm_locked;
                 ihmpgm_level = 1;
             }
 
@@ -1071,13 +1067,13 @@ namespace Plant
                         return;
                     }
                     else if (Ihm.ihm_keybBPMinus() || Ihm.ihm_keybBPLongMinus() || Ihm.ihm_keybBPSelect_Plus() || Ihm.ihm_keybBPLongPlus() )
-                    {if(ihmpgm_inttemp==0) ihmpgm_inttemp=1; else ihmpgm_inttemp=0;}
+                    {if(ihmpgm_locktemp==0) ihmpgm_locktemp=1; else ihmpgm_locktemp=0;}
                     if (Ihm.ihm_keybBPRec())
                     {
                         // The new state is stored in memory, then written to the registry as a
                         // DWORD, then the registry is saved. A failed write is only logged and the
                         // in-memory state still changes.
-                        ihmpgm_locked = ihmpgm_inttemp;
+                        ihmpgm_locked = ihmpgm_locktemp;
                         try
                         {
                             //write to regitry
@@ -1098,7 +1094,7 @@ namespace Plant
                         Ihm.ihm_affactualize(14, false, false);
                     }
                     ihm_strtolcdafflinebytes(0, 0, "Lock    ");
-                    if (ihmpgm_inttemp == 0) ihm_strtolcdafflinebytes(1, 0, "Lock OFF"); else ihm_strtolcdafflinebytes(1, 0, "Lock ON ");
+                    if (ihmpgm_locktemp == 0) ihm_strtolcdafflinebytes(1, 0, "Lock OFF"); else ihm_strtolcdafflinebytes(1, 0, "Lock ON ");
                     Ihm.ihm_affactualize(14, Ihm.ihm_lcdled1(), Ihm.ihm_lcdled2());
                 
         }
@@ -1161,7 +1157,7 @@ namespace Plant
         private static byte dali_returnlevel = 0;
         private static ihmpgm_delegate dali_returnhandler=ihmpgm_dalinstall;
         
-        public static int ihmpgm_dalidataint = 0; //output choice
+        public static int ihmpgm_daliautoallowed = 0;
 
         private static byte dali_startadr = 0;
         private static byte daliinstall_balnb = 0;
@@ -1174,7 +1170,7 @@ namespace Plant
         /// </summary>
         private static byte[] dali_shortadr = new byte[64];
         private static byte dali_value = 0;
-        private static byte dali_broadcastvalue = 0;
+        private static byte dali_broadcastgr = 0;
         /// <summary>
         /// One level per group, 16 groups.
         /// </summary>
@@ -1187,7 +1183,7 @@ namespace Plant
 
         /// <summary>
         /// DALI install entry. Step 1 leads to adding devices and step 2 to automatic addressing,
-        /// but plus and minus can only reach step 2 when ihmpgm_dalidataint is not 0. The sub-menus
+        /// but plus and minus can only reach step 2 when ihmpgm_daliautoallowed is not 0. The sub-menus
         /// come back here through dali_returnhandler and dali_returnlevel.
         /// </summary>
         public static void ihmpgm_dalinstall()
@@ -1205,8 +1201,8 @@ namespace Plant
                     if (ihmpgm_dalisendwithanswerdelegate == new Dali.dalisendframe_delegate(Dali.daliout2sendframe_withanswer)) ihm_strtolcdafflinebytes(0, 0, "DA2  ->@");
                     ihm_strtolcdafflinebytes(1, 0, "AJOUT   ");
                     Ihm.ihm_affactualize(0, Ihm.ihm_lcdled1(), Ihm.ihm_lcdled2());
-                    if (Ihm.ihm_keybBPSelect_Plus() || Ihm.ihm_keybBPLongPlus()){if (ihmpgm_dalidataint != 0) ihmpgm_level = 2;}
-                    if (Ihm.ihm_keybBPMinus() || Ihm.ihm_keybBPLongMinus()){if (ihmpgm_dalidataint != 0) ihmpgm_level = 2;}
+                    if (Ihm.ihm_keybBPSelect_Plus() || Ihm.ihm_keybBPLongPlus()){if (ihmpgm_daliautoallowed != 0) ihmpgm_level = 2;}
+                    if (Ihm.ihm_keybBPMinus() || Ihm.ihm_keybBPLongMinus()){if (ihmpgm_daliautoallowed != 0) ihmpgm_level = 2;}
                     if (Ihm.ihm_keybEscape())
                     {
                         ihmpgm_handler = ihmpgm_returnhandler;
@@ -1468,7 +1464,7 @@ namespace Plant
                    while (daliinstall_balnb < 64)
                    {
                      byte2Array[1] = (byte)(daliinstall_balnb + daliinstall_balnb + 1);
-                    byte2Array[0] = 0x91;
+                    byte2Array[0] = Dali.DALI_QUERY_BALLAST;
                     dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
                     //send address reading
                     byte dans = ihmpgm_dalisendwithanswerdelegate(dalidatasend, 1);
@@ -1599,8 +1595,7 @@ namespace Plant
         /// </summary>
         public static int ihmpgm_dalisearchadr(UInt32 adresse)
         {
-            byte[] adrbytes = new byte[4];
-            System.Buffer.BlockCopy(BitConverter.GetBytes(adresse), 0, adrbytes, 0, 4);
+            byte[] adrbytes = BitConverter.GetBytes(adresse);
 
             dalidatasend[0] = 0xB100;
             dalidatasend[0] += adrbytes[2]; 
@@ -1726,7 +1721,7 @@ public static void ihmpgm_dalitest()
                 else
                 {
                     byte2Array[1] =(byte)( dali_startadr + dali_startadr+ 1);
-                    byte2Array[0] = 0xA0;
+                    byte2Array[0] = Dali.DALI_QUERY_ACTUALLEVEL;
                     dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
                     dans = ihmpgm_dalisendwithanswerdelegate(dalidatasend, 1);
                     int timeout = 0;
@@ -1793,7 +1788,7 @@ public static void ihmpgm_dalitest()
                             //try measure end bas
                             //send read max,min
                             byte2Array[1] = (byte)(dali_startadr + dali_startadr + 1);
-                            byte2Array[0] = 0x90;
+                            byte2Array[0] = Dali.DALI_QUERY_STATUS;
                             dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
                             dans = ihmpgm_dalisendwithanswerdelegate(dalidatasend, 1);
                             timeout = 0;
@@ -1825,9 +1820,9 @@ public static void ihmpgm_dalitest()
 
                             ihm_strtolcdafflinebytes(1, 0, bufferlglcd, 0, 3);
                             ihm_strtolcdafflinebytes(1, 3, "(---)");
-                            //send read failure condition
+                            //send query physical min level
                             byte2Array[1] = (byte)(dali_startadr + dali_startadr + 1);
-                            byte2Array[0] = 0x9A;
+                            byte2Array[0] = Dali.DALI_QUERY_PHSICALMINLEVEL;
                             dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
                             dans = ihmpgm_dalisendwithanswerdelegate(dalidatasend, 1);
                             timeout = 0;
@@ -1843,7 +1838,7 @@ public static void ihmpgm_dalitest()
                                 if ((dans == 1) && (dalidatarec[0] >= 0xFF00))
                                 {
                                     System.Buffer.BlockCopy(BitConverter.GetBytes(dalidatarec[0]), 0, byte2Array, 0, 2);
-                                    //read only condition value
+                                    //read only physical min level value
                                     ihm_strtolcdafflinebytes(1, 4, byte2Array[0].ToString("D3"));
                                 }
                             }
@@ -1973,7 +1968,7 @@ private static byte ihmpgm_dalicaptidentify(byte adr, ref byte[] buffer)
      
         //envoyer adrr avec cmd DALI_CMDACCESSRAMPOLLCONFSTATUSANDRETURNMEMLOC
         byte2Array[1] =  (byte)(adr + adr + 1);
-        byte2Array[0] = 0xC5;
+        byte2Array[0] = Dali.DALI_READ_MEMORYLOCATION;
         dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
         byte dans= ihmpgm_dalisendwithanswerdelegate(dalidatasend, 1);
         int timeout=0;
@@ -2009,7 +2004,7 @@ private static byte ihmpgm_dalicaptidentify(byte adr, ref byte[] buffer)
     {
         //envoyer adrr avec cmd DALI_CMDACCESSRAMPOLLCONFSTATUSANDRETURNMEMLOC
         byte2Array[1] =  (byte)(adr + adr + 1);
-        byte2Array[0] = 0xC5;
+        byte2Array[0] = Dali.DALI_READ_MEMORYLOCATION;
         dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
         byte dans =ihmpgm_dalisendwithanswerdelegate(dalidatasend, 1);
         int timeout=0;
@@ -2078,7 +2073,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
    
     //envoyer adrr avec cmd DALI_CMDACCESSRAMPOLLCONFSTATUSANDRETURNMEMLOC
     byte2Array[1] =   (byte)(adr + adr + 1);
-    byte2Array[0] = 0xC5;
+    byte2Array[0] = Dali.DALI_READ_MEMORYLOCATION;
     dalidatasend[2] = System.BitConverter.ToUInt16(byte2Array, 0);
     byte dans = ihmpgm_dalisendwithanswerdelegate(dalidatasend, 3);
     int timeout = 0;
@@ -2097,10 +2092,10 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
           
         // The high nibble goes to buffer[0] and the low nibble to buffer[2]. Values 10-15 map to
         // lower-case 'a'-'f'.
-        byte data = (byte)((byte2Array[0]& (byte)0xF0) / (byte)16);
-          if(data<10)buffer[0]= (byte)(data+(byte)48); else buffer[0] = (byte)(data+97-10);
-        data=(byte)((byte)(byte2Array[0]& (byte)0xF) );
-          if(data<10)buffer[2]=(byte)(data+(byte)48); else buffer[2] = (byte)(data+97-10);
+        byte data = (byte)((byte2Array[0]& 0xF0) / 16);
+          if(data<10)buffer[0]= (byte)(data+48); else buffer[0] = (byte)(data+97-10);
+        data=(byte)(byte2Array[0]& 0xF);
+          if(data<10)buffer[2]=(byte)(data+48); else buffer[2] = (byte)(data+97-10);
         return 1;
                    
     }
@@ -2133,7 +2128,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                     {
                         //find actual
                         byte2Array[1] = (byte)(dali_startadr + dali_startadr + 1);
-                        byte2Array[0] = 0xA4;
+                        byte2Array[0] = Dali.DALI_QUERY_SYSTEMFAILURELEVEL;
                         dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
                         byte dans = ihmpgm_dalisendwithanswerdelegate(dalidatasend, 1);
                         int timeout = 0;
@@ -2359,7 +2354,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                            
                             //command set power level
                             byte2Array[1] = 0xA3;
-                            byte2Array[0] = (byte)(dali_value);
+                            byte2Array[0] = dali_value;
                             dalidatasend[0] = System.BitConverter.ToUInt16(byte2Array, 0);
                             //command
                             if (dali_startadr < 80)
@@ -2370,10 +2365,10 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                             {
                                 byte2Array[1] = 255;
                             }
-                            byte2Array[0] = 44;
+                            byte2Array[0] = Dali.DALI_STORE_DTRASFAILURELEVEL;
                             dalidatasend[1] = System.BitConverter.ToUInt16(byte2Array, 0);
                             dalidatasend[2] = dalidatasend[1];
-                            byte2Array[0] = 45;
+                            byte2Array[0] = Dali.DALI_STORE_DTRASPOWERONLEVEL;
                             dalidatasend[3] = System.BitConverter.ToUInt16(byte2Array, 0);
                             dalidatasend[4] = dalidatasend[3];
                             byte dans = ihmpgm_dalisendnoanswerdelegate(dalidatasend, 5);
@@ -2462,8 +2457,8 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                         {
                         
                             data16 = Dali.dali_recbalgrnb(254, portnb);
-                            if (data16 > 16) dali_broadcastvalue = 0;
-                            else dali_broadcastvalue = (byte)data16;
+                            if (data16 > 16) dali_broadcastgr = 0;
+                            else dali_broadcastgr = (byte)data16;
                         }
                         if (data16 >= 256) ihm_strtolcdafflinebytes(1, 0, "Gr = ?? ");
                         else if (data16 <= 16) { if (data16 == 0) ihm_strtolcdafflinebytes(1, 0, "Gr = -- "); else ihm_strtolcdafflinebytes(1, 0, "Gr = " + data16.ToString("00") + " "); }
@@ -2514,7 +2509,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
 
                             else
                             {
-                                if (dali_startadr_setgr >= 64) { dali_value = dali_broadcastvalue; dali_startadr_setgr = 64; ihm_strtolcdafflinebytes(0, 0, "@XX:    "); }
+                                if (dali_startadr_setgr >= 64) { dali_value = dali_broadcastgr; dali_startadr_setgr = 64; ihm_strtolcdafflinebytes(0, 0, "@XX:    "); }
                                 else
                                 { ihm_strtolcdafflinebytes(0, 0, "@" + dali_startadr_setgr.ToString("00") + ":    "); }
 
@@ -2527,7 +2522,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
                                 if (Ihm.ihm_keybBPSelect_Plus()) { dali_value++; if (dali_value > 16) dali_value = 0; }
                                 if (Ihm.ihm_keybBPLongMinus()) { if (dali_value > 0) dali_value--; else dali_value = 16; Thread.Sleep(200); }
                                 if (Ihm.ihm_keybBPMinus()) { if (dali_value > 0) dali_value--; else dali_value = 16; }
-                                if (dali_startadr_setgr >= 64) dali_broadcastvalue = dali_value;
+                                if (dali_startadr_setgr >= 64) dali_broadcastgr = dali_value;
                                 if (Ihm.ihm_keybBPRec())
                                 {
                                     byte dans;

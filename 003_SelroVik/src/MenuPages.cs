@@ -598,15 +598,15 @@ namespace SelroVik
                 // prepara 
                 Plant.Ihm.ihmpgm_handler = new Plant.Ihm.ihmpgm_delegate(Plant.Ihm.ihmpgm_dalinstall);
 
-                // The shared install screen gets 1 in ihmpgm_dalidataint for user levels 3 and
+                // The shared install screen gets 1 in ihmpgm_daliautoallowed for user levels 3 and
                 // above and 0 below that, so it can behave differently by level.
                 if (Program.Config.eeprom.ihmuserlevel >= 3)
                 {
-                    Plant.Ihm.ihmpgm_dalidataint = 1;
+                    Plant.Ihm.ihmpgm_daliautoallowed = 1;
                 }
                 else
                 {
-                    Plant.Ihm.ihmpgm_dalidataint = 0;
+                    Plant.Ihm.ihmpgm_daliautoallowed = 0;
                 }
 
                 Plant.Ihm.ihmpgm_level = 0;
@@ -636,11 +636,11 @@ namespace SelroVik
 
                 if (Program.Config.eeprom.ihmuserlevel >= 3)
                 {
-                    Plant.Ihm.ihmpgm_dalidataint = 1;
+                    Plant.Ihm.ihmpgm_daliautoallowed = 1;
                 }
                 else
                 {
-                    Plant.Ihm.ihmpgm_dalidataint = 0;
+                    Plant.Ihm.ihmpgm_daliautoallowed = 0;
                 }
 
                 Plant.Ihm.ihmpgm_level = 0;
