@@ -186,7 +186,7 @@ namespace SelroVik
                     for (gri = 0; gri < j; gri++)
                     {
                         this.strbuilder.Append(fielddelimiter);
-                        this.strbuilder.Append(this.counter[rowbase + gri, 0].ToString());
+                        this.strbuilder.Append(this.counter[rowbase + gri, ON_OFFSET].ToString());
                     }
                     this.strbuilder.Append(Environment.NewLine);
 
@@ -196,7 +196,7 @@ namespace SelroVik
                     for (gri = 0; gri < j; gri++)
                     {
                         this.strbuilder.Append(fielddelimiter);
-                        this.strbuilder.Append(this.counter[rowbase + gri, 1].ToString());
+                        this.strbuilder.Append(this.counter[rowbase + gri, VALUE_OFFSET].ToString());
                     }
                     this.strbuilder.Append(Environment.NewLine);
 
@@ -209,7 +209,7 @@ namespace SelroVik
                         for (gri = 0; gri < j; gri++)
                         {
                             this.strbuilder.Append(fielddelimiter);
-                            this.strbuilder.Append(this.counter[rowbase + gri, 1 + k].ToString());
+                            this.strbuilder.Append(this.counter[rowbase + gri, VALUE_OFFSET + k].ToString());
                         }
                         this.strbuilder.Append(Environment.NewLine);
                     }
@@ -222,7 +222,7 @@ namespace SelroVik
                             for (gri = 0; gri < j; gri++)
                             {
                                 this.strbuilder.Append(fielddelimiter);
-                                this.strbuilder.Append(this.counter[rowbase + gri, 256 + k - 1].ToString());
+                                this.strbuilder.Append(this.counter[rowbase + gri, SCENE_OFFSET + k - 1].ToString());
                             }
                             this.strbuilder.Append(Environment.NewLine);
                         }
@@ -236,7 +236,7 @@ namespace SelroVik
                 finally
                 {
                     if (datafile != null)
-                        ((IDisposable)datafile).Dispose();
+                        datafile.Dispose();
 
                 }
             }
@@ -249,7 +249,7 @@ namespace SelroVik
             {
                 string str;
                 string[] fields;
-                int read_ok = 0;
+                int read_err = 0;
                 int i;
                 int j;
                 int k = 0;
@@ -275,22 +275,22 @@ namespace SelroVik
                     try
                     {
 
-                        read_ok = 0;
+                        read_err = 0;
 
                         str = datafile.ReadLine(); //header
                         // A header other than fileversionstr marks the file unreadable, so a
                         // format change needs a new version string.
                         if (str == null || str != fileversionstr)
                         {
-                            read_ok = 1;
+                            read_err = 1;
                         }
 
-                        if (read_ok == 0)
+                        if (read_err == 0)
                         {
                             str = datafile.ReadLine(); //temps total - line 1
                             if (str == null)
                             {
-                                read_ok = 1;
+                                read_err = 1;
                             }
                             else
                             {
@@ -301,24 +301,24 @@ namespace SelroVik
                                 }
                             }
                         }
-                        if (read_ok == 0)
+                        if (read_err == 0)
                         {
                             str = datafile.ReadLine(); //date et noms des groupes - line 2
                             if (str == null)
                             {
-                                read_ok = 1;
+                                read_err = 1;
                             }
                         }
                         // Reads the lines loadtofile writes into columns 0.. in order: the SCN
                         // lines, columns 256..271, only when a DALI module is fitted.
                         for (i = 0; i <= (((Program.MODULO_DALI1 | Program.MODULO_DALI2) ? SIZE : SCENE_OFFSET) - 1); i++)
                         {
-                            if (read_ok == 0)
+                            if (read_err == 0)
                             {
                                 str = datafile.ReadLine(); //On ; Off ; valeurs ; scènes
                                 if (str == null)
                                 {
-                                    read_ok = 1;
+                                    read_err = 1;
                                 }
                                 else
                                 {
@@ -340,7 +340,7 @@ namespace SelroVik
                     finally
                     {
                         if (datafile != null)
-                            ((IDisposable)datafile).Dispose();
+                            datafile.Dispose();
 
                     }
 
@@ -353,7 +353,7 @@ namespace SelroVik
                 }
 
 
-                if (read_ok != 0)
+                if (read_err != 0)
                 {
                     RAZ();
                 }
@@ -393,15 +393,14 @@ namespace SelroVik
         {
 
             uint templ;
-            long filetimetemp;
             byte[] tabout = new byte[256];
             byte[] tabmoddataX = new byte[12];
             byte[] tabmoddataXvalue = new byte[90];
 
 
-            bool seconde_timer;
+            bool timejump_timer;
             bool minute_timer;
-            bool hour_timer;
+            bool secondtick_timer;
             bool midnight_timer;
             bool countersave_timer = false;
             int minutecounter = 0;
@@ -410,7 +409,7 @@ namespace SelroVik
 
             bool regmodifflag = false;
 
-            int read_ok;
+            int eepromtowrite;
 
             bool dmxdimmerdownload_c = false;
 
@@ -476,13 +475,13 @@ namespace SelroVik
             if (!UC.versionenabled)
                 Plant.IO.ResetUC();
 
-            else if ((UC.type & 0x80) != 0)
+            else if ((UC.type & UC.UCTYPE_ENABLED) != 0)
             {
-                if ((UC.type & 0x01) != 0)
+                if ((UC.type & UC.UCTYPE_DALI1) != 0)
                     MODULO_DALI1 = true;
-                if ((UC.type & 0x02) != 0)
+                if ((UC.type & UC.UCTYPE_DALI2) != 0)
                     MODULO_DALI2 = true;
-                if ((UC.type & 0x04) != 0)
+                if ((UC.type & UC.UCTYPE_DMX) != 0)
                     MODULO_DMX = true;
 
                 if (MODULO_DALI1 == true)
@@ -709,7 +708,7 @@ namespace SelroVik
                             fileconf.Write(ControllerConfig.cpflash, 0, 64);
 
                             Config.data.CPfileconf.from64bytesarray(ControllerConfig.cpflash, 0);
-                            fileconf.Write(ControllerConfig.cpflash, 64, 64 * ((int)Config.data.CPfileconf.cpinfoblocnb + (int)Config.data.CPfileconf.cpstructblocnb));
+                            fileconf.Write(ControllerConfig.cpflash, 64, 64 * (Config.data.CPfileconf.cpinfoblocnb + Config.data.CPfileconf.cpstructblocnb));
 
                             // Each part of the cpse length is rounded up to a 64-byte boundary
                             // before the next part is added. For example, 70 becomes 128, then
@@ -748,10 +747,10 @@ namespace SelroVik
 
                     if ((Config.fileTocparrays(ControllerConfig.pathFlashConfFile) == 0) && (Config.cpdataarraysToclass() == 0))
                     {
-                        read_ok = 0;
+                        eepromtowrite = 0;
                         if (ControllerConfig.datadownloadednewfile == true)
                         {
-                            read_ok = 1;
+                            eepromtowrite = 1;
 
                             Config.eeprom.uce.ihm_langue = ControllerConfig.cpuce[0];
                             Config.eeprom.uce.chgthourenable = ControllerConfig.cpuce[1];
@@ -770,12 +769,12 @@ namespace SelroVik
                         else if (Config.eeprom.readfromfile() != 0)
                         {
                             Config.eeprom.reinit();
-                            read_ok = 1;
+                            eepromtowrite = 1;
                         }
 
                         // A new download or a failed eeprom read rewrites the eeprom file so the
                         // next start reads consistent data.
-                        if (read_ok == 1)
+                        if (eepromtowrite == 1)
                             Config.eeprom.writetofile();
 
 
@@ -792,17 +791,17 @@ namespace SelroVik
                         //Passage en mode de fonctionnement autonome
                         if (MODULO_DMX == true)
                         {
-                            for (t3 = 0; t3 < 216; t3++)
+                            for (t3 = 0; t3 < Dmx.DMX_CHANNELSNB; t3++)
                             {
                                 tabout[t3] = Config.data.CPdmxchannel.grval[t3].valdefault;
                             }
-                            t1 = Dmx.dmxsend_defaultvalues(0x00, tabout, 216);
+                            t1 = Dmx.dmxsend_defaultvalues(0x00, tabout, Dmx.DMX_CHANNELSNB);
 
-                            for (t3 = 0; t3 < 216; t3++)
+                            for (t3 = 0; t3 < Dmx.DMX_CHANNELSNB; t3++)
                             {
                                 tabout[t3] = Config.data.CPdmxchannel.grval[t3].gr;
                             }
-                            t1 = Dmx.dmxsend_confgroups(0x00, tabout, 216);
+                            t1 = Dmx.dmxsend_confgroups(0x00, tabout, Dmx.DMX_CHANNELSNB);
 
                         }
 
@@ -834,13 +833,13 @@ namespace SelroVik
                         {
                             switch (Config.eeprom.monirun[t3].type)
                             {
-                                case 20: //AMB
+                                case ControllerConfig.CPRUN_AMB: //AMB
                                     Monitor.moni_runcmdamb_1(ref Config.eeprom.monirun[t3], ref runtemp, t3, false);
                                     break;
-                                case 40: //CW
+                                case ControllerConfig.CPRUN_AMBCW: //CW
                                     Monitor.moni_runcmdambcw_1(ref Config.eeprom.monirun[t3], ref runtemp, t3, false);
                                     break;
-                                case 28: //AMB DYN
+                                case ControllerConfig.CPRUN_SCNDYN: //AMB DYN
                                     Monitor.MONIdata.rundata[t3] = Config.eeprom.monirun[t3];
                                     Monitor.moni_ambdynnew(t3, Config.eeprom.monirun[t3]);
                                     break;
@@ -926,7 +925,7 @@ namespace SelroVik
                         finally
                         {
                             if (datafile != null)
-                                ((IDisposable)datafile).Dispose();
+                                datafile.Dispose();
 
                         }
                     }
@@ -935,9 +934,9 @@ namespace SelroVik
 
 
 
-                seconde_timer = false;
+                timejump_timer = false;
                 minute_timer = false;
-                hour_timer = false;
+                secondtick_timer = false;
                 midnight_timer = false;
 
 
@@ -966,31 +965,30 @@ namespace SelroVik
                     }
                 }
 
-                // seconde_timer is set only when the seconds skip a step, meaning the time jumped
-                // rather than ticking by one. The once-per-second work is driven by hour_timer.
+                // timejump_timer is set only when the seconds skip a step, meaning the time jumped
+                // rather than ticking by one. The once-per-second work is driven by secondtick_timer.
                 if (Station.datesys.Second != m_datetemp.Second)
                 {
                     if (m_datetemp.Second == 0)
                     {
                         if (Station.datesys.Second != 59)
                         {
-                            seconde_timer = true;
+                            timejump_timer = true;
                         }
                     }
                     else
                     {
                         if ((m_datetemp.Second - 1) != Station.datesys.Second)
                         {
-                            seconde_timer = true;
+                            timejump_timer = true;
                         }
                     }
 
                     // Station.datesys takes the new second only after all change tests. Moving it
                     // earlier would hide the minute and day changes.
-                    filetimetemp = m_datetemp.ToFileTime();
-                    Station.datesys = DateTime.FromFileTime(filetimetemp);
+                    Station.datesys = DateTime.FromFileTime(m_datetemp.ToFileTime());
 
-                    hour_timer = true;
+                    secondtick_timer = true;
 
                     // dalireadcounter cycles 0..63 and selects which DALI detector or status is
                     // read each second.
@@ -1025,7 +1023,7 @@ namespace SelroVik
 
 
 
-                if (hour_timer == true)
+                if (secondtick_timer == true)
                 {
                     for (t3 = 0; t3 < 32; t3++)
                     {
@@ -1043,7 +1041,7 @@ namespace SelroVik
                     }
 
 
-                    if (Monitor.MONIdata.globalrun.type == 36) //Group
+                    if (Monitor.MONIdata.globalrun.type == ControllerConfig.CPRUN_CONDLIST)
                     {
                         for (t3 = 0; t3 < 16; t3++)
                         {
@@ -1060,7 +1058,7 @@ namespace SelroVik
                         {
                             rundatatemp.type = Config.eeprom.monirun[t3].type;
                             rundatatemp.nb = Config.eeprom.monirun[t3].nb;
-                            if ((rundatatemp.type == 32) &&
+                            if ((rundatatemp.type == ControllerConfig.CPRUN_COND) &&
                                     (ControllerConfig.CP_romisprojvalid(ref Config.data.CPcond[rundatatemp.nb].projvalid, t3) != 0) // 3/06/14 - modif
                                     )
                             {
@@ -1134,7 +1132,7 @@ namespace SelroVik
                         // projchaffect >> 2, minus 1, gives the run index. Bit t3 of tabmoddataX
                         // is set when that run is active and its fade is 0x11 or has both 0x30
                         // bits set. DMX groups read values from valinstcal[16 + t3].
-                        for (t3 = 0; t3 < 90; t3++)
+                        for (t3 = 0; t3 < Dmx.DMX_GROUPSNB; t3++)
                         {
                             t2 = (byte)(Config.data.CPdmxgrtp.gr[t3].projchaffect >> 2);
                             if (t2 != 0)
@@ -1156,7 +1154,7 @@ namespace SelroVik
                     //comptage projecteurs
                     counters.timecounter++;
 
-                    for (t3 = 0; t3 < 16; t3++)
+                    for (t3 = 0; t3 < ControllerConfig.CPDALI_GR_NB; t3++)
                     {
                         t2 = (byte)(Config.data.CPdaligrtp.gr[t3].projchaffect >> 2);
 
@@ -1184,7 +1182,7 @@ namespace SelroVik
 
                     if (MODULO_DALI2 == true)
                     {
-                        for (t3 = 0; t3 < 16; t3++)
+                        for (t3 = 0; t3 < ControllerConfig.CPDALI_GR_NB; t3++)
                         {
                             t2 = (byte)(Config.data.CPdaligrtp2.gr[t3].projchaffect >> 2);
 
@@ -1207,7 +1205,7 @@ namespace SelroVik
                     }
                     if (MODULO_DMX == true)
                     {
-                        for (t3 = 0; t3 < 90; t3++)
+                        for (t3 = 0; t3 < Dmx.DMX_GROUPSNB; t3++)
                         {
                             t2 = (byte)(Config.data.CPdmxgrtp.gr[t3].projchaffect >> 2);
 
@@ -1226,7 +1224,7 @@ namespace SelroVik
                         counters.loadtofile();
 
 
-                    if ((dali1_overflow == true) || (dali2_overflow == true) || (seconde_timer == true))
+                    if ((dali1_overflow == true) || (dali2_overflow == true) || (timejump_timer == true))
                     {
                         Ihm.ihm_affactualize(0, (Ihm.ihm_lcdled1() == false) ? true : false, true);
                     }
@@ -1249,7 +1247,7 @@ namespace SelroVik
 
 
                 // Every per-pass flag is cleared here, so each fires for one loop pass only.
-                hour_timer = false;
+                secondtick_timer = false;
                 minute_timer = false;
                 countersave_timer = false;
                 midnight_timer = false;
@@ -1323,10 +1321,10 @@ namespace SelroVik
             {
 
                 if ((Monitor.MONIdata.rundata[i].type != 0)
-                        && ((Monitor.MONIdata.daliscenecommand[i] & (ushort)0xFF00) == 0x9000)
+                        && ((Monitor.MONIdata.daliscenecommand[i] & 0xFF00) == 0x9000)
                         )
                 {
-                    for (i2 = 0; i2 < 16; i2++)
+                    for (i2 = 0; i2 < ControllerConfig.CPDALI_GR_NB; i2++)
                     {
                         t2 = (byte)(datapntrtemp.gr[i2].projchaffect >> 2);
                         // projchaffect >> 2 holds the 1-based run index, and 0 means the group is
@@ -1334,9 +1332,9 @@ namespace SelroVik
                         if (t2 == (i + 1))
                         {
                             t2 = (byte)(Monitor.MONIdata.daliscenecommand[i] & 0xFF);
-                            Monitor.MONITORshare.dalidatasend[ii++] = (ushort)(0xA300 | (ushort)(t2 >> 4));
-                            Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
-                            Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
+                            Monitor.MONITORshare.dalidatasend[ii++] = (ushort)(0xA300 | (t2 >> 4));
+                            Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
+                            Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
                             // Second byte 0x80 + 2*i2 + 1 is the group address with the low bit
                             // set. For i2 = 3 that is 0x87.
                             c[1] = (byte)(0x80 + i2 + i2 + 1);
@@ -1372,11 +1370,11 @@ namespace SelroVik
             {
                 // Each section opens with a three-word header. If no group adds a word after it,
                 // the later ii == k + 3 check discards the header.
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xA305;
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xA305;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < ControllerConfig.CPDALI_GR_NB; i++)
                 {
                     if (sceneunused[i] == 0)
                     {
@@ -1419,11 +1417,11 @@ namespace SelroVik
             //fade immédiat
             if (!overflow)
             {
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xA302;
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xA302;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < ControllerConfig.CPDALI_GR_NB; i++)
                 {
                     if (sceneunused[i] == 0)
                     {
@@ -1465,13 +1463,13 @@ namespace SelroVik
             //time/projmode/fade
             if (!overflow)
             {
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xA300;
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
-                Monitor.MONITORshare.dalidatasend[ii++] = (ushort)0xFF2E;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xA300;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
+                Monitor.MONITORshare.dalidatasend[ii++] = 0xFF2E;
 
 
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < ControllerConfig.CPDALI_GR_NB; i++)
                 {
                     if (sceneunused[i] == 0)
                     {
