@@ -25,7 +25,7 @@ namespace SelroVik
 			byte hm=0, h=(byte)min, mm=(byte)min;
 			byte i;
 			
-			for(i=0;i<60;i++)
+			for(i=0;i<ControllerConfig.CPCAL_DAYSTEPNB;i++)
 				{
 				// Hours above 24 mark unused or dropped entries, so they never end the run.
 				if(day.def[i].h>MAXDAYHOUR)

@@ -287,9 +287,9 @@ namespace SelroVik
 				// The screen is blanked, lit and blanked again as a short visible acknowledgement
 				// of the key.
 				Plant.Ihm.ihm_affactualize(0, false, false); 
-				Thread.Sleep((int)50); 
+				Thread.Sleep(50); 
 				Plant.Ihm.ihm_affactualize(0, true, true); 
-				Thread.Sleep((int)100); 
+				Thread.Sleep(100); 
 				Plant.Ihm.ihm_affactualize(0, false, false);
 						
 				return true;
@@ -320,9 +320,9 @@ namespace SelroVik
 				Plant.Ihm.ihmpgm_handler = new Plant.Ihm.ihmpgm_delegate(ihmpgm_run);
 				Plant.Ihm.ihmpgm_level = 0; 
 				Plant.Ihm.ihm_affactualize(0, false, false);
-				Thread.Sleep((int)50); 
+				Thread.Sleep(50); 
 				Plant.Ihm.ihm_affactualize(0, true, true);
-				Thread.Sleep((int)100); 
+				Thread.Sleep(100); 
 				Plant.Ihm.ihm_affactualize(0, false, false);
 				return true;
             }
@@ -765,15 +765,15 @@ namespace SelroVik
                                 // the same type codes as ihmpgm_run.
                                 switch (Program.Config.eeprom.ihmrun.type)
                                 {
-                                    case 0:
+                                    case ControllerConfig.CPRUN_UNAFF:
                                         Plant.Ihm.ihm_strtolcdafflinebytes(ln, j, "---");
                                         j += 3;
                                         break;
-                                    case 4:
+                                    case ControllerConfig.CPRUN_CALYEAR:
                                         Plant.Ihm.ihm_strtolcdafflinebytes(ln, j, "CAL ANNU");
                                         j += 8;
                                         break;
-                                    case 8:
+                                    case ControllerConfig.CPRUN_CALMONTH:
                                         int x;
                                         // The name is copied one character at a time until a 0 or
                                         // a space is found, or the line is full. x counts the
@@ -796,7 +796,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 12:
+                                    case ControllerConfig.CPRUN_CALWEEK:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.calweek[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -812,7 +812,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 16:
+                                    case ControllerConfig.CPRUN_CALDAY:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.calday[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -828,7 +828,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 20:
+                                    case ControllerConfig.CPRUN_AMB:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.amb[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -844,7 +844,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 24:
+                                    case ControllerConfig.CPRUN_AMBLIST:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.amblist[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -860,7 +860,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 40:
+                                    case ControllerConfig.CPRUN_AMBCW:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.ambcw[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -876,7 +876,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 28:
+                                    case ControllerConfig.CPRUN_SCNDYN:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.scndyn[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -892,7 +892,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 32:
+                                    case ControllerConfig.CPRUN_COND:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.cond[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -908,7 +908,7 @@ namespace SelroVik
                                             j++;
                                         }
                                         break;
-                                    case 36:
+                                    case ControllerConfig.CPRUN_CONDLIST:
                                         for (x = 0; j < 8; j++, x++)
                                         {
                                             if ((Program.Config.data_sen.condlist[Program.Config.eeprom.ihmrun.nb].name[x] == 0) ||
@@ -965,11 +965,11 @@ namespace SelroVik
                     case 2: // run nb
                         switch (Monitor.MONIdata.rundata[ihmpgm_array2bytes[0]].type)
                         {
-                            case 0:
+                            case ControllerConfig.CPRUN_UNAFF:
                                 Plant.Ihm.ihm_strtolcdafflinebytes(ln, j, "---");
                                 j += 3;
                                 break;
-                            case 20:
+                            case ControllerConfig.CPRUN_AMB:
                                 for (i = 0; j < 8; j++, i++)
                                 {
                                     if ((Program.Config.data_sen.amb[Monitor.MONIdata.rundata[ihmpgm_array2bytes[0]].nb].name[i] == 0) ||
@@ -985,7 +985,7 @@ namespace SelroVik
                                     j++;
                                 }
                                 break;
-                            case 40:
+                            case ControllerConfig.CPRUN_AMBCW:
                                 for (i = 0; j < 8; j++, i++)
                                 {
                                     if ((Program.Config.data_sen.ambcw[Monitor.MONIdata.rundata[ihmpgm_array2bytes[0]].nb].name[i] == 0) ||
@@ -1001,7 +1001,7 @@ namespace SelroVik
                                     j++;
                                 }
                                 break;
-                            case 28:
+                            case ControllerConfig.CPRUN_SCNDYN:
                                 for (i = 0; j < 8; j++, i++)
                                 {
                                     if ((Program.Config.data_sen.scndyn[Monitor.MONIdata.rundata[ihmpgm_array2bytes[0]].nb].name[i] == 0) ||
@@ -1016,7 +1016,7 @@ namespace SelroVik
                                     Plant.Ihm.ihm_strtolcdafflinebytes(ln, j, " ");
                                     j++;                                }
                                 break;
-                            case 32:
+                            case ControllerConfig.CPRUN_COND:
                                 for (i = 0; j < 8; j++, i++)
                                 {
                                     if ((Program.Config.data_sen.cond[Monitor.MONIdata.rundata[ihmpgm_array2bytes[0]].nb].name[i] == 0) ||
@@ -1056,7 +1056,7 @@ namespace SelroVik
                     // when that slot runs type 40. The sign takes one column and the value three,
                     // so 0 and negative values show as "-", for example -12 shows "-012".
                     case 8: // detect val
-                        if (Monitor.MONIdata.rundata[ihmpgm_array2bytes[0] >> 2].type != 40)
+                        if (Monitor.MONIdata.rundata[ihmpgm_array2bytes[0] >> 2].type != ControllerConfig.CPRUN_AMBCW)
                         {
                             Plant.Ihm.ihm_strtolcdafflinebytes(ln, j, "----");
                             j += 4;
@@ -1246,14 +1246,14 @@ namespace SelroVik
 				{
 					switch (ihmpgm_runtemp.type)
 					{
-						case 0:
-							ihmpgm_runtemp.type=20;
+						case ControllerConfig.CPRUN_UNAFF:
+							ihmpgm_runtemp.type=ControllerConfig.CPRUN_AMB;
 							// nb = 255 means "before the first item" for the new type.
 							// Incrementing it wraps to 0, so the search starts at item 0.
 							ihmpgm_runtemp.nb=255;
 							break;
 
-						case 20:
+						case ControllerConfig.CPRUN_AMB:
 							// list condition !
 							do
 							{
@@ -1276,12 +1276,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=24;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_AMBLIST;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
 
-						case 24:
+						case ControllerConfig.CPRUN_AMBLIST:
 							// list condition !
 							do
 							{
@@ -1304,12 +1304,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=40;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_AMBCW;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
 
-						case 40:
+						case ControllerConfig.CPRUN_AMBCW:
 							// list condition !
 							do
 							{
@@ -1332,12 +1332,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=28;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_SCNDYN;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
 
-						case 28:
+						case ControllerConfig.CPRUN_SCNDYN:
 							do
 							{
 								if (ihmpgm_runtemp.nb == 255)
@@ -1359,12 +1359,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=32;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_COND;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
 
-						case 32:
+						case ControllerConfig.CPRUN_COND:
 							// list condition !
 							do
 							{
@@ -1387,12 +1387,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=36;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CONDLIST;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
 
-						case 36:
+						case ControllerConfig.CPRUN_CONDLIST:
 							// list condition !
 							do
 							{
@@ -1415,12 +1415,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=16;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALDAY;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
 
-						case 16:
+						case ControllerConfig.CPRUN_CALDAY:
 							// A calendar type is offered only when byte 0 of its user-run flag is
 							// nonzero. When it is zero, nb stays 255, which is not below the
 							// count, so the type is skipped.
@@ -1447,11 +1447,11 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=12;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALWEEK;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
-						case 12:
+						case ControllerConfig.CPRUN_CALWEEK:
 							if (Program.Config.data_se.userrun.valcalweek[0] != 0)
 							{
 								// list condition !
@@ -1475,11 +1475,11 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=8;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALMONTH;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
-						case 8:
+						case ControllerConfig.CPRUN_CALMONTH:
 							if (Program.Config.data_se.userrun.valcalmonth[0] != 0)
 							{
 								// list condition !
@@ -1503,13 +1503,13 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=4;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALYEAR;
 								ihmpgm_runtemp.nb=255;
 							}
 							break;
 						// The annual calendar has only item 0. A second Plus past it goes back to
 						// type 0 ("---").
-						case 4:
+						case ControllerConfig.CPRUN_CALYEAR:
 							if (ihmpgm_runtemp.nb == 255)
 							{
 								ihmpgm_runtemp.nb=0;
@@ -1525,13 +1525,13 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=0;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_UNAFF;
 								ihmpgm_runtemp.nb=255;
 								backhandle=true;
 							}
 							break;
 						default:
-							ihmpgm_runtemp.type=0;
+							ihmpgm_runtemp.type=ControllerConfig.CPRUN_UNAFF;
 							backhandle=true;
 							break;
 					}
@@ -1548,12 +1548,12 @@ namespace SelroVik
 					switch (ihmpgm_runtemp.type)
 					{
 						// Going back from "---" goes to the annual calendar.
-						case 0:
-							ihmpgm_runtemp.type=4;
+						case ControllerConfig.CPRUN_UNAFF:
+							ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALYEAR;
 							ihmpgm_runtemp.nb=0;
 							break;
 
-						case 4:
+						case ControllerConfig.CPRUN_CALYEAR:
 							if (ihmpgm_runtemp.nb == 0)
 							{
 								ihmpgm_runtemp.nb=255;
@@ -1569,13 +1569,13 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=8;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALMONTH;
 								// The counts are cast to byte, because nb is a byte and 255 is
 								// used as the "none" marker.
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.calmonth.nb;
 							}
 							break;
-						case 8:
+						case ControllerConfig.CPRUN_CALMONTH:
 							if (Program.Config.data_se.userrun.valcalmonth[0] != 0)
 							{
 								// list condition !
@@ -1598,17 +1598,17 @@ namespace SelroVik
 								}
 								else
 								{
-									ihmpgm_runtemp.type=12;
+									ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALWEEK;
 									ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.calweek.nb;
 								}
 							}
 							else
 							{
-								ihmpgm_runtemp.type=12;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALWEEK;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.calweek.nb;
 							}
 							break;
-						case 12:
+						case ControllerConfig.CPRUN_CALWEEK:
 							if (Program.Config.data_se.userrun.valcalweek[0] != 0)
 							{
 								// list condition !
@@ -1630,17 +1630,17 @@ namespace SelroVik
 								}
 								else
 								{
-									ihmpgm_runtemp.type=16;
+									ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALDAY;
 									ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.calday.nb;
 								}
 							}
 							else
 							{
-								ihmpgm_runtemp.type=16;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CALDAY;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.calday.nb;
 							}
 							break;
-						case 16:
+						case ControllerConfig.CPRUN_CALDAY:
 							if (Program.Config.data_se.userrun.valcalday[0] != 0)
 							{
 								// list condition !
@@ -1662,18 +1662,18 @@ namespace SelroVik
 								}
 								else
 								{
-									ihmpgm_runtemp.type=36;
+									ihmpgm_runtemp.type=ControllerConfig.CPRUN_CONDLIST;
 									ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.condlist4.nb;
 								}
 							}
 							else
 							{
-								ihmpgm_runtemp.type=36;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_CONDLIST;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.condlist4.nb;
 							}
 							break;
 
-						case 36:
+						case ControllerConfig.CPRUN_CONDLIST:
 							// list condition !
 							do
 							{
@@ -1696,11 +1696,11 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=32;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_COND;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.cond.nb;
 							}
 							break;
-						case 32:
+						case ControllerConfig.CPRUN_COND:
 							// list condition !
 							do
 							{
@@ -1723,12 +1723,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=28;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_SCNDYN;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.scndyn.nb;
 							}
 							break;
 						
-						case 28:
+						case ControllerConfig.CPRUN_SCNDYN:
 							do
 							{
 								if (ihmpgm_runtemp.nb == 0)
@@ -1750,11 +1750,11 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=40;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_AMBCW;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.ambcw.nb;
 							}
 							break;
-						case 40:
+						case ControllerConfig.CPRUN_AMBCW:
 							// list condition !
 							do
 							{
@@ -1777,11 +1777,11 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=24;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_AMBLIST;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.amblist4.nb;
 							}
 							break;
-						case 24:
+						case ControllerConfig.CPRUN_AMBLIST:
 							// list condition !
 							do
 							{
@@ -1804,11 +1804,11 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=20;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_AMB;
 								ihmpgm_runtemp.nb=(byte)Program.Config.data.CPinfodata.amb.nb;
 							}
 							break;
-						case 20:
+						case ControllerConfig.CPRUN_AMB:
 							// list condition !
 							do
 							{
@@ -1831,12 +1831,12 @@ namespace SelroVik
 							}
 							else
 							{
-								ihmpgm_runtemp.type=0;
+								ihmpgm_runtemp.type=ControllerConfig.CPRUN_UNAFF;
 								backhandle=true;
 							}
 							break;
 						default:
-							ihmpgm_runtemp.type=0;
+							ihmpgm_runtemp.type=ControllerConfig.CPRUN_UNAFF;
 							backhandle=true;
 							break;
 					}
@@ -1874,7 +1874,7 @@ namespace SelroVik
             // most 8 characters.
             switch (ihmpgm_runtemp.type)
             {
-                case 20:
+                case ControllerConfig.CPRUN_AMB:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run a" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1889,7 +1889,7 @@ namespace SelroVik
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.amb[ihmpgm_runtemp.nb].name, 0, x);
                     break;
 
-                case 24:
+                case ControllerConfig.CPRUN_AMBLIST:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run A" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1903,7 +1903,7 @@ namespace SelroVik
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.amblist[ihmpgm_runtemp.nb].name, 0, x);
                     break;
 
-                case 40:
+                case ControllerConfig.CPRUN_AMBCW:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run L" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1917,7 +1917,7 @@ namespace SelroVik
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.ambcw[ihmpgm_runtemp.nb].name, 0, x);
                     break;
 
-                case 28:
+                case ControllerConfig.CPRUN_SCNDYN:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run S" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1931,7 +1931,7 @@ namespace SelroVik
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.scndyn[ihmpgm_runtemp.nb].name, 0, x);
                     break;
 
-                case 32:
+                case ControllerConfig.CPRUN_COND:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run c" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1945,7 +1945,7 @@ namespace SelroVik
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.cond[ihmpgm_runtemp.nb].name, 0, x);
                     break;
 
-                case 36:
+                case ControllerConfig.CPRUN_CONDLIST:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run C" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1958,7 +1958,7 @@ namespace SelroVik
                     }
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.condlist[ihmpgm_runtemp.nb].name, 0, x);
                     break;
-                case 16:
+                case ControllerConfig.CPRUN_CALDAY:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run P" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1971,7 +1971,7 @@ namespace SelroVik
                     }
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.calday[ihmpgm_runtemp.nb].name, 0, x);
                     break;
-                case 12:
+                case ControllerConfig.CPRUN_CALWEEK:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run W" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1984,7 +1984,7 @@ namespace SelroVik
                     }
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.calweek[ihmpgm_runtemp.nb].name, 0, x);
                     break;
-                case 8:
+                case ControllerConfig.CPRUN_CALMONTH:
                     i = ihmpgm_runtemp.nb + 1;
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run M" + i.ToString("D3"));
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -1997,12 +1997,12 @@ namespace SelroVik
                     }
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, Program.Config.data_sen.calmonth[ihmpgm_runtemp.nb].name, 0, x);
                     break;
-                case 4:
+                case ControllerConfig.CPRUN_CALYEAR:
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run Cal ");
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, " Annuel ");
                     break;
 
-                case 0:
+                case ControllerConfig.CPRUN_UNAFF:
                 default:
                     Plant.Ihm.ihm_strtolcdafflinebytes(0, 0, "Run --- ");
                     Plant.Ihm.ihm_strtolcdafflinebytes(1, 0, "        ");
@@ -2317,18 +2317,18 @@ namespace SelroVik
 					ihmpgm_dmxtest_channelix = 0;
 					// The values start from each channel's configured default, one slot above the
 					// channel's index in the configuration.
-					for (int i=1;i<=216;i++)
+					for (int i=1;i<=Dmx.DMX_CHANNELSNB;i++)
 					{
 						ihmpgm_dmxtestchannelsvalues[i] = Program.Config.data.CPdmxchannel.grval[i-1].valdefault;
 					}
 					Plant.Ihm.ihmpgm_level=1;
 					// Group 0 is sent for all 216 channels while testing. Escape restores the
 					// configured groups.
-					for (int i=0;i<216;i++)
+					for (int i=0;i<Dmx.DMX_CHANNELSNB;i++)
 					{
-						ihmpgm_arraybyte[i]=(byte)0;
+						ihmpgm_arraybyte[i]=0;
 					}
-					Plant.Dmx.dmxsend_confgroups(0,ihmpgm_arraybyte,(byte)216);
+					Plant.Dmx.dmxsend_confgroups(0,ihmpgm_arraybyte,Dmx.DMX_CHANNELSNB);
 	                ihmpgm_dmxtest_renew = true;
 			      		break;
 			      		
@@ -2351,11 +2351,11 @@ namespace SelroVik
 					}
 		    		if (Plant.Ihm.ihm_keybEscape())
 		    		{
-						for (int i=0;i<216;i++)
+						for (int i=0;i<Dmx.DMX_CHANNELSNB;i++)
 						{
 							ihmpgm_arraybyte[i]=Program.Config.data.CPdmxchannel.grval[i].gr;
 						}
-						Plant.Dmx.dmxsend_confgroups(0,ihmpgm_arraybyte,(byte)216);
+						Plant.Dmx.dmxsend_confgroups(0,ihmpgm_arraybyte,Dmx.DMX_CHANNELSNB);
 
 						
 						Plant.Ihm.ihmpgm_handler = Plant.Ihm.ihmpgm_returnhandler;
@@ -2386,7 +2386,7 @@ namespace SelroVik
 		       			{
 			        		ihmpgm_dmxtest_channelix = 0;
 					    }
-					    Thread.Sleep((int)200); // anti-rebond
+					    Thread.Sleep(200); // anti-rebond
 					    ihmpgm_dmxtest_renew = true;
 			      	}
 
@@ -2424,7 +2424,7 @@ namespace SelroVik
 			        		ihmpgm_dmxtest_channelix = 216;
 					    }
 
-					    Thread.Sleep((int)200); // anti-rebond
+					    Thread.Sleep(200); // anti-rebond
 					    ihmpgm_dmxtest_renew = true;
 			      	}
 		    		if (Plant.Ihm.ihm_keybBPMinus())
@@ -2494,7 +2494,7 @@ namespace SelroVik
 		       			{
 			        		ihmpgm_dmxtestchannelsvalues[ihmpgm_dmxtest_channelix] = 0;
 					    }
-					    Thread.Sleep((int)200); // anti-rebond
+					    Thread.Sleep(200); // anti-rebond
 					    ihmpgm_dmxtest_renew = true;
 					}
 
@@ -2530,7 +2530,7 @@ namespace SelroVik
 		       			{
 			        		ihmpgm_dmxtestchannelsvalues[ihmpgm_dmxtest_channelix] = 255;
 					    }
-					    Thread.Sleep((int)200); // anti-rebond
+					    Thread.Sleep(200); // anti-rebond
 					    ihmpgm_dmxtest_renew = true;
 					}
 		    		if (Plant.Ihm.ihm_keybBPMinus())
@@ -2554,7 +2554,7 @@ namespace SelroVik
 						// it.
 						if (ihmpgm_dmxtest_channelix == 0)
 						{
-							for (int i=0;i<216;i++)
+							for (int i=0;i<Dmx.DMX_CHANNELSNB;i++)
 							{
 								ihmpgm_arraybyte[i]=(byte)ihmpgm_dmxtestchannelsvalues[0];
 				ihmpgm_dmxtestchannelsvalues[i+1] = ihmpgm_dmxtestchannelsvalues[0];
@@ -2562,7 +2562,7 @@ namespace SelroVik
 						}
 						else
 						{
-							for (int i=0;i<216;i++)
+							for (int i=0;i<Dmx.DMX_CHANNELSNB;i++)
 							{
 								ihmpgm_arraybyte[i]=(byte)ihmpgm_dmxtestchannelsvalues[i+1];
 							}
@@ -2570,8 +2570,8 @@ namespace SelroVik
 						
 						// The whole frame is sent as default values, followed by a 150 ms pause.
 						// The renew flag keeps resending to real changes only.
-						Plant.Dmx.dmxsend_defaultvalues(0,ihmpgm_arraybyte,(byte)216);
-						Thread.Sleep((int)150);
+						Plant.Dmx.dmxsend_defaultvalues(0,ihmpgm_arraybyte,Dmx.DMX_CHANNELSNB);
+						Thread.Sleep(150);
 						ihmpgm_dmxtest_renew = false;
 					}
 		    		Plant.Ihm.ihm_affactualize(8, Plant.Ihm.ihm_lcdled1(), Plant.Ihm.ihm_lcdled2());
