@@ -85,11 +85,11 @@ public static class Tcpmodbusserverpgm
         ushort i;
         ushort j;
         byte[] data0 = new byte[2];
-        byte[] daliflag = new byte[32];
+        byte[] dmxprog = new byte[32];
         byte[] dmxvalues = new byte[256];
         int k;
-        ushort[] dalidata = new ushort[32];
-        ushort[] daliansw = new ushort[32];
+        ushort[] dalidata = new ushort[Dali.DALI_CMDBUFFERSIZE];
+        ushort[] daliansw = new ushort[Dali.DALI_CMDBUFFERSIZE];
         byte Nbrec;
         Dali.dalisendframe_delegate DaliSend_delegate = null;
         Dali.dalisendframe_delegate DaliSend_delegate1 = null;
@@ -441,7 +441,7 @@ public static class Tcpmodbusserverpgm
                 //////////////////
                 // send to dali //
                 //////////////////
-                if (DaliSend_delegate((ushort[])dalidata, (byte)k) == 0)
+                if (DaliSend_delegate(dalidata, (byte)k) == 0)
                 {
                     return 3;
                 }
@@ -484,7 +484,7 @@ public static class Tcpmodbusserverpgm
                 //////////////////
                 // send to dali //
                 //////////////////
-                if (DaliSend_delegate((ushort[])dalidata, (byte)k) == 0)
+                if (DaliSend_delegate(dalidata, (byte)k) == 0)
                 {
                     return 3;
                 }
@@ -569,7 +569,7 @@ public static class Tcpmodbusserverpgm
                 data0[0] = Tcpmodbusserver.recframe.data[9];
                 data0[1] = Tcpmodbusserver.recframe.data[8];
                 dalidata[0] = BitConverter.ToUInt16(data0, 0);
-                if (DaliSend_delegate((ushort[])dalidata, (byte)1) == 0)
+                if (DaliSend_delegate(dalidata, 1) == 0)
                 {
                     return 3;
                 }
@@ -611,9 +611,9 @@ public static class Tcpmodbusserverpgm
                     return 2;
                 }
                 if (!Program.MODULO_DMX) { break; }
-                Buffer.BlockCopy(Tcpmodbusserver.recframe.data, 8, daliflag, 0, 27);
-                Buffer.BlockCopy(Tcpmodbusserver.recframe.data, 35, dmxvalues, 0, 27 * 8);
-                Dmx.dmxsend_channelsvalues(Tcpmodbusserver.recframe.data[8 + 243], daliflag, dmxvalues);
+                Buffer.BlockCopy(Tcpmodbusserver.recframe.data, 8, dmxprog, 0, 27);
+                Buffer.BlockCopy(Tcpmodbusserver.recframe.data, 35, dmxvalues, 0, Dmx.DMX_CHANNELSNB);
+                Dmx.dmxsend_channelsvalues(Tcpmodbusserver.recframe.data[8 + 243], dmxprog, dmxvalues);
                 break;
             ///////////////////////
             // action code error //
@@ -862,7 +862,7 @@ public static class Tcpmodbusserverpgm
                 index = BitConverter.ToUInt16(data0, 0);
                 data0[0] = Tcpmodbusserver.recframe.data[3];
                 data0[1] = Tcpmodbusserver.recframe.data[2];
-                i = (int)BitConverter.ToUInt16(data0, 0);
+                i = BitConverter.ToUInt16(data0, 0);
                 if (i > 0x007D)
                 {
                     Tcpmodbusserver.sendframe.FunctionCode = (byte)(Tcpmodbusserver.recframe.FunctionCode + 0x80);
@@ -893,7 +893,7 @@ public static class Tcpmodbusserverpgm
                 index = BitConverter.ToUInt16(data0, 0);
                 data0[0] = Tcpmodbusserver.recframe.data[3];
                 data0[1] = Tcpmodbusserver.recframe.data[2];
-                i = (int)BitConverter.ToUInt16(data0, 0);
+                i = BitConverter.ToUInt16(data0, 0);
                 if (i == 0 || i > 0x007D)
                 {
                     Tcpmodbusserver.sendframe.FunctionCode = (byte)(Tcpmodbusserver.recframe.FunctionCode + 0x80);
@@ -924,7 +924,7 @@ public static class Tcpmodbusserverpgm
                 index = BitConverter.ToUInt16(data0, 0);
                 data0[0] = Tcpmodbusserver.recframe.data[3];
                 data0[1] = Tcpmodbusserver.recframe.data[2];
-                data1 = (ushort)BitConverter.ToUInt16(data0, 0);
+                data1 = BitConverter.ToUInt16(data0, 0);
                 j = tcpmodbus_writeholdregister(index, data1);
                 switch (j)
                 {
@@ -963,7 +963,7 @@ public static class Tcpmodbusserverpgm
                 index = BitConverter.ToUInt16(data0, 0);
                 data0[0] = Tcpmodbusserver.recframe.data[3];
                 data0[1] = Tcpmodbusserver.recframe.data[2];
-                i = (int)BitConverter.ToUInt16(data0, 0);
+                i = BitConverter.ToUInt16(data0, 0);
                 if (i == 0 || i > 0x007B || Tcpmodbusserver.recframe.data[4] != (Tcpmodbusserver.recframe.data[3] << 1))
                 {
                     Tcpmodbusserver.sendframe.FunctionCode = (byte)(Tcpmodbusserver.recframe.FunctionCode + 0x80);
@@ -994,7 +994,7 @@ public static class Tcpmodbusserverpgm
                                 data0[1] = Tcpmodbusserver.recframe.data[7];
                                 data0[0] = Tcpmodbusserver.recframe.data[8];
                                 daliout[1] = BitConverter.ToUInt16(data0, 0);
-                                l = Dali.daliout1sendframe_withanswer((ushort[])daliout, Tcpmodbusserver.recframe.data[3]);
+                                l = Dali.daliout1sendframe_withanswer(daliout, Tcpmodbusserver.recframe.data[3]);
                                 daliinack[0] = 0;
                                 if (l == 0)
                                 {
@@ -1051,7 +1051,7 @@ public static class Tcpmodbusserverpgm
                                         {
                                             data[i] = Tcpmodbusserver.recframe.data[8 + (2 * i)];
                                         }
-                                        Dmx.dmxsend_defaultvalues((byte)0, data, (byte)(Tcpmodbusserver.recframe.data[3] - 1));
+                                        Dmx.dmxsend_defaultvalues(0, data, (byte)(Tcpmodbusserver.recframe.data[3] - 1));
                                     }
                                 }
                                 else
@@ -1071,7 +1071,7 @@ public static class Tcpmodbusserverpgm
                                 {
                                     data0[1] = Tcpmodbusserver.recframe.data[5 + (i << 1)];
                                     data0[0] = Tcpmodbusserver.recframe.data[6 + (i << 1)];
-                                    data1 = (ushort)BitConverter.ToUInt16(data0, 0);
+                                    data1 = BitConverter.ToUInt16(data0, 0);
                                     if (tcpmodbus_writeholdregister((ushort)(index + i), data1) != 0)
                                     {
                                         Tcpmodbusserver.sendframe.FunctionCode = (byte)(Tcpmodbusserver.recframe.FunctionCode + 0x80);
@@ -1125,11 +1125,9 @@ public static class Tcpmodbusserverpgm
     public static void tcpmodbus_readinputregister(ushort adr, ref ushort dataout)
     {
         byte i;
-        ushort j;
-        j = adr;
-        i = (byte)j;
+        i = (byte)adr;
         dataout = 0xff00;
-        switch (j & 0xff00)
+        switch (adr & 0xff00)
         {
             ////////////////////////////////
             // daliout 0x0100..0x0103     //
@@ -1137,7 +1135,7 @@ public static class Tcpmodbusserverpgm
             case 0x100:
                 if (i < 128)
                 {
-                    if ((i & 3) < Program.Config.data.CPprojset.projtypechannelsnb[(int)Program.Config.data.CPprojset.projtype[i >> 2]])
+                    if ((i & 3) < Program.Config.data.CPprojset.projtypechannelsnb[Program.Config.data.CPprojset.projtype[i >> 2]])
                     {
                         dataout = (ushort)(Monitor.MONIdata.projdata[i >> 2].valinstaftermodify[i & 3] & 0xff);
                     }
@@ -1152,11 +1150,11 @@ public static class Tcpmodbusserverpgm
                 /////////////////
                 if (i < 16)
                 {
-                    if (!Program.MODULO_DALI1 || Program.Config.data.CPdaligrtp.gr[(int)i].projchaffect < 4)
+                    if (!Program.MODULO_DALI1 || Program.Config.data.CPdaligrtp.gr[i].projchaffect < 4)
                     {
                         break;
                     }
-                    dataout = (ushort)(Monitor.MONIdata.valinstcal[(int)i] & 0xff);
+                    dataout = (ushort)(Monitor.MONIdata.valinstcal[i] & 0xff);
                     break;
                 }
                 /////////////////
@@ -1250,14 +1248,12 @@ public static class Tcpmodbusserverpgm
     public static void tcpmodbus_readholdregister(ushort adr, ref ushort outdata)
     {
         byte adrwr;
-        ushort muxadr;
 
-        muxadr = adr;
-        adrwr = (byte)muxadr;
+        adrwr = (byte)adr;
         //////////////////////
         // readholdregister //
         //////////////////////
-        switch (muxadr & 0xff00)
+        switch (adr & 0xff00)
         {
             //////
             // rw
@@ -1304,7 +1300,7 @@ public static class Tcpmodbusserverpgm
                     case 0x05:
                         if (Station.datesys.DayOfWeek != DayOfWeek.Sunday)
                         {
-                            outdata = (ushort)(int)(Station.datesys.DayOfWeek - 1);
+                            outdata = (ushort)(Station.datesys.DayOfWeek - 1);
                         }
                         else
                         {
@@ -1409,19 +1405,15 @@ public static class Tcpmodbusserverpgm
     public static byte tcpmodbus_writeholdregister(ushort adr, ushort data)
     {
         DateTime dt;
-        ushort data2;
         byte i;
         ControllerConfig.CPRUN run;
-        ushort muxadr;
         byte adrwr;
         int k;
         ushort[] daliout = new ushort[2];
         ushort[] daliinack = new ushort[2];
 
         adrwr = (byte)(adr & 0xff);
-        data2 = data;
-        muxadr = adr;
-        switch (muxadr & 0xff00)
+        switch (adr & 0xff00)
         {
 
             /////////////////////////////////
@@ -1453,7 +1445,7 @@ public static class Tcpmodbusserverpgm
                 ////////////
                 if (adrwr <= 15)
                 {
-                    Monitor.MONIdata.captvalue[8 + adrwr] = (byte)(data2 & 0xff);
+                    Monitor.MONIdata.captvalue[8 + adrwr] = (byte)(data & 0xff);
                     return 0;
                 }
                 else
@@ -1468,9 +1460,9 @@ public static class Tcpmodbusserverpgm
                     // chgt valeur simple annee = 00 a 99                     //
                     /////////////////////////////////////////////////////////////
                     case 0:
-                        if ((data2 & 0xff) < 100)
+                        if ((data & 0xff) < 100)
                         {
-                            dt = Station.datesys.AddYears(2000 + (data2 & 0xff) - Station.datesys.Year);
+                            dt = Station.datesys.AddYears(2000 + (data & 0xff) - Station.datesys.Year);
                             Station.datesys = dt;
                             RTC.SetTime(Station.datesys);
                             Program.Config.eeprom.date_chgthivetemaj(ref Program.Config);
@@ -1485,9 +1477,9 @@ public static class Tcpmodbusserverpgm
                     // chgt valeur simple  mois = 1 a 12                      //
                     /////////////////////////////////////////////////////////////
                     case 1:
-                        if ((data2 & 0xff) != 0 && (data2 & 0xff) <= 12)
+                        if ((data & 0xff) != 0 && (data & 0xff) <= 12)
                         {
-                            dt = Station.datesys.AddMonths((data2 & 0xff) - Station.datesys.Month);
+                            dt = Station.datesys.AddMonths((data & 0xff) - Station.datesys.Month);
                             Station.datesys = dt;
                             RTC.SetTime(Station.datesys);
                             Program.Config.eeprom.date_chgthivetemaj(ref Program.Config);
@@ -1503,9 +1495,9 @@ public static class Tcpmodbusserverpgm
                     // chgt valeur simple  jour = 1 a fin du mois courant     //
                     /////////////////////////////////////////////////////////////
                     case 2:
-                        if ((data2 & 0xff) != 0 && (data2 & 0xff) <= DateTime.DaysInMonth(Station.datesys.Year, Station.datesys.Month))
+                        if ((data & 0xff) != 0 && (data & 0xff) <= DateTime.DaysInMonth(Station.datesys.Year, Station.datesys.Month))
                         {
-                            dt = Station.datesys.AddDays((data2 & 0xff) - Station.datesys.Day);
+                            dt = Station.datesys.AddDays((data & 0xff) - Station.datesys.Day);
                             Station.datesys = dt;
                             RTC.SetTime(Station.datesys);
                             Program.Config.eeprom.date_chgthivetemaj(ref Program.Config);
@@ -1520,9 +1512,9 @@ public static class Tcpmodbusserverpgm
                     // chgt valeur simple  hour = 0 a 23                      //
                     /////////////////////////////////////////////////////////////
                     case 3:
-                        if ((data2 & 0xff) < 24)
+                        if ((data & 0xff) < 24)
                         {
-                            dt = Station.datesys.AddHours((data2 & 0xff) - Station.datesys.Hour);
+                            dt = Station.datesys.AddHours((data & 0xff) - Station.datesys.Hour);
                             Station.datesys = dt;
                             RTC.SetTime(Station.datesys);
                             Program.Config.eeprom.date_chgthivetemaj(ref Program.Config);
@@ -1537,9 +1529,9 @@ public static class Tcpmodbusserverpgm
                     // chgt valeur simple  minutes = 0 a 59                   //
                     /////////////////////////////////////////////////////////////
                     case 4:
-                        if ((data2 & 0xff) < 60)
+                        if ((data & 0xff) < 60)
                         {
-                            dt = Station.datesys.AddMinutes((data2 & 0xff) - Station.datesys.Minute);
+                            dt = Station.datesys.AddMinutes((data & 0xff) - Station.datesys.Minute);
                             Station.datesys = dt;
                             RTC.SetTime(Station.datesys);
                             Program.Config.eeprom.date_chgthivetemaj(ref Program.Config);
@@ -1572,8 +1564,8 @@ public static class Tcpmodbusserverpgm
             case 0x300:
                 if (adrwr == 0)
                 {
-                    run.nb = (byte)(data2 & 0xff);
-                    switch (data2 & 0xff00)
+                    run.nb = (byte)(data & 0xff);
+                    switch (data & 0xff00)
                     {
                         /////////////////////////////////
                         // hand run 0x0... 0x0E
@@ -1621,7 +1613,7 @@ public static class Tcpmodbusserverpgm
                     case 0x0400:
                         data_0x400 = data;
                         daliout[0] = data;
-                        k = Dali.daliout1sendframe_withanswer((ushort[])daliout, (byte)1);
+                        k = Dali.daliout1sendframe_withanswer(daliout, 1);
                         daliinack[0] = 0;
                         if (k == 0)
                         {
