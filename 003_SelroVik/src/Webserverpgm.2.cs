@@ -307,7 +307,7 @@ namespace SelroVik
                         catch (Exception) { return true; }
                         if (lnb == 0)
                             return true;
-                        lnb = (ushort)(lnb - (ushort)1);
+                        lnb = (ushort)(lnb - 1);
                         lruntype.nb = (byte)lnb;
                         lruntype.type = Webserver_XmlvalueToRuntypeConvert(lname.Substring(0, 1));
                     }
@@ -338,7 +338,7 @@ namespace SelroVik
                     catch { return true; }
                     if (lnb == 0)
                         return true;
-                    lnb = (ushort)(lnb - (ushort)1);
+                    lnb = (ushort)(lnb - 1);
                     lruntype.nb = (byte)lnb;
                     lruntype.type = Webserver_XmlvalueToRuntypeConvert(param1.Substring(webserveritem.IdString.Length + 1, 1));
                 }
@@ -414,9 +414,9 @@ namespace SelroVik
 
             webserveritem.strbuilderinit();
             webserveritem.strbuilder.Append("<TABLE BORDER=\"0\" CELLPADDING=\"0\" CELLSPACING=\"0\" WIDTH=\"500px\" ALIGN=\"CENTER\" style=\"border-collapse\">");
-            for (int boucle = 0; boucle < 32; boucle++)
+            for (int boucle = 0; boucle < ControllerConfig.CPPROJ_NB; boucle++)
             {
-                if ((Program.Config.data.CPamb[ambselect].projvalid[boucle/8] & (byte)ControllerConfig.CP_mask8bitsOn[boucle%8]) != 0)
+                if ((Program.Config.data.CPamb[ambselect].projvalid[boucle/8] & ControllerConfig.CP_mask8bitsOn[boucle%8]) != 0)
                 {
                     webserveritem.strbuilder.Append("<TR>");
                     webserveritem.strbuilder.Append("<TD width=\"100px\">");
@@ -464,8 +464,7 @@ namespace SelroVik
             if (!e.BaliseId.Equals(webserveritem.IdString))
                 return false;
             webserveritem.strbuilderinit();
-            byte level = Userlevel;
-            if (level == 0)
+            if (Userlevel == 0)
             {
                 e.BaliseText = Station.datesys.ToString("dd/MM/yyyy");
                 return true;
@@ -486,8 +485,7 @@ namespace SelroVik
                 return false;
             date = DateTime.FromFileTime(Station.datesys.ToFileTime());
             int boucle;
-            byte level = Userlevel;
-            if (level == 0)
+            if (Userlevel == 0)
             {
                 e.BaliseText = date.ToShortTimeString();
                 return true;

@@ -324,7 +324,7 @@ namespace SelroVik
 
         public static bool Webserver_Dali_ActualizeStatuts_OnPostRequest(Webserverpgm.WebserverItem webserveritem, string param1, string param2)
         {
-            byte yy;
+            byte blocadr;
             byte yadr;
             ushort adr;
             byte[] temp_byte = new byte[2];
@@ -341,15 +341,15 @@ namespace SelroVik
 
             if (param1.Substring(webserveritem.IdString.Length).Equals("XX"))
             {
-                for (yy = 0; yy < 64; yy += 8)
+                for (blocadr = 0; blocadr < 64; blocadr += 8)
                 {
                     for (yadr = 0; yadr < 8; yadr++)
                     {
-                        temp_byte[1] = (byte)(((yy + yadr) * 2) + 1);
-                        temp_byte[0] = 0x90;
+                        temp_byte[1] = (byte)(((blocadr + yadr) * 2) + 1);
+                        temp_byte[0] = Dali.DALI_QUERY_STATUS;
                         dalidatasend[yadr] = BitConverter.ToUInt16(temp_byte, 0);
                     }
-                    Daliweb.readDALI_data(dalicp, dalidatasend, ref dalidatarec, (byte)(8));
+                    Daliweb.readDALI_data(dalicp, dalidatasend, ref dalidatarec, 8);
                     for (yadr = 0; yadr < 8; yadr++)
                     {
                         if (dalidatarec[yadr] >= 0xFF00)
@@ -366,22 +366,22 @@ namespace SelroVik
                             }
                             if (dalicp == 2)
                             {
-                                Monitor.MONIdata.balstatus2[yy + yadr] = adr;
+                                Monitor.MONIdata.balstatus2[blocadr + yadr] = adr;
                             }
                             else
                             {
-                                Monitor.MONIdata.balstatus[yy + yadr] = adr;
+                                Monitor.MONIdata.balstatus[blocadr + yadr] = adr;
                             }
                         }
                         else
                         {
                             if (dalicp == 2)
                             {
-                                Monitor.MONIdata.balstatus2[yy + yadr] = 3;
+                                Monitor.MONIdata.balstatus2[blocadr + yadr] = 3;
                             }
                             else
                             {
-                                Monitor.MONIdata.balstatus[yy + yadr] = 3;
+                                Monitor.MONIdata.balstatus[blocadr + yadr] = 3;
                             }
                         }
                     }
@@ -929,7 +929,7 @@ namespace SelroVik
 
         public static bool Webserver_Dali_NOKvalue_OnPostRequest(Webserverpgm.WebserverItem webserveritem, string param1, string param2)
         {
-            byte yy, yadr;
+            byte blocadr, yadr;
             ushort adr;
             byte[] temp_byte = new byte[2];
             byte dalicp = 0;
@@ -945,27 +945,27 @@ namespace SelroVik
             if (param1.Substring(webserveritem.IdString.Length).Equals("XX"))
             {
                 timer.Change(Webserverpgm.TIMERTEMPO_MS, Webserverpgm.TIMERTEMPO_MS);
-                for (yy = 0; yy < 64; yy += 8)
+                for (blocadr = 0; blocadr < 64; blocadr += 8)
                 {
                     for (yadr = 0; yadr < 8; yadr++)
                     {
-                        temp_byte[1] = (byte)(((yy + yadr) * 2) + 1);
-                        temp_byte[0] = 0xA4;
+                        temp_byte[1] = (byte)(((blocadr + yadr) * 2) + 1);
+                        temp_byte[0] = Dali.DALI_QUERY_SYSTEMFAILURELEVEL;
                         dalidatasend[yadr] = BitConverter.ToUInt16(temp_byte, 0);
                     }
-                    Daliweb.readDALI_data(dalicp, dalidatasend, ref dalidatarec, (byte)(8));
+                    Daliweb.readDALI_data(dalicp, dalidatasend, ref dalidatarec, 8);
                     if (dalicp == 2)
                     {
                         for (yadr = 0; yadr < 8; yadr++)
                         {
-                            Dali2_NOKvalueadr[yy + yadr] = dalidatarec[yadr];
+                            Dali2_NOKvalueadr[blocadr + yadr] = dalidatarec[yadr];
                         }
                     }
                     else
                     {
                         for (yadr = 0; yadr < 8; yadr++)
                         {
-                            Dali1_NOKvalueadr[yy + yadr] = dalidatarec[yadr];
+                            Dali1_NOKvalueadr[blocadr + yadr] = dalidatarec[yadr];
                         }
                     }
                 }
@@ -984,9 +984,9 @@ namespace SelroVik
             {
                 timer.Change(Webserverpgm.TIMERTEMPO_MS, Webserverpgm.TIMERTEMPO_MS);
                 temp_byte[1] = (byte)((adr * 2) + 1);
-                temp_byte[0] = 0xA4;
+                temp_byte[0] = Dali.DALI_QUERY_SYSTEMFAILURELEVEL;
                 dalidatasend[0] = BitConverter.ToUInt16(temp_byte, 0);
-                Daliweb.readDALI_data(dalicp, dalidatasend, ref dalidatarec, (byte)1);
+                Daliweb.readDALI_data(dalicp, dalidatasend, ref dalidatarec, 1);
                 if (dalicp == 2)
                 {
                     Dali2_NOKvalueadr[adr] = dalidatarec[0];

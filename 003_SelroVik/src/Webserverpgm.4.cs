@@ -190,7 +190,7 @@ namespace SelroVik
                     while (j < 8)
                     {
                         u8[1] = (byte)(((blocadr + j) * 2) + 1);
-                        u8[0] = (byte)(0x9A + 0);
+                        u8[0] = Plant.Dali.DALI_QUERY_PHSICALMINLEVEL;
                         dalidatasend[j] = BitConverter.ToUInt16(u8, 0);
                         j += 1;
                     }
@@ -230,7 +230,7 @@ namespace SelroVik
             {
                 timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
                 u8[1] = (byte)((adr + adr) + 1);
-                u8[0] = 0x9A;
+                u8[0] = Plant.Dali.DALI_QUERY_PHSICALMINLEVEL;
                 dalidatasend[0] = BitConverter.ToUInt16(u8, 0);
                 Daliweb.readDALI_data(daliord, dalidatasend, ref dalidatarec, 1);
                 if (daliord == 2)
@@ -258,11 +258,11 @@ namespace SelroVik
             {
                 try
                 {
-                    Dali_changeadr_iniialadr = byte.Parse(param2);
+                    Dali_changeadr_initialadr = byte.Parse(param2);
                 }
                 catch
                 {
-                    Dali_changeadr_iniialadr = 0xFF;
+                    Dali_changeadr_initialadr = 0xFF;
                 }
                 return true;
             }
@@ -302,22 +302,22 @@ namespace SelroVik
                 timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
                 switch (Dali_changeadr_action)
                 {
-                    case (byte)1:   //ADD
-                        if (Dali_changeadr_iniialadr >= 64) 
+                    case 1:   //ADD
+                        if (Dali_changeadr_initialadr >= 64) 
                         { 
                             return true;
                         }
-                        if (daliord == 1){ Daliweb.dalinstalladd(1, Dali_changeadr_iniialadr); }
-                        else { Daliweb.dalinstalladd(2, Dali_changeadr_iniialadr); }
+                        if (daliord == 1){ Daliweb.dalinstalladd(1, Dali_changeadr_initialadr); }
+                        else { Daliweb.dalinstalladd(2, Dali_changeadr_initialadr); }
                         return true;
-                    case (byte)2:   //DELETE
-                        if (Dali_changeadr_iniialadr >= 64)
+                    case 2:   //DELETE
+                        if (Dali_changeadr_initialadr >= 64)
                         {
                             return true;
                         }
                         usend[0] = 41983;
-                        uval[1] = (byte)((Dali_changeadr_iniialadr + Dali_changeadr_iniialadr) + 1);
-                        uval[0] = 0x80;
+                        uval[1] = (byte)((Dali_changeadr_initialadr + Dali_changeadr_initialadr) + 1);
+                        uval[0] = Plant.Dali.DALI_STOREDTRASSHORTADDRESS;
                         usend[1] = BitConverter.ToUInt16(uval, 0);
                         usend[2] = usend[1];
                         if (daliord == 1) { Plant.Dali.daliout1sendframe_noanswer(usend, 3); }
@@ -325,14 +325,14 @@ namespace SelroVik
                         Thread.Sleep(100);
                      
                         return true;
-                    case (byte)3:    //CHANGE
-                        if ((Dali_changeadr_iniialadr >= 64) || (Dali_changeadr_newadr >= 64))
+                    case 3:    //CHANGE
+                        if ((Dali_changeadr_initialadr >= 64) || (Dali_changeadr_newadr >= 64))
                         {
                             return true;
                         }
                         usend[0] = (ushort)(41728 + (ushort)((Dali_changeadr_newadr + Dali_changeadr_newadr + 1) & 255));
-                        uval[1] = (byte)((Dali_changeadr_iniialadr + Dali_changeadr_iniialadr) + 1);
-                        uval[0] = 0x80;
+                        uval[1] = (byte)((Dali_changeadr_initialadr + Dali_changeadr_initialadr) + 1);
+                        uval[0] = Plant.Dali.DALI_STOREDTRASSHORTADDRESS;
                         usend[1] = BitConverter.ToUInt16(uval, 0);
                         usend[2] = usend[1];
                         if (daliord == 1) { Plant.Dali.daliout1sendframe_noanswer(usend, 3); }
@@ -345,7 +345,7 @@ namespace SelroVik
             }
             if (param1.Substring(webserveritem.IdString.Length)== "CANCEL")
             {
-                Dali_changeadr_iniialadr = 0xFF;
+                Dali_changeadr_initialadr = 0xFF;
                 Dali_changeadr_newadr = 0xFF;
                 return true;
             }
@@ -388,16 +388,13 @@ namespace SelroVik
                 p = truncdata.check();
                 if (p != null)
                 {
-                    string p4;
-                    string p5;
-                    string p6;
                     string[] truncsplit;
                     string codedata;
                     string[] elementsplit;
-                    p4 = Regex.Replace(p, "!:!", "=");
-                    p5 = Regex.Replace(p4, "::", ":");
-                    p6 = Regex.Replace(p5, "!#!", "&");
-                    p = Regex.Replace(p6, "##", "#");
+                    p = Regex.Replace(p, "!:!", "=");
+                    p = Regex.Replace(p, "::", ":");
+                    p = Regex.Replace(p, "!#!", "&");
+                    p = Regex.Replace(p, "##", "#");
                     if (p.StartsWith("MODULO_LOADHTMLFILENAME"))
                     {
                         p = HtmlStringDecode(p);

@@ -87,7 +87,7 @@ namespace SelroVik
             dalidatasend[0] = 0xC300;                                               // DTR1 = banc 0
             dalidatasend[1] = (ushort)(0xA300 | Ihm.DALICAPT_OFFSETMEM0_PARAMNB);   // DTR = offset
             for (i = 0; i < 5; i++)
-                dalidatasend[2 + i] = (ushort)(((adr + adr + 1) << 8) | 0xC5);      // read memory, DTR+1
+                dalidatasend[2 + i] = (ushort)(((adr + adr + 1) << 8) | Dali.DALI_READ_MEMORYLOCATION);      // read memory, DTR+1
             Daliweb.readDALI_data(1, dalidatasend, ref dalidatarec, 7);
             for (i = 0; i < 5; i++)
             {

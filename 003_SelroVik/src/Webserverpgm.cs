@@ -48,7 +48,7 @@ namespace SelroVik
         private static ushort[] Dali1_PhysMinvalueadr = new ushort[64];
         private static ushort[] Dali2_PhysMinvalueadr = new ushort[64];
         private static string[] Dali1_Idcapteursstr = new string[64];
-        private static byte Dali_changeadr_iniialadr = 0xFF;
+        private static byte Dali_changeadr_initialadr = 0xFF;
         private static byte Dali_changeadr_newadr = 0xFF;
         private static byte Dali_changeadr_action = 0;
         private static ushort[] dalidatasend = new ushort[DALIDATASEND_MAXNB];
@@ -201,12 +201,12 @@ namespace SelroVik
         private static string HtmlStringDecode(string htmlstr) {
         
             string str = Regex.Replace(htmlstr, "&lt;", "<");
-            string str2 = Regex.Replace(str, "&gt;", ">");
-            str = Regex.Replace(str2, "&nbsp;", " ");
-            str2 = Regex.Replace(str , "&acute;", "'");
-            str = Regex.Replace(str2 , "&quot;", "\"");
-            str2 = Regex.Replace(str, "\\\\" + "\"", "\"");
-            str = Regex.Replace(str2, "&amp;", "&");            
+            str = Regex.Replace(str, "&gt;", ">");
+            str = Regex.Replace(str, "&nbsp;", " ");
+            str = Regex.Replace(str , "&acute;", "'");
+            str = Regex.Replace(str , "&quot;", "\"");
+            str = Regex.Replace(str, "\\\\" + "\"", "\"");
+            str = Regex.Replace(str, "&amp;", "&");            
         
             return str;
         }
@@ -473,7 +473,7 @@ namespace SelroVik
                         try {
                             int idproj = int.Parse(e.BaliseId.Substring(23, 2));
                             int node = int.Parse(e.BaliseId.Substring("MODULO_DISPLAY_PROJVAL_xx_".Length, 1));
-                            if (idproj <= 0 || idproj > 32 || node <= 0 || node > Program.Config.data.CPprojset.projtypechannelsnb[Program.Config.data.CPprojset.projtype[idproj-1]])
+                            if (idproj <= 0 || idproj > ControllerConfig.CPPROJ_NB || node <= 0 || node > Program.Config.data.CPprojset.projtypechannelsnb[Program.Config.data.CPprojset.projtype[idproj-1]])
                             {
                                 e.BaliseText = "---";
                                 return true;
