@@ -24,7 +24,7 @@ namespace SelroVik
 
             XElement el;
             XElement eln;
-            XElement eldao;
+            XElement elsteps;
             UInt16 valu16;
             XElement e;
 
@@ -271,7 +271,7 @@ namespace SelroVik
             //-------------------------------------------------------------------------------------------
 
             el = XDoc.Element("MODULO").Element("PROJS");
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < ControllerConfig.CPPROJ_NB; i++)
             {
                 if (cp.data_sen.proj[i].isvalidname())
                 {
@@ -282,7 +282,7 @@ namespace SelroVik
                 }
             }
 
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < ControllerConfig.CPPROJ_TYPE_NBMAX; i++)
             {
                 if (cp.data_sen.projtype[i].isvalidname())
                 {
@@ -327,7 +327,7 @@ namespace SelroVik
             //-------------------------------------------------------------------------------------------
 
             el = XDoc.Element("MODULO").Element("CAPTS");
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < ControllerConfig.CPCAPT_NB; i++)
             {
                 if (cp.data_sen.capt[i].isvalidname())
                 {
@@ -440,8 +440,8 @@ namespace SelroVik
                     // four bytes, one bit for each of the 32 projectors.
                     eln.Add(new XAttribute("PROJS", BitConverter.ToUInt32(cp.data.CPscndyn[i].projvalid, 0)));
                     eln.Add(new XElement("STEPS", ""));
-                    eldao = eln.Element("STEPS");
-                    for (j = 0; j < 60; j++)
+                    elsteps = eln.Element("STEPS");
+                    for (j = 0; j < ControllerConfig.CPSCNDYN_STEPNB; j++)
                     {
                         // The 60 step commands are written as attributes _1 to _60 on STEPS, and
                         // zero commands are skipped.
@@ -450,7 +450,7 @@ namespace SelroVik
                             strbuilderinit();
                             strbuilder.Append("_");
                             strbuilder.Append((j + 1).ToString());
-                            eldao.Add(new XAttribute(strbuilder.ToString(), cp.data.CPscndyn[i].cmd[j]));
+                            elsteps.Add(new XAttribute(strbuilder.ToString(), cp.data.CPscndyn[i].cmd[j]));
                         }
                     }
                 }
@@ -475,7 +475,7 @@ namespace SelroVik
 
                     fb = false;
                     // Each condition has six base slots, written as CBASE with NB 1 to 6.
-                    for (j = 0; j < 6; j++)
+                    for (j = 0; j < ControllerConfig.CPCOND_BASENB; j++)
                     {
                         validcondbase = cp.data.CPcond[i].cbase[j].capt1 & 0xC0;
 
@@ -924,8 +924,7 @@ namespace SelroVik
                 bval = false;
                 for (j = 0; j < 8; j++)
                 {
-                    valu16 = (UInt16)(8 * i + j);
-                    if (valu16 >= 255) break;
+                    if ((8 * i + j) >= 255) break;
                     if (cp.data_sen.cond[8 * i + j].isvalidname())
                     {
                         bval = true;

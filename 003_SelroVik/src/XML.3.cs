@@ -37,7 +37,7 @@ namespace SelroVik
                 cp.data.CPdaligrtp.gr[num - 1].defaultvalue = 254;
                 cp.data.CPdaligrtp.gr[num - 1].projchaffect = 0;
             }
-            for (num = 0; num < 16; num++)
+            for (num = 0; num < ControllerConfig.CPDALI_TYPE_NB; num++)
             {
                 cp.data_sen.dali_grtype[num].getNameFromstr("");
                 cp.data.CPdaligrtp.type[num].valmin = 1;
@@ -53,7 +53,7 @@ namespace SelroVik
             cp.data.CPinfodata.dmxgrtp.nb = 1;
             cp.data.CPinfodata.dmxchannel.nb = 1;
             cp.data.CPinfodata.dalicapt8.nb = 1;
-            for (num = 0; num < 8; num++)
+            for (num = 0; num < ControllerConfig.CPDALI_CAPT_NB; num++)
             {
                 cp.data_sen.dalicapt[num].getNameFromstr("");
                 cp.data.CPdalicaptarray.cpdalicapt[num].adr = 0;
@@ -83,14 +83,14 @@ namespace SelroVik
             cp.data.CPinfodata.daliscene2.nb = 0;
             
             cp.data.CPinfodata.projset.nb = 1;
-            for (num = 0; num < 32; num++)
+            for (num = 0; num < ControllerConfig.CPPROJ_NB; num++)
             {
                 cp.data_sen.proj[num].getNameFromstr("");
                 cp.data.CPprojset.projtype[num] = 0;
             }
             
             cp.data.CPinfodata.projtype.nb = 0;
-            for (num = 0; num < 32; num++)
+            for (num = 0; num < ControllerConfig.CPPROJ_TYPE_NBMAX; num++)
             {
                 cp.data_sen.projtype[num].getNameFromstr("");
                 cp.data.CPprojset.projtypechannelsnb[num] = 0;
@@ -99,7 +99,7 @@ namespace SelroVik
             // The colour table always holds 2048 entries here, while the count is kept in whole
             // blocks of 16; see the rounding check below.
             cp.data.CPinfodata.projcolor16.nb = 16;
-            for (num = 0; num < 2048; num++)
+            for (num = 0; num < ControllerConfig.CPPROJ_COLOR_NB; num++)
             {
                 cp.data_sen.projcolor[num].getNameFromstr("");
                 cp.data.CPprojcolor[num].value[0] = 0;
@@ -118,7 +118,7 @@ namespace SelroVik
             }
             
             cp.data.CPinfodata.capt32.nb = 1;
-            for (num = 0; num < 32; num++)
+            for (num = 0; num < ControllerConfig.CPCAPT_NB; num++)
             {
                 cp.data_sen.capt[num].getNameFromstr("");
                 cp.data.CPcaptarray.cpcapt[num].id = 0;
@@ -130,7 +130,7 @@ namespace SelroVik
             // Ambiences, dynamic scenes and conditions loop to 254 (num < 255), while
             // colour-weighted ambiences loop to 255 (num < 256); each bound has to agree with its
             // own array size.
-            for (num = 0; num < 255; num++)
+            for (num = 0; num < ControllerConfig.CPAMB_NB; num++)
             {
                 cp.data_sen.amb[num].getNameFromstr("");
                 cp.data.CPamb[num].prog = 0;
@@ -150,7 +150,7 @@ namespace SelroVik
             }
             
             cp.data.CPinfodata.amblist4.nb = 0;
-            for (num = 0; num < 128; num++)
+            for (num = 0; num < ControllerConfig.CPAMB_LIST_NB; num++)
             {
                 cp.data_sen.amblist[num].getNameFromstr("");
                 for (int i = 0; i < 16; i++)
@@ -160,7 +160,7 @@ namespace SelroVik
             }
             
             cp.data.CPinfodata.ambcw.nb = 0;
-            for (num = 0; num < 256; num++)
+            for (num = 0; num < ControllerConfig.CPAMBCW_NB; num++)
             {
                 cp.data_sen.ambcw[num].getNameFromstr("");
                 cp.data.CPambcw[num].projnb = 0;
@@ -179,21 +179,21 @@ namespace SelroVik
             }
             
             cp.data.CPinfodata.scndyn.nb = 0;
-            for (num = 0; num < 255; num++)
+            for (num = 0; num < ControllerConfig.CPSCNDYN_NB; num++)
             {
                 cp.data_sen.scndyn[num].getNameFromstr("");
                 cp.data.CPscndyn[num].projvalid[0] = 0;
                 cp.data.CPscndyn[num].projvalid[1] = 0;
                 cp.data.CPscndyn[num].projvalid[2] = 0;
                 cp.data.CPscndyn[num].projvalid[3] = 0;
-                for (int i = 0; i < 60; i++)
+                for (int i = 0; i < ControllerConfig.CPSCNDYN_STEPNB; i++)
                 {
                     cp.data.CPscndyn[num].cmd[i] = 0;
                 }
             }
             
             cp.data.CPinfodata.cond.nb = 0;
-            for (num = 0; num < 255; num++)
+            for (num = 0; num < ControllerConfig.CPCOND_NB; num++)
             {
                 cp.data_sen.cond[num].getNameFromstr("");
                 cp.data.CPcond[num].projvalid[0] = 0;
@@ -201,7 +201,7 @@ namespace SelroVik
                 cp.data.CPcond[num].projvalid[2] = 0;
                 cp.data.CPcond[num].projvalid[3] = 0;
                 cp.data.CPcond[num].tforcage = 0;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < ControllerConfig.CPCOND_BASENB; i++)
                 {
                     cp.data.CPcond[num].cbase[i].capt1 = 0;
                     cp.data.CPcond[num].cbase[i].capt2 = 0;
@@ -216,7 +216,7 @@ namespace SelroVik
             }
             
             cp.data.CPinfodata.condlist4.nb = 0;
-            for (num = 0; num < 128; num++)
+            for (num = 0; num < ControllerConfig.CPCOND_LIST_NB; num++)
             {
                 cp.data_sen.condlist[num].getNameFromstr("");
                 for (int i = 0; i < 16; i++)
@@ -226,10 +226,10 @@ namespace SelroVik
             }
 
             cp.data.CPinfodata.calday.nb = 0;
-            for (num = 0; num < 128; num++)
+            for (num = 0; num < ControllerConfig.CPCAL_DAY_NB; num++)
             {
                 cp.data_sen.calday[num].getNameFromstr("");
-                for (int i = 0; i < 60; i++)
+                for (int i = 0; i < ControllerConfig.CPCAL_DAYSTEPNB; i++)
                 {
                     cp.data_se.calday[num].def[i].h = 0;
                     cp.data_se.calday[num].def[i].min = 0;
@@ -239,7 +239,7 @@ namespace SelroVik
             }
 
             cp.data.CPinfodata.calweek.nb = 0;
-            for (num = 0; num < 64; num++)
+            for (num = 0; num < ControllerConfig.CPCAL_WEEK_NB; num++)
             {
                 cp.data_sen.calweek[num].getNameFromstr("");
                 for (int i = 0; i < 7; i++)
@@ -249,7 +249,7 @@ namespace SelroVik
             }
 
             cp.data.CPinfodata.calmonth.nb = 0; 
-            for (num = 0; num < 64; num++)
+            for (num = 0; num < ControllerConfig.CPCAL_MONTH_NB; num++)
             {
                 cp.data_sen.calmonth[num].getNameFromstr("");
                 for (int i = 0; i < 28; i++)

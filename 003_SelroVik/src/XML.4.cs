@@ -238,7 +238,7 @@ namespace SelroVik
             // The projector count is fixed at 1. PROJ entries with NB 1 to 32 are read whatever
             // that count holds.
             cp.data.CPinfodata.projset.nb = 1;
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < ControllerConfig.CPPROJ_NB; i++)
             {
                 tmp = xml.Descendants("PROJ").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -253,7 +253,7 @@ namespace SelroVik
             // plus one. A PROJTYPE without NAME still has its CHANNELS value read, but it does not
             // raise the count.
             cp.data.CPinfodata.projtype.nb = 0;
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < ControllerConfig.CPPROJ_TYPE_NBMAX; i++)
             {
                 tmp = xml.Descendants("PROJTYPE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -277,7 +277,7 @@ namespace SelroVik
                 if (col.Attribute("NB") != null)
                 {
                     UInt16 num;
-                    num = (UInt16)(UInt16.Parse(col.Attribute("NB").Value));
+                    num = UInt16.Parse(col.Attribute("NB").Value);
                     if (num >= cp.data.CPprojcolor.Length || num >= cp.data_sen.projcolor.Length)
                         continue;
                     // The colour count tracks the highest NB with bit 7 masked off, plus one, so a
@@ -321,7 +321,7 @@ namespace SelroVik
             xml = XDoc.Element("MODULO").Element("CAPTS");
             // The sensor count is fixed at 1. CAPT entries 1 to 32 fill ID and MASK.
             cp.data.CPinfodata.capt32.nb = 1;
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < ControllerConfig.CPCAPT_NB; i++)
             {
                 tmp = xml.Descendants("CAPT").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -339,7 +339,7 @@ namespace SelroVik
             cp.data.CPinfodata.amb.nb = 0;
             // Ambiances are numbered 1 to 255 and stored at NB-1, like every item below. The count
             // is set to the highest present NB, even when numbers are missing below it.
-            for (int i = 0; i < 255; i++)
+            for (int i = 0; i < ControllerConfig.CPAMB_NB; i++)
             {
 
                 tmp = xml.Descendants("AMB").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
@@ -401,7 +401,7 @@ namespace SelroVik
             cp.data.CPinfodata.amblist4.nb = 0;
             // Ambiance lists are numbered 1 to 128. Their entries are AMB_1 to AMB_16 in the
             // document and are stored at amb[0..15], one below their name.
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ControllerConfig.CPAMB_LIST_NB; i++)
             {
 
                 tmp = xml.Descendants("AMBLIST").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
@@ -429,7 +429,7 @@ namespace SelroVik
             // Colour-temperature ambiances run from 0 to 255, one more index than the ambiance and
             // dynamic-scene loops. WARM and COLD fill projvalue[0] and [1]. LUXREF and CTREF are
             // signed 16-bit values, and TIME is an unsigned 16-bit value.
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < ControllerConfig.CPAMBCW_NB; i++)
             {
 
                 tmp = xml.Descendants("AMBCW").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
@@ -469,7 +469,7 @@ namespace SelroVik
             //SCNDYNS
             xml = XDoc.Element("MODULO").Element("DYNS");
             cp.data.CPinfodata.scndyn.nb = 0;
-            for (int i = 0; i < 255; i++)
+            for (int i = 0; i < ControllerConfig.CPSCNDYN_NB; i++)
             {
 
                 tmp = xml.Descendants("DYN").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
@@ -490,7 +490,7 @@ namespace SelroVik
                     if (steps != null)
                     {
                         // Steps are attributes _1 to _60, stored at cmd[0..59] as UInt16 values.
-                        for (int j = 0; j < 60; j++)
+                        for (int j = 0; j < ControllerConfig.CPSCNDYN_STEPNB; j++)
                         {
                             strbuilderinit();
                             strbuilder.Append("_");
@@ -504,7 +504,7 @@ namespace SelroVik
             //CONDS
             xml = XDoc.Element("MODULO").Element("CONDS");
             cp.data.CPinfodata.cond.nb = 0;
-            for (int i = 0; i < 255; i++)
+            for (int i = 0; i < ControllerConfig.CPCOND_NB; i++)
             {
 
                 tmp = xml.Descendants("COND").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
@@ -519,7 +519,7 @@ namespace SelroVik
                         Buffer.BlockCopy(BitConverter.GetBytes(UInt32.Parse(tmp.Attribute("PROJS").Value)), 0, cp.data.CPcond[i].projvalid, 0, 4);
                     if (tmp.Attribute("TFORCE") != null)
                         cp.data.CPcond[i].tforcage = byte.Parse(tmp.Attribute("TFORCE").Value);
-                    for (int j = 0; j < 6; j++)
+                    for (int j = 0; j < ControllerConfig.CPCOND_BASENB; j++)
                     {
                         XElement cbase;
                         // Descendants never returns null, so this test never breaks. A missing
@@ -660,7 +660,7 @@ namespace SelroVik
             cp.data.CPinfodata.condlist4.nb = 0;
             // Condition lists follow the ambiance list layout: entries COND_1 to COND_16 are
             // stored at cond[0..15].
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ControllerConfig.CPCOND_LIST_NB; i++)
             {
 
                 tmp = xml.Descendants("CONDLIST").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
@@ -687,7 +687,7 @@ namespace SelroVik
             cp.data.CPinfodata.calday.nb = 0;
             // Day calendars are numbered 1 to 128 and hold up to 60 STEP children numbered 1 to
             // 60. Each step has a time given as HOUR and MIN and a run given as RUNTYPE and RUNNB.
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ControllerConfig.CPCAL_DAY_NB; i++)
             {
                 tmp = xml.Descendants("DAY").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -697,7 +697,7 @@ namespace SelroVik
                     t = (string)tmp.Attribute("NAME");
                     if (t != null)
                         cp.data_sen.calday[i].getNameFromstr(t);
-                    for (int j = 0; j < 60; j++)
+                    for (int j = 0; j < ControllerConfig.CPCAL_DAYSTEPNB; j++)
                     {
                         XElement step;
                         step = tmp.Descendants("STEP").FirstOrDefault(a => a.Attribute("NB").Value == (j + 1).ToString());
@@ -718,7 +718,7 @@ namespace SelroVik
             xml = XDoc.Element("MODULO").Element("CALS").Element("WEEKS");
             cp.data.CPinfodata.calweek.nb = 0;
             // Week calendars hold attributes _1 to _7, stored at day[0..6].
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < ControllerConfig.CPCAL_WEEK_NB; i++)
             {
                 tmp = xml.Descendants("WEEK").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -742,7 +742,7 @@ namespace SelroVik
             cp.data.CPinfodata.calmonth.nb = 0;
             // Month calendars hold attributes _1 to _28, stored at dayinmonth[0..27]. Day numbers
             // above 28 are not read.
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < ControllerConfig.CPCAL_MONTH_NB; i++)
             {
                 tmp = xml.Descendants("MONTH").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -769,7 +769,7 @@ namespace SelroVik
             // Year calendars are numbered from 0, year 0 being the base. YEARMONTH 1 to 12 hold
             // attributes D1 to D32, stored at monthday[NB-1, 0..31]. A day left out is 128 in year
             // 0 and the year 0 value in the others.
-            for (int i = 0; i < 28; i++)
+            for (int i = 0; i < ControllerConfig.CPCAL_YEAR_NB; i++)
             {
                 tmp = xml.Descendants("YEAR").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
                 if (tmp != null)
@@ -889,7 +889,7 @@ namespace SelroVik
                 if (screenline.Attribute("NB") != null)
                 {
                     UInt16 nb = UInt16.Parse(screenline.Attribute("NB").Value);
-                    if ((nb > 0) && (nb <= 40))
+                    if ((nb > 0) && (nb <= ControllerConfig.CPSCREEN_LN_NB))
                     {
                         // The screen line count only grows, to the highest accepted NB. It is
                         // never reset here, so a count left from an earlier load persists.

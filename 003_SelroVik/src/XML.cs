@@ -498,8 +498,7 @@ namespace SelroVik
                     {
                         // XDocument.ToString omits the XML declaration, so this file carries no
                         // declaration, unlike saveToFile.
-                        string str = XDoc.ToString();
-                        wstream.Write(str);
+                        wstream.Write(XDoc.ToString());
                         wstream.Flush();
                         wstream.Close();
                     }
