@@ -216,7 +216,7 @@ namespace SelroVik
         /// </summary>
         public int fileTocparrays(string path)
         {
-            int err, i, j;
+            int sizeread, i, j;
             int ret = 0;
             // FileMode.Open throws if the file is missing. That exception is raised before the try
             // block, so it reaches the caller.
@@ -227,11 +227,11 @@ namespace SelroVik
                 // This skips the 34-byte header (12 version bytes, 21 type bytes and 1 checksum
                 // byte) written by fileFromcparrays. The bytes land at the start of cpflash and
                 // the next read overwrites them.
-                err = myFileStream.Read(cpflash, 0, 34);
+                sizeread = myFileStream.Read(cpflash, 0, 34);
 
                 i = 0;
 
-                err = myFileStream.Read(cpflash, i, 64);
+                sizeread = myFileStream.Read(cpflash, i, 64);
 
                 // The 64-byte file-configuration block must be decoded first, because every later
                 // length is derived from its counters.
@@ -246,8 +246,8 @@ namespace SelroVik
 
                 if (ret == 0)
                 {
-                    err = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpinfoblocnb);
-                    if (err != 64 * data.CPfileconf.cpinfoblocnb)
+                    sizeread = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpinfoblocnb);
+                    if (sizeread != 64 * data.CPfileconf.cpinfoblocnb)
                     {
                         ret = 2;
                     }
@@ -265,8 +265,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpstructblocnb);
-                        if (err != 64 * data.CPfileconf.cpstructblocnb)
+                        sizeread = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpstructblocnb);
+                        if (sizeread != 64 * data.CPfileconf.cpstructblocnb)
                         {
                             ret = 3;
                         }
@@ -284,8 +284,8 @@ namespace SelroVik
                     {
                         j = (j & 0xFFC0) + 64;	// nb struct bocs structse /!!!!!\ 4+config
                     }
-                    err = myFileStream.Read(cpse, 0, j);
-                    if (err != j)
+                    sizeread = myFileStream.Read(cpse, 0, j);
+                    if (sizeread != j)
                     {
                         ret = 4;
                     }
@@ -310,8 +310,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpse, i, j);
-                        if (err != j)
+                        sizeread = myFileStream.Read(cpse, i, j);
+                        if (sizeread != j)
                         {
                             ret = 5;
                         }
@@ -335,8 +335,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpse, i, j);
-                        if (err != j)
+                        sizeread = myFileStream.Read(cpse, i, j);
+                        if (sizeread != j)
                         {
                             ret = 6;
                         }
@@ -353,8 +353,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpuce, 0, j);
-                        if (err != j)
+                        sizeread = myFileStream.Read(cpuce, 0, j);
+                        if (sizeread != j)
                         {
                             ret = 7;
                         }
@@ -381,7 +381,7 @@ namespace SelroVik
         /// </summary>
         public int fileFromcparrays(string path)
         {
-            int err;
+            int size;
             int i;
 
             // Create truncates, so a shorter new configuration leaves no old tail bytes after the
@@ -408,36 +408,36 @@ namespace SelroVik
 
                     myFileStream.Write(cpflash, i, 64 * data.CPfileconf.cpstructblocnb);
 
-                    err = data.CPfileconf.cpstructseblocnb;
+                    size = data.CPfileconf.cpstructseblocnb;
                     // This is the same round-up to 64 bytes as the reader uses. If either side
                     // changes alone, the name and comment sections no longer line up.
-                    if ((err & 0x3F) != 0)
+                    if ((size & 0x3F) != 0)
                     {
-                        err = (err & 0xFFC0) + 64;	// nb struct bocs structse /!!!!!\ 4+config
+                        size = (size & 0xFFC0) + 64;	// nb struct bocs structse /!!!!!\ 4+config
                     }
-                    myFileStream.Write(cpse, 0, err);
-                    i = err;
+                    myFileStream.Write(cpse, 0, size);
+                    i = size;
 
-                    err = data.CPfileconf.cpstructsenblocnb;
-                    if ((err & 0x03) != 0)
+                    size = data.CPfileconf.cpstructsenblocnb;
+                    if ((size & 0x03) != 0)
                     {
-                        err = (err & 0xFFFC) + 4;
+                        size = (size & 0xFFFC) + 4;
                     }
-                    err = err * CPNAME_OCCUPANCY;	// /!!!!!\ 4+config
-                    myFileStream.Write(cpse, i, err);
-                    i += err;
+                    size = size * CPNAME_OCCUPANCY;	// /!!!!!\ 4+config
+                    myFileStream.Write(cpse, i, size);
+                    i += size;
 
-                    err = data.CPfileconf.cpstructsecblocnb;
-                    if ((err & 0x01) != 0)
+                    size = data.CPfileconf.cpstructsecblocnb;
+                    if ((size & 0x01) != 0)
                     {
-                        err = (err & 0xFFFE) + 2;	// nb struct bocs structse /!!!!!\ 4+config
+                        size = (size & 0xFFFE) + 2;	// nb struct bocs structse /!!!!!\ 4+config
                     }
-                    err = err * CPCOMMENT_SIZE;
-                    myFileStream.Write(cpse, i, err);
-                    i += err;
+                    size = size * CPCOMMENT_SIZE;
+                    myFileStream.Write(cpse, i, size);
+                    i += size;
 
-                    err = data.CPfileconf.cpstructuceblocnb * 64;
-                    myFileStream.Write(cpuce, 0, err);
+                    size = data.CPfileconf.cpstructuceblocnb * 64;
+                    myFileStream.Write(cpuce, 0, size);
 
                 }
                 catch (Exception e)
@@ -2627,10 +2627,10 @@ namespace SelroVik
             /// </summary>
             public void date_chgthivetemaj(ref ControllerConfig cp)
             {
-                bool flag;
+                bool hivetechanged;
                 byte i, j;
 
-                flag = false;
+                hivetechanged = false;
 
                 if ((uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_DEF) && (uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_SPEC))
                 {
@@ -2654,7 +2654,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[j] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) == 0)
                     {
@@ -2665,7 +2665,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 // annees suivantes : aucun changement n'est passe
@@ -2681,7 +2681,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[j] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) != 0)
                     {
@@ -2692,7 +2692,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
 
@@ -2727,7 +2727,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[i] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) != 0)
                     {
@@ -2738,7 +2738,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 else if ((Plant.Station.datesys.Month < actual.tohivermonth) ||
@@ -2758,7 +2758,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[i] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) != 0)
                     {
@@ -2769,7 +2769,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 else
@@ -2783,7 +2783,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[i] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) == 0)
                     {
@@ -2794,13 +2794,13 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
 
                 // The RTC, the saved file and the sun times are updated only when at least one
                 // flag changed. This avoids a write on every call.
-                if (flag)
+                if (hivetechanged)
                 {
                     Plant.RTC.SetTime(Plant.Station.datesys);
                     writetofile();
@@ -2815,10 +2815,10 @@ namespace SelroVik
             /// </summary>
             public void date_chgthiveteeactualize(ref ControllerConfig cp)
             {
-                bool flag;
+                bool hivetechanged;
                 byte i;
 
-                flag = false;
+                hivetechanged = false;
 
                 if ((uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_DEF) && (uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_SPEC))
                 {
@@ -2858,7 +2858,7 @@ namespace SelroVik
                         // Entering summer time adds one hour to the system clock and to the
                         // offset.
                         Plant.Station.datesys = Plant.Station.datesys.AddHours(1);
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 // This is tested separately from the summer check, so when both dates have passed,
@@ -2882,11 +2882,11 @@ namespace SelroVik
                         }
                         // Entering winter time removes one hour.
                         Plant.Station.datesys = Plant.Station.datesys.AddHours(-1);
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
 
-                if (flag)
+                if (hivetechanged)
                 {
                     Plant.RTC.SetTime(Plant.Station.datesys);
                     writetofile();

@@ -135,20 +135,20 @@ namespace SelroVik
         {
             int i;
             int ctf = 0;
-            UInt16 tempshort = 0;
+            UInt16 daliinframe = 0;
             byte nbtorec = 0;
 
-            MONIdata.captdaliinvalenable = Plant.Dali.daliinrecframe(ref tempshort);
+            MONIdata.captdaliinvalenable = Plant.Dali.daliinrecframe(ref daliinframe);
 
             if (MONIdata.captdaliinvalenable == true)
             {
                 // Input frames 0xFF50..0xFF5F are stored as 1..16, and 0xFF00 as 17. Other frames
                 // leave the previous value in place.
-                if ((tempshort & 0xFFF0) == 0xFF50)
+                if ((daliinframe & 0xFFF0) == 0xFF50)
                 {
-                    MONIdata.captdaliinvalue = (byte)((tempshort & 0x000F) + 1);
+                    MONIdata.captdaliinvalue = (byte)((daliinframe & 0x000F) + 1);
                 }
-                else if ((tempshort & 0xFFFF) == 0xFF00)
+                else if ((daliinframe & 0xFFFF) == 0xFF00)
                 {
                     MONIdata.captdaliinvalue = (byte)(17);
                 }
@@ -1674,7 +1674,7 @@ namespace SelroVik
         {
             byte i, j;
             ControllerConfig.CPRUN rtemp;
-            byte rundontclean = 0;
+            byte monirunchanged = 0;
 
             if (moni_runcmdenable(ref run) == 0)
             {
@@ -1729,13 +1729,13 @@ namespace SelroVik
                                 continue;
                             }
                             // monirun keeps the last run of each fixture, so it can be restored
-                            // after a restart. rundontclean marks that the file must be rewritten.
+                            // after a restart. monirunchanged marks that the file must be rewritten.
                             if ((Program.Config.eeprom.monirun[i].type != run.type) || (Program.Config.eeprom.monirun[i].nb != run.nb)
                                 )
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             moni_runcmdamb_1(ref run, ref daystep, i, dayflg);
@@ -1767,7 +1767,7 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = rtemp.type;
                                 Program.Config.eeprom.monirun[i].nb = rtemp.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             moni_runcmdamb_1(ref rtemp, ref daystep, i, dayflg);
@@ -1783,7 +1783,7 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
 
                                 // A new colour-watch run clears the stored last adjustment, so
                                 // direction damping starts fresh.
@@ -1809,7 +1809,7 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             // A sequence already running on the fixture is not restarted by
@@ -1837,7 +1837,7 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
 
@@ -1849,7 +1849,7 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = 0;
                                 Program.Config.eeprom.monirun[i].nb = 0;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             break;
@@ -1858,7 +1858,7 @@ namespace SelroVik
                     }
                 }
 
-                if (rundontclean != 0)
+                if (monirunchanged != 0)
                 {
                     Program.Config.eeprom.writetofile();
                 }
@@ -2031,11 +2031,11 @@ namespace SelroVik
 
 
 
-            byte instname, instcw, stopname, stopcw;
-            bool luxname, luxdn, ctname, ctdn;
+            byte luxdetectid, lux2detectid, ctdetectid, ct2detectid;
+            bool luxenable, lux2enable, ctenable, ct2enable;
             byte detect_Lux, detect_Lux2, detect_CT, detect_CT2;
-            Int32 tmpw01, tmpw02, tmpw03, tmpw04, tmpw05, tmpw06;
-            Int32 tmpw07, tmpw08;
+            Int32 luxdiff, ctdiff, newval0, delta0, delta1, newval1;
+            Int32 luxcorr, ctcorr;
 
 
 
@@ -2471,45 +2471,45 @@ namespace SelroVik
             {
                 // Each configured detector is stored as number plus 1, with 0 meaning none. The
                 // flags record presence, and the number is made 0-based for moni_getdetectvalue.
-                instname = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux;
-                if (instname == 0)
+                luxdetectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux;
+                if (luxdetectid == 0)
                 {
-                    luxname = false;
+                    luxenable = false;
                 }
                 else
                 {
-                    luxname = true;
-                    instname--;
+                    luxenable = true;
+                    luxdetectid--;
                 }
-                instcw = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux2;
-                if (instcw == 0)
+                lux2detectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux2;
+                if (lux2detectid == 0)
                 {
-                    luxdn = false;
-                }
-                else
-                {
-                    luxdn = true;
-                    instcw--;
-                }
-                stopname = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT;
-                if (stopname == 0)
-                {
-                    ctname = false;
+                    lux2enable = false;
                 }
                 else
                 {
-                    ctname = true;
-                    stopname--;
+                    lux2enable = true;
+                    lux2detectid--;
                 }
-                stopcw = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT2;
-                if (stopcw == 0)
+                ctdetectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT;
+                if (ctdetectid == 0)
                 {
-                    ctdn = false;
+                    ctenable = false;
                 }
                 else
                 {
-                    ctdn = true;
-                    stopcw--;
+                    ctenable = true;
+                    ctdetectid--;
+                }
+                ct2detectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT2;
+                if (ct2detectid == 0)
+                {
+                    ct2enable = false;
+                }
+                else
+                {
+                    ct2enable = true;
+                    ct2detectid--;
                 }
 
 
@@ -2519,28 +2519,28 @@ namespace SelroVik
                 {
                     case 1:
                     case 5:
-                        if (luxname == false)
+                        if (luxenable == false)
                         {
                             return;
                         }
                         break;
                     case 2:
                     case 8:
-                        if (ctname == false)
+                        if (ctenable == false)
                         {
                             return;
                         }
                         break;
                     case 3:
                     case 7:
-                        if ((luxname == false) || (luxdn == false))
+                        if ((luxenable == false) || (lux2enable == false))
                         {
                             return;
                         }
                         break;
                     case 4:
                     case 6:
-                        if ((ctname == false) || (ctdn == false))
+                        if ((ctenable == false) || (ct2enable == false))
                         {
                             return;
                         }
@@ -2612,40 +2612,40 @@ namespace SelroVik
                     detect_Lux2 = 0;
                     detect_CT = 0;
                     detect_CT2 = 0;
-                    tmpw07 = tmpw08 = 0;
+                    luxcorr = ctcorr = 0;
 
                     switch (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode)
                     {
-                        // tmpw07 is the level correction from the light reading and tmpw08 the
+                        // luxcorr is the level correction from the light reading and ctcorr the
                         // colour correction. Each is -1 or +1 for any difference, or plus or minus
                         // sensitivity once the reading is 3 or more away from the setpoint. A
                         // reading above the setpoint gives a negative correction.
                         case 1:
                         case 2:
                             detect_Lux = 0;
-                            if (moni_getdetectvalue((byte)instname, ref detect_Lux) != 0)
+                            if (moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0)
                             {
                                 if (detect_Lux != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
                                     if (detect_Lux > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
+                                        luxcorr = -1;
                                         if ((detect_Lux - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
+                                        luxcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[0]) - detect_Lux) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2662,29 +2662,29 @@ namespace SelroVik
                                 }
                             }
                             detect_CT = 0;
-                            if (moni_getdetectvalue((byte)stopname, ref detect_CT) != 0)
+                            if (moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0)
                             {
                                 if (detect_CT != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
                                     if (detect_CT > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
+                                        ctcorr = -1;
                                         if ((detect_CT - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
+                                        ctcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[1]) - detect_CT) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2702,34 +2702,34 @@ namespace SelroVik
                         case 4:
                             detect_Lux = 0;
                             detect_Lux2 = 0;
-                            tmpw01 = 0;
-                            if ((moni_getdetectvalue((byte)instname, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)instcw, ref detect_Lux2) != 0))
+                            luxdiff = 0;
+                            if ((moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)lux2detectid, ref detect_Lux2) != 0))
                             {
                                 // The two-sensor modes regulate on the difference between the two
                                 // readings. The int result may be negative and is compared as a
                                 // signed value.
-                                tmpw01 = detect_Lux - detect_Lux2;
-                                if (tmpw01 != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                luxdiff = detect_Lux - detect_Lux2;
+                                if (luxdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
-                                    if (tmpw01 > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                    if (luxdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
+                                        luxcorr = -1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
+                                        luxcorr = 1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2744,31 +2744,31 @@ namespace SelroVik
                             }
                             detect_CT = 0;
                             detect_CT2 = 0;
-                            tmpw02 = 0;
-                            if ((moni_getdetectvalue((byte)stopname, ref detect_CT) != 0) && (moni_getdetectvalue((byte)stopcw, ref detect_CT2) != 0))
+                            ctdiff = 0;
+                            if ((moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue((byte)ct2detectid, ref detect_CT2) != 0))
                             {
-                                tmpw02 =  detect_CT - detect_CT2;
-                                if (tmpw02 != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                ctdiff =  detect_CT - detect_CT2;
+                                if (ctdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
-                                    if (tmpw02 > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                    if (ctdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
+                                        ctcorr = -1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
+                                        ctcorr = 1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2785,29 +2785,29 @@ namespace SelroVik
                         case 5:
                         case 6:
                             detect_Lux = 0;
-                            if (moni_getdetectvalue((byte)instname, ref detect_Lux) != 0)
+                            if (moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0)
                             {
                                 if (detect_Lux != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
                                     if (detect_Lux > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
+                                        luxcorr = -1;
                                         if ((detect_Lux - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
+                                        luxcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[0]) - detect_Lux) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         } 
                                     }
@@ -2822,31 +2822,31 @@ namespace SelroVik
                             }
                             detect_CT = 0;
                             detect_CT2 = 0;
-                            tmpw02 = 0;
-                            if ((moni_getdetectvalue((byte)stopname, ref detect_CT) != 0) && (moni_getdetectvalue((byte)stopcw, ref detect_CT2) != 0))
+                            ctdiff = 0;
+                            if ((moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue((byte)ct2detectid, ref detect_CT2) != 0))
                             {
-                                tmpw02 = detect_CT - detect_CT2;
-                                if (tmpw02 != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                ctdiff = detect_CT - detect_CT2;
+                                if (ctdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
-                                    if (tmpw02 > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                    if (ctdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
+                                        ctcorr = -1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
+                                        ctcorr = 1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         } 
                                     }
@@ -2864,31 +2864,31 @@ namespace SelroVik
                         case 8:
                             detect_Lux = 0;
                             detect_Lux2 = 0;
-                            tmpw01 = 0;
-                            if ((moni_getdetectvalue((byte)instname, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)instcw, ref detect_Lux2) != 0))
+                            luxdiff = 0;
+                            if ((moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)lux2detectid, ref detect_Lux2) != 0))
                             {
-                                tmpw01 = detect_Lux - detect_Lux2;
-                                if (tmpw01 != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                luxdiff = detect_Lux - detect_Lux2;
+                                if (luxdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
-                                    if (tmpw01 > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                    if (luxdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
+                                        luxcorr = -1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
+                                        luxcorr = 1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2902,29 +2902,29 @@ namespace SelroVik
                                 }
                             }
                             detect_CT = 0;
-                            if (moni_getdetectvalue((byte)stopname, ref detect_CT) != 0)
+                            if (moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0)
                             {
                                 if (detect_CT != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
                                     if (detect_CT > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
+                                        ctcorr = -1;
                                         if ((detect_CT - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
+                                        ctcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[1]) - detect_CT) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2941,28 +2941,28 @@ namespace SelroVik
                     }
 
 
-                    // tmpw03 and tmpw06 are the trial new values for channels 0 and 1, and tmpw04
-                    // and tmpw05 the deltas applied to them. In the odd modes both channels move
+                    // newval0 and newval1 are the trial new values for channels 0 and 1, and delta0
+                    // and delta1 the deltas applied to them. In the odd modes both channels move
                     // together with the light correction. The colour correction is then added to
                     // one channel and taken from the other, but only if the trial stays within
                     // 0..100.
-                    tmpw04 = tmpw05 = 0;
+                    delta0 = delta1 = 0;
                     switch (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode)
                     {
                         case 1:
                         case 3:
                         case 5:
                         case 7:
-                            tmpw03 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + tmpw07;
-                            tmpw06 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + tmpw07;
-                            tmpw04 = tmpw07;
-                            tmpw05 = tmpw07;
-                            if ((tmpw03 >= 0) && (tmpw03 <= 100) && (tmpw06 >= 0) && (tmpw06 <= 100))
+                            newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + luxcorr;
+                            newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + luxcorr;
+                            delta0 = luxcorr;
+                            delta1 = luxcorr;
+                            if ((newval0 >= 0) && (newval0 <= 100) && (newval1 >= 0) && (newval1 <= 100))
                             {
-                                tmpw03 -= tmpw08;
-                                tmpw06 += tmpw08;
-                                tmpw04 -= tmpw08;
-                                tmpw05 += tmpw08;
+                                newval0 -= ctcorr;
+                                newval1 += ctcorr;
+                                delta0 -= ctcorr;
+                                delta1 += ctcorr;
                             }
                             break;
                         // In the even modes colour correction comes first, as opposite moves on
@@ -2972,68 +2972,68 @@ namespace SelroVik
                         case 4:
                         case 6:
                         case 8:
-                            tmpw03 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] - tmpw08;
-                            tmpw06 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + tmpw08;
-                            tmpw04 = -tmpw08;
-                            tmpw05 = tmpw08;
-                            if ((tmpw03 >= 0) && (tmpw03 <= 100) && (tmpw06 >= 0) && (tmpw06 <= 100))
+                            newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] - ctcorr;
+                            newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + ctcorr;
+                            delta0 = -ctcorr;
+                            delta1 = ctcorr;
+                            if ((newval0 >= 0) && (newval0 <= 100) && (newval1 >= 0) && (newval1 <= 100))
                             {
-                                tmpw03 += tmpw07;
-                                tmpw06 += tmpw07;
-                                tmpw04 += tmpw07;
-                                tmpw05 += tmpw07;
+                                newval0 += luxcorr;
+                                newval1 += luxcorr;
+                                delta0 += luxcorr;
+                                delta1 += luxcorr;
                             }
                             break;
                     }
 
                     // When a delta reverses the direction of the last applied change, it is
                     // limited to a single unit. This damps oscillation around the setpoint.
-                    if ((MONIdata.projdata[projnb].valmodified[0] >= 0) && (tmpw04 < 0))
+                    if ((MONIdata.projdata[projnb].valmodified[0] >= 0) && (delta0 < 0))
                     {
-                        tmpw04 = -1;
+                        delta0 = -1;
                     }
-                    if ((MONIdata.projdata[projnb].valmodified[0] <= 0) && (tmpw04 > 0))
+                    if ((MONIdata.projdata[projnb].valmodified[0] <= 0) && (delta0 > 0))
                     {
-                        tmpw04 = 1;
+                        delta0 = 1;
                     }
-                    if ((MONIdata.projdata[projnb].valmodified[1] >= 0) && (tmpw05 < 0))
+                    if ((MONIdata.projdata[projnb].valmodified[1] >= 0) && (delta1 < 0))
                     {
-                        tmpw05 = -1;
+                        delta1 = -1;
                     }
-                    if ((MONIdata.projdata[projnb].valmodified[1] <= 0) && (tmpw05 > 0))
+                    if ((MONIdata.projdata[projnb].valmodified[1] <= 0) && (delta1 > 0))
                     {
-                        tmpw05 = 1;
+                        delta1 = 1;
                     }
 
-                    tmpw03 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + tmpw04;
-                    tmpw06 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + tmpw05;
+                    newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + delta0;
+                    newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + delta1;
 
                     // The resulting levels are clamped to the 0..100 level range.
-                    if (tmpw03 > 100)
+                    if (newval0 > 100)
                     {
-                        tmpw03 = 100;
+                        newval0 = 100;
                     }
-                    if (tmpw03 < 0)
+                    if (newval0 < 0)
                     {
-                        tmpw03 = 0;
+                        newval0 = 0;
                     }
-                    if (tmpw06 > 100)
+                    if (newval1 > 100)
                     {
-                        tmpw06 = 100;
+                        newval1 = 100;
                     }
-                    if (tmpw06 < 0)
+                    if (newval1 < 0)
                     {
-                        tmpw06 = 0;
+                        newval1 = 0;
                     }
 
 
                     // valmodified records the change actually applied after clamping, so the next
                     // call can tell the direction of the last move.
-                    MONIdata.projdata[projnb].valmodified[0] = (Int16)(tmpw03 - MONIdata.projdata[projnb].valinstaftermodifyandfade[0]);
-                    MONIdata.projdata[projnb].valmodified[1] = (Int16)(tmpw06 - MONIdata.projdata[projnb].valinstaftermodifyandfade[1]);
+                    MONIdata.projdata[projnb].valmodified[0] = (Int16)(newval0 - MONIdata.projdata[projnb].valinstaftermodifyandfade[0]);
+                    MONIdata.projdata[projnb].valmodified[1] = (Int16)(newval1 - MONIdata.projdata[projnb].valinstaftermodifyandfade[1]);
 
-                    MONIdata.projdata[projnb].valinstaftermodifyandfade[0] = (byte)tmpw03;
-                    MONIdata.projdata[projnb].valinstaftermodifyandfade[1] = (byte)tmpw06;
+                    MONIdata.projdata[projnb].valinstaftermodifyandfade[0] = (byte)newval0;
+                    MONIdata.projdata[projnb].valinstaftermodifyandfade[1] = (byte)newval1;
                     // valinstaftermodify moves a third of the gap here, then half in phase 0x8002,
                     // then fully in 0x8001.
                     for (j = 0; j < 2; j++)
@@ -3173,16 +3173,16 @@ namespace SelroVik
             temp16 = (UInt16)(((vlower * cmax) + ((10 - vlower) * cmin)));
             temp16 >>= 2;
             temp16 = (UInt16)(temp16 * (MONIdata.grtype.valmax - MONIdata.grtype.valmin));
-            UInt16 twemp16 = (UInt16)(temp16 >> 8);
-            twemp16 += (UInt16)(twemp16 >> 5); // (x) / (255.9) ~= (x>>8) + ((x>>8) >> 5);
+            UInt16 outval16 = (UInt16)(temp16 >> 8);
+            outval16 += (UInt16)(outval16 >> 5); // (x) / (255.9) ~= (x>>8) + ((x>>8) >> 5);
 
-            twemp16 += MONIdata.grtype.valmin;
+            outval16 += MONIdata.grtype.valmin;
             // Clamps against rounding above the type's maximum.
-            if (twemp16 > MONIdata.grtype.valmax)
+            if (outval16 > MONIdata.grtype.valmax)
             {
                 return MONIdata.grtype.valmax;
             }
-            return (byte)(twemp16 & 0xFF);
+            return (byte)(outval16 & 0xFF);
         }
 
         /// <summary>
