@@ -1063,15 +1063,15 @@ namespace SelroVik
             // gives 1 × 4 = 4 blocks. A colour count that is not a multiple of 16 loses its
             // remainder here.
             data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.projcolor16.nb >> 4) * data.CPinfodata.projtype.nb);
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.amb.nb);		// 48bytes
+            data.CPfileconf.cpstructblocnb += data.CPinfodata.amb.nb;		// 48bytes
             // Four 16-byte lists fill one block, rounded up, so 5 ambiance lists give 2 blocks. The
             // condition lists and ambcw records further down are rounded the same way.
             data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.amblist4.nb + 3) >> 2);		// 16 bytes
             // Each scenario is 128 bytes, which is two blocks.
             data.CPfileconf.cpstructblocnb += (ushort)(2 * data.CPinfodata.scndyn.nb);		// 64 bytes
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.cond.nb);					// 48bytes
+            data.CPfileconf.cpstructblocnb += data.CPinfodata.cond.nb;					// 48bytes
             data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.condlist4.nb + 3) >> 2);		// 16 bytes
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.screenline.nb);			// capt texts
+            data.CPfileconf.cpstructblocnb += data.CPinfodata.screenline.nb;			// capt texts
             if (data.CPinfodata.daligrtp2.nb == 1) { data.CPfileconf.cpstructblocnb += 5; }		// gr dali gr 2 types en 5 blocs
             if (data.CPinfodata.dalibal2.nb == 1) { data.CPfileconf.cpstructblocnb += 2; }		// 2 blocs pour le balun 2
 
@@ -1110,17 +1110,17 @@ namespace SelroVik
             data.CPfileconf.cpstructsenblocnb += 8;
             data.CPfileconf.cpstructsenblocnb += 64;	// 64proj
             data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.projcolor16.nb * data.CPinfodata.projtype.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.amb.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.amblist4.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.scndyn.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.cond.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.condlist4.nb);
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.amb.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.amblist4.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.scndyn.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.cond.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.condlist4.nb;
             if (data.CPinfodata.daligrtp2.nb == 1) { data.CPfileconf.cpstructsenblocnb += 32; }	// gr dali gr 2 types
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.calday.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.calweek.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.calmonth.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.daliscene.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.ambcw.nb);					// 16 bytes
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.calday.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.calweek.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.calmonth.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.daliscene.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.ambcw.nb;					// 16 bytes
 
 
             // This starts at 1 for the project comment, so the comment count is always one more
@@ -1132,17 +1132,17 @@ namespace SelroVik
             data.CPfileconf.cpstructsecblocnb += 8;
             data.CPfileconf.cpstructsecblocnb += 64;	// 64proj
             data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.projcolor16.nb * data.CPinfodata.projtype.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.amb.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.amblist4.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.scndyn.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.cond.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.condlist4.nb);
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.amb.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.amblist4.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.scndyn.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.cond.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.condlist4.nb;
             if (data.CPinfodata.daligrtp2.nb == 1) { data.CPfileconf.cpstructsecblocnb += 32; }	// gr dali gr 2 types
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.calday.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.calweek.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.calmonth.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.daliscene.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.ambcw.nb);					// 16 bytes
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.calday.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.calweek.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.calmonth.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.daliscene.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.ambcw.nb;					// 16 bytes
 
 
             // The uce area is a single 64-byte block.
@@ -1166,9 +1166,9 @@ namespace SelroVik
             data.CPinfodata.daligrtp.offsetSE = 0;
             data.CPinfodata.daligrtp.offsetSEN = 0;
             // This is 1 so that the DALI group comments start after the project comment.
-            data.CPinfodata.daligrtp.offsetSEC = (ushort)(1);
+            data.CPinfodata.daligrtp.offsetSEC = 1;
             data.CPinfodata.daligrtp.offsetUCE = 0;		// pas utilise avec les tests cpuce avant celui du SEC
-            data.CPinfodata.dalibal.offset = (ushort)5;
+            data.CPinfodata.dalibal.offset = 5;
             data.CPinfodata.dalibal.offsetSE = 0;
             data.CPinfodata.dalibal.offsetSEN = 0;
             data.CPinfodata.dalibal.offsetSEC = 0;
@@ -2009,7 +2009,7 @@ namespace SelroVik
             /// <summary>
             /// The array is CPAMB_NB + 10, which is 265 slots.
             /// </summary>
-            public ControllerConfig.CPAMB[] CPamb = new ControllerConfig.CPAMB[(int)(ControllerConfig.CPAMB_NB + 10)];
+            public ControllerConfig.CPAMB[] CPamb = new ControllerConfig.CPAMB[ControllerConfig.CPAMB_NB + 10];
             public ControllerConfig.CPAMBLIST[] CPamblist = new ControllerConfig.CPAMBLIST[CPAMB_LIST_NB];
             public ControllerConfig.CPSCNDYN[] CPscndyn = new ControllerConfig.CPSCNDYN[CPSCNDYN_NBMAX];
             public ControllerConfig.CPCOND[] CPcond = new ControllerConfig.CPCOND[CPCOND_NBMAX];
@@ -2354,7 +2354,7 @@ namespace SelroVik
             /// There is one byte per year index, 0 to 27, holding the TOHIVER (bit 0) and TOETE
             /// (bit 1) applied flags.
             /// </summary>
-            public byte[] hivete = new byte[(int)ControllerConfig.CP_CHGTHIVETE_NB];		// 28 ans suffisent: 28 *forme * (def speciale/std) *hiver/ete
+            public byte[] hivete = new byte[ControllerConfig.CP_CHGTHIVETE_NB];		// 28 ans suffisent: 28 *forme * (def speciale/std) *hiver/ete
             public ushort[] grcounters_1h = new ushort[122];
             public byte[] grcounters_1m = new byte[122];
             public ControllerConfig.CPDATA_EEPROM_UCE uce = new ControllerConfig.CPDATA_EEPROM_UCE();
@@ -2408,7 +2408,7 @@ namespace SelroVik
                 {
                     bytesarray[j + i] = hivete[j];
                 }
-                i += (int)CP_CHGTHIVETE_NB;
+                i += CP_CHGTHIVETE_NB;
                 for (j = 0; j < 122; j++)
                 {
                     Buffer.BlockCopy(BitConverter.GetBytes(grcounters_1h[j]), 0, bytesarray, 2 * j + i, 2);
@@ -2541,7 +2541,7 @@ namespace SelroVik
                 {
                     hivete[j] = bytesarray[j + i];
                 }
-                i += (int)CP_CHGTHIVETE_NB;
+                i += CP_CHGTHIVETE_NB;
                 for (j = 0; j < 122; j++)
                 {
                     grcounters_1h[j] = BitConverter.ToUInt16(bytesarray, 2 * j + i);
@@ -3613,7 +3613,7 @@ namespace SelroVik
                 {
                     for (i = 0; i < 16; i++)
                     {
-                        bytesarray[offsetarray + 48 + i] = (byte)0;
+                        bytesarray[offsetarray + 48 + i] = 0;
                     }
                 }
             }
@@ -3634,7 +3634,7 @@ namespace SelroVik
                     for (i = 0; i < 16; i++)
                     {
                         // The tail bytes are not read back; reserved is simply cleared.
-                        reserved[i] = (byte)0;
+                        reserved[i] = 0;
                     }
                 }
             }

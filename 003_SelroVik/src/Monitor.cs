@@ -150,7 +150,7 @@ namespace SelroVik
                 }
                 else if ((daliinframe & 0xFFFF) == 0xFF00)
                 {
-                    MONIdata.captdaliinvalue = (byte)(17);
+                    MONIdata.captdaliinvalue = 17;
                 }
             }
 
@@ -280,7 +280,7 @@ namespace SelroVik
             MONITORshare.dalidatasend[0] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
 
             
-            byte p1 = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, (byte)1);
+            byte p1 = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, 1);
             
             MONITORshare.dalidatarec[0] = 0x0000;
             if (p1 == 0)
@@ -345,7 +345,7 @@ namespace SelroVik
             MONITORshare.byte2array[0] = 0x90;  // query status
             MONITORshare.dalidatasend[0] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
 
-            byte p1 = Plant.Dali.daliout2sendframe_withanswer(MONITORshare.dalidatasend, (byte)1);
+            byte p1 = Plant.Dali.daliout2sendframe_withanswer(MONITORshare.dalidatasend, 1);
 
             MONITORshare.dalidatarec[0] = 0x0000;
             if (p1 == 0)
@@ -634,7 +634,7 @@ namespace SelroVik
                                 for (byte j = 0; j < ControllerConfig.CP_MAXPROJNB; j++)
                                 {
                                     if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPcond[condnb].projvalid)
-                                        , (int)j) != 0)
+                                        , j) != 0)
                                     {
                                         // If the fixture already runs this exact run and modifier,
                                         // the hold is only refreshed.
@@ -661,7 +661,7 @@ namespace SelroVik
                                                     (Program.Config.data.CPcond[condnb].cbase[i].run.type == 20)
                                                     &&
                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                    , (int)j) != 0)
+                                                    , j) != 0)
                                                     )
                                                     ||
                                                     (
@@ -674,7 +674,7 @@ namespace SelroVik
                                                     (Program.Config.data.CPcond[condnb].cbase[i].run.type == 28)
                                                     &&
                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                    , (int)j) != 0)
+                                                    , j) != 0)
                                                     )
                                                     )
                                                 {
@@ -691,7 +691,7 @@ namespace SelroVik
                             else
                             {
                                 if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPcond[condnb].projvalid)
-                                    , (int)projnb) != 0)
+                                    , projnb) != 0)
                                 {
                                     if ((MONIdata.rundata[projnb].type == Program.Config.data.CPcond[condnb].cbase[i].run.type)
                                          &&
@@ -712,7 +712,7 @@ namespace SelroVik
                                                 (Program.Config.data.CPcond[condnb].cbase[i].run.type == 20)
                                                 &&
                                                 (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                , (int)projnb) != 0)
+                                                , projnb) != 0)
                                                 )
                                                 ||
                                                 (
@@ -725,7 +725,7 @@ namespace SelroVik
                                                 (Program.Config.data.CPcond[condnb].cbase[i].run.type == 28)
                                                 &&
                                                 (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                , (int)projnb) != 0)
+                                                , projnb) != 0)
                                                 )
                                                 )
                                             {
@@ -847,7 +847,7 @@ namespace SelroVik
                                     if (MONIdata.scndata[i].scnreturn[0] == 0)
                                     {   //end of seq
                                         cont = 0;
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
@@ -858,7 +858,7 @@ namespace SelroVik
                                     }
                                     else
                                     {   //return of seq
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
@@ -904,12 +904,12 @@ namespace SelroVik
                                             if (cmd < ControllerConfig.CP_SCNCMD_ACTAMB_LIST)
                                             {
                                                 tempRUN.nb = (byte)(cmd - 1);
-                                                for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                                for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                                 {
                                                     if ((MONITORshare.majcmd_handled[j] == (i + 1))
                                                             &&
                                                             (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[tempRUN.nb].projvalid)
-                                                            , (int)j) != 0)
+                                                            , j) != 0)
                                                         )
                                                     {
                                                         moni_ambdynnew(j, tempRUN);
@@ -929,12 +929,12 @@ namespace SelroVik
                                                     if (tempRUN.nb != 0)
                                                     {
                                                         tempRUN.nb = (byte)(tempRUN.nb - 1);
-                                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                                         {
                                                             if ((MONITORshare.majcmd_handled[j] == (i + 1))
                                                                     &&
                                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[tempRUN.nb].projvalid)
-                                                                    , (int)j) != 0)
+                                                                    , j) != 0)
                                                                 )
                                                             {
                                                                 moni_ambdynnew(j, tempRUN);
@@ -964,7 +964,7 @@ namespace SelroVik
                                     // because this tick counts as the first.
                                     if ((cmd & 4095) == 0)
                                     {
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
@@ -975,7 +975,7 @@ namespace SelroVik
                                     }
                                     else
                                     {
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
@@ -994,7 +994,7 @@ namespace SelroVik
                                     }
                                     break;
                                 case ControllerConfig.CP_SCNCMD_GOTOSTEP:   //goto step
-                                    for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                     {
                                         if (MONITORshare.majcmd_handled[j] == (i + 1))
                                         {
@@ -1049,7 +1049,7 @@ namespace SelroVik
                                     }
                                     break;
                                 case ControllerConfig.CP_SCNCMD_GOTOSEQ:   //goto seq
-                                    for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                     {
                                         if (MONITORshare.majcmd_handled[j] == (i + 1))
                                         {
@@ -1135,12 +1135,12 @@ namespace SelroVik
                                             }
 
                                             tempRUN.nb = (byte)(Program.Config.data.CPamblist[(byte)(cmd - 1)].amb[tempbyte] - 1);
-                                            for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                            for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                             {
                                                 if ((MONITORshare.majcmd_handled[j] == (i + 1))
                                                         &&
                                                         (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[tempRUN.nb].projvalid)
-                                                        , (int)j) != 0)
+                                                        , j) != 0)
                                                     )
                                                 {
                                                     moni_ambdynnew(j, tempRUN);
@@ -1163,7 +1163,7 @@ namespace SelroVik
                                     cont++;
                                     break;
                                 case ControllerConfig.CP_SCNCMD_DALI_SCENE:
-                                    for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                     {
                                         if (MONITORshare.majcmd_handled[j] == (i + 1))
                                         {
@@ -1304,7 +1304,7 @@ namespace SelroVik
                     }
                     // Only the low 15 bits of prog are the fade time. Bit 15 of timestop is kept
                     // free as the detection-mode flag.
-                    MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPamb[rundata.nb].prog & (UInt16)(32767));
+                    MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPamb[rundata.nb].prog & 32767);
                     MONIdata.projdata[projnb].timelength = MONIdata.projdata[projnb].timestop;
                     
                     MONIdata.projdata[projnb].fade = 0;
@@ -1345,7 +1345,7 @@ namespace SelroVik
                                 MONIdata.projdata[projnb].valstart[k] = MONIdata.projdata[projnb].valinst[k];
                                 MONIdata.projdata[projnb].valstop[k] = Program.Config.data.CPambcw[rundata.nb].projvalue[k];
                             }
-                            MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPambcw[rundata.nb].progtime & (UInt16)(32767));
+                            MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPambcw[rundata.nb].progtime & 32767);
                             MONIdata.projdata[projnb].timelength = MONIdata.projdata[projnb].timestop;
                             
                             MONIdata.projdata[projnb].fade = 0;
@@ -1509,7 +1509,7 @@ namespace SelroVik
                             {
                                 ctemp = (UInt32)(MONIdata.projdata[projnb].valinst[btemp] - MONIdata.projdata[projnb].valstop[btemp]);
                             }
-                            ctemp = (UInt32)(ctemp * lowtime);
+                            ctemp = ctemp * lowtime;
 
                             
                             // The part of the change already covered is delta * elapsed / fade
@@ -1590,7 +1590,7 @@ namespace SelroVik
                                 {
                                     ctemp = (UInt32)(MONIdata.projdata[projnb].valinst[btemp] - MONIdata.projdata[projnb].valstop[btemp]);
                                 }
-                                ctemp = (UInt32)(ctemp * lowtime);
+                                ctemp = ctemp * lowtime;
                                 
 
                                 ctemp = (byte)(ctemp / Program.Config.data.CPambcw[run.nb].progtime);
@@ -1643,7 +1643,7 @@ namespace SelroVik
                                 {
                                     ctemp = (UInt32)(MONIdata.projdata[projnb].detectvalinst[btemp] - MONIdata.projdata[projnb].detectvalstop[btemp]);
                                 }
-                                ctemp = (UInt32)(ctemp * lowtime);
+                                ctemp = ctemp * lowtime;
                                 
 
                                 ctemp = (byte)(ctemp / Program.Config.data.CPambcw[run.nb].progtime);
@@ -1724,7 +1724,7 @@ namespace SelroVik
                     {
                         case 20:    // run un amb
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[run.nb].projvalid)
-                                     , (int)i) == 0)
+                                     , i) == 0)
                             {
                                 continue;
                             }
@@ -1751,7 +1751,7 @@ namespace SelroVik
                             {
                                 if((Program.Config.data.CPamblist[run.nb].amb[j] != 0)
                                     && (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPamblist[run.nb].amb[j]-1].projvalid)
-                                 , (int)i) != 0) )
+                                 , i) != 0) )
                                 {
                                     rtemp.type = 20;
                                     rtemp.nb = (byte)(Program.Config.data.CPamblist[run.nb].amb[j] - 1);
@@ -1799,7 +1799,7 @@ namespace SelroVik
                             break;
                         case 28:    // seqdyn
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[run.nb].projvalid)
-                                     , (int)i) == 0)
+                                     , i) == 0)
                             {
                                 continue;
                             }
@@ -1827,7 +1827,7 @@ namespace SelroVik
                         // moni_condhandle.
                         case 32:    // cond
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPcond[run.nb].projvalid)
-                                     , (int)i) == 0)
+                                     , i) == 0)
                             {
                                 continue;
                             }
@@ -2168,7 +2168,7 @@ namespace SelroVik
                     // bias. Above CP_HALTERPLUSMIDDLE the result is clipped to 100. At or below
                     // the bias it goes to 1, or to 0 when flag bit 7 is set, so a lamp is dimmed
                     // to minimum but not switched off unless that was asked for.
-                    temp16 = (UInt16)(MONIdata.projdata[projnb].valinst[j] + (UInt16)(MONIdata.projdata[projnb].modifused & 0x7F));
+                    temp16 = (UInt16)(MONIdata.projdata[projnb].valinst[j] + (MONIdata.projdata[projnb].modifused & 0x7F));
                     if (temp16 > (ControllerConfig.CP_HALTERPLUSMIDDLE))
                     {
                         MONIdata.projdata[projnb].valinstaftermodify[j] = 100;
@@ -2363,7 +2363,7 @@ namespace SelroVik
 
                         for (i = 0; i < projchannelnb; i++)
                         {
-                            temp16 = (UInt16)(MONIdata.projdata[projnb].valstop[i] + (UInt16)(MONIdata.projdata[projnb].modifused & 0x7F));
+                            temp16 = (UInt16)(MONIdata.projdata[projnb].valstop[i] + (MONIdata.projdata[projnb].modifused & 0x7F));
                             if (temp16 > (ControllerConfig.CP_HALTERPLUSMIDDLE))
                             {
                                 MONIdata.projdata[projnb].valinstaftermodifyandfade[i] = 100;
@@ -2623,7 +2623,7 @@ namespace SelroVik
                         case 1:
                         case 2:
                             detect_Lux = 0;
-                            if (moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0)
+                            if (moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0)
                             {
                                 if (detect_Lux != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
@@ -2662,7 +2662,7 @@ namespace SelroVik
                                 }
                             }
                             detect_CT = 0;
-                            if (moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0)
+                            if (moni_getdetectvalue(ctdetectid, ref detect_CT) != 0)
                             {
                                 if (detect_CT != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
@@ -2703,7 +2703,7 @@ namespace SelroVik
                             detect_Lux = 0;
                             detect_Lux2 = 0;
                             luxdiff = 0;
-                            if ((moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)lux2detectid, ref detect_Lux2) != 0))
+                            if ((moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue(lux2detectid, ref detect_Lux2) != 0))
                             {
                                 // The two-sensor modes regulate on the difference between the two
                                 // readings. The int result may be negative and is compared as a
@@ -2745,7 +2745,7 @@ namespace SelroVik
                             detect_CT = 0;
                             detect_CT2 = 0;
                             ctdiff = 0;
-                            if ((moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue((byte)ct2detectid, ref detect_CT2) != 0))
+                            if ((moni_getdetectvalue(ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue(ct2detectid, ref detect_CT2) != 0))
                             {
                                 ctdiff =  detect_CT - detect_CT2;
                                 if (ctdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
@@ -2785,7 +2785,7 @@ namespace SelroVik
                         case 5:
                         case 6:
                             detect_Lux = 0;
-                            if (moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0)
+                            if (moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0)
                             {
                                 if (detect_Lux != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
@@ -2823,7 +2823,7 @@ namespace SelroVik
                             detect_CT = 0;
                             detect_CT2 = 0;
                             ctdiff = 0;
-                            if ((moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue((byte)ct2detectid, ref detect_CT2) != 0))
+                            if ((moni_getdetectvalue(ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue(ct2detectid, ref detect_CT2) != 0))
                             {
                                 ctdiff = detect_CT - detect_CT2;
                                 if (ctdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
@@ -2865,7 +2865,7 @@ namespace SelroVik
                             detect_Lux = 0;
                             detect_Lux2 = 0;
                             luxdiff = 0;
-                            if ((moni_getdetectvalue((byte)luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)lux2detectid, ref detect_Lux2) != 0))
+                            if ((moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue(lux2detectid, ref detect_Lux2) != 0))
                             {
                                 luxdiff = detect_Lux - detect_Lux2;
                                 if (luxdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
@@ -2902,7 +2902,7 @@ namespace SelroVik
                                 }
                             }
                             detect_CT = 0;
-                            if (moni_getdetectvalue((byte)ctdetectid, ref detect_CT) != 0)
+                            if (moni_getdetectvalue(ctdetectid, ref detect_CT) != 0)
                             {
                                 if (detect_CT != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
@@ -3142,7 +3142,7 @@ namespace SelroVik
             // Below 10 there is no lower calibration point, so the segment starts from 0.
             if (i == 0)
             {//no lower
-                vlower = (byte)(value);
+                vlower = value;
                 cmin = 0;
                 cmax = MONIdata.grtype.calibration[0];
             }
