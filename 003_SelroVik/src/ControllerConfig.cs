@@ -713,7 +713,7 @@ namespace SelroVik
 
             // All 28 yearly time-change dates are always stored, at 8 bytes each, which is 224
             // bytes.
-            for (i = 0; i < 28; i++)
+            for (i = 0; i < CP_CHGTHIVETE_NB; i++)
             {
                 data_se.chgthivete.date[i].from8bytesarray(cpse, offset);
                 offset += 8;
@@ -741,34 +741,34 @@ namespace SelroVik
             offset = j;
 
             // blocks passes automatiquement cycliquement	
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_GR_NB; i++)
             {
                 // Only the 11 text bytes are copied. The offset still advances by the full 16-byte
                 // slot, so the 5 padding bytes in the image are never read.
                 Buffer.BlockCopy(cpse, offset, data_sen.dali_gr[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dali_grtype[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 90; i++)
+            for (i = 0; i < CPDMX_GR_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dmx_gr[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDMX_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dmx_grtype[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPCAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.capt[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < CPDALI_CAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dalicapt[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
@@ -782,7 +782,7 @@ namespace SelroVik
             }
             // All 32 projection type slots are stored, even though CPDATA_SE holds only 16
             // projection types.
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPPROJ_TYPE_NBMAX; i++)
             {
                 // cest les projsets mais le contenu peut être 8 ou 16
                 Buffer.BlockCopy(cpse, offset, data_sen.projtype[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
@@ -824,12 +824,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // gr dali        
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_GR_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sen.dali_gr2[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                         offset += CPNAME_OCCUPANCY;
                     }
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_TYPE_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sen.dali_grtype2[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                         offset += CPNAME_OCCUPANCY;
@@ -893,45 +893,45 @@ namespace SelroVik
             Buffer.BlockCopy(cpse, offset, data_sec.project.comment, 0, CPCOMMENT_SIZE);
             offset += CPCOMMENT_SIZE;
             // 16 dali gr, 16 dali grtypes
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_GR_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dali_gr[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dali_grtype[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
             // 90 dmx gr, 16 dmx grtypes
-            for (i = 0; i < 90; i++)
+            for (i = 0; i < CPDMX_GR_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dmx_gr[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDMX_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dmx_grtype[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
             // 32 capts, 8 daliCapts
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPCAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.capt[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < CPDALI_CAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dalicapt[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
             // 32 projs, 32 projtypes, 32*16 acesscolors
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPPROJ_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.proj[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPPROJ_TYPE_NBMAX; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.projtype[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
@@ -972,12 +972,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // 16 dali gr, 16 dali grtypes
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_GR_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sec.dali_gr2[i].comment, 0, CPCOMMENT_SIZE);
                         offset += CPCOMMENT_SIZE;
                     }
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_TYPE_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sec.dali_grtype2[i].comment, 0, CPCOMMENT_SIZE);
                         offset += CPCOMMENT_SIZE;
@@ -1187,8 +1187,8 @@ namespace SelroVik
             data.CPinfodata.capt32.offsetSE = 0;
             // The 16 here is CPNAME_OCCUPANCY's value, standing for the 16 DMX types alongside the
             // 90 DMX groups, which gives 106 entries.
-            data.CPinfodata.capt32.offsetSEN = (ushort)(data.CPinfodata.dmxchannel.offsetSEN + CPNAME_OCCUPANCY + 90);
-            data.CPinfodata.capt32.offsetSEC = (ushort)(data.CPinfodata.dmxchannel.offsetSEC + 16 + 90);
+            data.CPinfodata.capt32.offsetSEN = (ushort)(data.CPinfodata.dmxchannel.offsetSEN + CPDMX_TYPE_NB + CPDMX_GR_NB);
+            data.CPinfodata.capt32.offsetSEC = (ushort)(data.CPinfodata.dmxchannel.offsetSEC + CPDMX_TYPE_NB + CPDMX_GR_NB);
             data.CPinfodata.capt32.offsetUCE = 0;		// pas utilise avec les tests cpuce avant celui du SEC
             data.CPinfodata.dalicapt8.offset = (ushort)(data.CPinfodata.capt32.offset + 1);
             data.CPinfodata.dalicapt8.offsetSE = 0;
@@ -1260,7 +1260,7 @@ namespace SelroVik
             data.CPinfodata.calday.offsetSE = (ushort)(data.CPinfodata.projtype.offsetSE + (16 * data.CPinfodata.projtype.nb));
             if (data.CPinfodata.daligrtp2.nb == 1)
             {
-                data.CPinfodata.calday.offsetSEN = (ushort)(data.CPinfodata.daligrtp2.offsetSEN + CPNAME_OCCUPANCY*2);
+                data.CPinfodata.calday.offsetSEN = (ushort)(data.CPinfodata.daligrtp2.offsetSEN + CPDALI_GR_NB + CPDALI_TYPE_NB);
                 data.CPinfodata.calday.offsetSEC = (ushort)(data.CPinfodata.daligrtp2.offsetSEC + 32);
             }
             else
@@ -1504,7 +1504,7 @@ namespace SelroVik
                 i += 5;
             }
             // All 28 time-change dates are written, whatever the counts.
-            for (j = 0; j < 28; j++)
+            for (j = 0; j < CP_CHGTHIVETE_NB; j++)
             {
                 data_se.chgthivete.date[j].to8bytesarray(cpse, i);
                 i += 8;
@@ -1530,42 +1530,42 @@ namespace SelroVik
             }
 
             i = offsetdesc;
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dali_gr[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dali_grtype[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 90; j++)
+            for (j = 0; j < CPDMX_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dmx_gr[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDMX_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dmx_grtype[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPCAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.capt[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 8; j++)
+            for (j = 0; j < CPDALI_CAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dalicapt[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.proj[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_TYPE_NBMAX; j++)
             {
                 Buffer.BlockCopy(data_sen.projtype[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
@@ -1606,12 +1606,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // gr dali        
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_GR_NB; j++)
                     {
                         Buffer.BlockCopy(data_sen.dali_gr2[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                         i += CPNAME_OCCUPANCY;
                     }
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_TYPE_NB; j++)
                     {
                         Buffer.BlockCopy(data_sen.dali_grtype2[j].name, 0, cpse, i, CPNAME_SIZE);
                         i += CPNAME_OCCUPANCY;
@@ -1678,45 +1678,45 @@ namespace SelroVik
             i += CPCOMMENT_SIZE;
 
             // 16 dali gr, 16 dali grtypes
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dali_gr[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dali_grtype[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
             // 90 dmx gr, 16 dmx grtypes
-            for (j = 0; j < 90; j++)
+            for (j = 0; j < CPDMX_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dmx_gr[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDMX_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dmx_grtype[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
             // 32 capts, 8 daliCapts
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPCAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.capt[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 8; j++)
+            for (j = 0; j < CPDALI_CAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dalicapt[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
             // 32 projs, 32 projtypes, 32*16 acesscolors
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.proj[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_TYPE_NBMAX; j++)
             {
                 Buffer.BlockCopy(data_sec.projtype[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
@@ -1758,12 +1758,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // 16 dali gr, 16 dali grtypes
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_GR_NB; j++)
                     {
                         Buffer.BlockCopy(data_sec.dali_gr2[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                         i += CPCOMMENT_SIZE;
                     }
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_TYPE_NB; j++)
                     {
                         Buffer.BlockCopy(data_sec.dali_grtype2[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                         i += CPCOMMENT_SIZE;
@@ -2072,8 +2072,8 @@ namespace SelroVik
             public ControllerConfig.CPPLANPROJ_SE[] planproj = new ControllerConfig.CPPLANPROJ_SE[CPPLAN_PROJ_NB];
             public ControllerConfig.CPCHGTHIVETE_SE chgthivete = new ControllerConfig.CPCHGTHIVETE_SE();
             public ControllerConfig.CPDALISCENEPOS_SE dalisceneplan = new ControllerConfig.CPDALISCENEPOS_SE();
-            public ControllerConfig.CPDALISCENE_SE[] daliscene = new ControllerConfig.CPDALISCENE_SE[CPDALI_GR_NB];
-            public ControllerConfig.CPDALISCENE_SE[] daliscene2 = new ControllerConfig.CPDALISCENE_SE[CPDALI_GR_NB];
+            public ControllerConfig.CPDALISCENE_SE[] daliscene = new ControllerConfig.CPDALISCENE_SE[CPDALISCENE_NB];
+            public ControllerConfig.CPDALISCENE_SE[] daliscene2 = new ControllerConfig.CPDALISCENE_SE[CPDALISCENE_NB];
         }
 
         /// <summary>
@@ -3280,7 +3280,7 @@ namespace SelroVik
             public CPDALIGRTP()
             {
                 int i;
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CPDALI_GR_NB; i++)
                 {
                     gr[i] = new CPDALIGR();
                 }
@@ -3350,7 +3350,7 @@ namespace SelroVik
         /// </summary>
         public class CPDALIBAL
         {
-            public ushort[] grval = new ushort[64];
+            public ushort[] grval = new ushort[CPDALI_BAL_NB];
 
             public CPDALIBAL()
             {
@@ -3385,7 +3385,7 @@ namespace SelroVik
                 , (ushort)0x0100, (ushort)0x0200, (ushort)0x0400, (ushort)0x0800, (ushort)0x1000, (ushort)0x2000
                 , (ushort)0x4000, (ushort)0x8000};
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CPDALI_GR_NB; i++)
                 {
                     if ((grval[balnb] & mask[i]) != 0)
                     {
@@ -3416,9 +3416,9 @@ namespace SelroVik
                 , (ushort)0x0100, (ushort)0x0200, (ushort)0x0400, (ushort)0x0800, (ushort)0x1000, (ushort)0x2000
                 , (ushort)0x4000, (ushort)0x8000};
 
-                if (adr < 64)
+                if (adr < CPDALI_BAL_NB)
                 {
-                    if (grnb < 16)
+                    if (grnb < CPDALI_GR_NB)
                     {
                         grval[adr] = mask[grnb];
                     }
@@ -3462,7 +3462,7 @@ namespace SelroVik
             public CPDMXGRTP()
             {
                 int i;
-                for (i = 0; i < 90; i++)
+                for (i = 0; i < CPDMX_GR_NB; i++)
                 {
                     gr[i] = new CPDMXGR();
                 }
@@ -3470,7 +3470,7 @@ namespace SelroVik
                 {
                     reserved[i] = 0;
                 }
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CPDMX_TYPE_NB; i++)
                 {
                     type[i] = new CPGRTYPE();
                 }
@@ -3934,13 +3934,13 @@ namespace SelroVik
 
         public class CPAMBLIST
         {
-            public byte[] amb = new byte[16];
+            public byte[] amb = new byte[CP_SCNAMBLIST_MAXAMBLIST];
 
             public void to16bytesarray(byte[] bytesarray, int offsetarray, int nb)
             {
                 int i;
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CP_SCNAMBLIST_MAXAMBLIST; i++)
                 {
                     bytesarray[offsetarray + 16 * nb + i] = amb[i];
                 }
@@ -3950,7 +3950,7 @@ namespace SelroVik
             {
                 int i;
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CP_SCNAMBLIST_MAXAMBLIST; i++)
                 {
                     amb[i] = bytesarray[offsetarray + 16 * nb + i];
                 }
@@ -4029,7 +4029,7 @@ namespace SelroVik
         public class CPSCNDYN
         {
             public byte[] projvalid = new byte[4];
-            public ushort[] cmd = new ushort[60];
+            public ushort[] cmd = new ushort[CPSCNDYN_STEPNB];
             public byte[] reserved = new byte[4];
 
 
@@ -4099,7 +4099,7 @@ namespace SelroVik
             public CPCOND()
             {
                 int i;
-                for (i = 0; i < 6; i++)
+                for (i = 0; i < CPCOND_BASENB; i++)
                 {
                     cbase[i] = new CPCONDBASE();
                 }
@@ -4138,7 +4138,7 @@ namespace SelroVik
             {
                 int i;
 
-                for (i = 0; i < 6; i++)
+                for (i = 0; i < CPCOND_BASENB; i++)
                 {
                     cbase[i].capt1 = bytesarray[offsetarray + 9 * i];
                     cbase[i].capt2 = bytesarray[offsetarray + 9 * i + 1];
@@ -4360,12 +4360,12 @@ namespace SelroVik
 
         public class CPCALDAY_SE
         {
-            public ControllerConfig.TimeSlot[] def = new ControllerConfig.TimeSlot[60];
+            public ControllerConfig.TimeSlot[] def = new ControllerConfig.TimeSlot[CPCAL_DAYSTEPNB];
 
             public CPCALDAY_SE()
             {
                 int i;
-                for (i = 0; i < 60; i++)
+                for (i = 0; i < CPCAL_DAYSTEPNB; i++)
                 {
                     def[i].h = 0;
                     def[i].min = 0;
