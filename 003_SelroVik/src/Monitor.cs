@@ -50,7 +50,7 @@ namespace SelroVik
 
 
 
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -104,7 +104,7 @@ namespace SelroVik
             // Enable bits are rebuilt from this poll only. A sensor that did not answer drops out
             // until it answers again.
             MONIdata.capdalivalenable = 0;
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -163,7 +163,7 @@ namespace SelroVik
             MONITORshare.dalidatasend[ctf] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
             ctf++;
 
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -245,7 +245,7 @@ namespace SelroVik
             // The sensor replies follow the status reply, so counting restarts at slot 1.
             ctf = 1;
             MONIdata.capdalivalenable = 0;
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -483,42 +483,42 @@ namespace SelroVik
 
             switch (tb)
             {
-                case (0):   // = ==
+                case ControllerConfig.CPCOND_OPEQUAL:   // = ==
                     if (value == consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (1):   // != <>
+                case ControllerConfig.CPCOND_OPDIFF:   // != <>
                     if (value != consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (2):   // >
+                case ControllerConfig.CPCOND_OPSUP:   // >
                     if (value > consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (3):   // < 
+                case ControllerConfig.CPCOND_OPINF:   // < 
                     if (value < consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (4):   // >= =>
+                case ControllerConfig.CPCOND_OPSUPEQ:   // >= =>
                     if (value >= consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (5):   // <= =<
+                case ControllerConfig.CPCOND_OPINFEQ:   // <= =<
                     if (value <= consigne)
                     {
                         return 1;
@@ -543,7 +543,7 @@ namespace SelroVik
             byte detectid;
 
 
-            for (i = 0; i < 6; i++)
+            for (i = 0; i < ControllerConfig.CPCOND_BASENB; i++)
             {
                 // Elements flagged 0x00 or 0xC0 take no part in any chain.
                 switch (Program.Config.data.CPcond[condnb].cbase[i].capt1 & 0xC0)
@@ -658,20 +658,20 @@ namespace SelroVik
                                             {
                                                 if (
                                                     (
-                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == 20)
+                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMB)
                                                     &&
                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
                                                     , j) != 0)
                                                     )
                                                     ||
                                                     (
-                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == 40)
+                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMBCW)
                                                     &&
                                                     (Program.Config.data.CPambcw[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projnb == (j + 1))
                                                     )
                                                     ||
                                                     (
-                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == 28)
+                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_SCNDYN)
                                                     &&
                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
                                                     , j) != 0)
@@ -709,20 +709,20 @@ namespace SelroVik
                                         {
                                             if (
                                                 (
-                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == 20)
+                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMB)
                                                 &&
                                                 (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
                                                 , projnb) != 0)
                                                 )
                                                 ||
                                                 (
-                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == 40)
+                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMBCW)
                                                 &&
                                                 (Program.Config.data.CPambcw[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projnb == (projnb + 1))
                                                 )
                                                 ||
                                                 (
-                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == 28)
+                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_SCNDYN)
                                                 &&
                                                 (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
                                                 , projnb) != 0)
@@ -751,7 +751,7 @@ namespace SelroVik
         /// </summary>
         public static void moni_incpas(byte projnb)
         {
-            if ((++MONIdata.scndata[projnb].Step) >= 60)
+            if ((++MONIdata.scndata[projnb].Step) >= ControllerConfig.CPSCNDYN_STEPNB)
             {
                 MONIdata.scndata[projnb].Step = 0;
             }
@@ -770,13 +770,13 @@ namespace SelroVik
             byte tempbyte, cont;
             ControllerConfig.CPRUN tempRUN;
 
-            tempRUN.type = 20;
+            tempRUN.type = ControllerConfig.CPRUN_AMB;
 
 
             for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
             {
                 // Only fixtures running a sequence (28) take part. Each one first leads itself.
-                if (MONIdata.rundata[i].type == 28)
+                if (MONIdata.rundata[i].type == ControllerConfig.CPRUN_SCNDYN)
                 {
                     MONITORshare.majcmd_handled[i] = (byte)(i + 1);
                 }
@@ -851,7 +851,7 @@ namespace SelroVik
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
-                                                MONIdata.rundata[j].type = 0;
+                                                MONIdata.rundata[j].type = ControllerConfig.CPRUN_UNAFF;
                                             }
                                         }
 
@@ -1208,66 +1208,66 @@ namespace SelroVik
         {
             switch (run.type)
             {
-                case 20:
+                case ControllerConfig.CPRUN_AMB:
                     if (run.nb < Program.Config.data.CPinfodata.amb.nb)
                     {
                         return 1;
                     }
                     break;
-                case 24:
+                case ControllerConfig.CPRUN_AMBLIST:
                     if (run.nb < Program.Config.data.CPinfodata.amblist4.nb)
                     {
                         return 1;
                     }
                     break;
-                case 40:
+                case ControllerConfig.CPRUN_AMBCW:
                     if (run.nb < Program.Config.data.CPinfodata.ambcw.nb)
                     {
                         return 1;
                     }
                     break;
-                case 28:
+                case ControllerConfig.CPRUN_SCNDYN:
                     if (run.nb < Program.Config.data.CPinfodata.scndyn.nb)
                     {
                         return 1;
                     }
                     break;
-                case 32:
+                case ControllerConfig.CPRUN_COND:
                     if (run.nb < Program.Config.data.CPinfodata.cond.nb)
                     {
                         return 1;
                     }
                     break;
-                case 36:
+                case ControllerConfig.CPRUN_CONDLIST:
                     if (run.nb < Program.Config.data.CPinfodata.condlist4.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 8:
+                case ControllerConfig.CPRUN_CALMONTH:
                     if (run.nb < Program.Config.data.CPinfodata.calmonth.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 12:
+                case ControllerConfig.CPRUN_CALWEEK:
                     if (run.nb < Program.Config.data.CPinfodata.calweek.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 16:
+                case ControllerConfig.CPRUN_CALDAY:
                     if (run.nb < Program.Config.data.CPinfodata.calday.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 0:
-                case 4:
+                case ControllerConfig.CPRUN_UNAFF:
+                case ControllerConfig.CPRUN_CALYEAR:
                      return 1;
             }
             return 0;
@@ -1289,7 +1289,7 @@ namespace SelroVik
 
             switch (type)
             {
-                case 20:    //amb
+                case ControllerConfig.CPRUN_AMB:    //amb
 
                     MONIdata.dalisceneprocessing[projnb] = 0;
 
@@ -1320,7 +1320,7 @@ namespace SelroVik
                     MONIdata.projdata[projnb].detecttimestop = 0;
 
                     break;
-                case 40:    //ambcw
+                case ControllerConfig.CPRUN_AMBCW:    //ambcw
 
                     // Colour-watch needs exactly two channels, 0 for level and 1 for colour
                     // temperature. On any other fixture type the run does nothing.
@@ -1339,7 +1339,7 @@ namespace SelroVik
                     {
                         default:
                             break;
-                        case 0:
+                        case ControllerConfig.CPAMBCW.NORMAL_MODE:
                             for (k = 0; k < 2; k++)
                             {
                                 MONIdata.projdata[projnb].valstart[k] = MONIdata.projdata[projnb].valinst[k];
@@ -1352,8 +1352,8 @@ namespace SelroVik
                             MONIdata.projdata[projnb].detecttimelength = 0;
                             MONIdata.projdata[projnb].detecttimestop = 0;
                             break;
-                        case 1:
-                        case 5:
+                        case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
                             if (Program.Config.data.CPambcw[rundata.nb].detect_Lux != 0)
                             {
                                 // Sets the detection-mode flag. The regulation setpoints start
@@ -1370,8 +1370,8 @@ namespace SelroVik
                                 MONIdata.projdata[projnb].detectvalstop[1] = Program.Config.data.CPambcw[rundata.nb].CTref;
                             }
                             break;
-                        case 2:
-                        case 8:
+                        case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                             if (Program.Config.data.CPambcw[rundata.nb].detect_CT != 0)
                             {
                                 MONIdata.projdata[projnb].timestop = 0x8000;
@@ -1385,8 +1385,8 @@ namespace SelroVik
                                 MONIdata.projdata[projnb].detectvalstop[1] = Program.Config.data.CPambcw[rundata.nb].CTref;
                             }
                             break;
-                        case 3:
-                        case 7:
+                        case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
                             if ((Program.Config.data.CPambcw[rundata.nb].detect_Lux != 0) && (Program.Config.data.CPambcw[rundata.nb].detect_Lux2 != 0))
                             {
                                 MONIdata.projdata[projnb].timestop = 0x8000;
@@ -1400,8 +1400,8 @@ namespace SelroVik
                                 MONIdata.projdata[projnb].detectvalstop[1] = Program.Config.data.CPambcw[rundata.nb].CTref;
                             }
                             break;
-                        case 4:
-                        case 6:
+                        case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
                             if ((Program.Config.data.CPambcw[rundata.nb].detect_CT != 0) && (Program.Config.data.CPambcw[rundata.nb].detect_CT2 != 0))
                             {
                                 MONIdata.projdata[projnb].timestop = 0x8000;
@@ -1419,7 +1419,7 @@ namespace SelroVik
 
                     break;
 
-                case 28:    // scndyn
+                case ControllerConfig.CPRUN_SCNDYN:    // scndyn
                     
                     // Restarts the sequence from step 0 of the given scene and clears the return
                     // stack and repeat state. Without this a sequence would resume in the middle
@@ -1454,7 +1454,7 @@ namespace SelroVik
 
             // The fade is restarted only when the ambience changes. Calling again every tick with
             // the same ambience keeps the fade in progress.
-            if ((MONIdata.rundata[projnb].type != 20)
+            if ((MONIdata.rundata[projnb].type != ControllerConfig.CPRUN_AMB)
                 || (run.nb != MONIdata.rundata[projnb].nb))
             {
                 moni_ambdynnew(projnb, run);
@@ -1542,7 +1542,7 @@ namespace SelroVik
             ushort lowtime;
             ushort nowtime;
 
-            if ((MONIdata.rundata[projnb].type != 40)
+            if ((MONIdata.rundata[projnb].type != ControllerConfig.CPRUN_AMBCW)
                 || (run.nb != MONIdata.rundata[projnb].nb))
             {
                 moni_ambdynnew(projnb, run);
@@ -1561,7 +1561,7 @@ namespace SelroVik
             {
                 default:
                     break;
-                case 0:
+                case ControllerConfig.CPAMBCW.NORMAL_MODE:
                     lowtime = (ushort)((daystep.h) * 60 + daystep.min);
                     nowtime = (ushort)(Station.datesys.Hour * 60 + Station.datesys.Minute);
                     if (nowtime > lowtime)    // return at 00h00
@@ -1607,14 +1607,14 @@ namespace SelroVik
                         }
                     }
                     break;
-                case 1:
-                case 2:
-                case 3:
-                case 4:
-                case 5:
-                case 6:
-                case 7:
-                case 8:
+                case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
+                case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                     lowtime = (ushort)((daystep.h) * 60 + daystep.min);
                     nowtime = (ushort)(Station.datesys.Hour * 60 + Station.datesys.Minute);
                     if (nowtime > lowtime)    // return at 00h00
@@ -1681,9 +1681,9 @@ namespace SelroVik
                 return;
             }
 
-            if (run.type == 36)
+            if (run.type == ControllerConfig.CPRUN_CONDLIST)
             {
-                if ((MONIdata.globalrun.type != 36)
+                if ((MONIdata.globalrun.type != ControllerConfig.CPRUN_CONDLIST)
                     || (MONIdata.globalrun.nb != run.nb))
                 {
                     // Both timeforce and timefiltre are cleared only when switching to a different
@@ -1696,7 +1696,7 @@ namespace SelroVik
 
                     for (i = 0; i < ControllerConfig.CPCOND_NB; i++)
                     {
-                        for (j = 0; j < 6; j++)
+                        for (j = 0; j < ControllerConfig.CPCOND_BASENB; j++)
                         {
                             MONIdata.conddata.timefiltre[i, j] = 0;
                         }
@@ -1709,7 +1709,7 @@ namespace SelroVik
             {
                 // Any direct command ends the active condition list and releases all hold timers,
                 // so conditions cannot override it right away.
-                MONIdata.globalrun.type = 0;
+                MONIdata.globalrun.type = ControllerConfig.CPRUN_UNAFF;
 
                 for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
                 {
@@ -1722,7 +1722,7 @@ namespace SelroVik
                 {
                     switch (run.type)
                     {
-                        case 20:    // run un amb
+                        case ControllerConfig.CPRUN_AMB:    // run un amb
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[run.nb].projvalid)
                                      , i) == 0)
                             {
@@ -1741,23 +1741,23 @@ namespace SelroVik
                             moni_runcmdamb_1(ref run, ref daystep, i, dayflg);
                             MONIdata.projdata[i].ModifCommand = 128;
                             break;
-                        case 24:    // run un amb16
-                            rtemp.type = 0;
+                        case ControllerConfig.CPRUN_AMBLIST:    // run un amb16
+                            rtemp.type = ControllerConfig.CPRUN_UNAFF;
                             rtemp.nb = 0;
 
                             // For an ambience list the last entry that includes the fixture wins.
                             // Entries are stored as number plus 1, with 0 meaning empty.
-                            for (j = 0; j < 16; j++)
+                            for (j = 0; j < ControllerConfig.CP_SCNAMBLIST_MAXAMBLIST; j++)
                             {
                                 if((Program.Config.data.CPamblist[run.nb].amb[j] != 0)
                                     && (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPamblist[run.nb].amb[j]-1].projvalid)
                                  , i) != 0) )
                                 {
-                                    rtemp.type = 20;
+                                    rtemp.type = ControllerConfig.CPRUN_AMB;
                                     rtemp.nb = (byte)(Program.Config.data.CPamblist[run.nb].amb[j] - 1);
                                 }
                             } 
-                            if (rtemp.type != 20)
+                            if (rtemp.type != ControllerConfig.CPRUN_AMB)
                             {
                                 continue;
                             }
@@ -1773,7 +1773,7 @@ namespace SelroVik
                             moni_runcmdamb_1(ref rtemp, ref daystep, i, dayflg);
                             MONIdata.projdata[i].ModifCommand = 128;
                             break;
-                        case 40:    // ambcw
+                        case ControllerConfig.CPRUN_AMBCW:    // ambcw
                             if (Program.Config.data.CPambcw[run.nb].projnb != (i + 1))
                             {
                                 continue;
@@ -1797,7 +1797,7 @@ namespace SelroVik
                             moni_runcmdambcw_1(ref run, ref daystep, i, dayflg);
                             MONIdata.projdata[i].ModifCommand = 128;
                             break;
-                        case 28:    // seqdyn
+                        case ControllerConfig.CPRUN_SCNDYN:    // seqdyn
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[run.nb].projvalid)
                                      , i) == 0)
                             {
@@ -1814,7 +1814,7 @@ namespace SelroVik
 
                             // A sequence already running on the fixture is not restarted by
                             // repeating the same command.
-                            if ((MONIdata.rundata[i].type == 28) && (run.nb == MONIdata.rundata[i].nb))
+                            if ((MONIdata.rundata[i].type == ControllerConfig.CPRUN_SCNDYN) && (run.nb == MONIdata.rundata[i].nb))
                             {   // already running, do nothing.
                                 break;
                             }
@@ -1825,7 +1825,7 @@ namespace SelroVik
                             break;
                         // A condition only records the run here. Its effect comes from
                         // moni_condhandle.
-                        case 32:    // cond
+                        case ControllerConfig.CPRUN_COND:    // cond
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPcond[run.nb].projvalid)
                                      , i) == 0)
                             {
@@ -1842,12 +1842,12 @@ namespace SelroVik
 
 
                             break;
-                        case 0:    // 0 stop
-                            MONIdata.rundata[i].type = 0;
+                        case ControllerConfig.CPRUN_UNAFF:    // 0 stop
+                            MONIdata.rundata[i].type = ControllerConfig.CPRUN_UNAFF;
                             MONIdata.rundata[i].nb = 0;
-                            if ((Program.Config.eeprom.monirun[i].type != 0) )
+                            if ((Program.Config.eeprom.monirun[i].type != ControllerConfig.CPRUN_UNAFF) )
                             {
-                                Program.Config.eeprom.monirun[i].type = 0;
+                                Program.Config.eeprom.monirun[i].type = ControllerConfig.CPRUN_UNAFF;
                                 Program.Config.eeprom.monirun[i].nb = 0;
                                 monirunchanged = 1;
                             }
@@ -1881,7 +1881,7 @@ namespace SelroVik
 
             switch (run.type)
             {
-                case 4:     //caldefault
+                case ControllerConfig.CPRUN_CALYEAR:     //caldefault
                     byte tempyear;
                     // Years outside 2000..2099 use slot 0. Inside, the year table repeats every 28
                     // years, the period after which weekdays and leap years line up again within
@@ -1892,7 +1892,7 @@ namespace SelroVik
                     }
                     else
                     {
-                        tempyear = (byte)((Station.datesys.Year - 2000) % 28);
+                        tempyear = (byte)((Station.datesys.Year - 2000) % ControllerConfig.CPCAL_YEAR_NB);
                     }
 
                     byte tempmonth = (byte)(Station.datesys.Month - 1);
@@ -1930,12 +1930,12 @@ namespace SelroVik
                     MONIdata.daynbrunning++;
                     break;
 
-                case 8:     // mois
+                case ControllerConfig.CPRUN_CALMONTH:     // mois
                     
                     MONIdata.daynbrunning = Program.Config.data_se.calmonth[run.nb].dayinmonth[Plant.astro.date_daysfromdataactualize(Station.datesys) % 28];
                     MONIdata.daynbrunning++;
                     break;
-                case 12:    // semaine
+                case ControllerConfig.CPRUN_CALWEEK:    // semaine
 
                     if (Station.datesys.DayOfWeek != DayOfWeek.Sunday)
                     {
@@ -1950,7 +1950,7 @@ namespace SelroVik
                     break;
 
 
-                case 16:    // day
+                case ControllerConfig.CPRUN_CALDAY:    // day
                     MONIdata.daynbrunning = (byte)(run.nb+1);
                     break;
 
@@ -1993,7 +1993,7 @@ namespace SelroVik
                 rtemp = MONIdata.dayrunning.def[MONIdata.daynextsteptorun].run;
                 // A step with run type 0 is an empty slot and is skipped, but the pointer still
                 // moves past it.
-                if(rtemp.type!= 0)
+                if(rtemp.type!= ControllerConfig.CPRUN_UNAFF)
                 {
                     moni_runcmd(ref rtemp, ref MONIdata.dayrunning.def[MONIdata.daynextsteptorun], true);
                 }
@@ -2009,7 +2009,7 @@ namespace SelroVik
         /// </summary>
         public static void moni_calcvalues(byte projnb)
         {
-            if (MONIdata.rundata[projnb].type == 0)
+            if (MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_UNAFF)
             {
                 return;
             }
@@ -2044,14 +2044,14 @@ namespace SelroVik
             // 0x8000 detection flag in timestop, and colour-watch ambiences (40) in mode 0.
             // Detection-driven ambiences and the other colour-watch modes are regulated below
             // instead.
-            if ((MONIdata.rundata[projnb].type == 28)
+            if ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_SCNDYN)
                 ||
-                ((MONIdata.rundata[projnb].type == 20)
+                ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMB)
                 &&
                 ((MONIdata.projdata[projnb].timestop & 0x8000) == 0)
                 )
                 ||
-                ((MONIdata.rundata[projnb].type == 40) && (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 0))
+                ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMBCW) && (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.NORMAL_MODE))
                 )
             {
                 
@@ -2191,7 +2191,7 @@ namespace SelroVik
                 }
 
             }
-            else if ((MONIdata.rundata[projnb].type == 20)
+            else if ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMB)
                     && ((MONIdata.projdata[projnb].timestop & 0x8000) != 0))
             {
 
@@ -2321,11 +2321,11 @@ namespace SelroVik
                             for (i = 0; (i < projchannelnb) && (MONIdata.projdata[projnb].valstop[i] != 0); i++)
                             {
                                 temp16 = (UInt16)(MONIdata.projdata[projnb].valstop[i] + MONIdata.projdata[projnb].modifused);
-                                if (temp16 > 164)
+                                if (temp16 > ControllerConfig.CP_HALTERPLUSMIDDLE)
                                 {
                                     temp8++;
                                 }
-                                if (temp16 < 64)
+                                if (temp16 < ControllerConfig.CP_HALTERMIDDLE)
                                 {
                                     temp8valinst++;
                                 }
@@ -2466,7 +2466,7 @@ namespace SelroVik
                 }
 
             }
-            else if (MONIdata.rundata[projnb].type == 40
+            else if (MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMBCW
                     )
             {
                 // Each configured detector is stored as number plus 1, with 0 meaning none. The
@@ -2517,29 +2517,29 @@ namespace SelroVik
                 // returns without touching any output value.
                 switch (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode)
                 {
-                    case 1:
-                    case 5:
+                    case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                    case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
                         if (luxenable == false)
                         {
                             return;
                         }
                         break;
-                    case 2:
-                    case 8:
+                    case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                    case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                         if (ctenable == false)
                         {
                             return;
                         }
                         break;
-                    case 3:
-                    case 7:
+                    case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                    case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
                         if ((luxenable == false) || (lux2enable == false))
                         {
                             return;
                         }
                         break;
-                    case 4:
-                    case 6:
+                    case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                    case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
                         if ((ctenable == false) || (ct2enable == false))
                         {
                             return;
@@ -2620,8 +2620,8 @@ namespace SelroVik
                         // colour correction. Each is -1 or +1 for any difference, or plus or minus
                         // sensitivity once the reading is 3 or more away from the setpoint. A
                         // reading above the setpoint gives a negative correction.
-                        case 1:
-                        case 2:
+                        case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
                             detect_Lux = 0;
                             if (moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0)
                             {
@@ -2656,7 +2656,7 @@ namespace SelroVik
                                 // A missing reading aborts only in the mode that depends on it
                                 // alone. The other mode in the same case still goes on with the
                                 // second correction.
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 1)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASV_PRLUXMODE)
                                 {
                                     return;
                                 }
@@ -2692,14 +2692,14 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 2)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASV_PRCTMODE)
                                 {
                                     return;
                                 }
                             }
                             break;
-                        case 3:
-                        case 4:
+                        case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
                             detect_Lux = 0;
                             detect_Lux2 = 0;
                             luxdiff = 0;
@@ -2737,7 +2737,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 3)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.CNT_PRLUXMODE)
                                 {
                                     return;
                                 }
@@ -2776,14 +2776,14 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 4)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.CNT_PRCTMODE)
                                 {
                                     return;
                                 }
                             }
                             break;
-                        case 5:
-                        case 6:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
                             detect_Lux = 0;
                             if (moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0)
                             {
@@ -2815,7 +2815,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 5)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE)
                                 {
                                     return;
                                 }
@@ -2854,14 +2854,14 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 6)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE)
                                 {
                                     return;
                                 }
                             }
                             break;
-                        case 7:
-                        case 8:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                             detect_Lux = 0;
                             detect_Lux2 = 0;
                             luxdiff = 0;
@@ -2896,7 +2896,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 7)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE)
                                 {
                                     return;
                                 }
@@ -2932,7 +2932,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 8)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE)
                                 {
                                     return;
                                 }
@@ -2949,10 +2949,10 @@ namespace SelroVik
                     delta0 = delta1 = 0;
                     switch (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode)
                     {
-                        case 1:
-                        case 3:
-                        case 5:
-                        case 7:
+                        case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
                             newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + luxcorr;
                             newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + luxcorr;
                             delta0 = luxcorr;
@@ -2968,10 +2968,10 @@ namespace SelroVik
                         // In the even modes colour correction comes first, as opposite moves on
                         // the two channels. The shared light correction is added only when the
                         // channels stay within 0..100.
-                        case 2:
-                        case 4:
-                        case 6:
-                        case 8:
+                        case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                             newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] - ctcorr;
                             newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + ctcorr;
                             delta0 = -ctcorr;
@@ -3198,7 +3198,7 @@ namespace SelroVik
 
             if (Program.MODULO_DALI1)
             {
-                for (j = 0; j < 16; j++)
+                for (j = 0; j < ControllerConfig.CPDALI_GR_NB; j++)
                 {
                     // projchaffect values below 4 mean the group is not assigned. After
                     // subtracting 4, bits 2 and up select the fixture and the low 2 bits select
@@ -3339,18 +3339,18 @@ namespace SelroVik
             public static byte daynextsteptorun;
             public static byte dayrunningstepmax;
 
-            public static ControllerConfig.CPRUN[] rundata = new ControllerConfig.CPRUN[32];
+            public static ControllerConfig.CPRUN[] rundata = new ControllerConfig.CPRUN[ControllerConfig.CP_MAXPROJNB];
             public static ControllerConfig.CPRUN globalrun;
 
-            public static Monitor.MONIProjval[] projdata = new Monitor.MONIProjval[32];
+            public static Monitor.MONIProjval[] projdata = new Monitor.MONIProjval[ControllerConfig.CP_MAXPROJNB];
 
 
-            public static byte[] timeforce = new byte[32];
+            public static byte[] timeforce = new byte[ControllerConfig.CP_MAXPROJNB];
 
-            public static Monitor.SequenceProgram[] scndata = new SequenceProgram[32];
+            public static Monitor.SequenceProgram[] scndata = new SequenceProgram[ControllerConfig.CP_MAXPROJNB];
 
-            public static UInt16[] daliscenecommand = new UInt16[32];
-            public static byte[] dalisceneprocessing = new byte[32];
+            public static UInt16[] daliscenecommand = new UInt16[ControllerConfig.CP_MAXPROJNB];
+            public static byte[] dalisceneprocessing = new byte[ControllerConfig.CP_MAXPROJNB];
 
             public static byte[] valinstcal = new byte[122];
             public static byte[] valinstcalafterfade = new byte[122];
@@ -3363,8 +3363,8 @@ namespace SelroVik
             public static Monitor.MONICond conddata = new Monitor.MONICond();
 
 
-            public static UInt16[] balstatus = new UInt16[64];
-            public static UInt16[] balstatus2 = new UInt16[64];
+            public static UInt16[] balstatus = new UInt16[ControllerConfig.CPDALI_BAL_NB];
+            public static UInt16[] balstatus2 = new UInt16[ControllerConfig.CPDALI_BAL_NB];
 
 
             public static bool captdaliinvalenable = false;
@@ -3383,7 +3383,7 @@ namespace SelroVik
             public MONIdata()
             {
                 int i;
-                for (i = 0; i < 32; i++)
+                for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
                 {
                     projdata[i] = new Monitor.MONIProjval();
                     scndata[i] = new Monitor.SequenceProgram();
@@ -3394,11 +3394,11 @@ namespace SelroVik
                 daynbrunning = 0;
                 daynextsteptorun = 0;
                 dayrunningstepmax = 0;
-                globalrun.type = 0;
+                globalrun.type = ControllerConfig.CPRUN_UNAFF;
                 globalrun.nb = 0;
-                for (i = 0; i < 32; i++)
+                for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
                 {
-                    rundata[i].type = 0;
+                    rundata[i].type = ControllerConfig.CPRUN_UNAFF;
                     rundata[i].nb = 0;
                     timeforce[i] = 0;
                     daliscenecommand[i] = 0;
@@ -3412,7 +3412,7 @@ namespace SelroVik
 
                 capdalivalenable = 0;
 
-                for (i = 0; i < 64; i++)
+                for (i = 0; i < ControllerConfig.CPDALI_BAL_NB; i++)
                 {
                     balstatus[i] = 0xFF00;
                     balstatus2[i] = 0xFF00;
@@ -3553,15 +3553,15 @@ namespace SelroVik
         /// </summary>
         public class MONICond
         {
-            public byte[,] timefiltre = new byte[256, 6];
+            public byte[,] timefiltre = new byte[ControllerConfig.CPCOND_NBMAX, ControllerConfig.CPCOND_BASENB];
 
             public MONICond()
             {
                 int i, j;
 
-                for (i = 0; i < 256; i++)
+                for (i = 0; i < ControllerConfig.CPCOND_NBMAX; i++)
                 {
-                    for (j = 0; j < 6; j++)
+                    for (j = 0; j < ControllerConfig.CPCOND_BASENB; j++)
                     {
                         timefiltre[i, j] = 0;
                     }
