@@ -478,10 +478,8 @@ namespace SelroVik
         /// </summary>
         public static byte lmoni_getcondvalue(byte value, byte op, byte consigne)
         {
-            byte tb;
-            tb = op;
 
-            switch (tb)
+            switch (op)
             {
                 case ControllerConfig.CPCOND_OPEQUAL:   // = ==
                     if (value == consigne)
@@ -1284,10 +1282,9 @@ namespace SelroVik
         {
             byte i, k;
             UInt16 j;
-            byte type = rundata.type;
 
 
-            switch (type)
+            switch (rundata.type)
             {
                 case ControllerConfig.CPRUN_AMB:    //amb
 
