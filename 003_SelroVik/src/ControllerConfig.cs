@@ -216,7 +216,7 @@ namespace SelroVik
         /// </summary>
         public int fileTocparrays(string path)
         {
-            int err, i, j;
+            int sizeread, i, j;
             int ret = 0;
             // FileMode.Open throws if the file is missing. That exception is raised before the try
             // block, so it reaches the caller.
@@ -227,11 +227,11 @@ namespace SelroVik
                 // This skips the 34-byte header (12 version bytes, 21 type bytes and 1 checksum
                 // byte) written by fileFromcparrays. The bytes land at the start of cpflash and
                 // the next read overwrites them.
-                err = myFileStream.Read(cpflash, 0, 34);
+                sizeread = myFileStream.Read(cpflash, 0, 34);
 
                 i = 0;
 
-                err = myFileStream.Read(cpflash, i, 64);
+                sizeread = myFileStream.Read(cpflash, i, 64);
 
                 // The 64-byte file-configuration block must be decoded first, because every later
                 // length is derived from its counters.
@@ -246,8 +246,8 @@ namespace SelroVik
 
                 if (ret == 0)
                 {
-                    err = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpinfoblocnb);
-                    if (err != 64 * data.CPfileconf.cpinfoblocnb)
+                    sizeread = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpinfoblocnb);
+                    if (sizeread != 64 * data.CPfileconf.cpinfoblocnb)
                     {
                         ret = 2;
                     }
@@ -265,8 +265,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpstructblocnb);
-                        if (err != 64 * data.CPfileconf.cpstructblocnb)
+                        sizeread = myFileStream.Read(cpflash, i, 64 * data.CPfileconf.cpstructblocnb);
+                        if (sizeread != 64 * data.CPfileconf.cpstructblocnb)
                         {
                             ret = 3;
                         }
@@ -284,8 +284,8 @@ namespace SelroVik
                     {
                         j = (j & 0xFFC0) + 64;	// nb struct bocs structse /!!!!!\ 4+config
                     }
-                    err = myFileStream.Read(cpse, 0, j);
-                    if (err != j)
+                    sizeread = myFileStream.Read(cpse, 0, j);
+                    if (sizeread != j)
                     {
                         ret = 4;
                     }
@@ -310,8 +310,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpse, i, j);
-                        if (err != j)
+                        sizeread = myFileStream.Read(cpse, i, j);
+                        if (sizeread != j)
                         {
                             ret = 5;
                         }
@@ -335,8 +335,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpse, i, j);
-                        if (err != j)
+                        sizeread = myFileStream.Read(cpse, i, j);
+                        if (sizeread != j)
                         {
                             ret = 6;
                         }
@@ -353,8 +353,8 @@ namespace SelroVik
                     }
                     else
                     {
-                        err = myFileStream.Read(cpuce, 0, j);
-                        if (err != j)
+                        sizeread = myFileStream.Read(cpuce, 0, j);
+                        if (sizeread != j)
                         {
                             ret = 7;
                         }
@@ -381,7 +381,7 @@ namespace SelroVik
         /// </summary>
         public int fileFromcparrays(string path)
         {
-            int err;
+            int size;
             int i;
 
             // Create truncates, so a shorter new configuration leaves no old tail bytes after the
@@ -408,36 +408,36 @@ namespace SelroVik
 
                     myFileStream.Write(cpflash, i, 64 * data.CPfileconf.cpstructblocnb);
 
-                    err = data.CPfileconf.cpstructseblocnb;
+                    size = data.CPfileconf.cpstructseblocnb;
                     // This is the same round-up to 64 bytes as the reader uses. If either side
                     // changes alone, the name and comment sections no longer line up.
-                    if ((err & 0x3F) != 0)
+                    if ((size & 0x3F) != 0)
                     {
-                        err = (err & 0xFFC0) + 64;	// nb struct bocs structse /!!!!!\ 4+config
+                        size = (size & 0xFFC0) + 64;	// nb struct bocs structse /!!!!!\ 4+config
                     }
-                    myFileStream.Write(cpse, 0, err);
-                    i = err;
+                    myFileStream.Write(cpse, 0, size);
+                    i = size;
 
-                    err = data.CPfileconf.cpstructsenblocnb;
-                    if ((err & 0x03) != 0)
+                    size = data.CPfileconf.cpstructsenblocnb;
+                    if ((size & 0x03) != 0)
                     {
-                        err = (err & 0xFFFC) + 4;
+                        size = (size & 0xFFFC) + 4;
                     }
-                    err = err * CPNAME_OCCUPANCY;	// /!!!!!\ 4+config
-                    myFileStream.Write(cpse, i, err);
-                    i += err;
+                    size = size * CPNAME_OCCUPANCY;	// /!!!!!\ 4+config
+                    myFileStream.Write(cpse, i, size);
+                    i += size;
 
-                    err = data.CPfileconf.cpstructsecblocnb;
-                    if ((err & 0x01) != 0)
+                    size = data.CPfileconf.cpstructsecblocnb;
+                    if ((size & 0x01) != 0)
                     {
-                        err = (err & 0xFFFE) + 2;	// nb struct bocs structse /!!!!!\ 4+config
+                        size = (size & 0xFFFE) + 2;	// nb struct bocs structse /!!!!!\ 4+config
                     }
-                    err = err * CPCOMMENT_SIZE;
-                    myFileStream.Write(cpse, i, err);
-                    i += err;
+                    size = size * CPCOMMENT_SIZE;
+                    myFileStream.Write(cpse, i, size);
+                    i += size;
 
-                    err = data.CPfileconf.cpstructuceblocnb * 64;
-                    myFileStream.Write(cpuce, 0, err);
+                    size = data.CPfileconf.cpstructuceblocnb * 64;
+                    myFileStream.Write(cpuce, 0, size);
 
                 }
                 catch (Exception e)
@@ -713,7 +713,7 @@ namespace SelroVik
 
             // All 28 yearly time-change dates are always stored, at 8 bytes each, which is 224
             // bytes.
-            for (i = 0; i < 28; i++)
+            for (i = 0; i < CP_CHGTHIVETE_NB; i++)
             {
                 data_se.chgthivete.date[i].from8bytesarray(cpse, offset);
                 offset += 8;
@@ -741,34 +741,34 @@ namespace SelroVik
             offset = j;
 
             // blocks passes automatiquement cycliquement	
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_GR_NB; i++)
             {
                 // Only the 11 text bytes are copied. The offset still advances by the full 16-byte
                 // slot, so the 5 padding bytes in the image are never read.
                 Buffer.BlockCopy(cpse, offset, data_sen.dali_gr[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dali_grtype[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 90; i++)
+            for (i = 0; i < CPDMX_GR_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dmx_gr[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDMX_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dmx_grtype[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPCAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.capt[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
             }
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < CPDALI_CAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sen.dalicapt[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                 offset += CPNAME_OCCUPANCY;
@@ -782,7 +782,7 @@ namespace SelroVik
             }
             // All 32 projection type slots are stored, even though CPDATA_SE holds only 16
             // projection types.
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPPROJ_TYPE_NBMAX; i++)
             {
                 // cest les projsets mais le contenu peut être 8 ou 16
                 Buffer.BlockCopy(cpse, offset, data_sen.projtype[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
@@ -824,12 +824,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // gr dali        
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_GR_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sen.dali_gr2[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                         offset += CPNAME_OCCUPANCY;
                     }
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_TYPE_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sen.dali_grtype2[i].name, 0, CPNAME_SIZE);	// 16 bytes au lieu de 11
                         offset += CPNAME_OCCUPANCY;
@@ -893,45 +893,45 @@ namespace SelroVik
             Buffer.BlockCopy(cpse, offset, data_sec.project.comment, 0, CPCOMMENT_SIZE);
             offset += CPCOMMENT_SIZE;
             // 16 dali gr, 16 dali grtypes
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_GR_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dali_gr[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDALI_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dali_grtype[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
             // 90 dmx gr, 16 dmx grtypes
-            for (i = 0; i < 90; i++)
+            for (i = 0; i < CPDMX_GR_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dmx_gr[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < CPDMX_TYPE_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dmx_grtype[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
             // 32 capts, 8 daliCapts
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPCAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.capt[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < CPDALI_CAPT_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.dalicapt[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
             // 32 projs, 32 projtypes, 32*16 acesscolors
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPPROJ_NB; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.proj[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
             }
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < CPPROJ_TYPE_NBMAX; i++)
             {
                 Buffer.BlockCopy(cpse, offset, data_sec.projtype[i].comment, 0, CPCOMMENT_SIZE);
                 offset += CPCOMMENT_SIZE;
@@ -972,12 +972,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // 16 dali gr, 16 dali grtypes
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_GR_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sec.dali_gr2[i].comment, 0, CPCOMMENT_SIZE);
                         offset += CPCOMMENT_SIZE;
                     }
-                    for (i = 0; i < 16; i++)
+                    for (i = 0; i < CPDALI_TYPE_NB; i++)
                     {
                         Buffer.BlockCopy(cpse, offset, data_sec.dali_grtype2[i].comment, 0, CPCOMMENT_SIZE);
                         offset += CPCOMMENT_SIZE;
@@ -1063,15 +1063,15 @@ namespace SelroVik
             // gives 1 × 4 = 4 blocks. A colour count that is not a multiple of 16 loses its
             // remainder here.
             data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.projcolor16.nb >> 4) * data.CPinfodata.projtype.nb);
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.amb.nb);		// 48bytes
+            data.CPfileconf.cpstructblocnb += data.CPinfodata.amb.nb;		// 48bytes
             // Four 16-byte lists fill one block, rounded up, so 5 ambiance lists give 2 blocks. The
             // condition lists and ambcw records further down are rounded the same way.
             data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.amblist4.nb + 3) >> 2);		// 16 bytes
             // Each scenario is 128 bytes, which is two blocks.
             data.CPfileconf.cpstructblocnb += (ushort)(2 * data.CPinfodata.scndyn.nb);		// 64 bytes
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.cond.nb);					// 48bytes
+            data.CPfileconf.cpstructblocnb += data.CPinfodata.cond.nb;					// 48bytes
             data.CPfileconf.cpstructblocnb += (ushort)((data.CPinfodata.condlist4.nb + 3) >> 2);		// 16 bytes
-            data.CPfileconf.cpstructblocnb += (ushort)(data.CPinfodata.screenline.nb);			// capt texts
+            data.CPfileconf.cpstructblocnb += data.CPinfodata.screenline.nb;			// capt texts
             if (data.CPinfodata.daligrtp2.nb == 1) { data.CPfileconf.cpstructblocnb += 5; }		// gr dali gr 2 types en 5 blocs
             if (data.CPinfodata.dalibal2.nb == 1) { data.CPfileconf.cpstructblocnb += 2; }		// 2 blocs pour le balun 2
 
@@ -1110,17 +1110,17 @@ namespace SelroVik
             data.CPfileconf.cpstructsenblocnb += 8;
             data.CPfileconf.cpstructsenblocnb += 64;	// 64proj
             data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.projcolor16.nb * data.CPinfodata.projtype.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.amb.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.amblist4.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.scndyn.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.cond.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.condlist4.nb);
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.amb.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.amblist4.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.scndyn.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.cond.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.condlist4.nb;
             if (data.CPinfodata.daligrtp2.nb == 1) { data.CPfileconf.cpstructsenblocnb += 32; }	// gr dali gr 2 types
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.calday.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.calweek.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.calmonth.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.daliscene.nb);
-            data.CPfileconf.cpstructsenblocnb += (ushort)(data.CPinfodata.ambcw.nb);					// 16 bytes
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.calday.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.calweek.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.calmonth.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.daliscene.nb;
+            data.CPfileconf.cpstructsenblocnb += data.CPinfodata.ambcw.nb;					// 16 bytes
 
 
             // This starts at 1 for the project comment, so the comment count is always one more
@@ -1132,17 +1132,17 @@ namespace SelroVik
             data.CPfileconf.cpstructsecblocnb += 8;
             data.CPfileconf.cpstructsecblocnb += 64;	// 64proj
             data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.projcolor16.nb * data.CPinfodata.projtype.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.amb.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.amblist4.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.scndyn.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.cond.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.condlist4.nb);
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.amb.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.amblist4.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.scndyn.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.cond.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.condlist4.nb;
             if (data.CPinfodata.daligrtp2.nb == 1) { data.CPfileconf.cpstructsecblocnb += 32; }	// gr dali gr 2 types
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.calday.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.calweek.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.calmonth.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.daliscene.nb);
-            data.CPfileconf.cpstructsecblocnb += (ushort)(data.CPinfodata.ambcw.nb);					// 16 bytes
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.calday.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.calweek.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.calmonth.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.daliscene.nb;
+            data.CPfileconf.cpstructsecblocnb += data.CPinfodata.ambcw.nb;					// 16 bytes
 
 
             // The uce area is a single 64-byte block.
@@ -1166,9 +1166,9 @@ namespace SelroVik
             data.CPinfodata.daligrtp.offsetSE = 0;
             data.CPinfodata.daligrtp.offsetSEN = 0;
             // This is 1 so that the DALI group comments start after the project comment.
-            data.CPinfodata.daligrtp.offsetSEC = (ushort)(1);
+            data.CPinfodata.daligrtp.offsetSEC = 1;
             data.CPinfodata.daligrtp.offsetUCE = 0;		// pas utilise avec les tests cpuce avant celui du SEC
-            data.CPinfodata.dalibal.offset = (ushort)5;
+            data.CPinfodata.dalibal.offset = 5;
             data.CPinfodata.dalibal.offsetSE = 0;
             data.CPinfodata.dalibal.offsetSEN = 0;
             data.CPinfodata.dalibal.offsetSEC = 0;
@@ -1187,8 +1187,8 @@ namespace SelroVik
             data.CPinfodata.capt32.offsetSE = 0;
             // The 16 here is CPNAME_OCCUPANCY's value, standing for the 16 DMX types alongside the
             // 90 DMX groups, which gives 106 entries.
-            data.CPinfodata.capt32.offsetSEN = (ushort)(data.CPinfodata.dmxchannel.offsetSEN + CPNAME_OCCUPANCY + 90);
-            data.CPinfodata.capt32.offsetSEC = (ushort)(data.CPinfodata.dmxchannel.offsetSEC + 16 + 90);
+            data.CPinfodata.capt32.offsetSEN = (ushort)(data.CPinfodata.dmxchannel.offsetSEN + CPDMX_TYPE_NB + CPDMX_GR_NB);
+            data.CPinfodata.capt32.offsetSEC = (ushort)(data.CPinfodata.dmxchannel.offsetSEC + CPDMX_TYPE_NB + CPDMX_GR_NB);
             data.CPinfodata.capt32.offsetUCE = 0;		// pas utilise avec les tests cpuce avant celui du SEC
             data.CPinfodata.dalicapt8.offset = (ushort)(data.CPinfodata.capt32.offset + 1);
             data.CPinfodata.dalicapt8.offsetSE = 0;
@@ -1260,7 +1260,7 @@ namespace SelroVik
             data.CPinfodata.calday.offsetSE = (ushort)(data.CPinfodata.projtype.offsetSE + (16 * data.CPinfodata.projtype.nb));
             if (data.CPinfodata.daligrtp2.nb == 1)
             {
-                data.CPinfodata.calday.offsetSEN = (ushort)(data.CPinfodata.daligrtp2.offsetSEN + CPNAME_OCCUPANCY*2);
+                data.CPinfodata.calday.offsetSEN = (ushort)(data.CPinfodata.daligrtp2.offsetSEN + CPDALI_GR_NB + CPDALI_TYPE_NB);
                 data.CPinfodata.calday.offsetSEC = (ushort)(data.CPinfodata.daligrtp2.offsetSEC + 32);
             }
             else
@@ -1504,7 +1504,7 @@ namespace SelroVik
                 i += 5;
             }
             // All 28 time-change dates are written, whatever the counts.
-            for (j = 0; j < 28; j++)
+            for (j = 0; j < CP_CHGTHIVETE_NB; j++)
             {
                 data_se.chgthivete.date[j].to8bytesarray(cpse, i);
                 i += 8;
@@ -1530,42 +1530,42 @@ namespace SelroVik
             }
 
             i = offsetdesc;
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dali_gr[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dali_grtype[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 90; j++)
+            for (j = 0; j < CPDMX_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dmx_gr[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDMX_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dmx_grtype[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPCAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.capt[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 8; j++)
+            for (j = 0; j < CPDALI_CAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.dalicapt[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_NB; j++)
             {
                 Buffer.BlockCopy(data_sen.proj[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_TYPE_NBMAX; j++)
             {
                 Buffer.BlockCopy(data_sen.projtype[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                 i += CPNAME_OCCUPANCY;
@@ -1606,12 +1606,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // gr dali        
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_GR_NB; j++)
                     {
                         Buffer.BlockCopy(data_sen.dali_gr2[j].name, 0, cpse, i, CPNAME_SIZE);	// the short name is sent with the byte 0 as if not have the proper LSB value skip it...
                         i += CPNAME_OCCUPANCY;
                     }
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_TYPE_NB; j++)
                     {
                         Buffer.BlockCopy(data_sen.dali_grtype2[j].name, 0, cpse, i, CPNAME_SIZE);
                         i += CPNAME_OCCUPANCY;
@@ -1678,45 +1678,45 @@ namespace SelroVik
             i += CPCOMMENT_SIZE;
 
             // 16 dali gr, 16 dali grtypes
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dali_gr[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDALI_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dali_grtype[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
             // 90 dmx gr, 16 dmx grtypes
-            for (j = 0; j < 90; j++)
+            for (j = 0; j < CPDMX_GR_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dmx_gr[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 16; j++)
+            for (j = 0; j < CPDMX_TYPE_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dmx_grtype[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
             // 32 capts, 8 daliCapts
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPCAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.capt[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 8; j++)
+            for (j = 0; j < CPDALI_CAPT_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.dalicapt[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
             // 32 projs, 32 projtypes, 32*16 acesscolors
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_NB; j++)
             {
                 Buffer.BlockCopy(data_sec.proj[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
             }
-            for (j = 0; j < 32; j++)
+            for (j = 0; j < CPPROJ_TYPE_NBMAX; j++)
             {
                 Buffer.BlockCopy(data_sec.projtype[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                 i += CPCOMMENT_SIZE;
@@ -1758,12 +1758,12 @@ namespace SelroVik
                 {
                     // dali 2
                     // 16 dali gr, 16 dali grtypes
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_GR_NB; j++)
                     {
                         Buffer.BlockCopy(data_sec.dali_gr2[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                         i += CPCOMMENT_SIZE;
                     }
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < CPDALI_TYPE_NB; j++)
                     {
                         Buffer.BlockCopy(data_sec.dali_grtype2[j].comment, 0, cpse, i, CPCOMMENT_SIZE);
                         i += CPCOMMENT_SIZE;
@@ -2009,7 +2009,7 @@ namespace SelroVik
             /// <summary>
             /// The array is CPAMB_NB + 10, which is 265 slots.
             /// </summary>
-            public ControllerConfig.CPAMB[] CPamb = new ControllerConfig.CPAMB[(int)(ControllerConfig.CPAMB_NB + 10)];
+            public ControllerConfig.CPAMB[] CPamb = new ControllerConfig.CPAMB[ControllerConfig.CPAMB_NB + 10];
             public ControllerConfig.CPAMBLIST[] CPamblist = new ControllerConfig.CPAMBLIST[CPAMB_LIST_NB];
             public ControllerConfig.CPSCNDYN[] CPscndyn = new ControllerConfig.CPSCNDYN[CPSCNDYN_NBMAX];
             public ControllerConfig.CPCOND[] CPcond = new ControllerConfig.CPCOND[CPCOND_NBMAX];
@@ -2072,8 +2072,8 @@ namespace SelroVik
             public ControllerConfig.CPPLANPROJ_SE[] planproj = new ControllerConfig.CPPLANPROJ_SE[CPPLAN_PROJ_NB];
             public ControllerConfig.CPCHGTHIVETE_SE chgthivete = new ControllerConfig.CPCHGTHIVETE_SE();
             public ControllerConfig.CPDALISCENEPOS_SE dalisceneplan = new ControllerConfig.CPDALISCENEPOS_SE();
-            public ControllerConfig.CPDALISCENE_SE[] daliscene = new ControllerConfig.CPDALISCENE_SE[CPDALI_GR_NB];
-            public ControllerConfig.CPDALISCENE_SE[] daliscene2 = new ControllerConfig.CPDALISCENE_SE[CPDALI_GR_NB];
+            public ControllerConfig.CPDALISCENE_SE[] daliscene = new ControllerConfig.CPDALISCENE_SE[CPDALISCENE_NB];
+            public ControllerConfig.CPDALISCENE_SE[] daliscene2 = new ControllerConfig.CPDALISCENE_SE[CPDALISCENE_NB];
         }
 
         /// <summary>
@@ -2354,7 +2354,7 @@ namespace SelroVik
             /// There is one byte per year index, 0 to 27, holding the TOHIVER (bit 0) and TOETE
             /// (bit 1) applied flags.
             /// </summary>
-            public byte[] hivete = new byte[(int)ControllerConfig.CP_CHGTHIVETE_NB];		// 28 ans suffisent: 28 *forme * (def speciale/std) *hiver/ete
+            public byte[] hivete = new byte[ControllerConfig.CP_CHGTHIVETE_NB];		// 28 ans suffisent: 28 *forme * (def speciale/std) *hiver/ete
             public ushort[] grcounters_1h = new ushort[122];
             public byte[] grcounters_1m = new byte[122];
             public ControllerConfig.CPDATA_EEPROM_UCE uce = new ControllerConfig.CPDATA_EEPROM_UCE();
@@ -2408,7 +2408,7 @@ namespace SelroVik
                 {
                     bytesarray[j + i] = hivete[j];
                 }
-                i += (int)CP_CHGTHIVETE_NB;
+                i += CP_CHGTHIVETE_NB;
                 for (j = 0; j < 122; j++)
                 {
                     Buffer.BlockCopy(BitConverter.GetBytes(grcounters_1h[j]), 0, bytesarray, 2 * j + i, 2);
@@ -2541,7 +2541,7 @@ namespace SelroVik
                 {
                     hivete[j] = bytesarray[j + i];
                 }
-                i += (int)CP_CHGTHIVETE_NB;
+                i += CP_CHGTHIVETE_NB;
                 for (j = 0; j < 122; j++)
                 {
                     grcounters_1h[j] = BitConverter.ToUInt16(bytesarray, 2 * j + i);
@@ -2627,10 +2627,10 @@ namespace SelroVik
             /// </summary>
             public void date_chgthivetemaj(ref ControllerConfig cp)
             {
-                bool flag;
+                bool hivetechanged;
                 byte i, j;
 
-                flag = false;
+                hivetechanged = false;
 
                 if ((uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_DEF) && (uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_SPEC))
                 {
@@ -2654,7 +2654,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[j] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) == 0)
                     {
@@ -2665,7 +2665,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 // annees suivantes : aucun changement n'est passe
@@ -2681,7 +2681,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[j] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) != 0)
                     {
@@ -2692,7 +2692,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
 
@@ -2727,7 +2727,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[i] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) != 0)
                     {
@@ -2738,7 +2738,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 else if ((Plant.Station.datesys.Month < actual.tohivermonth) ||
@@ -2758,7 +2758,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[i] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) != 0)
                     {
@@ -2769,7 +2769,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 else
@@ -2783,7 +2783,7 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                     if ((hivete[i] & ControllerConfig.CPCHGTHIVETE_TOHIVERMASK) == 0)
                     {
@@ -2794,13 +2794,13 @@ namespace SelroVik
                         {
                             Plant.Station.UTC = (short)(-uce.location.UTCoffset);
                         }
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
 
                 // The RTC, the saved file and the sun times are updated only when at least one
                 // flag changed. This avoids a write on every call.
-                if (flag)
+                if (hivetechanged)
                 {
                     Plant.RTC.SetTime(Plant.Station.datesys);
                     writetofile();
@@ -2815,10 +2815,10 @@ namespace SelroVik
             /// </summary>
             public void date_chgthiveteeactualize(ref ControllerConfig cp)
             {
-                bool flag;
+                bool hivetechanged;
                 byte i;
 
-                flag = false;
+                hivetechanged = false;
 
                 if ((uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_DEF) && (uce.chgthourenable != ControllerConfig.CPCHGTHIVETE_SPEC))
                 {
@@ -2858,7 +2858,7 @@ namespace SelroVik
                         // Entering summer time adds one hour to the system clock and to the
                         // offset.
                         Plant.Station.datesys = Plant.Station.datesys.AddHours(1);
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
                 // This is tested separately from the summer check, so when both dates have passed,
@@ -2882,11 +2882,11 @@ namespace SelroVik
                         }
                         // Entering winter time removes one hour.
                         Plant.Station.datesys = Plant.Station.datesys.AddHours(-1);
-                        flag = true;
+                        hivetechanged = true;
                     }
                 }
 
-                if (flag)
+                if (hivetechanged)
                 {
                     Plant.RTC.SetTime(Plant.Station.datesys);
                     writetofile();
@@ -3280,7 +3280,7 @@ namespace SelroVik
             public CPDALIGRTP()
             {
                 int i;
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CPDALI_GR_NB; i++)
                 {
                     gr[i] = new CPDALIGR();
                 }
@@ -3350,7 +3350,7 @@ namespace SelroVik
         /// </summary>
         public class CPDALIBAL
         {
-            public ushort[] grval = new ushort[64];
+            public ushort[] grval = new ushort[CPDALI_BAL_NB];
 
             public CPDALIBAL()
             {
@@ -3385,7 +3385,7 @@ namespace SelroVik
                 , (ushort)0x0100, (ushort)0x0200, (ushort)0x0400, (ushort)0x0800, (ushort)0x1000, (ushort)0x2000
                 , (ushort)0x4000, (ushort)0x8000};
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CPDALI_GR_NB; i++)
                 {
                     if ((grval[balnb] & mask[i]) != 0)
                     {
@@ -3416,9 +3416,9 @@ namespace SelroVik
                 , (ushort)0x0100, (ushort)0x0200, (ushort)0x0400, (ushort)0x0800, (ushort)0x1000, (ushort)0x2000
                 , (ushort)0x4000, (ushort)0x8000};
 
-                if (adr < 64)
+                if (adr < CPDALI_BAL_NB)
                 {
-                    if (grnb < 16)
+                    if (grnb < CPDALI_GR_NB)
                     {
                         grval[adr] = mask[grnb];
                     }
@@ -3462,7 +3462,7 @@ namespace SelroVik
             public CPDMXGRTP()
             {
                 int i;
-                for (i = 0; i < 90; i++)
+                for (i = 0; i < CPDMX_GR_NB; i++)
                 {
                     gr[i] = new CPDMXGR();
                 }
@@ -3470,7 +3470,7 @@ namespace SelroVik
                 {
                     reserved[i] = 0;
                 }
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CPDMX_TYPE_NB; i++)
                 {
                     type[i] = new CPGRTYPE();
                 }
@@ -3613,7 +3613,7 @@ namespace SelroVik
                 {
                     for (i = 0; i < 16; i++)
                     {
-                        bytesarray[offsetarray + 48 + i] = (byte)0;
+                        bytesarray[offsetarray + 48 + i] = 0;
                     }
                 }
             }
@@ -3634,7 +3634,7 @@ namespace SelroVik
                     for (i = 0; i < 16; i++)
                     {
                         // The tail bytes are not read back; reserved is simply cleared.
-                        reserved[i] = (byte)0;
+                        reserved[i] = 0;
                     }
                 }
             }
@@ -3934,13 +3934,13 @@ namespace SelroVik
 
         public class CPAMBLIST
         {
-            public byte[] amb = new byte[16];
+            public byte[] amb = new byte[CP_SCNAMBLIST_MAXAMBLIST];
 
             public void to16bytesarray(byte[] bytesarray, int offsetarray, int nb)
             {
                 int i;
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CP_SCNAMBLIST_MAXAMBLIST; i++)
                 {
                     bytesarray[offsetarray + 16 * nb + i] = amb[i];
                 }
@@ -3950,7 +3950,7 @@ namespace SelroVik
             {
                 int i;
 
-                for (i = 0; i < 16; i++)
+                for (i = 0; i < CP_SCNAMBLIST_MAXAMBLIST; i++)
                 {
                     amb[i] = bytesarray[offsetarray + 16 * nb + i];
                 }
@@ -4029,7 +4029,7 @@ namespace SelroVik
         public class CPSCNDYN
         {
             public byte[] projvalid = new byte[4];
-            public ushort[] cmd = new ushort[60];
+            public ushort[] cmd = new ushort[CPSCNDYN_STEPNB];
             public byte[] reserved = new byte[4];
 
 
@@ -4099,7 +4099,7 @@ namespace SelroVik
             public CPCOND()
             {
                 int i;
-                for (i = 0; i < 6; i++)
+                for (i = 0; i < CPCOND_BASENB; i++)
                 {
                     cbase[i] = new CPCONDBASE();
                 }
@@ -4138,7 +4138,7 @@ namespace SelroVik
             {
                 int i;
 
-                for (i = 0; i < 6; i++)
+                for (i = 0; i < CPCOND_BASENB; i++)
                 {
                     cbase[i].capt1 = bytesarray[offsetarray + 9 * i];
                     cbase[i].capt2 = bytesarray[offsetarray + 9 * i + 1];
@@ -4360,12 +4360,12 @@ namespace SelroVik
 
         public class CPCALDAY_SE
         {
-            public ControllerConfig.TimeSlot[] def = new ControllerConfig.TimeSlot[60];
+            public ControllerConfig.TimeSlot[] def = new ControllerConfig.TimeSlot[CPCAL_DAYSTEPNB];
 
             public CPCALDAY_SE()
             {
                 int i;
-                for (i = 0; i < 60; i++)
+                for (i = 0; i < CPCAL_DAYSTEPNB; i++)
                 {
                     def[i].h = 0;
                     def[i].min = 0;

@@ -50,7 +50,7 @@ namespace SelroVik
 
 
 
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -104,7 +104,7 @@ namespace SelroVik
             // Enable bits are rebuilt from this poll only. A sensor that did not answer drops out
             // until it answers again.
             MONIdata.capdalivalenable = 0;
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -135,22 +135,22 @@ namespace SelroVik
         {
             int i;
             int ctf = 0;
-            UInt16 tempshort = 0;
+            UInt16 daliinframe = 0;
             byte nbtorec = 0;
 
-            MONIdata.captdaliinvalenable = Plant.Dali.daliinrecframe(ref tempshort);
+            MONIdata.captdaliinvalenable = Plant.Dali.daliinrecframe(ref daliinframe);
 
             if (MONIdata.captdaliinvalenable == true)
             {
                 // Input frames 0xFF50..0xFF5F are stored as 1..16, and 0xFF00 as 17. Other frames
                 // leave the previous value in place.
-                if ((tempshort & 0xFFF0) == 0xFF50)
+                if ((daliinframe & 0xFFF0) == 0xFF50)
                 {
-                    MONIdata.captdaliinvalue = (byte)((tempshort & 0x000F) + 1);
+                    MONIdata.captdaliinvalue = (byte)((daliinframe & 0x000F) + 1);
                 }
-                else if ((tempshort & 0xFFFF) == 0xFF00)
+                else if ((daliinframe & 0xFFFF) == 0xFF00)
                 {
-                    MONIdata.captdaliinvalue = (byte)(17);
+                    MONIdata.captdaliinvalue = 17;
                 }
             }
 
@@ -163,7 +163,7 @@ namespace SelroVik
             MONITORshare.dalidatasend[ctf] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
             ctf++;
 
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -245,7 +245,7 @@ namespace SelroVik
             // The sensor replies follow the status reply, so counting restarts at slot 1.
             ctf = 1;
             MONIdata.capdalivalenable = 0;
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
@@ -280,7 +280,7 @@ namespace SelroVik
             MONITORshare.dalidatasend[0] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
 
             
-            byte p1 = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, (byte)1);
+            byte p1 = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, 1);
             
             MONITORshare.dalidatarec[0] = 0x0000;
             if (p1 == 0)
@@ -345,7 +345,7 @@ namespace SelroVik
             MONITORshare.byte2array[0] = 0x90;  // query status
             MONITORshare.dalidatasend[0] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
 
-            byte p1 = Plant.Dali.daliout2sendframe_withanswer(MONITORshare.dalidatasend, (byte)1);
+            byte p1 = Plant.Dali.daliout2sendframe_withanswer(MONITORshare.dalidatasend, 1);
 
             MONITORshare.dalidatarec[0] = 0x0000;
             if (p1 == 0)
@@ -478,47 +478,45 @@ namespace SelroVik
         /// </summary>
         public static byte lmoni_getcondvalue(byte value, byte op, byte consigne)
         {
-            byte tb;
-            tb = op;
 
-            switch (tb)
+            switch (op)
             {
-                case (0):   // = ==
+                case ControllerConfig.CPCOND_OPEQUAL:   // = ==
                     if (value == consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (1):   // != <>
+                case ControllerConfig.CPCOND_OPDIFF:   // != <>
                     if (value != consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (2):   // >
+                case ControllerConfig.CPCOND_OPSUP:   // >
                     if (value > consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (3):   // < 
+                case ControllerConfig.CPCOND_OPINF:   // < 
                     if (value < consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (4):   // >= =>
+                case ControllerConfig.CPCOND_OPSUPEQ:   // >= =>
                     if (value >= consigne)
                     {
                         return 1;
                     }
                     break;
 
-                case (5):   // <= =<
+                case ControllerConfig.CPCOND_OPINFEQ:   // <= =<
                     if (value <= consigne)
                     {
                         return 1;
@@ -543,7 +541,7 @@ namespace SelroVik
             byte detectid;
 
 
-            for (i = 0; i < 6; i++)
+            for (i = 0; i < ControllerConfig.CPCOND_BASENB; i++)
             {
                 // Elements flagged 0x00 or 0xC0 take no part in any chain.
                 switch (Program.Config.data.CPcond[condnb].cbase[i].capt1 & 0xC0)
@@ -634,7 +632,7 @@ namespace SelroVik
                                 for (byte j = 0; j < ControllerConfig.CP_MAXPROJNB; j++)
                                 {
                                     if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPcond[condnb].projvalid)
-                                        , (int)j) != 0)
+                                        , j) != 0)
                                     {
                                         // If the fixture already runs this exact run and modifier,
                                         // the hold is only refreshed.
@@ -658,23 +656,23 @@ namespace SelroVik
                                             {
                                                 if (
                                                     (
-                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == 20)
+                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMB)
                                                     &&
                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                    , (int)j) != 0)
+                                                    , j) != 0)
                                                     )
                                                     ||
                                                     (
-                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == 40)
+                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMBCW)
                                                     &&
                                                     (Program.Config.data.CPambcw[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projnb == (j + 1))
                                                     )
                                                     ||
                                                     (
-                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == 28)
+                                                    (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_SCNDYN)
                                                     &&
                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                    , (int)j) != 0)
+                                                    , j) != 0)
                                                     )
                                                     )
                                                 {
@@ -691,7 +689,7 @@ namespace SelroVik
                             else
                             {
                                 if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPcond[condnb].projvalid)
-                                    , (int)projnb) != 0)
+                                    , projnb) != 0)
                                 {
                                     if ((MONIdata.rundata[projnb].type == Program.Config.data.CPcond[condnb].cbase[i].run.type)
                                          &&
@@ -709,23 +707,23 @@ namespace SelroVik
                                         {
                                             if (
                                                 (
-                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == 20)
+                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMB)
                                                 &&
                                                 (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                , (int)projnb) != 0)
+                                                , projnb) != 0)
                                                 )
                                                 ||
                                                 (
-                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == 40)
+                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_AMBCW)
                                                 &&
                                                 (Program.Config.data.CPambcw[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projnb == (projnb + 1))
                                                 )
                                                 ||
                                                 (
-                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == 28)
+                                                (Program.Config.data.CPcond[condnb].cbase[i].run.type == ControllerConfig.CPRUN_SCNDYN)
                                                 &&
                                                 (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[Program.Config.data.CPcond[condnb].cbase[i].run.nb].projvalid)
-                                                , (int)projnb) != 0)
+                                                , projnb) != 0)
                                                 )
                                                 )
                                             {
@@ -751,7 +749,7 @@ namespace SelroVik
         /// </summary>
         public static void moni_incpas(byte projnb)
         {
-            if ((++MONIdata.scndata[projnb].Step) >= 60)
+            if ((++MONIdata.scndata[projnb].Step) >= ControllerConfig.CPSCNDYN_STEPNB)
             {
                 MONIdata.scndata[projnb].Step = 0;
             }
@@ -770,13 +768,13 @@ namespace SelroVik
             byte tempbyte, cont;
             ControllerConfig.CPRUN tempRUN;
 
-            tempRUN.type = 20;
+            tempRUN.type = ControllerConfig.CPRUN_AMB;
 
 
             for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
             {
                 // Only fixtures running a sequence (28) take part. Each one first leads itself.
-                if (MONIdata.rundata[i].type == 28)
+                if (MONIdata.rundata[i].type == ControllerConfig.CPRUN_SCNDYN)
                 {
                     MONITORshare.majcmd_handled[i] = (byte)(i + 1);
                 }
@@ -847,18 +845,18 @@ namespace SelroVik
                                     if (MONIdata.scndata[i].scnreturn[0] == 0)
                                     {   //end of seq
                                         cont = 0;
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
-                                                MONIdata.rundata[j].type = 0;
+                                                MONIdata.rundata[j].type = ControllerConfig.CPRUN_UNAFF;
                                             }
                                         }
 
                                     }
                                     else
                                     {   //return of seq
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
@@ -904,12 +902,12 @@ namespace SelroVik
                                             if (cmd < ControllerConfig.CP_SCNCMD_ACTAMB_LIST)
                                             {
                                                 tempRUN.nb = (byte)(cmd - 1);
-                                                for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                                for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                                 {
                                                     if ((MONITORshare.majcmd_handled[j] == (i + 1))
                                                             &&
                                                             (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[tempRUN.nb].projvalid)
-                                                            , (int)j) != 0)
+                                                            , j) != 0)
                                                         )
                                                     {
                                                         moni_ambdynnew(j, tempRUN);
@@ -929,12 +927,12 @@ namespace SelroVik
                                                     if (tempRUN.nb != 0)
                                                     {
                                                         tempRUN.nb = (byte)(tempRUN.nb - 1);
-                                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                                         {
                                                             if ((MONITORshare.majcmd_handled[j] == (i + 1))
                                                                     &&
                                                                     (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[tempRUN.nb].projvalid)
-                                                                    , (int)j) != 0)
+                                                                    , j) != 0)
                                                                 )
                                                             {
                                                                 moni_ambdynnew(j, tempRUN);
@@ -964,7 +962,7 @@ namespace SelroVik
                                     // because this tick counts as the first.
                                     if ((cmd & 4095) == 0)
                                     {
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
@@ -975,7 +973,7 @@ namespace SelroVik
                                     }
                                     else
                                     {
-                                        for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                        for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
@@ -994,7 +992,7 @@ namespace SelroVik
                                     }
                                     break;
                                 case ControllerConfig.CP_SCNCMD_GOTOSTEP:   //goto step
-                                    for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                     {
                                         if (MONITORshare.majcmd_handled[j] == (i + 1))
                                         {
@@ -1049,7 +1047,7 @@ namespace SelroVik
                                     }
                                     break;
                                 case ControllerConfig.CP_SCNCMD_GOTOSEQ:   //goto seq
-                                    for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                     {
                                         if (MONITORshare.majcmd_handled[j] == (i + 1))
                                         {
@@ -1135,12 +1133,12 @@ namespace SelroVik
                                             }
 
                                             tempRUN.nb = (byte)(Program.Config.data.CPamblist[(byte)(cmd - 1)].amb[tempbyte] - 1);
-                                            for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                            for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                             {
                                                 if ((MONITORshare.majcmd_handled[j] == (i + 1))
                                                         &&
                                                         (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[tempRUN.nb].projvalid)
-                                                        , (int)j) != 0)
+                                                        , j) != 0)
                                                     )
                                                 {
                                                     moni_ambdynnew(j, tempRUN);
@@ -1163,7 +1161,7 @@ namespace SelroVik
                                     cont++;
                                     break;
                                 case ControllerConfig.CP_SCNCMD_DALI_SCENE:
-                                    for (j = (byte)(i); j < ControllerConfig.CP_MAXPROJNB; j++)
+                                    for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                     {
                                         if (MONITORshare.majcmd_handled[j] == (i + 1))
                                         {
@@ -1208,66 +1206,66 @@ namespace SelroVik
         {
             switch (run.type)
             {
-                case 20:
+                case ControllerConfig.CPRUN_AMB:
                     if (run.nb < Program.Config.data.CPinfodata.amb.nb)
                     {
                         return 1;
                     }
                     break;
-                case 24:
+                case ControllerConfig.CPRUN_AMBLIST:
                     if (run.nb < Program.Config.data.CPinfodata.amblist4.nb)
                     {
                         return 1;
                     }
                     break;
-                case 40:
+                case ControllerConfig.CPRUN_AMBCW:
                     if (run.nb < Program.Config.data.CPinfodata.ambcw.nb)
                     {
                         return 1;
                     }
                     break;
-                case 28:
+                case ControllerConfig.CPRUN_SCNDYN:
                     if (run.nb < Program.Config.data.CPinfodata.scndyn.nb)
                     {
                         return 1;
                     }
                     break;
-                case 32:
+                case ControllerConfig.CPRUN_COND:
                     if (run.nb < Program.Config.data.CPinfodata.cond.nb)
                     {
                         return 1;
                     }
                     break;
-                case 36:
+                case ControllerConfig.CPRUN_CONDLIST:
                     if (run.nb < Program.Config.data.CPinfodata.condlist4.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 8:
+                case ControllerConfig.CPRUN_CALMONTH:
                     if (run.nb < Program.Config.data.CPinfodata.calmonth.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 12:
+                case ControllerConfig.CPRUN_CALWEEK:
                     if (run.nb < Program.Config.data.CPinfodata.calweek.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 16:
+                case ControllerConfig.CPRUN_CALDAY:
                     if (run.nb < Program.Config.data.CPinfodata.calday.nb)
                     {
                         return 1;
                     }
                     break;
 
-                case 0:
-                case 4:
+                case ControllerConfig.CPRUN_UNAFF:
+                case ControllerConfig.CPRUN_CALYEAR:
                      return 1;
             }
             return 0;
@@ -1284,12 +1282,11 @@ namespace SelroVik
         {
             byte i, k;
             UInt16 j;
-            byte type = rundata.type;
 
 
-            switch (type)
+            switch (rundata.type)
             {
-                case 20:    //amb
+                case ControllerConfig.CPRUN_AMB:    //amb
 
                     MONIdata.dalisceneprocessing[projnb] = 0;
 
@@ -1304,7 +1301,7 @@ namespace SelroVik
                     }
                     // Only the low 15 bits of prog are the fade time. Bit 15 of timestop is kept
                     // free as the detection-mode flag.
-                    MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPamb[rundata.nb].prog & (UInt16)(32767));
+                    MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPamb[rundata.nb].prog & 32767);
                     MONIdata.projdata[projnb].timelength = MONIdata.projdata[projnb].timestop;
                     
                     MONIdata.projdata[projnb].fade = 0;
@@ -1320,7 +1317,7 @@ namespace SelroVik
                     MONIdata.projdata[projnb].detecttimestop = 0;
 
                     break;
-                case 40:    //ambcw
+                case ControllerConfig.CPRUN_AMBCW:    //ambcw
 
                     // Colour-watch needs exactly two channels, 0 for level and 1 for colour
                     // temperature. On any other fixture type the run does nothing.
@@ -1339,21 +1336,21 @@ namespace SelroVik
                     {
                         default:
                             break;
-                        case 0:
+                        case ControllerConfig.CPAMBCW.NORMAL_MODE:
                             for (k = 0; k < 2; k++)
                             {
                                 MONIdata.projdata[projnb].valstart[k] = MONIdata.projdata[projnb].valinst[k];
                                 MONIdata.projdata[projnb].valstop[k] = Program.Config.data.CPambcw[rundata.nb].projvalue[k];
                             }
-                            MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPambcw[rundata.nb].progtime & (UInt16)(32767));
+                            MONIdata.projdata[projnb].timestop = (ushort)(Program.Config.data.CPambcw[rundata.nb].progtime & 32767);
                             MONIdata.projdata[projnb].timelength = MONIdata.projdata[projnb].timestop;
                             
                             MONIdata.projdata[projnb].fade = 0;
                             MONIdata.projdata[projnb].detecttimelength = 0;
                             MONIdata.projdata[projnb].detecttimestop = 0;
                             break;
-                        case 1:
-                        case 5:
+                        case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
                             if (Program.Config.data.CPambcw[rundata.nb].detect_Lux != 0)
                             {
                                 // Sets the detection-mode flag. The regulation setpoints start
@@ -1370,8 +1367,8 @@ namespace SelroVik
                                 MONIdata.projdata[projnb].detectvalstop[1] = Program.Config.data.CPambcw[rundata.nb].CTref;
                             }
                             break;
-                        case 2:
-                        case 8:
+                        case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                             if (Program.Config.data.CPambcw[rundata.nb].detect_CT != 0)
                             {
                                 MONIdata.projdata[projnb].timestop = 0x8000;
@@ -1385,8 +1382,8 @@ namespace SelroVik
                                 MONIdata.projdata[projnb].detectvalstop[1] = Program.Config.data.CPambcw[rundata.nb].CTref;
                             }
                             break;
-                        case 3:
-                        case 7:
+                        case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
                             if ((Program.Config.data.CPambcw[rundata.nb].detect_Lux != 0) && (Program.Config.data.CPambcw[rundata.nb].detect_Lux2 != 0))
                             {
                                 MONIdata.projdata[projnb].timestop = 0x8000;
@@ -1400,8 +1397,8 @@ namespace SelroVik
                                 MONIdata.projdata[projnb].detectvalstop[1] = Program.Config.data.CPambcw[rundata.nb].CTref;
                             }
                             break;
-                        case 4:
-                        case 6:
+                        case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
                             if ((Program.Config.data.CPambcw[rundata.nb].detect_CT != 0) && (Program.Config.data.CPambcw[rundata.nb].detect_CT2 != 0))
                             {
                                 MONIdata.projdata[projnb].timestop = 0x8000;
@@ -1419,7 +1416,7 @@ namespace SelroVik
 
                     break;
 
-                case 28:    // scndyn
+                case ControllerConfig.CPRUN_SCNDYN:    // scndyn
                     
                     // Restarts the sequence from step 0 of the given scene and clears the return
                     // stack and repeat state. Without this a sequence would resume in the middle
@@ -1454,7 +1451,7 @@ namespace SelroVik
 
             // The fade is restarted only when the ambience changes. Calling again every tick with
             // the same ambience keeps the fade in progress.
-            if ((MONIdata.rundata[projnb].type != 20)
+            if ((MONIdata.rundata[projnb].type != ControllerConfig.CPRUN_AMB)
                 || (run.nb != MONIdata.rundata[projnb].nb))
             {
                 moni_ambdynnew(projnb, run);
@@ -1509,7 +1506,7 @@ namespace SelroVik
                             {
                                 ctemp = (UInt32)(MONIdata.projdata[projnb].valinst[btemp] - MONIdata.projdata[projnb].valstop[btemp]);
                             }
-                            ctemp = (UInt32)(ctemp * lowtime);
+                            ctemp = ctemp * lowtime;
 
                             
                             // The part of the change already covered is delta * elapsed / fade
@@ -1542,7 +1539,7 @@ namespace SelroVik
             ushort lowtime;
             ushort nowtime;
 
-            if ((MONIdata.rundata[projnb].type != 40)
+            if ((MONIdata.rundata[projnb].type != ControllerConfig.CPRUN_AMBCW)
                 || (run.nb != MONIdata.rundata[projnb].nb))
             {
                 moni_ambdynnew(projnb, run);
@@ -1561,7 +1558,7 @@ namespace SelroVik
             {
                 default:
                     break;
-                case 0:
+                case ControllerConfig.CPAMBCW.NORMAL_MODE:
                     lowtime = (ushort)((daystep.h) * 60 + daystep.min);
                     nowtime = (ushort)(Station.datesys.Hour * 60 + Station.datesys.Minute);
                     if (nowtime > lowtime)    // return at 00h00
@@ -1590,7 +1587,7 @@ namespace SelroVik
                                 {
                                     ctemp = (UInt32)(MONIdata.projdata[projnb].valinst[btemp] - MONIdata.projdata[projnb].valstop[btemp]);
                                 }
-                                ctemp = (UInt32)(ctemp * lowtime);
+                                ctemp = ctemp * lowtime;
                                 
 
                                 ctemp = (byte)(ctemp / Program.Config.data.CPambcw[run.nb].progtime);
@@ -1607,14 +1604,14 @@ namespace SelroVik
                         }
                     }
                     break;
-                case 1:
-                case 2:
-                case 3:
-                case 4:
-                case 5:
-                case 6:
-                case 7:
-                case 8:
+                case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
+                case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
+                case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                     lowtime = (ushort)((daystep.h) * 60 + daystep.min);
                     nowtime = (ushort)(Station.datesys.Hour * 60 + Station.datesys.Minute);
                     if (nowtime > lowtime)    // return at 00h00
@@ -1643,7 +1640,7 @@ namespace SelroVik
                                 {
                                     ctemp = (UInt32)(MONIdata.projdata[projnb].detectvalinst[btemp] - MONIdata.projdata[projnb].detectvalstop[btemp]);
                                 }
-                                ctemp = (UInt32)(ctemp * lowtime);
+                                ctemp = ctemp * lowtime;
                                 
 
                                 ctemp = (byte)(ctemp / Program.Config.data.CPambcw[run.nb].progtime);
@@ -1674,16 +1671,16 @@ namespace SelroVik
         {
             byte i, j;
             ControllerConfig.CPRUN rtemp;
-            byte rundontclean = 0;
+            byte monirunchanged = 0;
 
             if (moni_runcmdenable(ref run) == 0)
             {
                 return;
             }
 
-            if (run.type == 36)
+            if (run.type == ControllerConfig.CPRUN_CONDLIST)
             {
-                if ((MONIdata.globalrun.type != 36)
+                if ((MONIdata.globalrun.type != ControllerConfig.CPRUN_CONDLIST)
                     || (MONIdata.globalrun.nb != run.nb))
                 {
                     // Both timeforce and timefiltre are cleared only when switching to a different
@@ -1696,7 +1693,7 @@ namespace SelroVik
 
                     for (i = 0; i < ControllerConfig.CPCOND_NB; i++)
                     {
-                        for (j = 0; j < 6; j++)
+                        for (j = 0; j < ControllerConfig.CPCOND_BASENB; j++)
                         {
                             MONIdata.conddata.timefiltre[i, j] = 0;
                         }
@@ -1709,7 +1706,7 @@ namespace SelroVik
             {
                 // Any direct command ends the active condition list and releases all hold timers,
                 // so conditions cannot override it right away.
-                MONIdata.globalrun.type = 0;
+                MONIdata.globalrun.type = ControllerConfig.CPRUN_UNAFF;
 
                 for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
                 {
@@ -1722,42 +1719,42 @@ namespace SelroVik
                 {
                     switch (run.type)
                     {
-                        case 20:    // run un amb
+                        case ControllerConfig.CPRUN_AMB:    // run un amb
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[run.nb].projvalid)
-                                     , (int)i) == 0)
+                                     , i) == 0)
                             {
                                 continue;
                             }
                             // monirun keeps the last run of each fixture, so it can be restored
-                            // after a restart. rundontclean marks that the file must be rewritten.
+                            // after a restart. monirunchanged marks that the file must be rewritten.
                             if ((Program.Config.eeprom.monirun[i].type != run.type) || (Program.Config.eeprom.monirun[i].nb != run.nb)
                                 )
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             moni_runcmdamb_1(ref run, ref daystep, i, dayflg);
                             MONIdata.projdata[i].ModifCommand = 128;
                             break;
-                        case 24:    // run un amb16
-                            rtemp.type = 0;
+                        case ControllerConfig.CPRUN_AMBLIST:    // run un amb16
+                            rtemp.type = ControllerConfig.CPRUN_UNAFF;
                             rtemp.nb = 0;
 
                             // For an ambience list the last entry that includes the fixture wins.
                             // Entries are stored as number plus 1, with 0 meaning empty.
-                            for (j = 0; j < 16; j++)
+                            for (j = 0; j < ControllerConfig.CP_SCNAMBLIST_MAXAMBLIST; j++)
                             {
                                 if((Program.Config.data.CPamblist[run.nb].amb[j] != 0)
                                     && (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPamb[Program.Config.data.CPamblist[run.nb].amb[j]-1].projvalid)
-                                 , (int)i) != 0) )
+                                 , i) != 0) )
                                 {
-                                    rtemp.type = 20;
+                                    rtemp.type = ControllerConfig.CPRUN_AMB;
                                     rtemp.nb = (byte)(Program.Config.data.CPamblist[run.nb].amb[j] - 1);
                                 }
                             } 
-                            if (rtemp.type != 20)
+                            if (rtemp.type != ControllerConfig.CPRUN_AMB)
                             {
                                 continue;
                             }
@@ -1767,13 +1764,13 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = rtemp.type;
                                 Program.Config.eeprom.monirun[i].nb = rtemp.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             moni_runcmdamb_1(ref rtemp, ref daystep, i, dayflg);
                             MONIdata.projdata[i].ModifCommand = 128;
                             break;
-                        case 40:    // ambcw
+                        case ControllerConfig.CPRUN_AMBCW:    // ambcw
                             if (Program.Config.data.CPambcw[run.nb].projnb != (i + 1))
                             {
                                 continue;
@@ -1783,7 +1780,7 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
 
                                 // A new colour-watch run clears the stored last adjustment, so
                                 // direction damping starts fresh.
@@ -1797,9 +1794,9 @@ namespace SelroVik
                             moni_runcmdambcw_1(ref run, ref daystep, i, dayflg);
                             MONIdata.projdata[i].ModifCommand = 128;
                             break;
-                        case 28:    // seqdyn
+                        case ControllerConfig.CPRUN_SCNDYN:    // seqdyn
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPscndyn[run.nb].projvalid)
-                                     , (int)i) == 0)
+                                     , i) == 0)
                             {
                                 continue;
                             }
@@ -1809,12 +1806,12 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             // A sequence already running on the fixture is not restarted by
                             // repeating the same command.
-                            if ((MONIdata.rundata[i].type == 28) && (run.nb == MONIdata.rundata[i].nb))
+                            if ((MONIdata.rundata[i].type == ControllerConfig.CPRUN_SCNDYN) && (run.nb == MONIdata.rundata[i].nb))
                             {   // already running, do nothing.
                                 break;
                             }
@@ -1825,9 +1822,9 @@ namespace SelroVik
                             break;
                         // A condition only records the run here. Its effect comes from
                         // moni_condhandle.
-                        case 32:    // cond
+                        case ControllerConfig.CPRUN_COND:    // cond
                             if (ControllerConfig.CP_romisprojvalid(ref (Program.Config.data.CPcond[run.nb].projvalid)
-                                     , (int)i) == 0)
+                                     , i) == 0)
                             {
                                 continue;
                             }
@@ -1837,19 +1834,19 @@ namespace SelroVik
                             {
                                 Program.Config.eeprom.monirun[i].type = run.type;
                                 Program.Config.eeprom.monirun[i].nb = run.nb;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
 
                             break;
-                        case 0:    // 0 stop
-                            MONIdata.rundata[i].type = 0;
+                        case ControllerConfig.CPRUN_UNAFF:    // 0 stop
+                            MONIdata.rundata[i].type = ControllerConfig.CPRUN_UNAFF;
                             MONIdata.rundata[i].nb = 0;
-                            if ((Program.Config.eeprom.monirun[i].type != 0) )
+                            if ((Program.Config.eeprom.monirun[i].type != ControllerConfig.CPRUN_UNAFF) )
                             {
-                                Program.Config.eeprom.monirun[i].type = 0;
+                                Program.Config.eeprom.monirun[i].type = ControllerConfig.CPRUN_UNAFF;
                                 Program.Config.eeprom.monirun[i].nb = 0;
-                                rundontclean = 1;
+                                monirunchanged = 1;
                             }
 
                             break;
@@ -1858,7 +1855,7 @@ namespace SelroVik
                     }
                 }
 
-                if (rundontclean != 0)
+                if (monirunchanged != 0)
                 {
                     Program.Config.eeprom.writetofile();
                 }
@@ -1881,7 +1878,7 @@ namespace SelroVik
 
             switch (run.type)
             {
-                case 4:     //caldefault
+                case ControllerConfig.CPRUN_CALYEAR:     //caldefault
                     byte tempyear;
                     // Years outside 2000..2099 use slot 0. Inside, the year table repeats every 28
                     // years, the period after which weekdays and leap years line up again within
@@ -1892,7 +1889,7 @@ namespace SelroVik
                     }
                     else
                     {
-                        tempyear = (byte)((Station.datesys.Year - 2000) % 28);
+                        tempyear = (byte)((Station.datesys.Year - 2000) % ControllerConfig.CPCAL_YEAR_NB);
                     }
 
                     byte tempmonth = (byte)(Station.datesys.Month - 1);
@@ -1930,12 +1927,12 @@ namespace SelroVik
                     MONIdata.daynbrunning++;
                     break;
 
-                case 8:     // mois
+                case ControllerConfig.CPRUN_CALMONTH:     // mois
                     
                     MONIdata.daynbrunning = Program.Config.data_se.calmonth[run.nb].dayinmonth[Plant.astro.date_daysfromdataactualize(Station.datesys) % 28];
                     MONIdata.daynbrunning++;
                     break;
-                case 12:    // semaine
+                case ControllerConfig.CPRUN_CALWEEK:    // semaine
 
                     if (Station.datesys.DayOfWeek != DayOfWeek.Sunday)
                     {
@@ -1950,7 +1947,7 @@ namespace SelroVik
                     break;
 
 
-                case 16:    // day
+                case ControllerConfig.CPRUN_CALDAY:    // day
                     MONIdata.daynbrunning = (byte)(run.nb+1);
                     break;
 
@@ -1993,7 +1990,7 @@ namespace SelroVik
                 rtemp = MONIdata.dayrunning.def[MONIdata.daynextsteptorun].run;
                 // A step with run type 0 is an empty slot and is skipped, but the pointer still
                 // moves past it.
-                if(rtemp.type!= 0)
+                if(rtemp.type!= ControllerConfig.CPRUN_UNAFF)
                 {
                     moni_runcmd(ref rtemp, ref MONIdata.dayrunning.def[MONIdata.daynextsteptorun], true);
                 }
@@ -2009,7 +2006,7 @@ namespace SelroVik
         /// </summary>
         public static void moni_calcvalues(byte projnb)
         {
-            if (MONIdata.rundata[projnb].type == 0)
+            if (MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_UNAFF)
             {
                 return;
             }
@@ -2031,11 +2028,11 @@ namespace SelroVik
 
 
 
-            byte instname, instcw, stopname, stopcw;
-            bool luxname, luxdn, ctname, ctdn;
+            byte luxdetectid, lux2detectid, ctdetectid, ct2detectid;
+            bool luxenable, lux2enable, ctenable, ct2enable;
             byte detect_Lux, detect_Lux2, detect_CT, detect_CT2;
-            Int32 tmpw01, tmpw02, tmpw03, tmpw04, tmpw05, tmpw06;
-            Int32 tmpw07, tmpw08;
+            Int32 luxdiff, ctdiff, newval0, delta0, delta1, newval1;
+            Int32 luxcorr, ctcorr;
 
 
 
@@ -2044,14 +2041,14 @@ namespace SelroVik
             // 0x8000 detection flag in timestop, and colour-watch ambiences (40) in mode 0.
             // Detection-driven ambiences and the other colour-watch modes are regulated below
             // instead.
-            if ((MONIdata.rundata[projnb].type == 28)
+            if ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_SCNDYN)
                 ||
-                ((MONIdata.rundata[projnb].type == 20)
+                ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMB)
                 &&
                 ((MONIdata.projdata[projnb].timestop & 0x8000) == 0)
                 )
                 ||
-                ((MONIdata.rundata[projnb].type == 40) && (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 0))
+                ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMBCW) && (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.NORMAL_MODE))
                 )
             {
                 
@@ -2168,7 +2165,7 @@ namespace SelroVik
                     // bias. Above CP_HALTERPLUSMIDDLE the result is clipped to 100. At or below
                     // the bias it goes to 1, or to 0 when flag bit 7 is set, so a lamp is dimmed
                     // to minimum but not switched off unless that was asked for.
-                    temp16 = (UInt16)(MONIdata.projdata[projnb].valinst[j] + (UInt16)(MONIdata.projdata[projnb].modifused & 0x7F));
+                    temp16 = (UInt16)(MONIdata.projdata[projnb].valinst[j] + (MONIdata.projdata[projnb].modifused & 0x7F));
                     if (temp16 > (ControllerConfig.CP_HALTERPLUSMIDDLE))
                     {
                         MONIdata.projdata[projnb].valinstaftermodify[j] = 100;
@@ -2191,7 +2188,7 @@ namespace SelroVik
                 }
 
             }
-            else if ((MONIdata.rundata[projnb].type == 20)
+            else if ((MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMB)
                     && ((MONIdata.projdata[projnb].timestop & 0x8000) != 0))
             {
 
@@ -2321,11 +2318,11 @@ namespace SelroVik
                             for (i = 0; (i < projchannelnb) && (MONIdata.projdata[projnb].valstop[i] != 0); i++)
                             {
                                 temp16 = (UInt16)(MONIdata.projdata[projnb].valstop[i] + MONIdata.projdata[projnb].modifused);
-                                if (temp16 > 164)
+                                if (temp16 > ControllerConfig.CP_HALTERPLUSMIDDLE)
                                 {
                                     temp8++;
                                 }
-                                if (temp16 < 64)
+                                if (temp16 < ControllerConfig.CP_HALTERMIDDLE)
                                 {
                                     temp8valinst++;
                                 }
@@ -2363,7 +2360,7 @@ namespace SelroVik
 
                         for (i = 0; i < projchannelnb; i++)
                         {
-                            temp16 = (UInt16)(MONIdata.projdata[projnb].valstop[i] + (UInt16)(MONIdata.projdata[projnb].modifused & 0x7F));
+                            temp16 = (UInt16)(MONIdata.projdata[projnb].valstop[i] + (MONIdata.projdata[projnb].modifused & 0x7F));
                             if (temp16 > (ControllerConfig.CP_HALTERPLUSMIDDLE))
                             {
                                 MONIdata.projdata[projnb].valinstaftermodifyandfade[i] = 100;
@@ -2466,50 +2463,50 @@ namespace SelroVik
                 }
 
             }
-            else if (MONIdata.rundata[projnb].type == 40
+            else if (MONIdata.rundata[projnb].type == ControllerConfig.CPRUN_AMBCW
                     )
             {
                 // Each configured detector is stored as number plus 1, with 0 meaning none. The
                 // flags record presence, and the number is made 0-based for moni_getdetectvalue.
-                instname = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux;
-                if (instname == 0)
+                luxdetectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux;
+                if (luxdetectid == 0)
                 {
-                    luxname = false;
+                    luxenable = false;
                 }
                 else
                 {
-                    luxname = true;
-                    instname--;
+                    luxenable = true;
+                    luxdetectid--;
                 }
-                instcw = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux2;
-                if (instcw == 0)
+                lux2detectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_Lux2;
+                if (lux2detectid == 0)
                 {
-                    luxdn = false;
-                }
-                else
-                {
-                    luxdn = true;
-                    instcw--;
-                }
-                stopname = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT;
-                if (stopname == 0)
-                {
-                    ctname = false;
+                    lux2enable = false;
                 }
                 else
                 {
-                    ctname = true;
-                    stopname--;
+                    lux2enable = true;
+                    lux2detectid--;
                 }
-                stopcw = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT2;
-                if (stopcw == 0)
+                ctdetectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT;
+                if (ctdetectid == 0)
                 {
-                    ctdn = false;
+                    ctenable = false;
                 }
                 else
                 {
-                    ctdn = true;
-                    stopcw--;
+                    ctenable = true;
+                    ctdetectid--;
+                }
+                ct2detectid = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].detect_CT2;
+                if (ct2detectid == 0)
+                {
+                    ct2enable = false;
+                }
+                else
+                {
+                    ct2enable = true;
+                    ct2detectid--;
                 }
 
 
@@ -2517,30 +2514,30 @@ namespace SelroVik
                 // returns without touching any output value.
                 switch (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode)
                 {
-                    case 1:
-                    case 5:
-                        if (luxname == false)
+                    case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                    case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
+                        if (luxenable == false)
                         {
                             return;
                         }
                         break;
-                    case 2:
-                    case 8:
-                        if (ctname == false)
+                    case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                    case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
+                        if (ctenable == false)
                         {
                             return;
                         }
                         break;
-                    case 3:
-                    case 7:
-                        if ((luxname == false) || (luxdn == false))
+                    case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                    case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
+                        if ((luxenable == false) || (lux2enable == false))
                         {
                             return;
                         }
                         break;
-                    case 4:
-                    case 6:
-                        if ((ctname == false) || (ctdn == false))
+                    case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                    case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
+                        if ((ctenable == false) || (ct2enable == false))
                         {
                             return;
                         }
@@ -2612,40 +2609,40 @@ namespace SelroVik
                     detect_Lux2 = 0;
                     detect_CT = 0;
                     detect_CT2 = 0;
-                    tmpw07 = tmpw08 = 0;
+                    luxcorr = ctcorr = 0;
 
                     switch (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode)
                     {
-                        // tmpw07 is the level correction from the light reading and tmpw08 the
+                        // luxcorr is the level correction from the light reading and ctcorr the
                         // colour correction. Each is -1 or +1 for any difference, or plus or minus
                         // sensitivity once the reading is 3 or more away from the setpoint. A
                         // reading above the setpoint gives a negative correction.
-                        case 1:
-                        case 2:
+                        case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
                             detect_Lux = 0;
-                            if (moni_getdetectvalue((byte)instname, ref detect_Lux) != 0)
+                            if (moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0)
                             {
                                 if (detect_Lux != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
                                     if (detect_Lux > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
+                                        luxcorr = -1;
                                         if ((detect_Lux - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
+                                        luxcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[0]) - detect_Lux) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2656,35 +2653,35 @@ namespace SelroVik
                                 // A missing reading aborts only in the mode that depends on it
                                 // alone. The other mode in the same case still goes on with the
                                 // second correction.
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 1)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASV_PRLUXMODE)
                                 {
                                     return;
                                 }
                             }
                             detect_CT = 0;
-                            if (moni_getdetectvalue((byte)stopname, ref detect_CT) != 0)
+                            if (moni_getdetectvalue(ctdetectid, ref detect_CT) != 0)
                             {
                                 if (detect_CT != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
                                     if (detect_CT > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
+                                        ctcorr = -1;
                                         if ((detect_CT - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
+                                        ctcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[1]) - detect_CT) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2692,44 +2689,44 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 2)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASV_PRCTMODE)
                                 {
                                     return;
                                 }
                             }
                             break;
-                        case 3:
-                        case 4:
+                        case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
                             detect_Lux = 0;
                             detect_Lux2 = 0;
-                            tmpw01 = 0;
-                            if ((moni_getdetectvalue((byte)instname, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)instcw, ref detect_Lux2) != 0))
+                            luxdiff = 0;
+                            if ((moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue(lux2detectid, ref detect_Lux2) != 0))
                             {
                                 // The two-sensor modes regulate on the difference between the two
                                 // readings. The int result may be negative and is compared as a
                                 // signed value.
-                                tmpw01 = detect_Lux - detect_Lux2;
-                                if (tmpw01 != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                luxdiff = detect_Lux - detect_Lux2;
+                                if (luxdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
-                                    if (tmpw01 > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                    if (luxdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
+                                        luxcorr = -1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
+                                        luxcorr = 1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2737,38 +2734,38 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 3)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.CNT_PRLUXMODE)
                                 {
                                     return;
                                 }
                             }
                             detect_CT = 0;
                             detect_CT2 = 0;
-                            tmpw02 = 0;
-                            if ((moni_getdetectvalue((byte)stopname, ref detect_CT) != 0) && (moni_getdetectvalue((byte)stopcw, ref detect_CT2) != 0))
+                            ctdiff = 0;
+                            if ((moni_getdetectvalue(ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue(ct2detectid, ref detect_CT2) != 0))
                             {
-                                tmpw02 =  detect_CT - detect_CT2;
-                                if (tmpw02 != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                ctdiff =  detect_CT - detect_CT2;
+                                if (ctdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
-                                    if (tmpw02 > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                    if (ctdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
+                                        ctcorr = -1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
+                                        ctcorr = 1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2776,38 +2773,38 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 4)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.CNT_PRCTMODE)
                                 {
                                     return;
                                 }
                             }
                             break;
-                        case 5:
-                        case 6:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
                             detect_Lux = 0;
-                            if (moni_getdetectvalue((byte)instname, ref detect_Lux) != 0)
+                            if (moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0)
                             {
                                 if (detect_Lux != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
                                     if (detect_Lux > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
+                                        luxcorr = -1;
                                         if ((detect_Lux - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
+                                        luxcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[0]) - detect_Lux) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         } 
                                     }
@@ -2815,38 +2812,38 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 5)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE)
                                 {
                                     return;
                                 }
                             }
                             detect_CT = 0;
                             detect_CT2 = 0;
-                            tmpw02 = 0;
-                            if ((moni_getdetectvalue((byte)stopname, ref detect_CT) != 0) && (moni_getdetectvalue((byte)stopcw, ref detect_CT2) != 0))
+                            ctdiff = 0;
+                            if ((moni_getdetectvalue(ctdetectid, ref detect_CT) != 0) && (moni_getdetectvalue(ct2detectid, ref detect_CT2) != 0))
                             {
-                                tmpw02 = detect_CT - detect_CT2;
-                                if (tmpw02 != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                ctdiff = detect_CT - detect_CT2;
+                                if (ctdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
-                                    if (tmpw02 > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
+                                    if (ctdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
+                                        ctcorr = -1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
-                                        if ((tmpw02 - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
+                                        ctcorr = 1;
+                                        if ((ctdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         } 
                                     }
@@ -2854,41 +2851,41 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 6)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE)
                                 {
                                     return;
                                 }
                             }
                             break;
-                        case 7:
-                        case 8:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
                             detect_Lux = 0;
                             detect_Lux2 = 0;
-                            tmpw01 = 0;
-                            if ((moni_getdetectvalue((byte)instname, ref detect_Lux) != 0) && (moni_getdetectvalue((byte)instcw, ref detect_Lux2) != 0))
+                            luxdiff = 0;
+                            if ((moni_getdetectvalue(luxdetectid, ref detect_Lux) != 0) && (moni_getdetectvalue(lux2detectid, ref detect_Lux2) != 0))
                             {
-                                tmpw01 = detect_Lux - detect_Lux2;
-                                if (tmpw01 != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                luxdiff = detect_Lux - detect_Lux2;
+                                if (luxdiff != ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                 {
-                                    if (tmpw01 > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
+                                    if (luxdiff > ((byte)MONIdata.projdata[projnb].detectvalinst[0]))
                                     {
-                                        tmpw07 = -1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
+                                        luxcorr = -1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw07 = 1;
-                                        if ((tmpw01 - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
+                                        luxcorr = 1;
+                                        if ((luxdiff - ((byte)MONIdata.projdata[projnb].detectvalinst[0])) <= -3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw07 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                luxcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2896,35 +2893,35 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 7)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE)
                                 {
                                     return;
                                 }
                             }
                             detect_CT = 0;
-                            if (moni_getdetectvalue((byte)stopname, ref detect_CT) != 0)
+                            if (moni_getdetectvalue(ctdetectid, ref detect_CT) != 0)
                             {
                                 if (detect_CT != ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                 {
                                     if (detect_CT > ((byte)MONIdata.projdata[projnb].detectvalinst[1]))
                                     {
-                                        tmpw08 = -1;
+                                        ctcorr = -1;
                                         if ((detect_CT - ((byte)MONIdata.projdata[projnb].detectvalinst[1])) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = -Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        tmpw08 = 1;
+                                        ctcorr = 1;
                                         if ((((byte)MONIdata.projdata[projnb].detectvalinst[1]) - detect_CT) >= 3)
                                         {
                                             if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity != 0)
                                             {
-                                                tmpw08 = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
+                                                ctcorr = Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].sensitivity;
                                             }
                                         }
                                     }
@@ -2932,7 +2929,7 @@ namespace SelroVik
                             }
                             else
                             {
-                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == 8)
+                                if (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode == ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE)
                                 {
                                     return;
                                 }
@@ -2941,99 +2938,99 @@ namespace SelroVik
                     }
 
 
-                    // tmpw03 and tmpw06 are the trial new values for channels 0 and 1, and tmpw04
-                    // and tmpw05 the deltas applied to them. In the odd modes both channels move
+                    // newval0 and newval1 are the trial new values for channels 0 and 1, and delta0
+                    // and delta1 the deltas applied to them. In the odd modes both channels move
                     // together with the light correction. The colour correction is then added to
                     // one channel and taken from the other, but only if the trial stays within
                     // 0..100.
-                    tmpw04 = tmpw05 = 0;
+                    delta0 = delta1 = 0;
                     switch (Program.Config.data.CPambcw[MONIdata.rundata[projnb].nb].mode)
                     {
-                        case 1:
-                        case 3:
-                        case 5:
-                        case 7:
-                            tmpw03 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + tmpw07;
-                            tmpw06 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + tmpw07;
-                            tmpw04 = tmpw07;
-                            tmpw05 = tmpw07;
-                            if ((tmpw03 >= 0) && (tmpw03 <= 100) && (tmpw06 >= 0) && (tmpw06 <= 100))
+                        case ControllerConfig.CPAMBCW.ASV_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.CNT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRLUXMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRLUXMODE:
+                            newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + luxcorr;
+                            newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + luxcorr;
+                            delta0 = luxcorr;
+                            delta1 = luxcorr;
+                            if ((newval0 >= 0) && (newval0 <= 100) && (newval1 >= 0) && (newval1 <= 100))
                             {
-                                tmpw03 -= tmpw08;
-                                tmpw06 += tmpw08;
-                                tmpw04 -= tmpw08;
-                                tmpw05 += tmpw08;
+                                newval0 -= ctcorr;
+                                newval1 += ctcorr;
+                                delta0 -= ctcorr;
+                                delta1 += ctcorr;
                             }
                             break;
                         // In the even modes colour correction comes first, as opposite moves on
                         // the two channels. The shared light correction is added only when the
                         // channels stay within 0..100.
-                        case 2:
-                        case 4:
-                        case 6:
-                        case 8:
-                            tmpw03 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] - tmpw08;
-                            tmpw06 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + tmpw08;
-                            tmpw04 = -tmpw08;
-                            tmpw05 = tmpw08;
-                            if ((tmpw03 >= 0) && (tmpw03 <= 100) && (tmpw06 >= 0) && (tmpw06 <= 100))
+                        case ControllerConfig.CPAMBCW.ASV_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.CNT_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVLUX_CNTCT_PRCTMODE:
+                        case ControllerConfig.CPAMBCW.ASVCT_CNTLUX_PRCTMODE:
+                            newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] - ctcorr;
+                            newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + ctcorr;
+                            delta0 = -ctcorr;
+                            delta1 = ctcorr;
+                            if ((newval0 >= 0) && (newval0 <= 100) && (newval1 >= 0) && (newval1 <= 100))
                             {
-                                tmpw03 += tmpw07;
-                                tmpw06 += tmpw07;
-                                tmpw04 += tmpw07;
-                                tmpw05 += tmpw07;
+                                newval0 += luxcorr;
+                                newval1 += luxcorr;
+                                delta0 += luxcorr;
+                                delta1 += luxcorr;
                             }
                             break;
                     }
 
                     // When a delta reverses the direction of the last applied change, it is
                     // limited to a single unit. This damps oscillation around the setpoint.
-                    if ((MONIdata.projdata[projnb].valmodified[0] >= 0) && (tmpw04 < 0))
+                    if ((MONIdata.projdata[projnb].valmodified[0] >= 0) && (delta0 < 0))
                     {
-                        tmpw04 = -1;
+                        delta0 = -1;
                     }
-                    if ((MONIdata.projdata[projnb].valmodified[0] <= 0) && (tmpw04 > 0))
+                    if ((MONIdata.projdata[projnb].valmodified[0] <= 0) && (delta0 > 0))
                     {
-                        tmpw04 = 1;
+                        delta0 = 1;
                     }
-                    if ((MONIdata.projdata[projnb].valmodified[1] >= 0) && (tmpw05 < 0))
+                    if ((MONIdata.projdata[projnb].valmodified[1] >= 0) && (delta1 < 0))
                     {
-                        tmpw05 = -1;
+                        delta1 = -1;
                     }
-                    if ((MONIdata.projdata[projnb].valmodified[1] <= 0) && (tmpw05 > 0))
+                    if ((MONIdata.projdata[projnb].valmodified[1] <= 0) && (delta1 > 0))
                     {
-                        tmpw05 = 1;
+                        delta1 = 1;
                     }
 
-                    tmpw03 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + tmpw04;
-                    tmpw06 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + tmpw05;
+                    newval0 = MONIdata.projdata[projnb].valinstaftermodifyandfade[0] + delta0;
+                    newval1 = MONIdata.projdata[projnb].valinstaftermodifyandfade[1] + delta1;
 
                     // The resulting levels are clamped to the 0..100 level range.
-                    if (tmpw03 > 100)
+                    if (newval0 > 100)
                     {
-                        tmpw03 = 100;
+                        newval0 = 100;
                     }
-                    if (tmpw03 < 0)
+                    if (newval0 < 0)
                     {
-                        tmpw03 = 0;
+                        newval0 = 0;
                     }
-                    if (tmpw06 > 100)
+                    if (newval1 > 100)
                     {
-                        tmpw06 = 100;
+                        newval1 = 100;
                     }
-                    if (tmpw06 < 0)
+                    if (newval1 < 0)
                     {
-                        tmpw06 = 0;
+                        newval1 = 0;
                     }
 
 
                     // valmodified records the change actually applied after clamping, so the next
                     // call can tell the direction of the last move.
-                    MONIdata.projdata[projnb].valmodified[0] = (Int16)(tmpw03 - MONIdata.projdata[projnb].valinstaftermodifyandfade[0]);
-                    MONIdata.projdata[projnb].valmodified[1] = (Int16)(tmpw06 - MONIdata.projdata[projnb].valinstaftermodifyandfade[1]);
+                    MONIdata.projdata[projnb].valmodified[0] = (Int16)(newval0 - MONIdata.projdata[projnb].valinstaftermodifyandfade[0]);
+                    MONIdata.projdata[projnb].valmodified[1] = (Int16)(newval1 - MONIdata.projdata[projnb].valinstaftermodifyandfade[1]);
 
-                    MONIdata.projdata[projnb].valinstaftermodifyandfade[0] = (byte)tmpw03;
-                    MONIdata.projdata[projnb].valinstaftermodifyandfade[1] = (byte)tmpw06;
+                    MONIdata.projdata[projnb].valinstaftermodifyandfade[0] = (byte)newval0;
+                    MONIdata.projdata[projnb].valinstaftermodifyandfade[1] = (byte)newval1;
                     // valinstaftermodify moves a third of the gap here, then half in phase 0x8002,
                     // then fully in 0x8001.
                     for (j = 0; j < 2; j++)
@@ -3142,7 +3139,7 @@ namespace SelroVik
             // Below 10 there is no lower calibration point, so the segment starts from 0.
             if (i == 0)
             {//no lower
-                vlower = (byte)(value);
+                vlower = value;
                 cmin = 0;
                 cmax = MONIdata.grtype.calibration[0];
             }
@@ -3173,16 +3170,16 @@ namespace SelroVik
             temp16 = (UInt16)(((vlower * cmax) + ((10 - vlower) * cmin)));
             temp16 >>= 2;
             temp16 = (UInt16)(temp16 * (MONIdata.grtype.valmax - MONIdata.grtype.valmin));
-            UInt16 twemp16 = (UInt16)(temp16 >> 8);
-            twemp16 += (UInt16)(twemp16 >> 5); // (x) / (255.9) ~= (x>>8) + ((x>>8) >> 5);
+            UInt16 outval16 = (UInt16)(temp16 >> 8);
+            outval16 += (UInt16)(outval16 >> 5); // (x) / (255.9) ~= (x>>8) + ((x>>8) >> 5);
 
-            twemp16 += MONIdata.grtype.valmin;
+            outval16 += MONIdata.grtype.valmin;
             // Clamps against rounding above the type's maximum.
-            if (twemp16 > MONIdata.grtype.valmax)
+            if (outval16 > MONIdata.grtype.valmax)
             {
                 return MONIdata.grtype.valmax;
             }
-            return (byte)(twemp16 & 0xFF);
+            return (byte)(outval16 & 0xFF);
         }
 
         /// <summary>
@@ -3198,7 +3195,7 @@ namespace SelroVik
 
             if (Program.MODULO_DALI1)
             {
-                for (j = 0; j < 16; j++)
+                for (j = 0; j < ControllerConfig.CPDALI_GR_NB; j++)
                 {
                     // projchaffect values below 4 mean the group is not assigned. After
                     // subtracting 4, bits 2 and up select the fixture and the low 2 bits select
@@ -3339,18 +3336,18 @@ namespace SelroVik
             public static byte daynextsteptorun;
             public static byte dayrunningstepmax;
 
-            public static ControllerConfig.CPRUN[] rundata = new ControllerConfig.CPRUN[32];
+            public static ControllerConfig.CPRUN[] rundata = new ControllerConfig.CPRUN[ControllerConfig.CP_MAXPROJNB];
             public static ControllerConfig.CPRUN globalrun;
 
-            public static Monitor.MONIProjval[] projdata = new Monitor.MONIProjval[32];
+            public static Monitor.MONIProjval[] projdata = new Monitor.MONIProjval[ControllerConfig.CP_MAXPROJNB];
 
 
-            public static byte[] timeforce = new byte[32];
+            public static byte[] timeforce = new byte[ControllerConfig.CP_MAXPROJNB];
 
-            public static Monitor.SequenceProgram[] scndata = new SequenceProgram[32];
+            public static Monitor.SequenceProgram[] scndata = new SequenceProgram[ControllerConfig.CP_MAXPROJNB];
 
-            public static UInt16[] daliscenecommand = new UInt16[32];
-            public static byte[] dalisceneprocessing = new byte[32];
+            public static UInt16[] daliscenecommand = new UInt16[ControllerConfig.CP_MAXPROJNB];
+            public static byte[] dalisceneprocessing = new byte[ControllerConfig.CP_MAXPROJNB];
 
             public static byte[] valinstcal = new byte[122];
             public static byte[] valinstcalafterfade = new byte[122];
@@ -3363,8 +3360,8 @@ namespace SelroVik
             public static Monitor.MONICond conddata = new Monitor.MONICond();
 
 
-            public static UInt16[] balstatus = new UInt16[64];
-            public static UInt16[] balstatus2 = new UInt16[64];
+            public static UInt16[] balstatus = new UInt16[ControllerConfig.CPDALI_BAL_NB];
+            public static UInt16[] balstatus2 = new UInt16[ControllerConfig.CPDALI_BAL_NB];
 
 
             public static bool captdaliinvalenable = false;
@@ -3383,7 +3380,7 @@ namespace SelroVik
             public MONIdata()
             {
                 int i;
-                for (i = 0; i < 32; i++)
+                for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
                 {
                     projdata[i] = new Monitor.MONIProjval();
                     scndata[i] = new Monitor.SequenceProgram();
@@ -3394,11 +3391,11 @@ namespace SelroVik
                 daynbrunning = 0;
                 daynextsteptorun = 0;
                 dayrunningstepmax = 0;
-                globalrun.type = 0;
+                globalrun.type = ControllerConfig.CPRUN_UNAFF;
                 globalrun.nb = 0;
-                for (i = 0; i < 32; i++)
+                for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
                 {
-                    rundata[i].type = 0;
+                    rundata[i].type = ControllerConfig.CPRUN_UNAFF;
                     rundata[i].nb = 0;
                     timeforce[i] = 0;
                     daliscenecommand[i] = 0;
@@ -3412,7 +3409,7 @@ namespace SelroVik
 
                 capdalivalenable = 0;
 
-                for (i = 0; i < 64; i++)
+                for (i = 0; i < ControllerConfig.CPDALI_BAL_NB; i++)
                 {
                     balstatus[i] = 0xFF00;
                     balstatus2[i] = 0xFF00;
@@ -3553,15 +3550,15 @@ namespace SelroVik
         /// </summary>
         public class MONICond
         {
-            public byte[,] timefiltre = new byte[256, 6];
+            public byte[,] timefiltre = new byte[ControllerConfig.CPCOND_NBMAX, ControllerConfig.CPCOND_BASENB];
 
             public MONICond()
             {
                 int i, j;
 
-                for (i = 0; i < 256; i++)
+                for (i = 0; i < ControllerConfig.CPCOND_NBMAX; i++)
                 {
-                    for (j = 0; j < 6; j++)
+                    for (j = 0; j < ControllerConfig.CPCOND_BASENB; j++)
                     {
                         timefiltre[i, j] = 0;
                     }
