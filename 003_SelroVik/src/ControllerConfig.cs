@@ -1187,8 +1187,8 @@ namespace SelroVik
             data.CPinfodata.capt32.offsetSE = 0;
             // The 16 here is CPNAME_OCCUPANCY's value, standing for the 16 DMX types alongside the
             // 90 DMX groups, which gives 106 entries.
-            data.CPinfodata.capt32.offsetSEN = (ushort)(data.CPinfodata.dmxchannel.offsetSEN + CPDMX_TYPE_NB + CPDMX_GR_NB);
-            data.CPinfodata.capt32.offsetSEC = (ushort)(data.CPinfodata.dmxchannel.offsetSEC + CPDMX_TYPE_NB + CPDMX_GR_NB);
+            data.CPinfodata.capt32.offsetSEN = (ushort)(data.CPinfodata.dmxchannel.offsetSEN + CPNAME_OCCUPANCY + 90);
+            data.CPinfodata.capt32.offsetSEC = (ushort)(data.CPinfodata.dmxchannel.offsetSEC + 16 + 90);
             data.CPinfodata.capt32.offsetUCE = 0;		// pas utilise avec les tests cpuce avant celui du SEC
             data.CPinfodata.dalicapt8.offset = (ushort)(data.CPinfodata.capt32.offset + 1);
             data.CPinfodata.dalicapt8.offsetSE = 0;
@@ -1260,7 +1260,7 @@ namespace SelroVik
             data.CPinfodata.calday.offsetSE = (ushort)(data.CPinfodata.projtype.offsetSE + (16 * data.CPinfodata.projtype.nb));
             if (data.CPinfodata.daligrtp2.nb == 1)
             {
-                data.CPinfodata.calday.offsetSEN = (ushort)(data.CPinfodata.daligrtp2.offsetSEN + CPDALI_GR_NB + CPDALI_TYPE_NB);
+                data.CPinfodata.calday.offsetSEN = (ushort)(data.CPinfodata.daligrtp2.offsetSEN + CPNAME_OCCUPANCY*2);
                 data.CPinfodata.calday.offsetSEC = (ushort)(data.CPinfodata.daligrtp2.offsetSEC + 32);
             }
             else
