@@ -4,11 +4,11 @@
 # console is the front panel of the board stand-in (see README).
 set -e
 cd "$(dirname "$0")"
-dotnet build 003_SelroVik/SelroVik.csproj -v q -nologo
-out=003_SelroVik/bin/Debug/net48
+dotnet build SelroVik/SelroVik.csproj -v q -nologo
+out=SelroVik/bin/Debug/net48
 gcc -shared -fPIC -O2 -o $out/libboard.so stubs/board.c -lpthread
-cp 002_PXA/PXA.dll.config $out/
+cp Plant/PXA.dll.config $out/
 mkdir -p /FlashDisk
-cp -rn 003_SelroVik/FlashDisk/. /FlashDisk/
+cp -rn SelroVik/FlashDisk/. /FlashDisk/
 cd $out
 MONO_IOMAP=all LANG=fr_FR.UTF-8 exec mono SelroVik.exe

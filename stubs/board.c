@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the board's hardware; it is not part of the product.
  *
- * The board layer (002_PXA) reaches the board only through native DLLs. This one shared library
+ * The board layer (Plant) reaches the board only through native DLLs. This one shared library
  * takes their place on a PC (PXA.dll.config maps every imported DLL name to it): the GPIO
  * handshake lines, the I2C bus with the companion microcontroller (2x8 LCD and LEDs printed on the
  * console, the three buttons read from the console, two DALI lines with modeled control gear,

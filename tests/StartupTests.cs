@@ -14,7 +14,7 @@ namespace Tests
         public void ProgramStartsToTheInfoPage()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            string image = Path.Combine(bin, "..", "..", "..", "..", "003_SelroVik", "FlashDisk");
+            string image = Path.Combine(bin, "..", "..", "..", "..", "SelroVik", "FlashDisk");
             foreach (string src in Directory.GetFiles(image, "*", SearchOption.AllDirectories))
             {
                 string dst = "/FlashDisk/" + src.Substring(image.Length + 1);
