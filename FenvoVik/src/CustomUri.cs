@@ -16,7 +16,7 @@ namespace FenvoVik
         public CustomUri(Request request)
         {
             // Host header and URL are joined so GrabHost can split them apart again.
-            DisectUriString((string)request.Headers["host"] + (string)request.Headers["url"]);
+            DissectUriString((string)request.Headers["host"] + (string)request.Headers["url"]);
             requestContent = request.Data;
             // Port is only set when the host carries ":port", so otherwise it falls back to "80".
             if (port == null)
@@ -49,7 +49,7 @@ namespace FenvoVik
             return absolutePath;
         }
 
-        private void DisectUriString(string uriString)
+        private void DissectUriString(string uriString)
         {
             uriString = GrabHost(uriString);
             if (uriString.Length > 0)

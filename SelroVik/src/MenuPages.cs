@@ -1113,7 +1113,7 @@ namespace SelroVik
                         break;
 
                     case 7: // astro out minutes
-                        Plant.Ihm.ihm_strtolcdafflinebytes(ln, j, "  "); ;
+                        Plant.Ihm.ihm_strtolcdafflinebytes(ln, j, "  ");
                         j += 2;
                         break;
 

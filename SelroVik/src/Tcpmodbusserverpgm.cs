@@ -102,7 +102,7 @@ public static class Tcpmodbusserverpgm
         data0[1] = Tcpmodbusserver.recframe.data[0];
         data0[0] = Tcpmodbusserver.recframe.data[1];
         i = BitConverter.ToUInt16(data0, 0);
-        Tcpmodbusserver.sendframe.data[0] = Tcpmodbusserver.recframe.data[0]; ;
+        Tcpmodbusserver.sendframe.data[0] = Tcpmodbusserver.recframe.data[0];
         Tcpmodbusserver.sendframe.data[1] = Tcpmodbusserver.recframe.data[1];
         if (Program.MODULO_DALI2)
         {

@@ -56,7 +56,7 @@ namespace SelroVik
                     if (tmp.Attribute("NAME") != null)
                         cp.data_sen.dali_gr[i - 1].getNameFromstr(tmp.Attribute("NAME").Value);
                     if (tmp.Attribute("TYPE") != null)
-                        cp.data.CPdaligrtp.gr[i - 1].type = byte.Parse(tmp.Attribute("TYPE").Value); ;
+                        cp.data.CPdaligrtp.gr[i - 1].type = byte.Parse(tmp.Attribute("TYPE").Value);
                     if (tmp.Attribute("NOK") != null)
                         cp.data.CPdaligrtp.gr[i - 1].defaultvalue = byte.Parse(tmp.Attribute("NOK").Value);
                     if (tmp.Attribute("AFFECT") != null)
@@ -106,19 +106,19 @@ namespace SelroVik
                     if (tmp.Attribute("NAME") != null)
                         cp.data_sen.dalicapt[i].getNameFromstr(tmp.Attribute("NAME").Value);
                     if (tmp.Attribute("ADR") != null)
-                        cp.data.CPdalicaptarray.cpdalicapt[i].adr = byte.Parse(tmp.Attribute("ADR").Value); ;
+                        cp.data.CPdalicaptarray.cpdalicapt[i].adr = byte.Parse(tmp.Attribute("ADR").Value);
                     if (tmp.Attribute("TYPE") != null)
                         cp.data.CPdalicaptarray.cpdalicapt[i].type = UInt16.Parse(tmp.Attribute("TYPE").Value);
                     if (tmp.Attribute("PARAM_0") != null)
-                        cp.data.CPdalicaptarray.cpdalicapt[i].param[0] = byte.Parse(tmp.Attribute("PARAM_0").Value); ;
+                        cp.data.CPdalicaptarray.cpdalicapt[i].param[0] = byte.Parse(tmp.Attribute("PARAM_0").Value);
 
                     if (tmp.Attribute("PARAM_1") != null)
-                        cp.data.CPdalicaptarray.cpdalicapt[i].param[1] = byte.Parse(tmp.Attribute("PARAM_1").Value); ;
+                        cp.data.CPdalicaptarray.cpdalicapt[i].param[1] = byte.Parse(tmp.Attribute("PARAM_1").Value);
 
                     if (tmp.Attribute("PARAM_2") != null)
-                        cp.data.CPdalicaptarray.cpdalicapt[i].param[2] = byte.Parse(tmp.Attribute("PARAM_2").Value); ;
+                        cp.data.CPdalicaptarray.cpdalicapt[i].param[2] = byte.Parse(tmp.Attribute("PARAM_2").Value);
                     if (tmp.Attribute("PARAM_3") != null)
-                        cp.data.CPdalicaptarray.cpdalicapt[i].param[3] = byte.Parse(tmp.Attribute("PARAM_3").Value); ;
+                        cp.data.CPdalicaptarray.cpdalicapt[i].param[3] = byte.Parse(tmp.Attribute("PARAM_3").Value);
                 }
             }
             // The OUT2 branch is optional, but its ADRS element is the only one tested. When ADRS
@@ -149,7 +149,7 @@ namespace SelroVik
                         if (tmp.Attribute("NAME") != null)
                             cp.data_sen.dali_gr2[i].getNameFromstr(tmp.Attribute("NAME").Value);
                         if (tmp.Attribute("TYPE") != null)
-                            cp.data.CPdaligrtp2.gr[i].type = byte.Parse(tmp.Attribute("TYPE").Value); ;
+                            cp.data.CPdaligrtp2.gr[i].type = byte.Parse(tmp.Attribute("TYPE").Value);
                         if (tmp.Attribute("NOK") != null)
                             cp.data.CPdaligrtp2.gr[i].defaultvalue = byte.Parse(tmp.Attribute("NOK").Value);
                         if (tmp.Attribute("AFFECT") != null)
