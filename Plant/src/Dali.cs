@@ -467,7 +467,7 @@ namespace Plant
             
             // The special command codes 0xA0 to 0xFD are rejected here; short, group and broadcast
             // addresses are asked.
-            if (daliadrcode >= 0xA0 && daliadrcode <= 0xFD) return 8*DALI_CMDBUFFERSIZE;
+            if (daliadrcode >= 0xA0 && daliadrcode <= 0xFD) return 0x100;
 
             // b[0] holds the query code and b[1] the address code with its lowest bit forced to 1.
             // Both queries go in one 2-command frame.
@@ -490,7 +490,7 @@ namespace Plant
                     daliout1_reinitflagpxa();
                 else
                     daliout2_reinitflagpxa();
-                return 16* DALI_CMDBUFFERSIZE;
+                return 0x200;
             }//Send error
 
             ushort i = 0;
@@ -512,13 +512,13 @@ namespace Plant
                     daliout1_reinitflagpxa();
                 else
                     daliout2_reinitflagpxa();
-                return 24 * DALI_CMDBUFFERSIZE;
+                return 0x300;
             }//didn't receive answer.
 
         
             // A valid answer word has 0xFF in its high byte and the group bits in its low byte.
             if ((dalirec[0]&0xFF00) != 0xFF00 || (dalirec[1] & 0xFF00) != 0xFF00)
-                return 32 * DALI_CMDBUFFERSIZE;//Bad answer
+                return 0x400;//Bad answer
 
             j = 0;
             byte adr = 0;

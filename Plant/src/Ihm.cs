@@ -927,7 +927,7 @@ namespace Plant
                     {
                         ihmpgm_level = 2;
                         Ihm.ihm_affactualize(10, false, false);
-                        Thread.Sleep(m_keybpressedtimer100mslength);
+                        Thread.Sleep(30);
                         Ihm.ihm_affactualize(10, true, true);
                         Thread.Sleep(50);
                         Ihm.ihm_affactualize(10, false, false);
@@ -960,7 +960,7 @@ namespace Plant
                         catch (Exception e) { Console.WriteLine(e.ToString()); }
 
                         Ihm.ihm_affactualize(10, false, false);
-                        Thread.Sleep(m_keybpressedtimer100mslength);
+                        Thread.Sleep(30);
                         Ihm.ihm_affactualize(10, true, true);
                         Thread.Sleep(50);
                         Ihm.ihm_affactualize(10, false, false);
@@ -989,7 +989,7 @@ namespace Plant
                     {
                         ihmpgm_level = 4;
                         Ihm.ihm_affactualize(16, false, false);
-                        Thread.Sleep(m_keybpressedtimer100mslength);
+                        Thread.Sleep(30);
                         Ihm.ihm_affactualize(16, true, true);
                         Thread.Sleep(50);
                         Ihm.ihm_affactualize(16, false, false);
@@ -1018,7 +1018,7 @@ namespace Plant
                         catch (Exception e) { Console.WriteLine(e.ToString()); }
 
                         Ihm.ihm_affactualize(16, false, false);
-                        Thread.Sleep(m_keybpressedtimer100mslength);
+                        Thread.Sleep(30);
                         Ihm.ihm_affactualize(16, true, true);
                         Thread.Sleep(50);
                         Ihm.ihm_affactualize(16, false, false);
@@ -1084,7 +1084,7 @@ namespace Plant
                         catch (Exception e) { Console.WriteLine(e.ToString()); }
                         UpdateLib.UDLSaveRegistry();//save registry;
                         Ihm.ihm_affactualize(14, false, false);
-                        Thread.Sleep(m_keybpressedtimer100mslength);
+                        Thread.Sleep(30);
                         Ihm.ihm_affactualize(14, true, true);
                         Thread.Sleep(50);
                         Ihm.ihm_affactualize(14, false, false);
@@ -1105,7 +1105,7 @@ namespace Plant
         public static void ihmpgm_BPrecledtoggle(byte blink)
         {
             Ihm.ihm_affactualize(blink, false, false); 
-            Thread.Sleep(m_keybpressedtimer100mslength); 
+            Thread.Sleep(30); 
             Ihm.ihm_affactualize(blink, true, true); 
             Thread.Sleep(50); 
             Ihm.ihm_affactualize(blink, false, false);
@@ -1178,8 +1178,8 @@ namespace Plant
         private static byte dali_valuebroadcast = 0;
         private static byte[] bufferlglcd = new byte[9];
         private static bool renew = false;
-        private static ushort[] dalidatasend = new ushort[32];
-        private static ushort[] dalidatarec = new ushort[32];
+        private static ushort[] dalidatasend = new ushort[Dali.DALI_CMDBUFFERSIZE];
+        private static ushort[] dalidatarec = new ushort[Dali.DALI_CMDBUFFERSIZE];
 
         /// <summary>
         /// DALI install entry. Step 1 leads to adding devices and step 2 to automatic addressing,
@@ -1238,7 +1238,7 @@ namespace Plant
                             ihmpgm_handler = ihmpgm_dalinstallauto;
                             ihmpgm_level = 0;
                             Ihm.ihm_affactualize(10, false, false);
-                            Thread.Sleep(m_keybpressedtimer100mslength);
+                            Thread.Sleep(30);
                             Ihm.ihm_affactualize(10, true, true);
                             Thread.Sleep(50);
                             Ihm.ihm_affactualize(10, false, false);
@@ -1893,7 +1893,7 @@ public static void ihmpgm_dalitest()
                     {
                         ihmpgm_level++; 
                         Ihm.ihm_affactualize(0, false, false);  
-                        Thread.Sleep(m_keybpressedtimer100mslength);
+                        Thread.Sleep(30);
                         Ihm.ihm_affactualize(16, true, true); 
                         Thread.Sleep(50); 
                         Ihm.ihm_affactualize(16, false, false);
@@ -1960,7 +1960,7 @@ private static byte ihmpgm_dalicaptidentify(byte adr, ref byte[] buffer)
 {
     //envoyer dtr1 
      dalidatasend[0] = 0xC300;
-     dalidatasend[1] = 0xA310;
+     dalidatasend[1] = (ushort)(0xA300 | DALICAPT_OFFSETMEM0_IDENTIFYAELSYSCAPT);
      ihmpgm_dalisendnoanswerdelegate(dalidatasend, 2);
     Thread.Sleep(100);
     for (int i = 0; i < 10; i++)
@@ -1997,7 +1997,7 @@ private static byte ihmpgm_dalicaptidentify(byte adr, ref byte[] buffer)
 
     }//end 10 loop
       dalidatasend[0] = 0xC300;
-        dalidatasend[1] = 0xA31A;
+        dalidatasend[1] = (ushort)(0xA300 | DALICAPT_OFFSETMEM0_IDENTIFYSRT);
        ihmpgm_dalisendnoanswerdelegate(dalidatasend, 2);
       Thread.Sleep(100);
     for (int i = 0; i < 5; i++)
@@ -2069,7 +2069,7 @@ private static byte ihmpgm_dalicaptversion(byte adr, ref byte version, ref byte[
     buffer[3] = 0;
     //envoyer dtr1 
      dalidatasend[0] = 0xC300;
-     dalidatasend[1] = 0xA320;
+     dalidatasend[1] = (ushort)(0xA300 | DALICAPT_OFFSETMEM0_CAPTVERSION);
    
     //envoyer adrr avec cmd DALI_CMDACCESSRAMPOLLCONFSTATUSANDRETURNMEMLOC
     byte2Array[1] =   (byte)(adr + adr + 1);

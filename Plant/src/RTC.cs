@@ -71,8 +71,7 @@ namespace Plant
 
 			// Reads 7 registers starting at offset 1. The fields are packed BCD, so m_data[3] (the
 			// weekday) is skipped. A reply shorter than 7 bytes keeps the old date.
-			int myreturn = I2C.RTCrec(1, m_data, 7);
-			if (myreturn != 7)
+			if (I2C.RTCrec(1, m_data, 7) != 7)
 			{
 				return false;
 			}
