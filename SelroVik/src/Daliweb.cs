@@ -331,7 +331,7 @@ namespace SelroVik
             identifystring[7] = 0x50;
             identifystring[8] = 0x54;
             dalidatasend[0] = 0xc300;
-            dalidatasend[1] = 0xa310;
+            dalidatasend[1] = (ushort)(0xA300 | Ihm.DALICAPT_OFFSETMEM0_IDENTIFYAELSYSCAPT);
             // Ten identical query frames follow the two setup frames, giving one reply per
             // identity byte, 12 frames in all.
             for (int i = 0; i < 10; i++)
@@ -373,7 +373,7 @@ namespace SelroVik
                 }
             }
             dalidatasend[0] = 0xc300;
-            dalidatasend[1] = 0xa31a;
+            dalidatasend[1] = (ushort)(0xA300 | Ihm.DALICAPT_OFFSETMEM0_IDENTIFYSRT);
             // The second read fetches five characters, each checked by IsvalidIdchar; buffer must
             // hold at least 6 bytes because a terminating 0 is written at index 5.
             for (int k = 0; k < 5; k++)
@@ -467,7 +467,7 @@ namespace SelroVik
             buffer[2] = 45;
             buffer[3] = 0;
             dalidatasend[0] = 0xc300;
-            dalidatasend[1] = 0xa320;
+            dalidatasend[1] = (ushort)(0xA300 | Ihm.DALICAPT_OFFSETMEM0_CAPTVERSION);
             byte2Array[1] = (byte) ((adr + adr) + 1);
             byte2Array[0] = Dali.DALI_READ_MEMORYLOCATION;
             dalidatasend[2] = BitConverter.ToUInt16(byte2Array, 0);

@@ -22,7 +22,7 @@ namespace SelroVik
 		static public byte cal_stepmax(ref ControllerConfig.CPCALDAY_SE day)			
 			{
 			int min = 0;
-			byte hm=0, h=(byte)min, mm=(byte)min;
+			byte hm=0, h=0, mm=0;
 			byte i;
 			
 			for(i=0;i<ControllerConfig.CPCAL_DAYSTEPNB;i++)

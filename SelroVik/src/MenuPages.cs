@@ -675,7 +675,7 @@ namespace SelroVik
         }
 
 
-        private static int[] ihmpgm_dmxtestchannelsvalues=new int[217];
+        private static int[] ihmpgm_dmxtestchannelsvalues=new int[Dmx.DMX_CHANNELSNB + 1];
 		private static int   ihmpgm_dmxtest_channelix=0;
 		private static bool  ihmpgm_dmxtest_renew=false;
 
@@ -2333,7 +2333,7 @@ namespace SelroVik
 			      		break;
 			      		
 			    case 1: // renew des values ?
-				  	if (ihmpgm_dmxtest_channelix <= 216)
+				  	if (ihmpgm_dmxtest_channelix <= Dmx.DMX_CHANNELSNB)
 			   		{				   
 						if (ihmpgm_dmxtest_channelix == 0)
 			       		{
@@ -2382,7 +2382,7 @@ namespace SelroVik
 							ihmpgm_dmxtest_channelix += 5;
 						}
 						
-						if (ihmpgm_dmxtest_channelix > 216)
+						if (ihmpgm_dmxtest_channelix > Dmx.DMX_CHANNELSNB)
 		       			{
 			        		ihmpgm_dmxtest_channelix = 0;
 					    }
@@ -2395,7 +2395,7 @@ namespace SelroVik
 						ihmpgm_dmxtest_channelix += 1;
 						
 						
-						if (ihmpgm_dmxtest_channelix > 216)
+						if (ihmpgm_dmxtest_channelix > Dmx.DMX_CHANNELSNB)
 		       			{
 			        		ihmpgm_dmxtest_channelix = 0;
 					    }
@@ -2419,9 +2419,9 @@ namespace SelroVik
 						}
 						
 						// Going down past channel 0 wraps to the top channel, 216.
-						if ((ihmpgm_dmxtest_channelix < 0)||(ihmpgm_dmxtest_channelix >= 216))
+						if ((ihmpgm_dmxtest_channelix < 0)||(ihmpgm_dmxtest_channelix >= Dmx.DMX_CHANNELSNB))
 		       			{
-			        		ihmpgm_dmxtest_channelix = 216;
+			        		ihmpgm_dmxtest_channelix = Dmx.DMX_CHANNELSNB;
 					    }
 
 					    Thread.Sleep(200); // anti-rebond
@@ -2435,7 +2435,7 @@ namespace SelroVik
 						}
 						else
 						{
-				    		ihmpgm_dmxtest_channelix = 216;
+				    		ihmpgm_dmxtest_channelix = Dmx.DMX_CHANNELSNB;
 						}
 						ihmpgm_dmxtest_renew = true;
 				  	}
@@ -2455,7 +2455,7 @@ namespace SelroVik
 					   	break;
 				   	}
 			  
-			   		if (ihmpgm_dmxtest_channelix <= 216)
+			   		if (ihmpgm_dmxtest_channelix <= Dmx.DMX_CHANNELSNB)
 			   		{
 						if (ihmpgm_dmxtest_channelix == 0)
 						{

@@ -54,27 +54,27 @@ namespace SelroVik
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
-                if ((adr != 0) && (adr <= 64))
+                if ((adr != 0) && (adr <= ControllerConfig.CPDALI_BAL_NB))
                 {
                     adr--;
                     ctf++;
                     //Init send
                     MONITORshare.byte2array[1] = (byte)(adr + adr + 1);
                     //commands for single address
-                    MONITORshare.byte2array[0] = 0xA0;  // query level for detectors
+                    MONITORshare.byte2array[0] = Plant.Dali.DALI_QUERY_ACTUALLEVEL;  // query level for detectors
 
 
                     MONITORshare.dalidatasend[ctf-1] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
                 }
             }
-            byte p1 = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, (byte)ctf);
+            byte dans = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, (byte)ctf);
             // Replies are cleared before receiving, so a slot left unfilled can never look like a
             // valid answer.
             for (i = 0; i < ctf; i++)
             {
                 MONITORshare.dalidatarec[i] = 0x0000;
             }
-            if (p1 == 0)
+            if (dans == 0)
             {
                 Plant.Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(10);
@@ -84,15 +84,15 @@ namespace SelroVik
             ushort pas = 0;
             do
             {
-                p1 = Plant.Dali.daliout1recframe(ref MONITORshare.dalidatarec);
-                if (p1 != ctf)
+                dans = Plant.Dali.daliout1recframe(ref MONITORshare.dalidatarec);
+                if (dans != ctf)
                 {
                     Thread.Sleep(5);
                 }
                 pas++;
             }
-            while ((p1 != ctf) && (pas < 20+ctf*6));
-            if (p1 != ctf)
+            while ((dans != ctf) && (pas < 20+ctf*6));
+            if (dans != ctf)
             {
                 Plant.Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(10);
@@ -108,7 +108,7 @@ namespace SelroVik
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
-                if ((adr != 0) && (adr <= 64))
+                if ((adr != 0) && (adr <= ControllerConfig.CPDALI_BAL_NB))
                 {
                     
                     //reply status for single address
@@ -159,7 +159,7 @@ namespace SelroVik
 
 
             MONITORshare.byte2array[1] = (byte)(balstatusnb + balstatusnb + 1);
-            MONITORshare.byte2array[0] = 0x90;  // query status
+            MONITORshare.byte2array[0] = Plant.Dali.DALI_QUERY_STATUS;  // query status
             MONITORshare.dalidatasend[ctf] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
             ctf++;
 
@@ -167,28 +167,28 @@ namespace SelroVik
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
-                if ((adr != 0) && (adr <= 64))
+                if ((adr != 0) && (adr <= ControllerConfig.CPDALI_BAL_NB))
                 {
                     adr--;
                     ctf++;
                     //Init send
                     MONITORshare.byte2array[1] = (byte)(adr + adr + 1);
                     //commands for single address
-                    MONITORshare.byte2array[0] = 0xA0;  // query level for detectors
+                    MONITORshare.byte2array[0] = Plant.Dali.DALI_QUERY_ACTUALLEVEL;  // query level for detectors
 
 
                     MONITORshare.dalidatasend[ctf - 1] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
                 }
             }
 
-            byte p1 = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, (byte)ctf);
+            byte dans = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, (byte)ctf);
             nbtorec = (byte)ctf;
 
             for (i = 0; i < ctf; i++)
             {
                 MONITORshare.dalidatarec[i] = 0x0000;
             }
-            if (p1 == 0)
+            if (dans == 0)
             {
                 Plant.Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(5);
@@ -197,15 +197,15 @@ namespace SelroVik
             int pas = 0;
             do
             {
-                p1 = Plant.Dali.daliout1recframe(ref MONITORshare.dalidatarec);
-                if (p1 != ctf)
+                dans = Plant.Dali.daliout1recframe(ref MONITORshare.dalidatarec);
+                if (dans != ctf)
                 {
                     Thread.Sleep(5);
                 }
                 pas++;
             }
-            while ((p1 != ctf) && (pas < 30 + ctf * 6));
-            if (p1 != ctf)
+            while ((dans != ctf) && (pas < 30 + ctf * 6));
+            if (dans != ctf)
             {
                 Plant.Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(5);
@@ -249,7 +249,7 @@ namespace SelroVik
             {
                 byte adr;
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
-                if ((adr != 0) && (adr <= 64))
+                if ((adr != 0) && (adr <= ControllerConfig.CPDALI_BAL_NB))
                 {
                     
                     //reply status for single address
@@ -276,14 +276,14 @@ namespace SelroVik
             
 
             MONITORshare.byte2array[1] = (byte)(balstatusnb + balstatusnb + 1);
-            MONITORshare.byte2array[0] = 0x90;  // query status
+            MONITORshare.byte2array[0] = Plant.Dali.DALI_QUERY_STATUS;  // query status
             MONITORshare.dalidatasend[0] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
 
             
-            byte p1 = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, 1);
+            byte dans = Plant.Dali.daliout1sendframe_withanswer(MONITORshare.dalidatasend, 1);
             
             MONITORshare.dalidatarec[0] = 0x0000;
-            if (p1 == 0)
+            if (dans == 0)
             {
                 Plant.Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(5);
@@ -292,15 +292,15 @@ namespace SelroVik
             int pas = 0;
             do
             {
-                p1 = Plant.Dali.daliout1recframe(ref MONITORshare.dalidatarec);
-                if (p1 != 1)
+                dans = Plant.Dali.daliout1recframe(ref MONITORshare.dalidatarec);
+                if (dans != 1)
                 {
                     Thread.Sleep(5);
                 }
                 pas++;
             }
-            while ((p1 != 1) && (pas <  40));
-            if (p1 != 1)
+            while ((dans != 1) && (pas <  40));
+            if (dans != 1)
             {
                 Plant.Dali.daliout1_reinitflagpxa();
                 Thread.Sleep(5);
@@ -342,13 +342,13 @@ namespace SelroVik
         {
            
             MONITORshare.byte2array[1] = (byte)(balstatusnb + balstatusnb + 1);
-            MONITORshare.byte2array[0] = 0x90;  // query status
+            MONITORshare.byte2array[0] = Plant.Dali.DALI_QUERY_STATUS;  // query status
             MONITORshare.dalidatasend[0] = BitConverter.ToUInt16(MONITORshare.byte2array, 0);
 
-            byte p1 = Plant.Dali.daliout2sendframe_withanswer(MONITORshare.dalidatasend, 1);
+            byte dans = Plant.Dali.daliout2sendframe_withanswer(MONITORshare.dalidatasend, 1);
 
             MONITORshare.dalidatarec[0] = 0x0000;
-            if (p1 == 0)
+            if (dans == 0)
             {
                 Plant.Dali.daliout2_reinitflagpxa();
                 Thread.Sleep(5);
@@ -357,15 +357,15 @@ namespace SelroVik
             int pas = 0;
             do
             {
-                p1 = Plant.Dali.daliout2recframe(ref MONITORshare.dalidatarec);
-                if (p1 != 1)
+                dans = Plant.Dali.daliout2recframe(ref MONITORshare.dalidatarec);
+                if (dans != 1)
                 {
                     Thread.Sleep(5);
                 }
                 pas++;
             }
-            while ((p1 != 1) && (pas <  40));
-            if (p1 != 1)
+            while ((dans != 1) && (pas <  40));
+            if (dans != 1)
             {
                 Plant.Dali.daliout2_reinitflagpxa();
                 Thread.Sleep(5);
@@ -960,7 +960,7 @@ namespace SelroVik
                                     // The low 12 bits are the wait in ticks. A 0 wait continues at
                                     // once. Otherwise the remaining count is the value minus 1,
                                     // because this tick counts as the first.
-                                    if ((cmd & 4095) == 0)
+                                    if ((cmd & ControllerConfig.CP_SCNCMD_TIMEMASK) == 0)
                                     {
                                         for (j = i; j < ControllerConfig.CP_MAXPROJNB; j++)
                                         {
@@ -977,7 +977,7 @@ namespace SelroVik
                                         {
                                             if (MONITORshare.majcmd_handled[j] == (i + 1))
                                             {
-                                                MONIdata.scndata[j].nexttime = (ushort)((cmd & 4095) - 1);
+                                                MONIdata.scndata[j].nexttime = (ushort)((cmd & ControllerConfig.CP_SCNCMD_TIMEMASK) - 1);
                                             }
                                         }
                                         cont = 0;
@@ -1129,7 +1129,7 @@ namespace SelroVik
                                             tempbyte = (byte)(rnd.Next(0, k));
                                             while (tempbyte >= k)
                                             {
-                                                tempbyte -= (byte)k;
+                                                tempbyte -= k;
                                             }
 
                                             tempRUN.nb = (byte)(Program.Config.data.CPamblist[(byte)(cmd - 1)].amb[tempbyte] - 1);
@@ -1872,7 +1872,7 @@ namespace SelroVik
         public static void moni_calminhandle(ref ControllerConfig.CPRUN run)
         {
             byte tempb;
-            byte halterstep = MONIdata.daynbrunning;
+            byte olddaynbrunning = MONIdata.daynbrunning;
             ControllerConfig.CPRUN rtemp;
 
 
@@ -1964,7 +1964,7 @@ namespace SelroVik
 
             // The day's step list is reloaded and the step pointer reset when the active calendar
             // changes, and at 00:00, so each day's steps run again.
-            if((MONIdata.daynbrunning != halterstep)
+            if((MONIdata.daynbrunning != olddaynbrunning)
                 || ((Station.datesys.Hour == 0) && (Station.datesys.Minute == 0)))
             {
                 ControllerConfig.CPCALDAY_SE.copy(ref Program.Config.data_se.calday[(MONIdata.daynbrunning-1)],ref MONIdata.dayrunning);
@@ -3189,7 +3189,7 @@ namespace SelroVik
         /// </summary>
         public static void moni_calcgrvalues()
         {
-            byte j, temp8, temp8test;
+            byte j, temp8, grtypenb;
             byte i;
 
 
@@ -3206,7 +3206,7 @@ namespace SelroVik
                         temp8 -= 4;
 
 
-                        temp8test = Program.Config.data.CPdaligrtp.gr[j].type;
+                        grtypenb = Program.Config.data.CPdaligrtp.gr[j].type;
                         // Defaults are used when the group has no type (type 0): range 1..254 and
                         // a straight calibration of 10, 20 .. 90. grtype is shared, so it is reset
                         // for every group. Otherwise a previous group's table would leak into this
@@ -3217,18 +3217,18 @@ namespace SelroVik
                         {
                             MONIdata.grtype.calibration[i] = (byte)(10 + (10 * i));
                         }
-                        if (temp8test != 0)
+                        if (grtypenb != 0)
                         {
-                            MONIdata.grtype.valmin = Program.Config.data.CPdaligrtp.type[(temp8test - 1)].valmin;
-                            MONIdata.grtype.valmax = Program.Config.data.CPdaligrtp.type[(temp8test - 1)].valmax;
-                            MONIdata.grtype.format = Program.Config.data.CPdaligrtp.type[(temp8test - 1)].format;
+                            MONIdata.grtype.valmin = Program.Config.data.CPdaligrtp.type[(grtypenb - 1)].valmin;
+                            MONIdata.grtype.valmax = Program.Config.data.CPdaligrtp.type[(grtypenb - 1)].valmax;
+                            MONIdata.grtype.format = Program.Config.data.CPdaligrtp.type[(grtypenb - 1)].format;
                             // Only format 1 carries its own calibration table. Other formats keep
                             // the straight default table but still use the type's min and max.
                             if (MONIdata.grtype.format == 1)
                             {
                                 for (i = 0; i < 9; i++)
                                 {
-                                    MONIdata.grtype.calibration[i] = Program.Config.data.CPdaligrtp.type[(temp8test - 1)].calibration[i];
+                                    MONIdata.grtype.calibration[i] = Program.Config.data.CPdaligrtp.type[(grtypenb - 1)].calibration[i];
                                 }
                             }
                         }
@@ -3254,23 +3254,23 @@ namespace SelroVik
                     {
                         temp8 -= 4;
 
-                        temp8test = Program.Config.data.CPdmxgrtp.gr[j - 16].type;
+                        grtypenb = Program.Config.data.CPdmxgrtp.gr[j - 16].type;
                         MONIdata.grtype.valmax = 254;
                         MONIdata.grtype.valmin = 1;
                         for (i = 0; i < 9; i++)
                         {
                             MONIdata.grtype.calibration[i] = (byte)(10 + (10 * i));
                         }
-                        if (temp8test != 0)
+                        if (grtypenb != 0)
                         {
-                            MONIdata.grtype.valmin = Program.Config.data.CPdmxgrtp.type[(temp8test - 1)].valmin;
-                            MONIdata.grtype.valmax = Program.Config.data.CPdmxgrtp.type[(temp8test - 1)].valmax;
-                            MONIdata.grtype.format = Program.Config.data.CPdmxgrtp.type[(temp8test - 1)].format;
+                            MONIdata.grtype.valmin = Program.Config.data.CPdmxgrtp.type[(grtypenb - 1)].valmin;
+                            MONIdata.grtype.valmax = Program.Config.data.CPdmxgrtp.type[(grtypenb - 1)].valmax;
+                            MONIdata.grtype.format = Program.Config.data.CPdmxgrtp.type[(grtypenb - 1)].format;
                             if (MONIdata.grtype.format == 1)
                             {
                                 for (i = 0; i < 9; i++)
                                 {
-                                    MONIdata.grtype.calibration[i] = Program.Config.data.CPdmxgrtp.type[(temp8test - 1)].calibration[i];
+                                    MONIdata.grtype.calibration[i] = Program.Config.data.CPdmxgrtp.type[(grtypenb - 1)].calibration[i];
                                 }
                             }
                         }
@@ -3294,23 +3294,23 @@ namespace SelroVik
                         temp8 -= 4;
 
 
-                        temp8test = Program.Config.data.CPdaligrtp2.gr[j - 16 - 90].type;
+                        grtypenb = Program.Config.data.CPdaligrtp2.gr[j - 16 - 90].type;
                         MONIdata.grtype.valmax = 254;
                         MONIdata.grtype.valmin = 1;
                         for (i = 0; i < 9; i++)
                         {
                             MONIdata.grtype.calibration[i] = (byte)(10 + (10 * i));
                         }
-                        if (temp8test != 0)
+                        if (grtypenb != 0)
                         {
-                            MONIdata.grtype.valmin = Program.Config.data.CPdaligrtp2.type[(temp8test - 1)].valmin;
-                            MONIdata.grtype.valmax = Program.Config.data.CPdaligrtp2.type[(temp8test - 1)].valmax;
-                            MONIdata.grtype.format = Program.Config.data.CPdaligrtp2.type[(temp8test - 1)].format;
+                            MONIdata.grtype.valmin = Program.Config.data.CPdaligrtp2.type[(grtypenb - 1)].valmin;
+                            MONIdata.grtype.valmax = Program.Config.data.CPdaligrtp2.type[(grtypenb - 1)].valmax;
+                            MONIdata.grtype.format = Program.Config.data.CPdaligrtp2.type[(grtypenb - 1)].format;
                             if (MONIdata.grtype.format == 1)
                             {
                                 for (i = 0; i < 9; i++)
                                 {
-                                    MONIdata.grtype.calibration[i] = Program.Config.data.CPdaligrtp2.type[(temp8test - 1)].calibration[i];
+                                    MONIdata.grtype.calibration[i] = Program.Config.data.CPdaligrtp2.type[(grtypenb - 1)].calibration[i];
                                 }
                             }
                         }
@@ -3437,19 +3437,19 @@ namespace SelroVik
         {
             public static ControllerConfig.CPCHGTHIVETEDATE hivetedata;
 
-            public static UInt16[] dalidatasend = new UInt16[32];
-            public static UInt16[] dalidatarec = new UInt16[32];
+            public static UInt16[] dalidatasend = new UInt16[Plant.Dali.DALI_CMDBUFFERSIZE];
+            public static UInt16[] dalidatarec = new UInt16[Plant.Dali.DALI_CMDBUFFERSIZE];
             public static byte[] byte2array = new byte[2];
 
-            public static byte[] detectvalue = new byte[32];
-            public static byte[] detectvaluevalid = new byte[32];
+            public static byte[] detectvalue = new byte[ControllerConfig.CPCAPT_NB];
+            public static byte[] detectvaluevalid = new byte[ControllerConfig.CPCAPT_NB];
 
-            public static ControllerConfig.CPRUN[] rundatatemp = new ControllerConfig.CPRUN[32];
+            public static ControllerConfig.CPRUN[] rundatatemp = new ControllerConfig.CPRUN[ControllerConfig.CP_MAXPROJNB];
             /// <summary>
             /// Per fixture: 0 when not running a sequence, otherwise the group leader's index plus
             /// 1.
             /// </summary>
-            public static byte[] majcmd_handled = new byte[32];
+            public static byte[] majcmd_handled = new byte[ControllerConfig.CP_MAXPROJNB];
         }
 
         public class SequenceProgram

@@ -78,12 +78,12 @@ namespace SelroVik
             /// The first index is the group: DALI1 rows 0..15, then DALI2 rows 16..31 or DMX rows
             /// 16..105. Storage has 106 rows, so DALI2 and DMX share rows 16 onward.
             /// </summary>
-            public ulong[,] counter = new ulong[(16 + 90), SIZE];
+            public ulong[,] counter = new ulong[(ControllerConfig.CPDALI_GR_NB + ControllerConfig.CPDMX_GR_NB), SIZE];
             public System.Text.StringBuilder strbuilder = new System.Text.StringBuilder();
 
             public Counters()
             {
-                for (ushort i = 0; i < (16 + 90); i++)
+                for (ushort i = 0; i < (ControllerConfig.CPDALI_GR_NB + ControllerConfig.CPDMX_GR_NB); i++)
                 {
                     this.timecounter = 0;
                     for (ushort j = 0; j < SIZE; j++)
@@ -94,7 +94,7 @@ namespace SelroVik
             }
             public void RAZ()
             {
-                for (ushort i = 0; i < (16 + 90); i++)
+                for (ushort i = 0; i < (ControllerConfig.CPDALI_GR_NB + ControllerConfig.CPDMX_GR_NB); i++)
                 {
                     this.timecounter = 0;
                     for (ushort j = 0; j < SIZE; j++)
@@ -117,7 +117,7 @@ namespace SelroVik
                 int i;
                 int j = 0;
                 // Without DALI1, the columns start at row 16, where the DMX groups are counted.
-                int rowbase = Program.MODULO_DALI1 ? 0 : 16;
+                int rowbase = Program.MODULO_DALI1 ? 0 : ControllerConfig.CPDALI_GR_NB;
                 int k = 0;
 
 
@@ -142,7 +142,7 @@ namespace SelroVik
                     j = 0;
                     if (Program.MODULO_DALI1 == true)
                     {
-                        for (i = 1; i <= 16; i++)
+                        for (i = 1; i <= ControllerConfig.CPDALI_GR_NB; i++)
                         {
                             this.strbuilder.Append(fielddelimiter);
                             this.strbuilder.Append("Gr");
@@ -151,12 +151,12 @@ namespace SelroVik
                             this.strbuilder.Append(Config.data_sen.dali_gr[i - 1].getNamestr());
                             this.strbuilder.Append(")");
                         }
-                        k += 16;
-                        j += 16;
+                        k += ControllerConfig.CPDALI_GR_NB;
+                        j += ControllerConfig.CPDALI_GR_NB;
                     }
                     if (Program.MODULO_DALI2 == true)
                     {
-                        for (i = 1; i <= 16; i++)
+                        for (i = 1; i <= ControllerConfig.CPDALI_GR_NB; i++)
                         {
                             this.strbuilder.Append(fielddelimiter);
                             this.strbuilder.Append("Gr");
@@ -165,11 +165,11 @@ namespace SelroVik
                             this.strbuilder.Append(Config.data_sen.dali_gr2[i - 1].getNamestr());
                             this.strbuilder.Append(")");
                         }
-                        j += 16;
+                        j += ControllerConfig.CPDALI_GR_NB;
                     }
                     if (Program.MODULO_DMX == true)
                     {
-                        for (i = 1; i <= 90; i++)
+                        for (i = 1; i <= ControllerConfig.CPDMX_GR_NB; i++)
                         {
                             this.strbuilder.Append(fielddelimiter);
                             this.strbuilder.Append("Gr");
@@ -178,7 +178,7 @@ namespace SelroVik
                             this.strbuilder.Append(Config.data_sen.dmx_gr[i - 1].getNamestr());
                             this.strbuilder.Append(")");
                         }
-                        j += 90;
+                        j += ControllerConfig.CPDMX_GR_NB;
                     }
                     this.strbuilder.Append(Environment.NewLine);
 
@@ -253,21 +253,21 @@ namespace SelroVik
                 int i;
                 int j;
                 int k = 0;
-                int rowbase = Program.MODULO_DALI1 ? 0 : 16;    // as in loadtofile
+                int rowbase = Program.MODULO_DALI1 ? 0 : ControllerConfig.CPDALI_GR_NB;    // as in loadtofile
 
                 // k is the number of group columns expected per row, using the same module order
                 // as loadtofile.
                 if (Program.MODULO_DALI1)
                 {
-                    k += 16;
+                    k += ControllerConfig.CPDALI_GR_NB;
                 }
                 if (Program.MODULO_DALI2)
                 {
-                    k += 16;
+                    k += ControllerConfig.CPDALI_GR_NB;
                 }
                 if (Program.MODULO_DMX)
                 {
-                    k += 90;
+                    k += ControllerConfig.CPDMX_GR_NB;
                 }
                 try
                 {
@@ -702,8 +702,7 @@ namespace SelroVik
                         {
                             fileconf.Write(ControllerConfig.Wincpfileheader.wincpversion, 0, 12);
                             fileconf.Write(ControllerConfig.Wincpfileheader.pilotetype, 0, 21);
-                            tabout[0] = ControllerConfig.Wincpfileheader.checksum;
-                            fileconf.WriteByte(tabout[0]);
+                            fileconf.WriteByte(ControllerConfig.Wincpfileheader.checksum);
 
                             fileconf.Write(ControllerConfig.cpflash, 0, 64);
 
@@ -829,7 +828,7 @@ namespace SelroVik
                         runtemp.min = 0;
                         runtemp.h = 0;
 
-                        for (t3 = 0; t3 < 32; t3++)
+                        for (t3 = 0; t3 < ControllerConfig.CP_MAXPROJNB; t3++)
                         {
                             switch (Config.eeprom.monirun[t3].type)
                             {
@@ -879,7 +878,7 @@ namespace SelroVik
 
                 if (Tcpmodbusserver.getnbdatatohandle() > 0)
                 {
-                    templ = (uint)Tcpmodbusserverpgm.rechandle(Tcpmodbusserver.getnbdatatohandle());
+                    Tcpmodbusserverpgm.rechandle(Tcpmodbusserver.getnbdatatohandle());
                     Tcpmodbusserver.resetnbdatatohandle();
                 }
 
@@ -1025,12 +1024,12 @@ namespace SelroVik
 
                 if (secondtick_timer == true)
                 {
-                    for (t3 = 0; t3 < 32; t3++)
+                    for (t3 = 0; t3 < ControllerConfig.CPCAPT_NB; t3++)
                     {
                         Monitor.MONITORshare.detectvaluevalid[t3] = Monitor.moni_getdetectvalue(t3, ref Monitor.MONITORshare.detectvalue[t3]);
                     }
 
-                    for (t3 = 0; t3 < 32; t3++)
+                    for (t3 = 0; t3 < ControllerConfig.CP_MAXPROJNB; t3++)
                     {
                         Monitor.MONITORshare.rundatatemp[t3] = Monitor.MONIdata.rundata[t3];
 
@@ -1054,7 +1053,7 @@ namespace SelroVik
                     else
                     {
                         ControllerConfig.CPRUN rundatatemp;
-                        for (t3 = 0; t3 < 32; t3++)
+                        for (t3 = 0; t3 < ControllerConfig.CP_MAXPROJNB; t3++)
                         {
                             rundatatemp.type = Config.eeprom.monirun[t3].type;
                             rundatatemp.nb = Config.eeprom.monirun[t3].nb;
@@ -1069,7 +1068,7 @@ namespace SelroVik
                     }
 
 
-                    for (t3 = 0; t3 < 32; t3++)
+                    for (t3 = 0; t3 < ControllerConfig.CP_MAXPROJNB; t3++)
                     {
                         if ((Monitor.MONIdata.rundata[t3].type != Monitor.MONITORshare.rundatatemp[t3].type) || (Monitor.MONIdata.rundata[t3].nb != Monitor.MONITORshare.rundatatemp[t3].nb))
                         {
@@ -1086,7 +1085,7 @@ namespace SelroVik
 
 
 
-                    for (t3 = 0; t3 < 32; t3++)
+                    for (t3 = 0; t3 < ControllerConfig.CP_MAXPROJNB; t3++)
                     {
                         Monitor.moni_calcvalues(t3);
                     }
@@ -1278,7 +1277,7 @@ namespace SelroVik
 
             byte[] c = new byte[2];
 
-            byte[] sceneunused = new byte[16];
+            byte[] sceneunused = new byte[ControllerConfig.CPDALI_GR_NB];
 
             
 
@@ -1311,13 +1310,13 @@ namespace SelroVik
 
             // sceneunused marks groups already handled this call, so later sections skip them. 1
             // is a scene, 2 is a fade 0x33, 3 is a fade 0x11, 4 is a plain level.
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_GR_NB; i++)
             {
                 sceneunused[i] = 0;
             }
 
 
-            for (i = 0; i < 32; i++)
+            for (i = 0; i < ControllerConfig.CP_MAXPROJNB; i++)
             {
 
                 if ((Monitor.MONIdata.rundata[i].type != 0)

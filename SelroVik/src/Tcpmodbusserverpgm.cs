@@ -1148,7 +1148,7 @@ public static class Tcpmodbusserverpgm
                 /////////////////
                 // modlodali1  //
                 /////////////////
-                if (i < 16)
+                if (i < ControllerConfig.CPDALI_GR_NB)
                 {
                     if (!Program.MODULO_DALI1 || Program.Config.data.CPdaligrtp.gr[i].projchaffect < 4)
                     {
@@ -1207,14 +1207,14 @@ public static class Tcpmodbusserverpgm
             case 0x600:
                 if (i < 128)
                 {
-                    if (i < 64)
+                    if (i < ControllerConfig.CPDALI_BAL_NB)
                         dataout = Monitor.MONIdata.balstatus[i];
                     else
                     {
                         dataout = 0;
-                        if (i == 64)
+                        if (i == ControllerConfig.CPDALI_BAL_NB)
                         {
-                            for (int k = 0; k < 64; k++)
+                            for (int k = 0; k < ControllerConfig.CPDALI_BAL_NB; k++)
                             {
                                 if (Monitor.MONIdata.balstatus[k] == 0)
                                     dataout += 1;
@@ -1224,14 +1224,14 @@ public static class Tcpmodbusserverpgm
                     break;
                 }
                 i -= 128;
-                if (i < 64)
+                if (i < ControllerConfig.CPDALI_BAL_NB)
                     dataout = Monitor.MONIdata.balstatus2[i];
                 else
                 {
                     dataout = 0;
-                    if (i == 64)
+                    if (i == ControllerConfig.CPDALI_BAL_NB)
                     {
-                        for (int k = 0; k < 64; k++)
+                        for (int k = 0; k < ControllerConfig.CPDALI_BAL_NB; k++)
                         {
                             if (Monitor.MONIdata.balstatus2[k] == 0)
                                 dataout += 1;
@@ -1319,11 +1319,9 @@ public static class Tcpmodbusserverpgm
             // rw runmodemanagement//
             /////////////////////////
             case 0x300:
-                byte type;
-                type = Program.Config.eeprom.ihmrun.type;
                 if (adrwr == 0)
                 {
-                    switch (type)
+                    switch (Program.Config.eeprom.ihmrun.type)
                     {
                         //////////////////////////////////////////////
                         // 0x0201 to 0x0209 : run 1 to 10           ///
@@ -1331,40 +1329,40 @@ public static class Tcpmodbusserverpgm
                         // 0x0401 to 0x0409 : wait 1 to 10          // 
                         // 0x0  : hand or auto   0x01  hand 1 to 10//
                         //////////////////////////////////////////////
-                        case 0:
+                        case ControllerConfig.CPRUN_UNAFF:
                             outdata = 0;
                             return;
                         /////////////////////////////////////////////
                         // 0x0100 : hand or auto error             //
                         /////////////////////////////////////////////
-                        case 4:
+                        case ControllerConfig.CPRUN_CALYEAR:
                             outdata = 0x0100;
                             return;
-                        case 8:
+                        case ControllerConfig.CPRUN_CALMONTH:
                             outdata = (ushort)(0x0200 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 12:
+                        case ControllerConfig.CPRUN_CALWEEK:
                             outdata = (ushort)(0x0300 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 16:
+                        case ControllerConfig.CPRUN_CALDAY:
                             outdata = (ushort)(0x0400 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 20:
+                        case ControllerConfig.CPRUN_AMB:
                             outdata = (ushort)(0x0500 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 24:
+                        case ControllerConfig.CPRUN_AMBLIST:
                             outdata = (ushort)(0x0600 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 28:
+                        case ControllerConfig.CPRUN_SCNDYN:
                             outdata = (ushort)(0x0700 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 32:
+                        case ControllerConfig.CPRUN_COND:
                             outdata = (ushort)(0x0800 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 36:
+                        case ControllerConfig.CPRUN_CONDLIST:
                             outdata = (ushort)(0x0900 + Program.Config.eeprom.ihmrun.nb);
                             return;
-                        case 40:
+                        case ControllerConfig.CPRUN_AMBCW:
                             outdata = (ushort)(0x0A00 + Program.Config.eeprom.ihmrun.nb);
                             return;
                     }
@@ -1570,27 +1568,27 @@ public static class Tcpmodbusserverpgm
                         /////////////////////////////////
                         // hand run 0x0... 0x0E
                         /////////////////////////////////
-                        case 0x0200: run.type = 8; break;
-                        case 0x0300: run.type = 12; break;
-                        case 0x0400: run.type = 16; break;
-                        case 0x0500: run.type = 20; break;
-                        case 0x0600: run.type = 24; break;
-                        case 0x0700: run.type = 28; break;
-                        case 0x0800: run.type = 32; break;
-                        case 0x0900: run.type = 36; break;
-                        case 0x0A00: run.type = 40; break;
+                        case 0x0200: run.type = ControllerConfig.CPRUN_CALMONTH; break;
+                        case 0x0300: run.type = ControllerConfig.CPRUN_CALWEEK; break;
+                        case 0x0400: run.type = ControllerConfig.CPRUN_CALDAY; break;
+                        case 0x0500: run.type = ControllerConfig.CPRUN_AMB; break;
+                        case 0x0600: run.type = ControllerConfig.CPRUN_AMBLIST; break;
+                        case 0x0700: run.type = ControllerConfig.CPRUN_SCNDYN; break;
+                        case 0x0800: run.type = ControllerConfig.CPRUN_COND; break;
+                        case 0x0900: run.type = ControllerConfig.CPRUN_CONDLIST; break;
+                        case 0x0A00: run.type = ControllerConfig.CPRUN_AMBCW; break;
                         /////////////////////////////
                         // 0x0000 : auto   or hand //
                         ////////////////////////////
-                        case 0x0: run.type = 0; run.nb = 0; break;
+                        case 0x0: run.type = ControllerConfig.CPRUN_UNAFF; run.nb = 0; break;
                         /////////////////////////////
                         // 0x0100 : auto   or hand error //
                         ////////////////////////////
-                        case 0x100: run.type = 4; break;
+                        case 0x100: run.type = ControllerConfig.CPRUN_CALYEAR; break;
                         /////////////////////////////
                         // 0xE     : wrong       //
                         ////////////////////////////
-                        default: run.type = 0; run.nb = 0; break;
+                        default: run.type = ControllerConfig.CPRUN_UNAFF; run.nb = 0; break;
                     }
 
 
