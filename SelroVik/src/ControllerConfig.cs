@@ -1882,18 +1882,18 @@ namespace SelroVik
         private static string version = "V01.00a0";
 
         public static readonly uint[] CP_mask32bitsOn = {                1,                2,               4,
-                (uint)        8,               16,              32,               64,              128,
-                (uint)      256,              512,            1024,             2048,             4096,            8192,
-                (uint)    16384,            32768,           65536,           131072,           262144,          524288,
-                (uint)  1048576,          2097152,        4194304,          8388608,          16777216,       33554432,
-                (uint) 67108864,        134217728,      268435456,       536870912,        1073741824,     2147483648};
+                              8,               16,              32,               64,              128,
+                            256,              512,            1024,             2048,             4096,            8192,
+                          16384,            32768,           65536,           131072,           262144,          524288,
+                        1048576,          2097152,        4194304,          8388608,          16777216,       33554432,
+                       67108864,        134217728,      268435456,       536870912,        1073741824,     2147483648};
 
         public static readonly uint[] CP_mask32bitsOff = {        0xFFFFFFFE, 0xFFFFFFFD, 0xFFFFFFFB,
-                (uint)   0xFFFFFFF7,       0xFFFFFFEF, 0xFFFFFFDF, 0xFFFFFFBF, 0xFFFFFF7F,
-                (uint)   0xFFFFFEFF,       0xFFFFFDFF, 0xFFFFFBFF, 0xFFFFF7FF, 0xFFFFEFFF, 0xFFFFDFFF,
-                (uint)    0xFFFFBFFF,     0xFFFF7FFF, 0xFFFEFFFF, 0xFFFDFFFF, 0xFFFBFFFF, 0xFFF7FFFF, 0xFFEFFFFF,
-                (uint) 0xFFDFFFFF,        0xFFBFFFFF, 0xFF7FFFFF, 0xFEFFFFFF, 0xFDFFFFFF, 0xFBFFFFFF,
-                (uint) 0xF7FFFFFF,        0xEFFFFFFF, 0xDFFFFFFF, 0xBFFFFFFF, 0x7FFFFFFF};
+                         0xFFFFFFF7,       0xFFFFFFEF, 0xFFFFFFDF, 0xFFFFFFBF, 0xFFFFFF7F,
+                         0xFFFFFEFF,       0xFFFFFDFF, 0xFFFFFBFF, 0xFFFFF7FF, 0xFFFFEFFF, 0xFFFFDFFF,
+                          0xFFFFBFFF,     0xFFFF7FFF, 0xFFFEFFFF, 0xFFFDFFFF, 0xFFFBFFFF, 0xFFF7FFFF, 0xFFEFFFFF,
+                       0xFFDFFFFF,        0xFFBFFFFF, 0xFF7FFFFF, 0xFEFFFFFF, 0xFDFFFFFF, 0xFBFFFFFF,
+                       0xF7FFFFFF,        0xEFFFFFFF, 0xDFFFFFFF, 0xBFFFFFFF, 0x7FFFFFFF};
 
         public static readonly byte[] CP_mask8bitsOn = { 1, 2, 4, 8, 16, 32, 64, 128 };
         public static readonly byte[] CP_mask8bitsOff = { 0xFE, 0xFD, 0xFB, 0xF7, 0xEF, 0xDF, 0xBF, 0x7F };
@@ -3299,7 +3299,7 @@ namespace SelroVik
                     default:
                         break;
                     case 0:
-                        for (i = 0; i < 16; i++)
+                        for (i = 0; i < CPDALI_GR_NB; i++)
                         {
                             gr[i].to4bytesarray(bytesarray, offsetarray, i);
                         }
@@ -3325,7 +3325,7 @@ namespace SelroVik
                     default:
                         break;
                     case 0:
-                        for (i = 0; i < 16; i++)
+                        for (i = 0; i < CPDALI_GR_NB; i++)
                         {
                             gr[i].from4bytesarray(bytesarray, offsetarray, i);
                         }
@@ -3380,10 +3380,10 @@ namespace SelroVik
                 int i;
                 ushort typelum = 0;
                 ushort typecnt = 0;
-                ushort[] mask = { (ushort)0x0001, (ushort)0x0002, (ushort)0x0004
-                , (ushort)0x0008, (ushort)0x0010, (ushort)0x0020, (ushort)0x0040, (ushort)0x0080
-                , (ushort)0x0100, (ushort)0x0200, (ushort)0x0400, (ushort)0x0800, (ushort)0x1000, (ushort)0x2000
-                , (ushort)0x4000, (ushort)0x8000};
+                ushort[] mask = { 0x0001, 0x0002, 0x0004
+                , 0x0008, 0x0010, 0x0020, 0x0040, 0x0080
+                , 0x0100, 0x0200, 0x0400, 0x0800, 0x1000, 0x2000
+                , 0x4000, 0x8000};
 
                 for (i = 0; i < CPDALI_GR_NB; i++)
                 {
@@ -3411,10 +3411,10 @@ namespace SelroVik
             /// </summary>
             public void setsinglegr(byte adr, byte grnb)
             {
-                ushort[] mask = { (ushort)0x0001, (ushort)0x0002, (ushort)0x0004
-                , (ushort)0x0008, (ushort)0x0010, (ushort)0x0020, (ushort)0x0040, (ushort)0x0080
-                , (ushort)0x0100, (ushort)0x0200, (ushort)0x0400, (ushort)0x0800, (ushort)0x1000, (ushort)0x2000
-                , (ushort)0x4000, (ushort)0x8000};
+                ushort[] mask = { 0x0001, 0x0002, 0x0004
+                , 0x0008, 0x0010, 0x0020, 0x0040, 0x0080
+                , 0x0100, 0x0200, 0x0400, 0x0800, 0x1000, 0x2000
+                , 0x4000, 0x8000};
 
                 if (adr < CPDALI_BAL_NB)
                 {

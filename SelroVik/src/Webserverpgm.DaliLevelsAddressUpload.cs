@@ -31,7 +31,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr >= 64) { return true; }
+            if (adr >= ControllerConfig.CPDALI_BAL_NB) { return true; }
             if (daliord==2)
             {
                 if ((Dali2_NOKvalueadr[adr] < 0xFF00) || (Dali2_NOKvalueadr[adr] == 0xFFFF))
@@ -98,7 +98,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
                 // As the keypad's failure level page: DTR = value, then store DTR as failure
@@ -138,7 +138,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr >= 64) { return true; }
+            if (adr >= ControllerConfig.CPDALI_BAL_NB) { return true; }
             webserveritem.strbuilderinit();
 
             if (daliord == 2)
@@ -184,7 +184,7 @@ namespace SelroVik
             if (param1.Substring(webserveritem.IdString.Length).Equals("XX"))
             {
                 timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
-                for (byte blocadr =0; blocadr <64; blocadr+=8)
+                for (byte blocadr =0; blocadr <ControllerConfig.CPDALI_BAL_NB; blocadr+=8)
                 {
                     byte j = 0;
                     while (j < 8)
@@ -226,7 +226,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
                 u8[1] = (byte)((adr + adr) + 1);
@@ -303,7 +303,7 @@ namespace SelroVik
                 switch (Dali_changeadr_action)
                 {
                     case 1:   //ADD
-                        if (Dali_changeadr_initialadr >= 64) 
+                        if (Dali_changeadr_initialadr >= ControllerConfig.CPDALI_BAL_NB) 
                         { 
                             return true;
                         }
@@ -311,7 +311,7 @@ namespace SelroVik
                         else { Daliweb.dalinstalladd(2, Dali_changeadr_initialadr); }
                         return true;
                     case 2:   //DELETE
-                        if (Dali_changeadr_initialadr >= 64)
+                        if (Dali_changeadr_initialadr >= ControllerConfig.CPDALI_BAL_NB)
                         {
                             return true;
                         }
@@ -326,11 +326,11 @@ namespace SelroVik
                      
                         return true;
                     case 3:    //CHANGE
-                        if ((Dali_changeadr_initialadr >= 64) || (Dali_changeadr_newadr >= 64))
+                        if ((Dali_changeadr_initialadr >= ControllerConfig.CPDALI_BAL_NB) || (Dali_changeadr_newadr >= ControllerConfig.CPDALI_BAL_NB))
                         {
                             return true;
                         }
-                        usend[0] = (ushort)(41728 + (ushort)((Dali_changeadr_newadr + Dali_changeadr_newadr + 1) & 255));
+                        usend[0] = (ushort)(41728 + ((Dali_changeadr_newadr + Dali_changeadr_newadr + 1) & 255));
                         uval[1] = (byte)((Dali_changeadr_initialadr + Dali_changeadr_initialadr) + 1);
                         uval[0] = Plant.Dali.DALI_STOREDTRASSHORTADDRESS;
                         usend[1] = BitConverter.ToUInt16(uval, 0);

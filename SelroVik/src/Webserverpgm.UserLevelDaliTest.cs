@@ -341,7 +341,7 @@ namespace SelroVik
 
             if (param1.Substring(webserveritem.IdString.Length).Equals("XX"))
             {
-                for (blocadr = 0; blocadr < 64; blocadr += 8)
+                for (blocadr = 0; blocadr < ControllerConfig.CPDALI_BAL_NB; blocadr += 8)
                 {
                     for (yadr = 0; yadr < 8; yadr++)
                     {
@@ -397,7 +397,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 if (dalicp == 2)
                 {
@@ -430,7 +430,7 @@ namespace SelroVik
                 adr = int.Parse(e.BaliseId.Substring(webserveritem.IdString.Length, 2));
             }
             catch { return true; }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 if (dalicp == 2)
                 {
@@ -484,7 +484,7 @@ namespace SelroVik
                 adr = ushort.Parse(e.BaliseId.Substring(webserveritem.IdString.Length, 2));
             }
             catch { return true; }
-            if (adr >= 64)
+            if (adr >= ControllerConfig.CPDALI_BAL_NB)
             {
                 e.BaliseText = "<span style=\"color:#00FF00;\">Pb paramètres</span>";
                 return true;
@@ -503,7 +503,7 @@ namespace SelroVik
                     e.BaliseText = "<span style=\"color:#0000FF;\">Info non disponible</span>";
                     return true;
                 }
-                if (Dali2_groupsadr[adr] > 16)
+                if (Dali2_groupsadr[adr] > ControllerConfig.CPDALI_GR_NB)
                 {
                     e.BaliseText = "<span style=\"color:#FF0000;\">Groupes multiples</span>";
                     return true;
@@ -521,7 +521,7 @@ namespace SelroVik
                     e.BaliseText = "<span style=\"color:#0000FF;\">Info non disponible</span>";
                     return true;
                 }
-                if (Dali1_groupsadr[adr] > 16)
+                if (Dali1_groupsadr[adr] > ControllerConfig.CPDALI_GR_NB)
                 {
                     e.BaliseText = "<span style=\"color:#FF0000;\">Groupes multiples</span>";
                     return true;
@@ -571,7 +571,7 @@ namespace SelroVik
             timer.Change(TIMERTEMPO_MS, TIMERTEMPO_MS);
             if (param1.Substring(webserveritem.IdString.Length).Equals("XX"))
             {
-                for (adr = 0; adr < 64; adr++)
+                for (adr = 0; adr < ControllerConfig.CPDALI_BAL_NB; adr++)
                 {
                     if (dalicp == 1)
                     {
@@ -608,7 +608,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 if (dalicp == 1)
                 {
@@ -662,7 +662,7 @@ namespace SelroVik
                 adr = ushort.Parse(e.BaliseId.Substring(webserveritem.IdString.Length, 2));
             }
             catch { return true; }
-            if (adr >= 64)
+            if (adr >= ControllerConfig.CPDALI_BAL_NB)
             {
                 e.BaliseText = "<span style=\"color:#00FF00;\">Pb paramètres</span>";
                 return true;
@@ -676,7 +676,7 @@ namespace SelroVik
                 }
                 else
                 {
-                    if (Dali1_groupsadr[adr] > 16)
+                    if (Dali1_groupsadr[adr] > ControllerConfig.CPDALI_GR_NB)
                     {
                         Dali1_setgroupsadr[adr] = 0;
                     }
@@ -694,7 +694,7 @@ namespace SelroVik
                 }
                 else
                 {
-                    if (Dali2_groupsadr[adr] > 16)
+                    if (Dali2_groupsadr[adr] > ControllerConfig.CPDALI_GR_NB)
                     {
                         Dali2_setgroupsadr[adr] = 0;
                     }
@@ -717,9 +717,9 @@ namespace SelroVik
                 {
                     webserveritem.strbuilder.AppendLine("<option>Gr--</option>");
                 }
-                for (i = 1; i <= 16; i++)
+                for (i = 1; i <= ControllerConfig.CPDALI_GR_NB; i++)
                 {
-                    if (Dali1_groupsadr[adr] == (byte)i)
+                    if (Dali1_groupsadr[adr] == i)
                     {
                         webserveritem.strbuilder.Append("<option selected=\"selected\">Gr");
                     }
@@ -757,9 +757,9 @@ namespace SelroVik
                 {
                     webserveritem.strbuilder.AppendLine("<option>Gr--</option>");
                 }
-                for (i = 1; i <= 16; i++)
+                for (i = 1; i <= ControllerConfig.CPDALI_GR_NB; i++)
                 {
-                    if (Dali2_groupsadr[adr] == (byte)i)
+                    if (Dali2_groupsadr[adr] == i)
                     {
                         webserveritem.strbuilder.Append("<option selected=\"selected\">Gr");
                     }
@@ -814,7 +814,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 timer.Change(Webserverpgm.TIMERTEMPO_MS, Webserverpgm.TIMERTEMPO_MS);
                 tmpid = param2;
@@ -859,14 +859,14 @@ namespace SelroVik
                 }
                 byte[] temp_byte = new byte[2];
                 temp_byte[1] = (byte)((adr * 2) + 1);
-                for (byte gr = 0; gr < 16; gr++)
+                for (byte gr = 0; gr < ControllerConfig.CPDALI_GR_NB; gr++)
                 {
                     temp_byte[0] = (byte)(0x70 + gr);
                     dalidatasend[2 * (gr % 8)] = BitConverter.ToUInt16(temp_byte, 0);
                     dalidatasend[2 * (gr % 8) + 1] = dalidatasend[2 * (gr % 8)];
                     if (gr % 8 == 7) { dalisendframe(dalidatasend, 16); System.Threading.Thread.Sleep(500); }
                 }
-                if ((group != 0) && (group <= 16))
+                if ((group != 0) && (group <= ControllerConfig.CPDALI_GR_NB))
                 {
                     temp_byte[0] = (byte)(0x60 + group - 1);
                     dalidatasend[0] = BitConverter.ToUInt16(temp_byte, 0);
@@ -894,7 +894,7 @@ namespace SelroVik
                 adr = ushort.Parse(e.BaliseId.Substring(webserveritem.IdString.Length, 2));
             }
             catch { return true; }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 webserveritem.strbuilderinit();
                 if (dalicp == 2)
@@ -945,7 +945,7 @@ namespace SelroVik
             if (param1.Substring(webserveritem.IdString.Length).Equals("XX"))
             {
                 timer.Change(Webserverpgm.TIMERTEMPO_MS, Webserverpgm.TIMERTEMPO_MS);
-                for (blocadr = 0; blocadr < 64; blocadr += 8)
+                for (blocadr = 0; blocadr < ControllerConfig.CPDALI_BAL_NB; blocadr += 8)
                 {
                     for (yadr = 0; yadr < 8; yadr++)
                     {
@@ -980,7 +980,7 @@ namespace SelroVik
             {
                 return true;
             }
-            if (adr < 64)
+            if (adr < ControllerConfig.CPDALI_BAL_NB)
             {
                 timer.Change(Webserverpgm.TIMERTEMPO_MS, Webserverpgm.TIMERTEMPO_MS);
                 temp_byte[1] = (byte)((adr * 2) + 1);

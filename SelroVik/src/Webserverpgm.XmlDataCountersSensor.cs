@@ -80,9 +80,9 @@ namespace SelroVik
         {
             byte adr = 0;
             int i;
-            for (i = 0; i < 8 && adr == 0; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB && adr == 0; i++)
                 adr = Program.Config.data.CPdalicaptarray.cpdalicapt[i].adr;
-            if (adr == 0 || adr > 64) return false;
+            if (adr == 0 || adr > ControllerConfig.CPDALI_BAL_NB) return false;
             adr--;
             dalidatasend[0] = 0xC300;                                               // DTR1 = banc 0
             dalidatasend[1] = (ushort)(0xA300 | Ihm.DALICAPT_OFFSETMEM0_PARAMNB);   // DTR = offset

@@ -37,17 +37,17 @@ namespace SelroVik
         }
         private static byte Userleveltemp = 0;
 
-        private static ushort[] Dali1_groupsadr = new ushort[64];
-        private static ushort[] Dali2_groupsadr = new ushort[64];
-        private static byte[] Dali1_setgroupsadr = new byte[64];
-        private static byte[] Dali2_setgroupsadr = new byte[64];
-        private static ushort[] Dali1_NOKvalueadr = new ushort[64];
-        private static ushort[] Dali2_NOKvalueadr = new ushort[64];
-        private static byte[] Dali1_setNOKvalueadr = new byte[64];
-        private static byte[] Dali2_setNOKvalueadr = new byte[64];
-        private static ushort[] Dali1_PhysMinvalueadr = new ushort[64];
-        private static ushort[] Dali2_PhysMinvalueadr = new ushort[64];
-        private static string[] Dali1_Idcapteursstr = new string[64];
+        private static ushort[] Dali1_groupsadr = new ushort[ControllerConfig.CPDALI_BAL_NB];
+        private static ushort[] Dali2_groupsadr = new ushort[ControllerConfig.CPDALI_BAL_NB];
+        private static byte[] Dali1_setgroupsadr = new byte[ControllerConfig.CPDALI_BAL_NB];
+        private static byte[] Dali2_setgroupsadr = new byte[ControllerConfig.CPDALI_BAL_NB];
+        private static ushort[] Dali1_NOKvalueadr = new ushort[ControllerConfig.CPDALI_BAL_NB];
+        private static ushort[] Dali2_NOKvalueadr = new ushort[ControllerConfig.CPDALI_BAL_NB];
+        private static byte[] Dali1_setNOKvalueadr = new byte[ControllerConfig.CPDALI_BAL_NB];
+        private static byte[] Dali2_setNOKvalueadr = new byte[ControllerConfig.CPDALI_BAL_NB];
+        private static ushort[] Dali1_PhysMinvalueadr = new ushort[ControllerConfig.CPDALI_BAL_NB];
+        private static ushort[] Dali2_PhysMinvalueadr = new ushort[ControllerConfig.CPDALI_BAL_NB];
+        private static string[] Dali1_Idcapteursstr = new string[ControllerConfig.CPDALI_BAL_NB];
         private static byte Dali_changeadr_initialadr = 0xFF;
         private static byte Dali_changeadr_newadr = 0xFF;
         private static byte Dali_changeadr_action = 0;
@@ -62,7 +62,7 @@ namespace SelroVik
         private static WebserverTruncdata truncdata = new WebserverTruncdata();
         private static int truncid, truncix, truncblocsnb, truncoffset;
         private static int ambselect = -1;
-        private static byte[] ambprojvalue = new byte[32];
+        private static byte[] ambprojvalue = new byte[ControllerConfig.CPPROJ_NB];
 
         private static object Webserver_OnBaliseFound_locker = new object();
         private static object Webserver_CDPP_OnPostRequest_locker = new object();
@@ -92,7 +92,7 @@ namespace SelroVik
 		
         public static int Init_WebserverData() {
 		
-            for (int i = 0; i < 64; i++) {
+            for (int i = 0; i < ControllerConfig.CPDALI_BAL_NB; i++) {
                 Dali1_groupsadr[i] = 0x0100;
                 Dali1_NOKvalueadr[i] = 0;
 				Dali1_Idcapteursstr[i] = null;

@@ -16,10 +16,10 @@ namespace SelroVik
             int num;
             // Covers ballast addresses 0 to 63 in both the group table and each of the 16 scene
             // tables, so the scene arrays need at least 64 entries.
-            for (num = 0; num <= 63; num++)
+            for (num = 0; num < ControllerConfig.CPDALI_BAL_NB; num++)
             {
                 cp.data.CPdalibal.grval[num] = 0;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < ControllerConfig.CPDALISCENE_NB; i++)
                 {
                     // 255 is kept as the per-ballast scene value, unlike the 0 used for group
                     // values.
@@ -29,7 +29,7 @@ namespace SelroVik
 
             // Runs from 1 to 16 and indexes with num - 1, so it touches the same slots 0 to 15 as
             // the type loop below.
-            for (num = 1; num <= 16; num++)
+            for (num = 1; num <= ControllerConfig.CPDALI_GR_NB; num++)
             {
                 cp.data_sen.dali_gr[num - 1].getNameFromstr("");
                 cp.data.CPdaligrtp.gr[num - 1].type = 0;
@@ -68,10 +68,10 @@ namespace SelroVik
             cp.data.CPinfodata.dalibal2.nb = 1;
             // The second ballast bank gets the same reset as the first, with 64 addresses and 16
             // scenes of 255.
-            for (num = 0; num <= 63; num++)
+            for (num = 0; num < ControllerConfig.CPDALI_BAL_NB; num++)
             {
                 cp.data.CPdalibal2.grval[num] = 0;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < ControllerConfig.CPDALISCENE_NB; i++)
                 {
                     cp.data_se.daliscene2[i].value[num] = 255;
                 }
@@ -143,7 +143,7 @@ namespace SelroVik
                 cp.data.CPamb[num].projvalid[1] = 0;
                 cp.data.CPamb[num].projvalid[2] = 0;
                 cp.data.CPamb[num].projvalid[3] = 0;
-                for (int i = 0; i < 32; i++)
+                for (int i = 0; i < ControllerConfig.CPPROJ_NB; i++)
                 {
                     cp.data.CPamb[num].proj[i] = 0;
                 }
@@ -153,7 +153,7 @@ namespace SelroVik
             for (num = 0; num < ControllerConfig.CPAMB_LIST_NB; num++)
             {
                 cp.data_sen.amblist[num].getNameFromstr("");
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < ControllerConfig.CP_SCNAMBLIST_MAXAMBLIST; i++)
                 {
                     cp.data.CPamblist[num].amb[i] = 0;
                 }

@@ -70,7 +70,7 @@ namespace SelroVik
                 new XElement("SCREEN", "")));
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("ADRS");
-            for (i = 0; i < 64; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_BAL_NB; i++)
             {
                 el.Add(new XElement("ADR",
                     new XAttribute("NB", i)));
@@ -80,7 +80,7 @@ namespace SelroVik
                 eln = el.Descendants("ADR").FirstOrDefault(q => (int)q.Attribute("NB") == i);
 
                 // getgrval gives the group value for the address. Zero means no group.
-                valu16 = cp.data.CPdalibal.getgrval((UInt16)i);
+                valu16 = cp.data.CPdalibal.getgrval(i);
 
                 if (valu16 != 0)
                 {
@@ -92,7 +92,7 @@ namespace SelroVik
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("GROUPS");
             // The 16 group slots are exported with NB numbered from 1 (slot i gives NB i+1), while
             // ADR NB numbers from 0.
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_GR_NB; i++)
             {
                 if (cp.data_sen.dali_gr[i].isvalidname())
                 {
@@ -106,7 +106,7 @@ namespace SelroVik
             }
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("TYPES");
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_TYPE_NB; i++)
             {
                 if (cp.data_sen.dali_grtype[i].isvalidname())
                 {
@@ -132,7 +132,7 @@ namespace SelroVik
             }
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("SCENES");
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < ControllerConfig.CPDALISCENE_NB; i++)
             {
                 if (cp.data_sen.daliscene[i].isvalidname())
                 {
@@ -145,7 +145,7 @@ namespace SelroVik
                     // A scene stores one level for each of the 64 addresses. The attributes are
                     // named _0 to _63, so the names number from 0 like ADR NB, not like the scene
                     // NB.
-                    for (var k = 0; k < 64; k++)
+                    for (var k = 0; k < ControllerConfig.CPDALI_BAL_NB; k++)
                     {
                         strbuilderinit();
                         strbuilder.Append("_");
@@ -156,7 +156,7 @@ namespace SelroVik
             }
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("DALICAPTS");
-            for (i = 0; i < 8; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 if (cp.data_sen.dalicapt[i].isvalidname())
                 {
@@ -177,13 +177,13 @@ namespace SelroVik
 
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("ADRS");
-            for (i = 0; i < 64; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_BAL_NB; i++)
             {
                 el.Add(new XElement("ADR",
                     new XAttribute("NB", i)));
                 eln = el.Descendants("ADR").FirstOrDefault(q => (int)q.Attribute("NB") == i);
 
-                valu16 = cp.data.CPdalibal2.getgrval((UInt16)i);
+                valu16 = cp.data.CPdalibal2.getgrval(i);
 
                 if (valu16 != 0)
                 {
@@ -193,7 +193,7 @@ namespace SelroVik
                 // OUT2 addresses also hold their own per-scene levels from daliscene2. Whether a
                 // scene is included depends on the shared daliscene names, as in OUT2 SCENES
                 // below.
-                for (j = 0; j < 16; j++)
+                for (j = 0; j < ControllerConfig.CPDALISCENE_NB; j++)
                 {
                     if (cp.data_sen.daliscene[j].isvalidname())
                     {
@@ -204,7 +204,7 @@ namespace SelroVik
             }
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("GROUPS");
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_GR_NB; i++)
             {
                 if (cp.data_sen.dali_gr2[i].isvalidname())
                 {
@@ -218,7 +218,7 @@ namespace SelroVik
             }
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("TYPES");
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < ControllerConfig.CPDALI_TYPE_NB; i++)
             {
                 if (cp.data_sen.dali_grtype2[i].isvalidname())
                 {
@@ -243,7 +243,7 @@ namespace SelroVik
             }
 
             el = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("SCENES");
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < ControllerConfig.CPDALISCENE_NB; i++)
             {
                 // OUT2 scenes use the same name table as OUT1, so both lines always list the same
                 // scene numbers, but their values come from daliscene2.
@@ -255,7 +255,7 @@ namespace SelroVik
 
                     eln = el.Descendants("SCENE").FirstOrDefault(q => (int)q.Attribute("NB") == i + 1);
 
-                    for (var k = 0; k < 64; k++)
+                    for (var k = 0; k < ControllerConfig.CPDALI_BAL_NB; k++)
                     {
                         strbuilderinit();
                         strbuilder.Append("_");
@@ -360,7 +360,7 @@ namespace SelroVik
                     eln.Add(new XAttribute("ASVVALUE", cp.data.CPamb[i].asvvalue));
                     eln.Add(new XAttribute("ASVSENSI", cp.data.CPamb[i].asvsensitivity));
 
-                    for (j = 0; j < 32; j++)
+                    for (j = 0; j < ControllerConfig.CPPROJ_NB; j++)
                     {
                         // Only the projectors that isprojvalid reports are written as PROJ
                         // children. A missing projector means it is not part of the ambience.
@@ -384,7 +384,7 @@ namespace SelroVik
                     eln = el.Descendants("AMBLIST").FirstOrDefault(q => (int)q.Attribute("NB") == i + 1);
 
                     eln.Add(new XAttribute("NAME", cp.data_sen.amblist[i].getNamestr()));
-                    for (j = 0; j < 16; j++)
+                    for (j = 0; j < ControllerConfig.CP_SCNAMBLIST_MAXAMBLIST; j++)
                     {
                         // A zero entry in the list means the slot is empty and is left out. AMB_n
                         // numbers slots from 1.
@@ -560,27 +560,27 @@ namespace SelroVik
                             // = 0x23 gives OPNUM1 "SUP" and OPNUM2 "INF".
                             validcondbase = cp.data.CPcond[i].cbase[j].opnum & 0x0F;
 
-                            if (validcondbase == 0)
+                            if (validcondbase == ControllerConfig.CPCOND_OPEQUAL)
                             {
                                 e.Add(new XAttribute("OPNUM2", "EQ"));
                             }
-                            else if (validcondbase == 1)
+                            else if (validcondbase == ControllerConfig.CPCOND_OPDIFF)
                             {
                                 e.Add(new XAttribute("OPNUM2", "DIF"));
                             }
-                            else if (validcondbase == 2)
+                            else if (validcondbase == ControllerConfig.CPCOND_OPSUP)
                             {
                                 e.Add(new XAttribute("OPNUM2", "SUP"));
                             }
-                            else if (validcondbase == 3)
+                            else if (validcondbase == ControllerConfig.CPCOND_OPINF)
                             {
                                 e.Add(new XAttribute("OPNUM2", "INF"));
                             }
-                            else if (validcondbase == 4)
+                            else if (validcondbase == ControllerConfig.CPCOND_OPSUPEQ)
                             {
                                 e.Add(new XAttribute("OPNUM2", "SUPEQ"));
                             }
-                            else if (validcondbase == 5)
+                            else if (validcondbase == ControllerConfig.CPCOND_OPINFEQ)
                             {
                                 e.Add(new XAttribute("OPNUM2", "INFEQ"));
                             }

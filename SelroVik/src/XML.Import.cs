@@ -34,7 +34,7 @@ namespace SelroVik
             // Address numbers run from 0 to 63 inclusive. Every ADR descendant is searched by its
             // NB text for each index, so an ADR element without an NB attribute throws. Where NB
             // repeats, only the first match in document order counts.
-            for (int i = 0; i <= 63; i++)
+            for (int i = 0; i < ControllerConfig.CPDALI_BAL_NB; i++)
             {
                 XElement tmpadrs;
                 tmpadrs = xml.Descendants("ADR").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
@@ -48,7 +48,7 @@ namespace SelroVik
             }
             xml = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("GROUPS");
             // Groups of both buses are numbered 1 to 16 in the document and stored at index NB-1.
-            for (int i = 1; i <= 16; i++)
+            for (int i = 1; i <= ControllerConfig.CPDALI_GR_NB; i++)
             {
                 tmp = xml.Descendants("GROUP").FirstOrDefault(a => a.Attribute("NB").Value == i.ToString());
                 if (tmp != null)
@@ -65,7 +65,7 @@ namespace SelroVik
             }
             xml = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("TYPES");
             // Types are numbered 1 to 16 and stored at index NB-1.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ControllerConfig.CPDALI_TYPE_NB; i++)
             {
                 tmp = xml.Descendants("TYPE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -98,7 +98,7 @@ namespace SelroVik
             xml = XDoc.Element("MODULO").Element("DALI").Element("OUT1").Element("DALICAPTS");
             // Bus sensors are numbered 1 to 8, stored at NB-1. TYPE is read as UInt16, while ADR
             // and PARAM_0 to PARAM_3 are read as bytes.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < ControllerConfig.CPDALI_CAPT_NB; i++)
             {
                 tmp = xml.Descendants("DALICAPT").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                 if (tmp != null)
@@ -129,7 +129,7 @@ namespace SelroVik
                 // The second bus's counts are set only when OUT2 is present.
                 cp.data.CPinfodata.daligrtp2.nb = 1;
                 cp.data.CPinfodata.dalibal2.nb = 1;
-                for (int i = 0; i <= 63; i++)
+                for (int i = 0; i < ControllerConfig.CPDALI_BAL_NB; i++)
                 {
                     XElement tmpadrs;
                     // For every bus 2 address, the code first clears its group value.
@@ -141,7 +141,7 @@ namespace SelroVik
                     }
                 }
                 xml = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("GROUPS");
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < ControllerConfig.CPDALI_GR_NB; i++)
                 {
                     tmp = xml.Descendants("GROUP").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                     if (tmp != null)
@@ -157,7 +157,7 @@ namespace SelroVik
                     }
                 }
                 xml = XDoc.Element("MODULO").Element("DALI").Element("OUT2").Element("TYPES");
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < ControllerConfig.CPDALI_TYPE_NB; i++)
                 {
                     tmp = xml.Descendants("TYPE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                     if (tmp != null)
@@ -187,7 +187,7 @@ namespace SelroVik
             // written.
             if (xml != null)
             {
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < ControllerConfig.CPDALISCENE_NB; i++)
                 {
                     // Scenes are numbered 1 to 16 in OUT1/SCENES and OUT2/SCENES. A scene is
                     // applied only if its OUT1 entry has a NAME attribute; without one, its OUT1
@@ -208,7 +208,7 @@ namespace SelroVik
                             if (val != null)
                             {
                                 // OUT1 and OUT2 hold attributes _0 to _63, one level per address.
-                                for (int j = 0; j < 64; j++)
+                                for (int j = 0; j < ControllerConfig.CPDALI_BAL_NB; j++)
                                 {
                                     strbuilderinit();
                                     strbuilder.Append("_");
@@ -220,7 +220,7 @@ namespace SelroVik
                             val = XDoc.Element("MODULO").Element("DALI").Element("OUT2")?.Element("SCENES")?.Descendants("SCENE").FirstOrDefault(a => a.Attribute("NB").Value == (i + 1).ToString());
                             if (val != null)
                             {
-                                for (int j = 0; j < 64; j++)
+                                for (int j = 0; j < ControllerConfig.CPDALI_BAL_NB; j++)
                                 {
                                     strbuilderinit();
                                     strbuilder.Append("_");
@@ -283,7 +283,7 @@ namespace SelroVik
                     // The colour count tracks the highest NB with bit 7 masked off, plus one, so a
                     // colour with NB 130 counts as 3. The count is never reset before this loop, so
                     // it starts from whatever cp already held.
-                    if (cp.data.CPinfodata.projcolor16.nb <= (UInt16)(num & 127))
+                    if (cp.data.CPinfodata.projcolor16.nb <= (num & 127))
                         cp.data.CPinfodata.projcolor16.nb = (UInt16)((num & 127) + 1);
                     if (col.Attribute("NAME") != null)
                         cp.data_sen.projcolor[num].getNameFromstr(col.Attribute("NAME").Value);
@@ -366,7 +366,7 @@ namespace SelroVik
                     projs = 0;
                     // A bit is set in projs for each PROJ child found, numbered 1 to 32, whether
                     // or not its VALUE parses. The bit values come from CP_mask32bitsOn.
-                    for (int j = 0; j < 32; j++)
+                    for (int j = 0; j < ControllerConfig.CPPROJ_NB; j++)
                     {
                         XElement proj = tmp.Descendants("PROJ").FirstOrDefault(a => a.Attribute("NB").Value == (j + 1).ToString());
                         if (proj != null)
@@ -413,7 +413,7 @@ namespace SelroVik
                     t = (string)tmp.Attribute("NAME");
                     if (t != null)
                         cp.data_sen.amblist[i].getNameFromstr(t);
-                    for (int j = 0; j < 16; j++)
+                    for (int j = 0; j < ControllerConfig.CP_SCNAMBLIST_MAXAMBLIST; j++)
                     {
                         strbuilderinit();
                         strbuilder.Append("AMB_");
@@ -610,22 +610,22 @@ namespace SelroVik
                                                     switch (cbase.Attribute("OPNUM2").Value)
                                                     {
                                                         case "EQ":
-                                                            cp.data.CPcond[i].cbase[j].opnum |= 0x00;
+                                                            cp.data.CPcond[i].cbase[j].opnum |= ControllerConfig.CPCOND_OPEQUAL;
                                                             break;
                                                         case "DIF":
-                                                            cp.data.CPcond[i].cbase[j].opnum += 0x1;
+                                                            cp.data.CPcond[i].cbase[j].opnum += ControllerConfig.CPCOND_OPDIFF;
                                                             break;
                                                         case "SUP":
-                                                            cp.data.CPcond[i].cbase[j].opnum += 0x2;
+                                                            cp.data.CPcond[i].cbase[j].opnum += ControllerConfig.CPCOND_OPSUP;
                                                             break;
                                                         case "INF":
-                                                            cp.data.CPcond[i].cbase[j].opnum += 0x3;
+                                                            cp.data.CPcond[i].cbase[j].opnum += ControllerConfig.CPCOND_OPINF;
                                                             break;
                                                         case "SUPEQ":
-                                                            cp.data.CPcond[i].cbase[j].opnum += 0x4;
+                                                            cp.data.CPcond[i].cbase[j].opnum += ControllerConfig.CPCOND_OPSUPEQ;
                                                             break;
                                                         case "INFEQ":
-                                                            cp.data.CPcond[i].cbase[j].opnum += 0x5;
+                                                            cp.data.CPcond[i].cbase[j].opnum += ControllerConfig.CPCOND_OPINFEQ;
                                                             break;
                                                     }
                                                     if (cbase.Attribute("CONSIGNE2") != null)

@@ -337,7 +337,6 @@ namespace SelroVik
                 // is set before the done check.
                 MenuPages.is_ihmpgm_pwds_locked = locked;
                 if (done) return false;
-                uint newpwd;
                 if (pwd1str != null)
                 {
                     // barr is zeroed for each password, so a shorter password is padded with zero
@@ -360,8 +359,7 @@ namespace SelroVik
                                 // res.
                                 barr[i] = myBuffer[i];
                             }
-                            newpwd = BitConverter.ToUInt32(barr, 0);
-                            Program.Config.eeprom.uce.password[1] = newpwd;
+                            Program.Config.eeprom.uce.password[1] = BitConverter.ToUInt32(barr, 0);
                             res = true;
                         }
                         catch (Exception e)
@@ -385,8 +383,7 @@ namespace SelroVik
                                 barr[i] = myBuffer[i];
                             }
 
-                            newpwd = BitConverter.ToUInt32(barr, 0);
-                            Program.Config.eeprom.uce.password[2] = newpwd;
+                            Program.Config.eeprom.uce.password[2] = BitConverter.ToUInt32(barr, 0);
                             res = true;
                         }
                         catch (Exception e)
@@ -409,8 +406,7 @@ namespace SelroVik
                                 if (myBuffer[i] == ' ') myBuffer[i] = 0;
                                 barr[i] = myBuffer[i];
                             }
-                            newpwd = BitConverter.ToUInt32(barr, 0);
-                            Program.Config.eeprom.uce.password[3] = newpwd;
+                            Program.Config.eeprom.uce.password[3] = BitConverter.ToUInt32(barr, 0);
                             res = true;
                         }
                         catch (Exception e)
