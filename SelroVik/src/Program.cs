@@ -1297,8 +1297,8 @@ namespace SelroVik
             if (channelnb == 2)
             {
                 datapntrtemp = Config.data.CPdaligrtp2;
-                chanoffset = 16;
-                grvaloffset = 106;
+                chanoffset = ControllerConfig.CPDALI_GR_NB;
+                grvaloffset = ControllerConfig.CPDALI_GR_NB + ControllerConfig.CPDMX_GR_NB;
                 _daliout = new Dali.dalisendframe_delegate(Plant.Dali.daliout2sendframe_noanswer);
             }
 
