@@ -395,7 +395,7 @@ namespace SelroVik
             uint templ;
             byte[] tabout = new byte[256];
             byte[] tabmoddataX = new byte[12];
-            byte[] tabmoddataXvalue = new byte[90];
+            byte[] tabmoddataXvalue = new byte[Dmx.DMX_GROUPSNB];
 
 
             bool timejump_timer;
@@ -717,12 +717,12 @@ namespace SelroVik
                             {
                                 templ = (templ & 0xFFFC0) + 0x00000040;
                             }
-                            templ += (uint)16 * Config.data.CPfileconf.cpstructsenblocnb;
+                            templ += (uint)ControllerConfig.CPNAME_OCCUPANCY * Config.data.CPfileconf.cpstructsenblocnb;
                             if ((templ & 0x3F) != 0)
                             {
                                 templ = (templ & 0xFFFC0) + 0x00000040;
                             }
-                            templ += (uint)32 * Config.data.CPfileconf.cpstructsecblocnb;
+                            templ += (uint)ControllerConfig.CPCOMMENT_SIZE * Config.data.CPfileconf.cpstructsecblocnb;
                             if ((templ & 0x3F) != 0)
                             {
                                 templ = (templ & 0xFFFC0) + 0x00000040;
@@ -992,7 +992,7 @@ namespace SelroVik
                     // dalireadcounter cycles 0..63 and selects which DALI detector or status is
                     // read each second.
                     dalireadcounter++;
-                    if (dalireadcounter >= 64)
+                    if (dalireadcounter >= ControllerConfig.CPDALI_BAL_NB)
                         dalireadcounter = 0;
 
                     if (MODULO_DALI1 == true)
@@ -1144,7 +1144,7 @@ namespace SelroVik
                                         tabmoddataX[t3 >> 3] |= ControllerConfig.CP_mask8bitsOn[(t3 & 0x07)];
                                     }
                                 }
-                                tabmoddataXvalue[t3] = Monitor.MONIdata.valinstcal[16 + t3];
+                                tabmoddataXvalue[t3] = Monitor.MONIdata.valinstcal[ControllerConfig.CPDALI_GR_NB + t3];
                             }
                         }
                         t1 = Plant.Dmx.dmxsend_groupsvalues(tabmoddataX, tabmoddataXvalue);
@@ -1191,13 +1191,13 @@ namespace SelroVik
 
                                 if (Monitor.MONIdata.dalisceneprocessing[t2] != 0)
                                 {
-                                    counters.counter[16 + t3, Counters.SCENE_OFFSET + Monitor.MONIdata.dalisceneprocessing[t2] - 1]++;
+                                    counters.counter[ControllerConfig.CPDALI_GR_NB + t3, Counters.SCENE_OFFSET + Monitor.MONIdata.dalisceneprocessing[t2] - 1]++;
                                 }
                                 else
                                 {
-                                    counters.counter[16 + t3, Counters.VALUE_OFFSET + Monitor.MONIdata.valinstcal[106 + t3]]++;
-                                    if (Monitor.MONIdata.valinstcal[106 + t3] != 0)
-                                        counters.counter[16 + t3, Counters.ON_OFFSET]++;
+                                    counters.counter[ControllerConfig.CPDALI_GR_NB + t3, Counters.VALUE_OFFSET + Monitor.MONIdata.valinstcal[ControllerConfig.CPDALI_GR_NB + ControllerConfig.CPDMX_GR_NB + t3]]++;
+                                    if (Monitor.MONIdata.valinstcal[ControllerConfig.CPDALI_GR_NB + ControllerConfig.CPDMX_GR_NB + t3] != 0)
+                                        counters.counter[ControllerConfig.CPDALI_GR_NB + t3, Counters.ON_OFFSET]++;
                                 }
                             }
                         }
@@ -1214,8 +1214,8 @@ namespace SelroVik
 
 
                                 // DMX groups share rows 16.. with DALI2 and record only ON time.
-                                if (Monitor.MONIdata.valinstcal[16 + t3] != 0)
-                                    counters.counter[16 + t3, Counters.ON_OFFSET]++;
+                                if (Monitor.MONIdata.valinstcal[ControllerConfig.CPDALI_GR_NB + t3] != 0)
+                                    counters.counter[ControllerConfig.CPDALI_GR_NB + t3, Counters.ON_OFFSET]++;
                             }
                         }
                     }

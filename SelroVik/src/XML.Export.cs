@@ -784,7 +784,7 @@ namespace SelroVik
                 for (j = 0; j < 8; j++)
                 {
                     // This check keeps the index within 0 to 254.
-                    if ((8 * i + j) >= 255) break;
+                    if ((8 * i + j) >= ControllerConfig.CPAMB_NB) break;
                     if (cp.data_sen.amb[8 * i + j].isvalidname())
                     {
                         bval = true;
@@ -821,7 +821,7 @@ namespace SelroVik
                 bval = false;
                 for (j = 0; j < 8; j++)
                 {
-                    if ((8 * i + j) >= 128) break;
+                    if ((8 * i + j) >= ControllerConfig.CPAMB_LIST_NB) break;
                     if (cp.data_sen.amblist[8 * i + j].isvalidname())
                     {
                         bval = true;
@@ -855,7 +855,7 @@ namespace SelroVik
                 bval = false;
                 for (j = 0; j < 8; j++)
                 {
-                    if ((8 * i + j) >= 256) break;
+                    if ((8 * i + j) >= ControllerConfig.CPAMBCW_NB) break;
                     if (cp.data_sen.ambcw[8 * i + j].isvalidname())
                     {
                         bval = true;
@@ -890,7 +890,7 @@ namespace SelroVik
                     // This check stops the last block at index 254, so scndyn slot 255 is never
                     // checked for a name. Its flag bit is still written when another slot in block
                     // 31 has a valid name.
-                    if ((8 * i + j) >= 255) break;
+                    if ((8 * i + j) >= ControllerConfig.CPSCNDYN_NB) break;
                     if (cp.data_sen.scndyn[8 * i + j].isvalidname())
                     {
                         bval = true;
@@ -924,7 +924,7 @@ namespace SelroVik
                 bval = false;
                 for (j = 0; j < 8; j++)
                 {
-                    if ((8 * i + j) >= 255) break;
+                    if ((8 * i + j) >= ControllerConfig.CPCOND_NB) break;
                     if (cp.data_sen.cond[8 * i + j].isvalidname())
                     {
                         bval = true;
@@ -956,7 +956,7 @@ namespace SelroVik
                 bval = false;
                 for (j = 0; j < 8; j++)
                 {
-                    if ((8 * i + j) >= 128) break;
+                    if ((8 * i + j) >= ControllerConfig.CPCOND_LIST_NB) break;
                     if (cp.data_sen.condlist[8 * i + j].isvalidname())
                     {
                         bval = true;
