@@ -214,7 +214,7 @@ namespace SelroVik
             ushort[] txdata = new ushort [4];
             byte[] temp_byte = new byte[2];
             byte adr = 0;
-            byte ctrgr = 0;
+            byte level = 0;
             ControllerConfig.CPRUN mode;
             byte dalicp = 0;
             Plant.Dali.dalisendframe_delegate dalisendframe = null;
@@ -278,7 +278,7 @@ namespace SelroVik
             {
                 try
                 {
-                    ctrgr = byte.Parse(param1.Substring("DALIx_Adr?xxx_SetValue?".Length, 3));
+                    level = byte.Parse(param1.Substring("DALIx_Adr?xxx_SetValue?".Length, 3));
                 }
                 catch
                 {
@@ -287,7 +287,7 @@ namespace SelroVik
                 txdata[0] = 0xA302;
                 txdata[1] = 0xFF2E;
                 txdata[2] = 0xFF2E;
-                temp_byte[0] = ctrgr;
+                temp_byte[0] = level;
                 temp_byte[1] = adr;
                 txdata[3] = BitConverter.ToUInt16(temp_byte, 0);
                 dalisendframe.Invoke(txdata, 4);
@@ -296,11 +296,11 @@ namespace SelroVik
 
             if (param1.Substring("DALIx_Adr?xxx".Length) == "_ON")
             {
-                ctrgr = 254;
+                level = 254;
                 txdata[0] = 0xA300;
                 txdata[1] = 0xFF2E;
                 txdata[2] = 0xFF2E;
-                temp_byte[0] = ctrgr;
+                temp_byte[0] = level;
                 temp_byte[1] = adr;
                 txdata[3] = BitConverter.ToUInt16(temp_byte, 0);
                 dalisendframe.Invoke(txdata, 4);
@@ -309,11 +309,11 @@ namespace SelroVik
 
             if (param1.Substring("DALIx_Adr?xxx".Length) == "_OFF")
             {
-                ctrgr = 0;
+                level = 0;
                 txdata[0] = 0xA300;
                 txdata[1] = 0xFF2E;
                 txdata[2] = 0xFF2E;
-                temp_byte[0] = ctrgr;
+                temp_byte[0] = level;
                 temp_byte[1] = (byte)(adr + 1);
                 txdata[3] = BitConverter.ToUInt16(temp_byte, 0);
                 dalisendframe.Invoke(txdata, 4);
